@@ -1,0 +1,75 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace AldeVel {
+ public sealed partial class RemoteForm : Form {
+  async Task<bool> AcceptFile(string id,string path,bool automatic){
+   if(engine==null||closing||sessionBlocked||!ScreenGrab.Available())throw new IOException("Unlock the normal desktop before accepting a file.");
+   FileTransfers files=await engine.Call<FileTransfers>(new{cmd=automatic?"file-auto-accept":"file-accept",id=id,path=path});
+   if(!closing){RenderFiles(files);ShowTransfers();}
+   return true;
+  }
+  async void AutoAcceptFile(FileTransfer file){
+   try{
+    if(FileAccessPolicy.Mode(file.peerId)==FileAccessPolicy.AcceptAttended){
+     await AcceptFile(file.id,FileAccessPolicy.ReceivePath(file.name),true);
+    }
+   }catch(Exception e){
+    Task cancel=CancelFile(file.id);
+    ShowError("Could not automatically receive file: "+e.Message);
+   }
+  }
+  async void ConnectNumberClick(Object s,EventArgs e)=>await ConnectByNumber();
+  async void NumberToConnectKeyDown(object s,KeyEventArgs e){
+   if(e.KeyCode==Keys.Return){
+    e.Handled=true;e.SuppressKeyPress=true;
+    if(connectNumber.Enabled)await ConnectByNumber();
+   }
+  }
+  async Task ConnectByNumber(){
+   while(busy&&!closing)await Task.Delay(25);
+   if(closing||engine==null)return;
+   if(viewer!=null){viewer.Activate();return;}
+   String entered=numberToConnect.Text;
+   await Action(async()=>{
+    DeviceNumbers.Normalize(entered);
+    Snapshot now=await engine.Call<Snapshot>(new{cmd="status"});Render(now);
+    Peer target=PublicNetwork?
+     await engine.Call<Peer>(new{cmd="resolve-number",peer=DeviceNumbers.Normalize(entered)}):
+     DeviceNumbers.Resolve(entered,current);
+    String selected="node:"+target.peerId;
+    RestorePcToList(target.peerId);
+    now=await engine.Call<Snapshot>(new{cmd="status"});Render(now);
+    numberToConnect.Text=DeviceNumbers.For(target.peerId);
+    IEnumerator c=peers.Items.GetEnumerator();
+    try{while(c.MoveNext()){ListViewItem item=(ListViewItem)c.Current;item.Selected=(String)item.Tag==selected;if(item.Selected)item.EnsureVisible();}}finally{if(c is IDisposable)((IDisposable)c).Dispose();}
+    result.Text="Connecting to "+target.name+" ("+DeviceNumbers.For(target.peerId)+")...";
+    await OpenViewer(selected);
+   });
+  }
+  async Task OpenViewer(string connectedTarget){
+   ViewInfo connection=await engine.Call<ViewInfo>(new{cmd="connect",peer=connectedTarget});
+   if(closing)return;
+   viewer=new ViewerWindow(engine,ViewerClosed,null);
+   viewer.Reconnect=async delegate(){
+    CancelClipboard();
+    await engine.Call<ViewInfo>(new{cmd="view-stop"});
+    if(closing||viewer==null||viewer.IsDisposed)throw new InvalidOperationException("The viewer has closed.");
+    return await engine.Call<ViewInfo>(new{cmd="connect",peer=connectedTarget});
+   };
+   viewer.ClipboardTransfer=BeginClipboard;
+   ConnectClipboardViewer();
+   viewer.SendFile=async delegate{await SendFileTo(connectedTarget,null);};
+   viewer.OpenTransfers=delegate{ShowTransfers();};
+   viewer.Show();UpdateButtons();
+  }
+  async void ViewerClosed(){
+   CancelClipboard();viewer=null;if(closing)return;
+   try{await engine.Call<ViewInfo>(new{cmd="view-stop"});}catch(Exception e){ShowError(e.Message);}UpdateButtons();
+  }
+ }
+}

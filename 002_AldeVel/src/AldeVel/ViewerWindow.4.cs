@@ -1,0 +1,87 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace AldeVel {
+
+public sealed partial class ViewerWindow:Form{
+async Task FileDrag(){
+if(fileDragBusy || !CanControl())return; // start only one active drag
+fileDragBusy=true;
+remoteDragPending=true;
+remoteDragCancelTask=null;dragCancelled=false;remoteDragEpoch=controlEpoch; // supersede any old drag
+try{ClipboardMessage("Keep holding the mouse button while the files are prepared...");Action complete=await RequestFileDrag(remoteDragEpoch,PulseRemoteDrag,()=>FileDragButtonDown() && fileDragBusy && !dragCancelled);
+await CancelRemoteFileDrag();
+if(complete==null || dragCancelled || !FileDragButtonDown() || !HasClipboardControl(remoteDragEpoch))throw new IOException("File drag cancelled. Try again and keep the mouse button held until the copy cursor appears.");
+complete(); // no further awaited work starts after this final check
+}catch(Exception ex){
+ClipboardMessage("Drag: "+ex.Message);
+SessionLog.Failure("direct file drag failed",ex,"handoff");
+}
+try{await CancelRemoteFileDrag();}catch(Exception ex){SessionLog.Failure("direct file drag cleanup failed",ex,"input release");}
+finally{remoteDragPending=false;fileDragBusy=false;picture.Capture=false;}
+}
+async Task FetchNewestFrame(){
+if(frameReading || ended)return;
+frameReading=true;int generation=frameGeneration;Exception failure=null;
+try{
+try{
+double started=PerformanceTiming.Now();
+BinaryViewFrame frame=await (ReadFrameOverride!=null?ReadFrameOverride(sequence):engine.ReadViewFrame(sequence));
+if(!ended && generation==frameGeneration){PerformanceTiming.Record("local-frame-read",PerformanceTiming.Now()-started);frame.ReceivedAt=PerformanceTiming.Now();OfferNewestFrame(frame);}
+}catch(Exception ex){failure=ex;}
+if(failure!=null && !ended && generation==frameGeneration)await FailFrameRead(failure);
+}finally{frameReading=false;}
+if(!ended)await RenderNewestFrame();
+}
+async Task FailFrameRead(Exception ex){
+timer.Stop();ShowDisconnected(ex.Message);SessionLog.Write("viewer ended",ex.Message);
+if(engine==null)return;
+try{await engine.Call<ViewInfo>(new al<string>("view-stop"));}catch{}
+}
+async Task PumpFrames(){
+if(ended)return;
+if(!frameReading)_=FetchNewestFrame();
+await RenderNewestFrame();
+}
+async Task RenderNewestFrame(){
+if(pulling || ended || waitingFrame==null)return;
+pulling=true;int generation=frameGeneration;Exception failure=null;
+try{
+try{
+for(int skipped=0;skipped<2;skipped++){
+BinaryViewFrame raw=waitingFrame;waitingFrame=null;
+if(raw==null)break;
+Bitmap bitmap=null;DecodedTiles tiles=null;
+try{
+if(FrameHasPixels(raw) && raw.Info.sequence>sequence){
+if(BeforeDecodeOverride!=null)await BeforeDecodeOverride(raw);
+if(ended || generation!=frameGeneration)return;
+if(raw.ReceivedAt>0d)PerformanceTiming.Record("viewer-wait-before-decode",PerformanceTiming.Now()-raw.ReceivedAt);
+double dispatchAt=PerformanceTiming.Now();
+if(raw.Info.tiles!=null)tiles=await Task.Run(()=>{PerformanceTiming.Record("decode-worker-queue",PerformanceTiming.Now()-dispatchAt);double started=PerformanceTiming.Now();DecodedTiles decoded=DecodedTiles.Decode(raw.Info.tiles,raw.Bytes,raw.Info.width,raw.Info.height);PerformanceTiming.Record("tile-decode",PerformanceTiming.Now()-started);return decoded;});
+else bitmap=await Task.Run(()=>{PerformanceTiming.Record("decode-worker-queue",PerformanceTiming.Now()-dispatchAt);double started=PerformanceTiming.Now();Bitmap decoded=ScreenGrab.Decode(raw.Bytes,raw.Info.width,raw.Info.height);PerformanceTiming.Record("jpeg-decode",PerformanceTiming.Now()-started);return decoded;});
+}
+if(ended || generation!=frameGeneration)return;
+if(waitingFrame!=null && waitingFrame.Info.state!="Active"){BinaryViewFrame status=waitingFrame;waitingFrame=null;Display(new ViewFrame{info=status.Info});return;}
+if(skipped==0 && waitingFrame!=null && FrameHasPixels(waitingFrame) && waitingFrame.Info.sequence>raw.Info.sequence)continue;
+if(raw.Info.state=="Active" && raw.Info.sequence<sequence)continue;
+double applied=PerformanceTiming.Now();
+if(tiles!=null)DisplayTiles(raw.Info,tiles);
+Display(new ViewFrame{info=raw.Info},bitmap);
+bitmap=null;
+if(FrameHasPixels(raw)){PerformanceTiming.Record("bitmap-apply-and-ui-update",PerformanceTiming.Now()-applied);if(raw.ReceivedAt>0d)PerformanceTiming.Record("local-receive-to-ui-update",PerformanceTiming.Now()-raw.ReceivedAt);}
+break;
+}finally{if(bitmap!=null)bitmap.Dispose();if(tiles!=null)tiles.Dispose();}
+}
+}catch(Exception ex){failure=ex;}
+if(failure!=null && !ended && generation==frameGeneration)await FailFrameRead(failure);
+}finally{pulling=false;}
+if(!ended && waitingFrame!=null && IsHandleCreated){
+try{BeginInvoke(new Action(async()=>await RenderNewestFrame()));}catch(InvalidOperationException){}
+}
+}
+}
+}

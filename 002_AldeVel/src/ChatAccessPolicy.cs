@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
+
+namespace AldeVel
+{
+    public static class ChatAccessPolicy
+    {
+        public static string PathName { get { return Path.Combine(Path.GetDirectoryName(IncomingAccess.StatePath), "chat-access.json"); } }
+
+        public static string Name(int mode) { return mode==1 ? "Allow automatically" : mode==2 ? "Block" : "Ask first"; }
+
+        public static Dictionary<string,int> Read()
+        {
+            UpdateInstaller.RequireNormalPath(PathName, false);
+            if (!File.Exists(PathName)) return new Dictionary<string,int>();
+            if (new FileInfo(PathName).Length > 65536) throw new IOException("Chat permissions are invalid.");
+            Dictionary<string,int> values = new JavaScriptSerializer().Deserialize<Dictionary<string,int>>(File.ReadAllText(PathName));
+            if(values==null || values.Count>1000) throw new IOException("Chat permissions are invalid.");
+            foreach(KeyValuePair<string,int> item in values) if(!Regex.IsMatch(item.Key,"^public:[a-f0-9]{64}$") || item.Value<0 || item.Value>2) throw new IOException("Chat permissions are invalid.");
+            return values;
+        }
+
+        public static int Mode(string peer) { int mode; try { return Read().TryGetValue(peer ?? "", out mode) ? mode : 0; } catch { return 2; } }
+
+        public static void Load(List<PcAccess> rows)
+        {
+            Dictionary<string,int> values=Read(); int mode;
+            foreach(PcAccess row in rows) row.Chat=values.TryGetValue(row.Pc.peerId,out mode)?mode:0;
+        }
+
+        public static void Save(List<PcAccess> rows)
+        {
+            if(!InstalledHost.IsAdmin) throw new IOException("Administrator approval is required to change chat permissions.");
+            HostRuntime.InitializeStorage(); Dictionary<string,int> values=Read();
+            foreach(PcAccess row in rows){ if(row.Chat<0 || row.Chat>2) throw new IOException("Invalid chat permission."); if(Regex.IsMatch(row.Pc.peerId,"^public:[a-f0-9]{64}$")) values[row.Pc.peerId]=row.Removed?2:row.Chat; }
+            UpdateInstaller.RequireNormalPath(PathName, false); Directory.CreateDirectory(Path.GetDirectoryName(PathName));
+            string temp=PathName+"."+Guid.NewGuid().ToString("N")+".tmp";
+            try{ string text=new JavaScriptSerializer().Serialize(values); if(System.Text.Encoding.UTF8.GetByteCount(text)>65536) throw new IOException("Too many saved chat permissions."); File.WriteAllText(temp,text); InstalledHost.ProtectFile(temp,true); if(File.Exists(PathName)) File.Replace(temp,PathName,null); else File.Move(temp,PathName);}
+            finally{ if(File.Exists(temp)) File.Delete(temp); }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+using AldeVel;
+
+namespace AldeVel {
+public sealed partial class RemoteForm {
+private void InitializeInstalledOptions() {
+InitializeHostStartNotice();
+}
+}
+}

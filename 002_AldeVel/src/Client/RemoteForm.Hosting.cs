@@ -1,0 +1,84 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.ServiceProcess;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace AldeVel {
+public sealed partial class RemoteForm {
+private void AttachHostStartButton(TableLayoutPanel network) {
+startHost.Dock = DockStyle.Fill;
+startHost.Margin = new Padding(0, 1, 6, 1);
+AppTheme.Button(startHost, false, false);
+ConsoleDesign.Button(startHost, false, null, false);
+network.Controls.Add(startHost, 0, 0);
+}
+
+private void InitializeHostStartNotice() {
+hostNoticeRuntime = true;
+startHost.Click += async (s, e) => {
+startHost.Text = "Please wait…";
+try {
+result.ForeColor = AppTheme.Muted;
+result.Text = "Starting Windows sign-in host…";
+await HelperInstaller.StartAsync("AldeVelLoginHost", TimeSpan.FromSeconds(12));
+await RefreshHostState();
+} catch (Exception ex) {
+ShowError("Could not start the Windows sign-in host: " + ex.Message);
+}
+};
+hostStateTimer.Tick += async (s, e) => await RefreshHostState();
+Shown += async (s, e) => { try { await RefreshHostState(); } catch {} };
+Disposed += delegate { hostStateTimer.Dispose(); };
+}
+
+private async Task RefreshHostState() {
+if (!hostNoticeRuntime) return;
+try {
+string peer = current == null ? null : current.peerId;
+var state = peer == null ? null : await Task.Run(() => HelperInstaller.Service("AldeVelLoginHost"));
+if (current == null || current.peerId != peer) return;
+hostServiceState = state;
+hostStatePeer = peer;
+UpdateHostStartNotice();
+} catch { }
+}
+
+private void UpdateHostStartNotice() {
+if (!hostNoticeRuntime) return;
+bool connected = current != null && current.peerId == hostStatePeer;
+bool needsStart = connected && hostServiceState == ServiceControllerStatus.Stopped;
+bool busy = connected && (hostServiceState == ServiceControllerStatus.StartPending ||
+hostServiceState == ServiceControllerStatus.StopPending);
+startHost.Visible = needsStart || busy || startingHost;
+startHost.Enabled = needsStart && !startingHost;
+startHost.Text = startingHost || busy ? "Please wait…" : "Start host";
+if (needsStart || busy || startingHost) {
+state.Text = startingHost || hostServiceState == ServiceControllerStatus.StartPending
+? "Starting Windows sign-in host…"
+: hostServiceState == ServiceControllerStatus.StopPending ? "Windows sign-in host is stopping…" : "Windows sign-in host stopped";
+state.ForeColor = AppTheme.Error;
+} else if (current != null) {
+state.Text = current.state == "Running" ? "Connected" : current.state == "NeedsLogin" ? "Sign-in needed" : current.state == "NeedsMachineAuth" ? "Device approval needed" : current.state;
+state.ForeColor = current.state == "Running" ? AppTheme.Success : AppTheme.Muted;
+}
+}
+
+private async Task StartHostFromConsole() {
+startingHost = true;
+UpdateHostStartNotice();
+try {
+await HelperInstaller.StartAsync("AldeVelLoginHost", TimeSpan.FromSeconds(12));
+hostServiceState = HelperInstaller.Service("AldeVelLoginHost");
+result.ForeColor = AppTheme.Muted;
+result.Text = "Windows sign-in host started. Please wait while it finishes.";
+} catch (Exception ex) {
+ShowError("Could not start the Windows sign-in host: " + ex.Message);
+} finally {
+startingHost = false;
+UpdateHostStartNotice();
+}
+}
+}
+}

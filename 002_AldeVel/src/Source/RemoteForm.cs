@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.IO;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceProcess;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Drawing.Drawing2D;
+using System.Windows.Automation;
+using System.Windows.Forms;
+
+namespace AldeVel
+{
+    public sealed partial class RemoteForm : Form
+    {
+        async Task PollBroker()
+        {
+            if (brokerPolling || closing) return;
+            brokerPolling = true;
+            try
+            {
+                var g = await engine.Call<Snapshot>(new object[]{"broker-status"});
+                var localEpoch = g.sharing == null || g.sharing.control == null ? null : g.sharing.control.epoch;
+                if (localEpoch != localControlEpoch)
+                {
+                    CancelClipboard();
+                    ClearDeferredClipboard();
+                    hostClipboardWatch.Reset(null, fileClipboard.Sequence);
+                }
+                if (appAutoSession != null)
+                {
+                    var auto = new TrustedPcStore(null);
+                    bool appOpen = AppWindowOpen();
+                    if (g.sharing == null || g.sharing.id != appAutoSession)
+                        appAutoSession = null;
+                    else if (appOpen && auto.Find(g.sharing.peerId) != null && auto.Find(g.sharing.peerId).display == appAutoDisplay) { }
+                    else
+                    {
+                        await engine.Call<object>(new object[]{"broker-stop", appAutoSession});
+                        appAutoSession = null;
+                        return;
+                    }
+                }
+                current = g; brokerSnapshot = g;
+                sessionBlocked = g.state != "Running";
+                approvedID = g.sharing == null ? null : g.sharing.id;
+                localControlEpoch = localEpoch;
+                if (sessionBlocked || approvedID == null)
+                {
+                    if (banner != null) { banner.Dispose(); banner = null; }
+                }
+                else
+                {
+                    if (banner == null)
+                    {
+                        banner = new SharingBanner(g.sharing.peer, Screen.PrimaryScreen.Bounds,
+                            delegate { CancelClipboard(); DecideBroker("broker-stop"); },
+                            delegate { engine.Call<object>(new object[]{"broker-firewall", false}); });
+                        banner.Show();
+                    }
+                    banner.SetControl(g.sharing.control != null && g.sharing.control.allowed);
+                }
+                RenderClipboard(g);
+                RenderFiles(g.files);
+                var ctrl = g.sharing == null ? null : g.sharing.control;
+                if (sessionBlocked || (g.pending == null && (ctrl == null || ctrl.allowed || string.IsNullOrEmpty(ctrl.requested))))
+                    DismissBrokerConsent();
+                if (!sessionBlocked && g.pending != null && g.pending.id != brokerOffer)
+                {
+                    var p = g.pending; brokerOffer = p.id; var peer = new TrustedPcStore(null).Find(p.peerId);
+                    if (p.quick && peer != null && AppWindowOpen())
+                    {
+                        await engine.Call<object>(new object[]{"broker-approve", p.id, peer.sessionHours, peer.display});
+                        appAutoSession = p.id; appAutoDisplay = peer.display;
+                        return;
+                    }
+                    else AskBrokerConsent("Connection request", p.peer + " (" + DeviceNumbers.For(p.peerId) + ") requests " + (p.quick ? "viewing and control" : "screen viewing") + " on your current Windows desktop.\r\n\r\nManage access using the Access permissions button.", "broker-approve", "broker-deny", p.id, null);
+                }
+                if (!sessionBlocked && ctrl != null && !ctrl.allowed && !string.IsNullOrEmpty(ctrl.requested) && ctrl.requested != brokerControl)
+                {
+                    brokerControl = ctrl.requested;
+                    AskBrokerConsent("Control request", g.sharing.peer + " requests mouse and keyboard control for this desktop session.", "broker-control", null, g.sharing.id, ctrl.requested);
+                }
+            }
+            catch { Close(); }
+            finally { brokerPolling = false; }
+        }
+        async void HostInstallReady(object s, EventArgs e)
+        {
+            await StartHostFromConsole();
+        }
+        async void HostStateChanged(object s, EventArgs e)
+        {
+            await RefreshHostState();
+        }
+        async void HostStateTimerTick(object s, EventArgs e)
+        {
+            hostStateTimer.Start();
+            await RefreshHostState();
+        }
+        async Task RefreshHostState()
+        {
+            if (checkingHost || closing || IsDisposed || current == null || string.IsNullOrEmpty(current.peerId)) return;
+            string peer = current.peerId;
+            checkingHost = true;
+            Func<ServiceControllerStatus?> readState = delegate { return HostStart.ReadState(peer); };
+            try
+            {
+                // The service query does not depend on UI state, so run it off the UI thread.
+                ServiceControllerStatus? state = await System.Threading.Tasks.Task.Run(readState);
+                if (!IsDisposed && !closing && current != null && current.peerId == peer)
+                {
+                    hostServiceState = state;
+                    hostStatePeer = peer;
+                    UpdateHostStartNotice();
+                }
+            }
+            finally { checkingHost = false; }
+        }
+        async Task StartHostFromConsole()
+        {
+            bool started = false;
+            try
+            {
+                if (startingHost || closing || current == null ||
+                    hostStatePeer != current.peerId ||
+                    hostServiceState != ServiceControllerStatus.Stopped ||
+                    !Regex.IsMatch(current.peerId, "^public:[a-f0-9]{64}$")) return;
+                string peerToStart = current.peerId;
+                startingHost = true;
+                started = true;
+                UpdateHostStartNotice();
+                try
+                {
+                    string settings = System.IO.Path.Combine(InstalledHost.Folder, "AldeVel Settings.exe");
+                    InstalledHost.NormalPath(settings);
+                    var startInfo = new ProcessStartInfo(settings, "--start-host " + peerToStart)
+                    { UseShellExecute = true, Verb = "runas" };
+                    Process process = Process.Start(startInfo);
+                    try
+                    {
+                        if (process == null)
+                            throw new IOException("Windows could not open the host start command.");
+                        await System.Threading.Tasks.Task.Run(delegate { process.WaitForExit(); });
+                        if (!IsDisposed && !closing)
+                        {
+                            result.ForeColor = process.ExitCode == 0 ?
+                                AppTheme.Muted : AppTheme.Error;
+                            result.Text = process.ExitCode == 0 ?
+                                "Windows sign-in host started. Existing access permissions are unchanged." :
+                                "The host could not start. Check the Windows message and try again.";
+                        }
+                    }
+                    finally { if (process != null) process.Dispose(); }
+                }
+                catch (Win32Exception ex)
+                {
+                    if (!IsDisposed && !closing)
+                    {
+                        if (ex.NativeErrorCode == 1223)
+                        {
+                            result.ForeColor = AppTheme.Muted;
+                            result.Text = "Start host cancelled. Existing access permissions are unchanged.";
+                        }
+                        else ShowError("Could not start the Windows sign-in host: " + ex.Message);
+                    }
+                }
+                catch (Exception ex)
+                { if (!IsDisposed && !closing) ShowError("Could not start the Windows sign-in host: " + ex.Message); }
+            }
+            finally { if (started) startingHost = false; }
+            if (!IsDisposed && !closing)
+            {
+                await RefreshHostState();
+                UpdateHostStartNotice();
+            }
+        }
+    }
+}
