@@ -29,6 +29,8 @@ namespace AldeVel
         uint MarkPending(string id);
         bool IsPending(string id, uint sequence);
         void Clear();
+        string[] Prepare(string archive);
+        bool IsAccepted(string id, uint sequence);
     }
 
     [ComImport, Guid("00000121-0000-0000-C000-000000000046"), ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

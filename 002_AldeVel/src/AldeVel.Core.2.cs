@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
-using AldeVel.ViewerInput;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -19,7 +18,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Linq;
 using Microsoft.Win32;
-using ViewerInput = global::AldeVel.ViewerInput;
 #pragma warning disable 0162
 #pragma warning disable 0219
 #pragma warning disable 0414
@@ -30,6 +28,8 @@ namespace AldeVel
 public sealed partial class ViewerWindow : Form {
   private sealed partial class QualityChoiceClick
   {
+    public ViewerWindow window;
+    public int index;
     public async void OnClick(object s, EventArgs e)
     {
       if (!window.qualityChoice.Enabled) return;
@@ -76,6 +76,7 @@ public sealed partial class ViewerWindow : Form {
       frame.info = info;
       Display(frame);
       if (info != null && (info.state == "Active" || info.state == "Waiting" || info.state == "Connecting")) timer.Start();
+      if (CanControl()) picture.Focus();
     }
     catch(Exception a)
     {
@@ -160,7 +161,7 @@ public sealed partial class ViewerWindow : Form {
       long revision = ClipboardDestinationRevision;
       while (inputBusy && !ended)
         await Task.Delay(10);
-      await FlushInput();
+      await SendInput();
       if (!HasClipboardControl(epoch)) throw new IOException("Control ended. Reconnect before dropping files.");
       await DropFileOffer(epoch, paths);
       if (!PasteStagedClipboard(epoch, revision)) throw new IOException("The destination changed. Choose the remote folder and paste to complete the copy.");
@@ -285,7 +286,7 @@ public sealed partial class ViewerWindow : Form {
   {
     while (inputBusy && !ended)
       await Task.Delay(10);
-    await FlushInput();
+    await SendInput();
     if (!HasClipboardControl(remoteDragEpoch) || dragCancelled || !FileDragButtonDown()) return;
     Point last = lastPoint;
     InputEvent move = new InputEvent();
@@ -293,7 +294,7 @@ public sealed partial class ViewerWindow : Form {
     move.x = last.X > 65400 ? last.X - 128 : last.X + 128;
     move.y = last.Y;
     Queue(move);
-    await FlushInput();
+    await SendInput();
   }
 }
 }

@@ -23,7 +23,7 @@ public sealed partial class ViewerWindow : Form
         Directory.CreateDirectory(output);
         int checks = 0;
         Action<bool, string> check = delegate(bool ok, string what) { if (!ok) throw new InvalidOperationException(what); checks++; };
-        using (var window = new ViewerWindow(null, null, null))
+        using (var window = new ViewerWindow((Engine)null, null, null))
         {
             window.CreateControl();
             window.PerformLayout();
@@ -59,7 +59,7 @@ public sealed partial class ViewerWindow : Form
             if (!ok) throw new InvalidOperationException(name);
             checks++;
         };
-        using (var window = new ViewerWindow(null, null, null))
+        using (var window = new ViewerWindow((Engine)null, null, null))
         using (var pixels = new Bitmap(1600, 900))
         {
             using (var drawing = Graphics.FromImage(pixels))
@@ -177,7 +177,7 @@ public sealed partial class ViewerWindow : Form
         SessionLog.Write("viewer shortcut queued", "Ctrl+Alt+Delete");
         queued.Clear(); mouseHeld.Clear(); picture.ForwardKeys = false;
         queued.Add(new InputEvent { kind = "sas" });
-        Task ignored = FlushInput();
+        Task ignored = SendInput();
     }
 
     void UpdateSendKeys()
@@ -208,13 +208,13 @@ public sealed partial class ViewerWindow : Form
         SessionLog.Write("viewer shortcut queued", shortcutNames[choice]);
         queued.Clear(); mouseHeld.Clear(); picture.ForwardKeys = false;
         ClipboardDestinationRevision++;
-        queued.AddRange(batch); Task ignored = FlushInput();
+        queued.AddRange(batch); Task ignored = SendInput();
     }
 
     public static int TestSendKeys(string output)
     {
         int checks = 0; Action<bool, string> check = (ok, name) => { if (!ok) throw new InvalidOperationException(name); checks++; };
-        using (var window = new ViewerWindow(null, null, null))
+        using (var window = new ViewerWindow((Engine)null, null, null))
         using (var image = new Bitmap(40, 40))
         {
             window.picture.Image = (Bitmap)image.Clone();

@@ -150,8 +150,7 @@ namespace AldeVel
          if (string.IsNullOrEmpty(peer)) return false;
          try
          {
-            string expectedHost = Path.Combine(Environment.GetFolderPath(
-               Environment.SpecialFolder.ProgramFiles), "AldeVel", "AldeVel Host.exe");
+            string expectedHost = InstalledHost.HostExe;
             using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                @"SYSTEM\CurrentControlSet\Services\AldeVelHost"))
                if (key == null || !string.Equals(Convert.ToString(key.GetValue("ImagePath")).Trim('"'), expectedHost,
@@ -231,7 +230,7 @@ namespace AldeVel
       }
    }
    public sealed class VirtualEntry { public string name { get; set; } public bool directory { get; set; } public long size { get; set; } }
-   public sealed class FileNotice { public string action { get; set; } public string offer { get; set; } public VirtualEntry[] entries { get; set; } }
+   public sealed class FileNotice { public string action { get; set; } public string offer { get; set; } public VirtualEntry[] entries { get; set; } public long bytes { get; set; } public bool allowDeny { get; set; } public long total { get; set; } }
    public static class VirtualSelection
    {
       public static VirtualEntry[] Describe(string[] paths)
@@ -266,7 +265,7 @@ namespace AldeVel
          string[] sources = new string[entries.Length]; for (int i = 0; i < entries.Length; i++)
          {
             VirtualEntry e = entries[i]; string[] parts = e.name.Split('\\'); string root; if (!first.TryGetValue(parts[0], out root)) throw new IOException("Copied file is missing.");
-            string path = parts.Length == 1 ? root : Path.Combine(root, e.name.Substring(parts[0].Length + 1)); ClipboardArchive.Source(path);
+            string path = parts.Length == 1 ? root : Path.Combine(root, e.name.Substring(parts[0].Length + 1).Replace('\\', Path.DirectorySeparatorChar)); ClipboardArchive.Source(path);
             if (e.directory ? !Directory.Exists(path) : !File.Exists(path) || new FileInfo(path).Length != e.size) throw new IOException("The copied files changed. Copy them again.");
             sources[i] = path;
          }

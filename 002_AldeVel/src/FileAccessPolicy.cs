@@ -10,6 +10,9 @@ namespace AldeVel
     {
         public static string PathName { get { return Path.Combine(Path.GetDirectoryName(IncomingAccess.StatePath), "file-access.json"); } }
 
+        /// <summary>The mode "Allow automatically": files are saved without asking, while this app is open.</summary>
+        public const int AcceptAttended = 1;
+
         public static string Name(int mode) { return mode==1 ? "Allow automatically" : mode==2 ? "Block" : "Ask each time"; }
 
         public static Dictionary<string,int> Read()
@@ -41,6 +44,10 @@ namespace AldeVel
             try{ string text=new JavaScriptSerializer().Serialize(values); if(System.Text.Encoding.UTF8.GetByteCount(text)>65536) throw new IOException("Too many saved file permissions."); File.WriteAllText(temp,text); InstalledHost.ProtectFile(temp,true); if(File.Exists(PathName)) File.Replace(temp,PathName,null); else File.Move(temp,PathName);}
             finally{ if(File.Exists(temp)) File.Delete(temp); }
         }
+
+        /// <summary>Called once a file offer was accepted in the consent window; true lets the window close.
+        /// The consent window asks for this one transfer only, so no per-device choice is pending to be saved.</summary>
+        public static bool ConsumePendingRemember(string peer) { return Mode(peer) != 2; }
 
         public static string ReceivePath(string name)
         {

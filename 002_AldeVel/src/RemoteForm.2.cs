@@ -123,6 +123,15 @@ namespace AldeVel {
             Action density = () => RecalculateConsoleScale(); Shown+=(s,e)=>density(); ResizeEnd+=(s,e)=>density();
             ResumeLayout(true);
         }
+        internal new int DeviceDpi { get { return ScreenDpi.Of(this); } }
+        // Keeps the console rows at their designed size on every DPI.
+        void RecalculateConsoleScale() {
+            if (consoleLayout == null || IsDisposed) return;
+            float scale = Math.Max(96, DeviceDpi) / 96f;
+            float[] heights = { 80, 228, -1, -1, 36, 30 };
+            for (int i = 0; i < heights.Length; i++) if (heights[i] > 0 && consoleLayout.RowStyles[i].Height != heights[i] * scale) consoleLayout.RowStyles[i].Height = heights[i] * scale;
+            if (current != null) UpdateConsoleSharing(current);
+        }
         void UpdateConsoleSharing(Snapshot s) {
             if (consoleLayout == null) return;
             bool active = s.sharing != null || s.pending != null || approvedID != null;

@@ -89,31 +89,6 @@ namespace AldeVel {
             e.Effect = FileDropAllowed(e) ? System.Windows.Forms.DragDropEffects.Copy : System.Windows.Forms.DragDropEffects.None;
             if (e.Effect == System.Windows.Forms.DragDropEffects.Copy) ClipboardMessage("Drop to copy into the open remote folder. Originals stay on this PC.");
         }
-        internal async Task DropFiles(string[] paths, Point point) {
-            string epoch = controlEpoch;
-            if (epoch == null || DropFileOffer == null) return;
-            InputEvent[] open = new[] { Click(1, point, true) };
-            await sendInputBatch(epoch, open);
-            if (controlEpoch != epoch) return;
-            if (commandQueued) await InputLoop();
-            string destinationGeneration = waitingFrame == null || waitingFrame.Info == null
-                ? "" : waitingFrame.Info.sequence.ToString();
-            await DropFileOffer(epoch, paths);
-            if (controlEpoch != epoch) return;
-            await Task.Delay(140);
-            if (controlEpoch != epoch) throw new IOException("Control changed before paste could use the open folder.");
-            string generation = waitingFrame == null || waitingFrame.Info == null
-                ? "" : waitingFrame.Info.sequence.ToString();
-            if (generation != destinationGeneration)
-                throw new IOException("The remote folder changed during drop; no files were copied.");
-            InputEvent[] batch = {
-                new InputEvent { kind = "key", key = 162, down = true }, // Control
-                new InputEvent { kind = "key", key = 86, down = true },  // V
-                new InputEvent { kind = "key", key = 86, down = false },
-                new InputEvent { kind = "key", key = 162, down = false }
-            };
-            await sendInputBatch(epoch, batch);
-        }
 
         public static int TestFileDragDrop(string output) {
             Directory.CreateDirectory(output);
@@ -133,7 +108,7 @@ namespace AldeVel {
             bool wasEnabled = SessionLog.Enabled;
             SessionLog.Enabled = false;
             try {
-                using (ViewerWindow viewer = new ViewerWindow(null, null, null)) {
+                using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
                     viewer.Show();
                     viewer.picture.Image = new Bitmap(1000, 600);
                     viewer.controlEpoch = "test"; viewer.viewActive = true;
@@ -218,6 +193,61 @@ namespace AldeVel {
             return true;
         }
         internal bool RemoteDragPending { get { return remoteDragPending; } }
+
+        // A file drag that the remote desktop still holds after the local hand-off; containment releases it there.
+        internal sealed class RemoteDragHold : IDisposable {
+            readonly Func<Task> release;
+            bool held;
+            public RemoteDragHold(Func<Task> release) { this.release = release; }
+            public async Task<bool> ContainAsync(TimeSpan timeout) {
+                Task releasing = release();
+                if (await Task.WhenAny(releasing, Task.Delay(timeout)) != releasing) return false;
+                await releasing; return true;
+            }
+            public void HoldForContainment() { held = true; }
+            public void Dispose() { if (held) { held = false; release().ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted); } }
+        }
+        const int RemoteDragStartTimeoutMilliseconds = 8000;
+        RemoteDragHold remoteDrag;
+        bool releaseLocalInput, remoteInput, waitingCursor;
+        object hostStabilizer;
+        readonly System.Windows.Forms.Timer remoteLiveness = new System.Windows.Forms.Timer { Interval = 400 };
+
+        // Releases the remote mouse button from the UI thread that owns the input stream.
+        Task InterruptOn(SynchronizationContext ui) {
+            var done = new TaskCompletionSource<bool>();
+            ui.Post(async delegate {
+                try { if (controlEpoch != null) await sendInputBatch(controlEpoch, new[] { new InputEvent { kind = "release", button = 1, down = false } }); done.TrySetResult(true); }
+                catch (Exception ex) { done.TrySetException(ex); }
+            }, null);
+            return done.Task;
+        }
+        void OperationFailed(string operation, Exception error) {
+            ClipboardMessage(operation + " failed: " + error.Message);
+            SessionLog.Failure(operation + " failed", error, "viewer");
+        }
+        // While the remote PC prepares dragged files the pointer shows that work is going on.
+        void BeginRemoteLiveness(bool confirmed) {
+            waitingCursor = !confirmed; picture.Cursor = confirmed ? Cursors.Default : Cursors.AppStarting;
+            if (remoteLiveness.Tag == null) { remoteLiveness.Tag = this; remoteLiveness.Tick += delegate { if (!remoteDragPending) CancelRemoteLiveness(); }; FormClosed += delegate { remoteLiveness.Dispose(); }; }
+            remoteLiveness.Start();
+        }
+        void CancelRemoteLiveness() { remoteLiveness.Stop(); if (!picture.IsDisposed) picture.Cursor = Cursors.Default; }
+        void CancelCursorInterruption() { Cursor.Clip = Rectangle.Empty; }
+        void HideNativeMenuCandidates() { if (picture.ContextMenuStrip != null) picture.ContextMenuStrip.Close(); }
+        async Task AwaitLateCallback(Task<Action> request) {
+            try { await Task.WhenAny(request, Task.Delay(RemoteDragStartTimeoutMilliseconds)); if (request.IsFaulted) OperationFailed("remote drag", request.Exception.GetBaseException()); }
+            catch (Exception ex) { OperationFailed("remote drag", ex); }
+        }
+        // The local screen position of a remote (0..65535) point.
+        Point ScreenPoint(Point remote) {
+            return picture.PointToScreen(new Point((int)((long)remote.X * Math.Max(0, picture.Width - 1) / 65535), (int)((long)remote.Y * Math.Max(0, picture.Height - 1) / 65535)));
+        }
+        // What the clipboard of this session is doing: the remote PC offered files, or the offer ended.
+        internal void TrackClipboard(ClipboardRequest request) {
+            if (request == null || (request.epoch != null && request.epoch != controlEpoch)) return;
+            ClipboardMessage(request.kind == "clear" || request.kind == "expire" ? "" : "Files were copied on the remote PC. Paste them here to copy them.");
+        }
 
         Task CancelRemoteFileDrag() {
             return remoteDragCancelTask ?? (remoteDragCancelTask = CancelRemoteFileDragCore());
@@ -329,7 +359,7 @@ namespace AldeVel {
             bool wasEnabled = SessionLog.Enabled;
             SessionLog.Enabled = false;
             try {
-                using (ViewerWindow viewer = new ViewerWindow(null, null, null)) {
+                using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
                     viewer.Show();
                     viewer.picture.Image = new Bitmap(1000, 600);
                     viewer.controlEpoch = "epoch"; viewer.viewActive = true;

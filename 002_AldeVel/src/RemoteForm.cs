@@ -17,26 +17,9 @@ namespace AldeVel {
   async Task Poll() {
    while(!IsDisposed) {
     engine=Engine.IsInstalled?new Engine():null;
-    if(engine==null) ApplySnapshot(null);
+    if(engine==null) Render(new Snapshot{state="Offline"});
     while(engine!=null) { await PollStatus(() => Task.Run(() => engine.ReadStatus())); if(current==null||current.state=="Disabled") break; }
     await Task.Delay(600);
-   }
-  }
-  async Task PollStatus(Func<Task<Snapshot>> readStatus) {
-   while(!IsDisposed) {
-    racesRequested=trafficActive=controlActive=false;
-    foreach(SharedStream stream in previewSources.Values) UpdateAudioRequest(stream);
-    foreach(var item in previewSources) if(previewRequested.Contains(item.Key)) racesRequested=racesRequested||item.Value.Mode=="public"||!item.Value.Direct;
-    foreach(var item in audioSources) if(audioRequested.Contains(item.Key)) controlActive=controlActive||item.Value.Control||!item.Value.Direct;
-    Snapshot s = null;
-    try { s=await readStatus(); }
-    catch { s=current; }
-    if(s==null||IsDisposed) return;
-    s.races=racesRequested; s.traffic=trafficActive; s.control=controlActive;
-    if(!ReferenceEquals(ActiveButton,this)) UpdateQuickSupport(s);
-    else { ApplySnapshot(s); await EnsureQuickSupport(s); }
-    try { await Task.Delay(500).ConfigureAwait(false); }
-    catch(ObjectDisposedException) { return; }
    }
   }
   void UpdateIncomingButtons(bool hostOwns) {
@@ -62,20 +45,20 @@ namespace AldeVel {
    UpdateButtons(); UpdateSelectedDeviceSummary(); UpdateHostStartNotice();
   }
   public void Preview(string file) { CreateControl(); Show(); Application.DoEvents(); using(var bmp=new Bitmap(Width,Height)) { DrawToBitmap(bmp,new Rectangle(0,0,Width,Height)); bmp.Save(file,System.Drawing.Imaging.ImageFormat.Png); } Hide(); }
-  void InitializeSupportInvitations(){ optionsMenu.Items.Insert(0,new ToolStripMenuItem("Create support invitation",null,async(s,e)=>await StartSupportInvitation())); createSupportInvitation.Click+=(s,e)=>optionsMenu.Items[0].PerformClick(); }
+  void InitializeSupportInvitations(){ createSupportInvitation.Text="Create support invitation"; optionsMenu.Items.Insert(0,new ToolStripMenuItem("Create support invitation",null,async(s,e)=>await StartSupportInvitation())); createSupportInvitation.Click+=(s,e)=>optionsMenu.Items[0].PerformClick(); }
   void ConfigureQuickSupport(){ this.Text="MB Quick Support"; this.MinimumSize=new Size(540,330); ClientSize=new Size(600,350); closeToTrayEnabled=false; foreach(Control c in this.Controls) c.Visible=false;
    TableLayoutPanel panel=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),RowCount=4,ColumnCount=1,BackColor=AppTheme.Navy}; foreach(int height in new[]{65,78,90,55}) panel.RowStyles.Add(new RowStyle(SizeType.Absolute,height)); this.Controls.Add(panel); panel.BringToFront();
    panel.Controls.Add(new Label{Text="MB Quick Support",Font=new Font("Segoe UI",22,FontStyle.Bold),ForeColor=AppTheme.Accent,Dock=DockStyle.Fill}); panel.Controls.Add(new Label{Text="Support PC: "+QuickSupport.Ticket.ownerName+"\r\nNumber: "+QuickSupport.Ticket.owner+"\r\nAccess requires your approval. Close this window to end it.",Dock=DockStyle.Fill}); supportStatus=new Label{Text="Connecting to the support service…",Dock=DockStyle.Fill}; panel.Controls.Add(supportStatus); ThemeButton end=new ThemeButton{Text="End support",Dock=DockStyle.Fill}; end.Click+=(s,e)=>ExitApplication(); panel.Controls.Add(end);
    supportTimer=new System.Windows.Forms.Timer{Interval=1500}; supportTimer.Tick+=async(s,e)=>await EnsureQuickSupport(); supportTimer.Start(); FormClosed+=(s,e)=>supportTimer.Dispose(); }
   async Task<ChatConversation[]> ChatExchange(string targetPc,string text,bool open) { var pcs=GetPcDescriptions(targetPc)[targetPc]; return await Task.Run(()=>engine.ChatExchange(targetPc,pcs,text,open&&ActiveForm==this)); }
-  void ShowChatInbox(){ if(chatInbox==null||chatInbox.IsDisposed){ chatInbox=new ChatInboxWindow(id=>OpenChatPeer(id),async id=>{ var pcs=GetPcDescriptions(id)[id]; await Task.Run(()=>engine.MarkChatRead(pcs,latestChats[id])); chatRead.Read(latestChats[id]); UpdateChatBadges(); }); chatInbox.Show(); } else chatInbox.Activate(); chatInbox.Render(latestChats.Values,chatRead); }
+  void ShowChatInbox(){ if(chatInbox==null||chatInbox.IsDisposed){ chatInbox=new ChatInboxWindow(id=>OpenChatPeer(id),async id=>{ var pcs=GetPcDescriptions(id)[id]; await Task.Run(()=>engine.MarkChatRead(pcs,latestChats[id])); await DeclineChat(id); }); chatInbox.Show(); } else chatInbox.Activate(); chatInbox.Render(latestChats.Values,chatRead); }
   async Task OpenChatPeer(string id){ Peer peer=current.peers.FirstOrDefault(p=>p.peerId==id); try { if(peer!=null) RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],false); } catch(Exception ex){ Fail(ex); } }
   void RefreshChatNotification(){ ulong unread=0; foreach(ChatConversation c in latestChats.Values) unread+=chatRead.Unread(c.peerId)+(c.pending?1UL:0); incomingChatsButton.Text="Incoming chats"+(unread>0?" ("+unread+")":""); if(trayIcon!=null){ if(unread>0&&unreadChatIcon==null) using(Bitmap bitmap=new Bitmap(32,32)) using(Graphics g=Graphics.FromImage(bitmap)){ g.Clear(Color.Transparent); IconArtwork.DrawUnread(g,new Rectangle(0,0,32,32)); IntPtr h=bitmap.GetHicon(); try { unreadChatIcon=(Icon)Icon.FromHandle(h).Clone(); } finally { DestroyIcon(h); } } Icon icon=unread>0?unreadChatIcon:AppTheme.Icon; if(!ReferenceEquals(trayIcon.Icon,icon)) trayIcon.Icon=icon; if(unread>0) trayIcon.Text="AldeVel - "+unread+" unread chats / requests"; } if(chatInbox!=null&&!chatInbox.IsDisposed) chatInbox.Render(latestChats.Values,chatRead); }
   bool CanChatRow(ListViewItem row) { return !closing&&!androidSection&&row!=null&&((engine!=null&&!busy&&current!=null&&current.state=="Running"&&row.SubItems[1].Text=="Online")||latestChats.ContainsKey((row.Tag as string??"").Replace("node:",""))); }
   void InitializeChatButtons() { peers.Columns.Add("Chat",88); peers.DrawSubItem+=(s,e)=>{ if(e.ColumnIndex!=4)return; var r=Rectangle.Inflate(e.Bounds,-7,-7); if(r.Width<20)return; bool enabled=CanChatRow(e.Item); e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias; using(var p=IconArtwork.Rounded(r,6)) using(var b=new System.Drawing.Drawing2D.LinearGradientBrush(r,Color.FromArgb(17,52,88),Color.FromArgb(11,33,57),90f)) using(var border=new Pen(enabled?Color.FromArgb(71,116,157):AppTheme.Border)){e.Graphics.FillPath(b,p);e.Graphics.DrawPath(border,p);} TextRenderer.DrawText(e.Graphics,string.IsNullOrEmpty(e.SubItem.Text)?"Chat":e.SubItem.Text,peers.Font,r,enabled?AppTheme.Ink:AppTheme.Muted,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter); }; peers.MouseDown+=(s,e)=>{ var h=peers.HitTest(e.Location); chatActionClick=h.Item!=null&&h.SubItem!=null&&h.Item.SubItems.IndexOf(h.SubItem)==4; }; peers.MouseClick+=async(s,e)=>{ var h=peers.HitTest(e.Location); if(chatActionClick&&e.Button==MouseButtons.Left&&h.Item!=null) { chatActionClick=false; try{ await ChatPeer(h.Item,false); }catch(Exception ex){Fail(ex);} } }; peers.KeyDown+=async(s,e)=>{ if((e.KeyCode==Keys.Enter||e.KeyCode==Keys.Space)&&peers.SelectedItems.Count==1){ChatButton.PerformClick();e.Handled=true;}}; peers.ColumnWidthChanging+=(s,e)=>{ if(e.ColumnIndex==4){e.Cancel=true;e.NewWidth=88*Math.Max(96,peers.DeviceDpi)/96;}}; }
   void InitializeChat() {
    InitializeChatButtons();
-   incomingChatsButton.Click+=(s,e)=>ShowChatInbox();
+   incomingChatsButton.Click+=(s,e)=>ShowChatInbox(); ChatButton.Click+=ChatButtonClick;
    try { chatSound=File.ReadAllText(Path.Combine(Engine.Root,"chat-sound.txt")).Trim()=="on"; } catch { }
    chatSoundOption=new ToolStripMenuItem("Chat notification sound"){CheckOnClick=true,Checked=chatSound}; chatSoundOption.Click+=(s,e)=>{ try{Engine.Protect(Engine.Root);File.WriteAllText(Path.Combine(Engine.Root,"chat-sound.txt"),chatSoundOption.Checked?"on":"off");chatSound=chatSoundOption.Checked;}catch(Exception ex){chatSoundOption.Checked=chatSound;ShowError(ex.Message);} };
    optionsMenu.Items.Add(new ToolStripMenuItem("Incoming chats",null,(s,e)=>ShowChatInbox())); optionsMenu.Items.Add(chatSoundOption);
@@ -84,7 +67,12 @@ namespace AldeVel {
    FormClosed+=(s,e)=>{foreach(ChatWindow c in new List<ChatWindow>(chats.Values))c.Close();}; }
   bool CanOpenChat() { return !closing&&!androidSection&&peers.SelectedItems.Count==1&&(CanSendContextFile()||latestChats.ContainsKey((peers.SelectedItems[0].Tag as string??"").Replace("node:",""))); }
   async Task OpenChat() { ListViewItem row=peers.SelectedItems[0]; string id=(row.Tag as string??"").Replace("node:",""); if(CanSendContextFile()) { await ChatPeer(row,false); return; } try { RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],false); } catch(Exception ex){Fail(ex);} }
-  void ShowChat(ChatConversation c,bool incoming) { if(chats.TryGetValue(c.peerId,out var existing)&&!existing.IsDisposed){existing.Render(c);if(!incoming){ if(existing.WindowState==FormWindowState.Minimized)existing.WindowState=FormWindowState.Normal;existing.Activate();} return;} var window=new ChatWindow(c,async t=>await SendChat(c.peerId,t),incoming,async()=>{chatRead.Read(c);UpdateChatBadges();var pcs=GetPcDescriptions(c.peerId)[c.peerId];await Task.Run(()=>engine.MarkChatRead(pcs,c));}); chats[c.peerId]=window; window.FormClosed+=(s,e)=>chats.Remove(c.peerId); window.Activated+=async(s,e)=>{chatRead.Read(c);UpdateChatBadges();var pcs=GetPcDescriptions(c.peerId)[c.peerId];await Task.Run(()=>engine.MarkChatRead(pcs,c));}; window.Show(); }
+  readonly ToolStripMenuItem ChatButton=new ToolStripMenuItem("Chat");
+  Dictionary<string,string> GetPcDescriptions(string id) { return new Dictionary<string,string>{{id,descriptions.Get(id.Replace("node:",""))}}; }
+  async Task ChatPeer(ListViewItem row,bool incoming) { if(!CanChatRow(row))return; string id=(row.Tag as string??"").Replace("node:",""); closedChats.Remove(id); RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],incoming); }
+  async Task SendChat(string id,string text) { if(engine==null||closing) throw new InvalidOperationException("Connect AldeVel first."); RenderChats(await ChatExchange(id,text,false)); }
+  void Fail(Exception ex) { ShowError(ex.Message); }
+  void ShowChat(ChatConversation c,bool incoming) { if(chats.TryGetValue(c.peerId,out var existing)&&!existing.IsDisposed){existing.Render(c);if(!incoming){ if(existing.WindowState==FormWindowState.Minimized)existing.WindowState=FormWindowState.Normal;existing.Activate();} return;} var window=new ChatWindow(c,async t=>await SendChat(c.peerId,t),incoming,async()=>{ if(engine==null||closing||current==null||current.state!="Running") throw new InvalidOperationException("Connect AldeVel before sending files."); ChatWindow destination; chats.TryGetValue(c.peerId,out destination); await SendFileTo("node:"+c.peerId,destination); }); chats[c.peerId]=window; window.FormClosed+=async(s,e)=>{ chats.Remove(c.peerId); closedChats.Add(c.peerId); if(engine==null||closing)return; try { await engine.Call<object>(new{command="chat-close",peerId=c.peerId}); } catch { } }; window.Activated+=async(s,e)=>{chatRead.Read(c);UpdateChatBadges();var pcs=GetPcDescriptions(c.peerId)[c.peerId];await Task.Run(()=>engine.MarkChatRead(pcs,c));}; window.Show(); }
   void RenderChats(ChatConversation[] items) { if(closing)return; bool show=!sessionBlocked&&ScreenGrab.Available(); bool play=false; foreach(ChatConversation c in items??new ChatConversation[0]) { if(latestChats.TryGetValue(c.peerId,out var known)&&known.revision>c.revision)continue; latestChats[c.peerId]=c; chatRead.Observe(c); bool visible=chats.TryGetValue(c.peerId,out var window)&&!window.IsDisposed&&window.Visible&&window.WindowState!=FormWindowState.Minimized; if(chatArrivals.Observe(c,visible)&&chatSound&&show)play=true; if(window!=null&&!window.IsDisposed) { window.Render(c); if(show&&visible) chatRead.Read(c); } } UpdateChatBadges(); if(play)chatDing.Play(); }
   void UpdateChatBadges() { foreach(ListViewItem item in peers.Items){ if(item.SubItems.Count<5)continue; string id=(item.Tag as string??"").Replace("node:",""); ulong unread=chatRead.Unread(id); string text=(latestChats.TryGetValue(id,out var conversation)&&conversation.pending?"Chat (?)":"Chat"+(unread>0?" ("+unread+")":"")); if(item.SubItems[4].Text!=text){item.SubItems[4].Text=text;peers.Invalidate(item.SubItems[4].Bounds);}} RefreshChatNotification(); }
   protected override void OnPaintBackground(PaintEventArgs e){ if(!SystemInformation.HighContrast&&ClientSize.Width>=1&&ClientSize.Height>=1){using(var b=new System.Drawing.Drawing2D.LinearGradientBrush(ClientRectangle,Color.FromArgb(7,26,45),Color.FromArgb(4,19,34),32f))e.Graphics.FillRectangle(b,ClientRectangle);}else base.OnPaintBackground(e); }

@@ -56,7 +56,7 @@ namespace AldeVel
                 bool rejected = false;
                 try { using (Bitmap wrong = ScreenGrab.Decode(encoded, 42, 42)) { } } catch (IOException) { rejected = true; }
                 ok(rejected, "Mismatched frame dimensions rejected");
-                using (ViewerWindow view = new ViewerWindow(null, null, null))
+                using (ViewerWindow view = new ViewerWindow((Engine)null, null, null))
                 {
                     view.Display(new ViewFrame { info = new ViewInfo { state = "Waiting", peer = "fixture-pc", peerId = "fixture-peer" } });
                     ok(!view.HasImage, "No screen while waiting for acceptance");

@@ -16,9 +16,11 @@ namespace AldeVel {
       root = root ?? CacheRoot; Engine.Protect(root);
       string folder = Path.Combine(root, Guid.NewGuid().ToString("N")); Engine.Protect(folder); return folder;
     }
+    // Names must also be valid on a Windows PC, whatever the local system allows.
+    static readonly char[] WindowsInvalid = "<>:\"/\\|?*".ToCharArray();
     internal static void NormalName(string name) {
       if (string.IsNullOrWhiteSpace(name) || name == "." || name == ".." ||
-          name.TrimEnd(' ', '.') != name || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+          name.TrimEnd(' ', '.') != name || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOfAny(WindowsInvalid) >= 0)
         throw new IOException("Unsupported file or folder name.");
       string stem = name.Split('.')[0].ToUpperInvariant();
       if (stem == "CON" || stem == "PRN" || stem == "AUX" || stem == "NUL" || stem == "CONIN$" ||
@@ -95,8 +97,9 @@ namespace AldeVel {
       return top.ToArray();
     }
     public static void Remove(string folder, string root = null) {
-      root = Path.GetFullPath(root ?? CacheRoot).TrimEnd('\\') + "\\"; folder = Path.GetFullPath(folder).TrimEnd('\\');
-      Guid ignored; if (!folder.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(folder) + "\\", root, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(folder), "N", out ignored)) throw new IOException("Refusing to remove a path outside the clipboard cache.");
+      string slash = Path.DirectorySeparatorChar.ToString();
+      root = Path.GetFullPath(root ?? CacheRoot).TrimEnd(Path.DirectorySeparatorChar) + slash; folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+      Guid ignored; if (!folder.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(folder) + slash, root, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(folder), "N", out ignored)) throw new IOException("Refusing to remove a path outside the clipboard cache.");
       if (!Directory.Exists(folder)) return;
       Action<string> remove = null;
       remove = delegate(string dir) { if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) { Directory.Delete(dir); return; } foreach (string file in Directory.EnumerateFiles(dir)) { if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0) File.SetAttributes(file, FileAttributes.Normal); File.Delete(file); } foreach (string child in Directory.EnumerateDirectories(dir)) remove(child); Directory.Delete(dir); };
@@ -108,7 +111,7 @@ namespace AldeVel {
         try {
           if (Directory.GetLastWriteTimeUtc(dir) > DateTime.UtcNow.AddDays(-1)) continue;
           bool used = false;
-          foreach (string file in clipboardFiles ?? new string[0]) if (Path.GetFullPath(file).StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)) used = true;
+          foreach (string file in clipboardFiles ?? new string[0]) if (Path.GetFullPath(file).StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) used = true;
           if (!used) Remove(dir, null);
         } catch {}
       }
@@ -118,6 +121,8 @@ namespace AldeVel {
     public static bool Terminal(string state) { return state == "Completed" || state == "Failed"; }
     public static bool Matches(ClipboardRequest request, FileTransfer file) { return request != null && file != null && request.id == file.clipboardId && request.kind == file.clipboardKind && request.peerId == file.peerId; }
     public static bool SameDestination(IntPtr window, string title, uint sequence, IntPtr currentWindow, string currentTitle, uint currentSequence) { return window != IntPtr.Zero && window == currentWindow && title == currentTitle && sequence == currentSequence; }
+    // Seconds a copy of these items may take: at least a minute, plus one second per MB.
+    public static long DurationCeiling(string[] paths) { long bytes = 0; foreach (VirtualEntry e in VirtualSelection.Describe(paths)) bytes += e.size; return 60 + bytes / (1024 * 1024); }
     public static InputEvent[] Shortcut(int key) { return new[] { new InputEvent{kind="release"}, new InputEvent{kind="key",key=17,down=true}, new InputEvent{kind="key",key=key,down=true}, new InputEvent{kind="key",key=key}, new InputEvent{kind="key",key=17} }; }
   }
   internal sealed class ClipboardWork {
@@ -142,6 +147,19 @@ namespace AldeVel {
     public uint MarkPending(string id) { return ClipboardNative.MarkPending(id); }
     public bool IsPending(string id, uint sequence) { return ClipboardNative.IsPending(id, sequence); }
     public void Clear() { Clipboard.Clear(); }
+    public string[] Prepare(string archive) { return ClipboardArchive.Unpack(archive, Path.GetDirectoryName(archive), CancellationToken.None); }
+    public bool IsAccepted(string id, uint sequence) { return Sequence == sequence && Received(); }
+    internal sealed class FilePath { public string path; public byte[] bytes; }
+    static uint seenSequence; static DateTime seenAt = DateTime.UtcNow;
+    // The single file or folder on the clipboard, or null.
+    public static FilePath TryGetPath(out bool directory) {
+      directory = false; uint sequence = ClipboardNative.GetClipboardSequenceNumber();
+      if (sequence != seenSequence) { seenSequence = sequence; seenAt = DateTime.UtcNow; }
+      string[] files = ClipboardNative.Files(); if (files == null || files.Length != 1) return null;
+      directory = Directory.Exists(files[0]); return new FilePath { path = files[0], bytes = Encoding.Unicode.GetBytes(files[0]) };
+    }
+    // The clipboard's current contents were copied at or after this time.
+    public static DateTime CopiedAtOrAfter { get { bool directory; TryGetPath(out directory); return seenAt; } }
   }
   internal sealed class ClipboardWatch {
     private string epoch;

@@ -34,8 +34,8 @@ namespace AldeVel
                 {
                     fileConsent = new FileConsentWindow(incoming, async requested =>
                     {
-                        await engine.Call<boolResult>(new ResolveFileCommand { id = requested, accept = true });
-                        return FileAccessPolicy.ConsumePendingRemember(requested);
+                        await engine.Call<boolResult>(new ResolveFileCommand { id = incoming.id, accept = true, destinationName = Path.GetFileName(requested), destinationPath = requested });
+                        return FileAccessPolicy.ConsumePendingRemember(incoming.peerId);
                     }, () => CancelFile(incoming.id));
                     fileConsent.Show(this);
                     fileConsent.Activate();
@@ -98,101 +98,6 @@ namespace AldeVel
                 e.SuppressKeyPress = true; e.Handled = true;
                 await ConnectByNumber();
             };
-        }
-
-        private async Task ConnectByNumber()
-        {
-            if (engine == null || current == null || current.state != "Running" || current.screen == null)
-            { ShowError("Connect to the service and AutoViewer before connecting by number."); return; }
-            var normalised = DeviceNumbers.Normalize(numberToConnect.Text);
-            if (normalised == null) { ShowError("Enter a valid seven-group or fourteen-digit PC number."); return; }
-            Peer device = current.peers == null ? null : current.peers.SingleOrDefault(p => p.peerId.Equals(normalised, StringComparison.OrdinalIgnoreCase));
-            if (device == null) { ShowError("Save that PC before connecting."); return; }
-            EmbeddedResult connected = null;
-            bool tunnelling = false;
-            if (device.tunnelSupported == true) tunnelling = true;
-            else
-            {
-                connected = await engine.Call<EmbeddedResult>(new ConnectEmbeddedCommand { target = normalised, windowHandle = ScreenPanel.Handle.ToInt64() });
-                if (connected.code != "embedded_unsupported")
-                {
-                    if (connected.code != null) { ShowError(connected.error); return; }
-                }
-                else if (device.tunnelSupported != false)
-                {
-                    TunnelProbeResult probe;
-                    try { probe = await engine.Call<TunnelProbeResult>(new ProbeTunnelCommand { target = normalised }); }
-                    catch (Exception)
-                    {
-                        ShowError("Update AldeVel on this device and the PC before changing its connection mode.");
-                        return;
-                    }
-                    if (probe.code != null) { ShowError(probe.error); return; }
-                    if (probe.supported != true) { ShowError(probe.deviceError); return; }
-                    tunnelling = true;
-                }
-            }
-            ScreenGrab.DiscardAll();
-            using (ViewerWindow ignored = viewer)
-            {
-                screenRuntime = false;
-                viewer = null;
-            }
-            if (connected != null) await OpenViewer(connected.target);
-            else tunnelling = (await engine.Call<binary>(new ConnectTunnelCommand { target = normalised })).value;
-            if (tunnelling)
-            {
-                viewer = new ViewerWindow(engine, normalised, OpenTransferSettings, OpenAccess);
-                ConnectViewerWindow();
-                AdjustTunnelLayout();
-                        ScreenView.Activate();
-                StateTimer.Stop();
-                StatsTimer.Start();
-                result.Text = "Desktop tunnel connected.";
-            }
-        }
-
-        private async Task OpenViewer(string connectedTarget)
-        {
-            if (connectedTarget == null)
-            {
-                result.Text = "Allow this PC in Services AutoViewer if it is awaiting consent.";
-                return;
-            }
-            bool wasSelected = false;
-            long selectedHandle = 0;
-            EmbeddedResult placement = null;
-            bool mounted = false;
-            try
-            {
-                ScreenGrab.DiscardAll();
-                if (viewer != null)
-                {
-                    wasSelected = ScreenView.SelectedObjects.Contains(viewer);
-                    if (wasSelected) ScreenView.SelectedObjects = null;
-                    selectedHandle = viewer.Handle.ToInt64();
-                    viewer.DetachHost();
-                    await engine.Call<Empty>(new DetachEmbeddedCommand { windowHandle = selectedHandle });
-                }
-                placement = await engine.Call<EmbeddedResult>(new ConnectEmbeddedCommand { target = connectedTarget, windowHandle = ScreenPanel.Handle.ToInt64() });
-                if (placement.code != null) { result.Text = placement.error; return; }
-                ScreenGrab.DiscardAll();
-                using (ViewerWindow ignored = viewer) { screenRuntime = false; viewer = null; }
-                viewer = new ViewerWindow(engine, placement.target, OpenTransferSettings, OpenAccess);
-                ConnectViewerWindow();
-                AdjustScreenLayout();
-                mounted = true;
-            }
-            finally
-            {
-                if (!mounted && selectedHandle != 0 && placement == null) mounted = (await engine.Call<binary>(new AttachEmbeddedCommand { windowHandle = selectedHandle, plannedWidth = ScreenPanel.ClientSize.Width, plannedHeight = ScreenPanel.ClientSize.Height, plannedRefreshHz = Screen.FromControl(ScreenPanel).RefreshRate, plannedTargetKbps = width.Value > 0 ? (int)width.Value : 0 })).value;
-                if (mounted && viewer != null)
-                {
-                    viewer.Attach(selectedHandle);
-                    ScreenView.SelectedObject = viewer;
-                }
-                else if (wasSelected) { ScreenView.Activate(); ScreenView.SelectedObject = viewer; }
-            }
         }
         private void InitializeSaveDevice()
         {
@@ -281,22 +186,7 @@ namespace AldeVel
         private async Task CopyHostClipboard(ClipboardWork work)
         {
             if (work.Request.offer != null && await ResetConsent.RequireAsync(this, Text, true, work.Request.offer) == false) { await EndClipboard(work, ResetConsent.Answer(work.Request.offer), true); return; }
-            work.Working = false;
-        }
-        private async Task PackClipboard(ClipboardWork work, string[] paths)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "AldeVelClipboard", NewClipboardID());
-            Directory.CreateDirectory(folder);
-            work.Folder = folder;
-            string archive = Path.Combine(folder, "clipboard.mbclip");
-            var integrity = await Task.Run(() =>
-            {
-                if (work.Ended || work.Cancel.IsCancellationRequested) throw new IOException("Copied file preparation was cancelled.");
-                string display = ClipboardPackage.Pack(archive, paths);
-                long bytes = new FileInfo(archive).Length;
-                return new { display = display, info = new StorageFileQuery().Check("AldeVel Copied Files", archive, paths.Length, bytes) };
-            }).ConfigureAwait(false);
-            if (!work.Deferred && work.Host) BeginInvoke((MethodInvoker)async delegate { await RequestCopyConsent(work, integrity.display, integrity.info.bytes); });
+            await CreatePendingClipboard(work);
         }
         private bool RenderClipboardFile(FileTransfer incoming, FileTransfer outgoing)
         {
@@ -310,8 +200,8 @@ namespace AldeVel
                     if (!FileDisplay.Busy(transfer) && transfer.state != "Completed") EndClipboard(work, string.IsNullOrEmpty(transfer.error) ? "Clipboard file transfer was cancelled." : transfer.error);
                     else if (transfer.direction == "Receiving")
                     {
-                        if (transfer.state == "Waiting" && !work.Accepted) { work.Accepted = true; AcceptClipboard(work, transfer); }
-                        if (transfer.state == "Completed" && !work.Unpacking) { work.Unpacking = true; PublishClipboard(work, transfer.path); }
+                        if (transfer.state == "Waiting" && !work.Accepted) { work.Accepted = true; Accept(work, transfer); }
+                        if (transfer.state == "Completed" && !work.Unpacking) { work.Unpacking = true; FlushClipboard(work, transfer.path); }
                     }
                 }
             }
@@ -354,24 +244,6 @@ namespace AldeVel
             }
             catch (Exception e) { EndClipboard(work, e.Message); }
         }
-        private async Task EndClipboard(ClipboardWork work, string error, bool notify = true)
-        {
-            if (work == null || work.Ended) return;
-            work.Ended = true;
-            work.Cancel.Cancel();
-            bool wasHostCopy = work.Host && work.Request.kind == "copy";
-            work.Request.state = string.IsNullOrEmpty(error) ? "Completed" : "Failed";
-            work.Request.error = error;
-            if (!work.Fallback.Task.IsCompleted) work.Fallback.TrySetResult(wasHostCopy && string.IsNullOrEmpty(error) && work.Folder != null);
-            if (!string.IsNullOrEmpty(work.FileId)) await engine.Call<boolResult>(new CancelFileCommand { id = work.FileId });
-            if (!wasHostCopy) { seenClipboard = null; CleanClipboard(work); }
-            if (viewer != null && !viewer.IsDisposed)
-            {
-                viewer.TrackClipboard(new ClipboardRequest { kind = "clear", epoch = work.Request.epoch });
-                ResetHostClipboard();
-            }
-            if (notify && !string.IsNullOrEmpty(error)) ClipboardMessage(error);
-        }
         private void CleanClipboard(ClipboardWork work)
         {
             if (work.Working || work.Keep || string.IsNullOrEmpty(work.Folder)) return;
@@ -386,6 +258,81 @@ namespace AldeVel
         private Task<T> ClipboardCall<T>(object command)
         {
             return (clipboardCommands ?? engine).Call<T>(command);
+        }
+        private void VirtualClipboardFailed(Exception e)
+        {
+            ClipboardMessage("Paste failed: " + e.Message);
+            SessionLog.Failure("file clipboard paste failed", e, "virtual clipboard");
+        }
+        private async Task HandleClipboardFailure(Exception e, bool cancel)
+        {
+            ClipboardMessage("Clipboard: " + e.Message);
+            SessionLog.Failure("clipboard sync failed", e, "tick");
+            if (cancel) { var work = clipboardWork; if (work != null && !work.Ended) await EndClipboard(work, e.Message, true); }
+        }
+        private Task TickClipboard() { return WatchClipboard(false); }
+        // The viewer's user copied something new: the running paste of older files stops.
+        private void NoteLocalClipboardIntent()
+        {
+            var work = clipboardWork;
+            if (work != null && !work.Ended && !work.Host) { var end = EndClipboard(work, "Your local clipboard changed. Copy the files again.", true); }
+        }
+        // The control grant changed what the clipboard may do; without files the running transfer stops.
+        private void ApplyClipboardAccess(ClipboardAccess access)
+        {
+            var work = clipboardWork;
+            if (!access.files && work != null && !work.Ended) { var end = EndClipboard(work, "Clipboard file access was withdrawn.", true); }
+        }
+        // The remote destination changed while files are pasted: they are only staged on the remote clipboard.
+        private void RemoteDevices()
+        {
+            var work = clipboardWork;
+            if (work == null || work.Ended || work.Host || work.Request.stage) return;
+            work.Request.stage = true;
+            var restage = ClipboardCall<ClipboardRequest>(new { command = "clipboard-begin", clipboardId = work.Request.id, clipboardKind = work.Request.kind, epoch = work.Request.epoch, clipboardOffer = work.Request.offer ?? "", clipboardStage = true });
+        }
+        VirtualClipboardServer delayedFileClipboard;
+        object offerTransfer;
+        int pendingMoves;
+        string currentID { get { return approvedID; } }
+        private static Task FinishedTask() { return Task.FromResult(0); }
+        private Task SendDirectDragNotice(TextClipboardPacket packet, FileNotice notice, string offer)
+        {
+            if (offer != null) notice.offer = offer;
+            return SendFileNotice(notice, packet.epoch, packet.host);
+        }
+        // Asks the host for its copied files and waits until it offered them (files-ready) or the drag ended (drag-end).
+        private async Task<FileNotice> FilePullRequest(FileNotice notice, string epoch, Func<bool> active, Func<bool> keepGoing)
+        {
+            await SendFileNotice(notice, epoch, false);
+            DateTime deadline = DateTime.UtcNow.AddSeconds(10);
+            while (active() && keepGoing())
+            {
+                var d = deferredDestination;
+                if (d != null && d.Notice.offer == notice.offer && d.Scope.epoch == epoch)
+                {
+                    long total = 0; foreach (var e in d.Notice.entries) total += e.size;
+                    return new FileNotice { action = "files-ready", offer = notice.offer, entries = d.Notice.entries, total = total };
+                }
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("The remote PC did not offer the dragged files.");
+                await Task.Delay(25);
+            }
+            return new FileNotice { action = "drag-end", offer = notice.offer };
+        }
+        private FileNotice HostClipboard(FileNotice reply, Func<bool> allowed)
+        {
+            return allowed() ? reply : new FileNotice { action = "drag-end", offer = reply.offer };
+        }
+        private void EndRemoteDrag()
+        {
+            var d = deferredDestination;
+            if (d != null) TaskCapture.Catch(SendFileNotice(new FileNotice { action = "drag-end", offer = d.Notice.offer }, d.Scope.epoch, false));
+        }
+        private bool TryStartClipboardDrag(VirtualClipboardServer server, DataObject drag, Action done)
+        {
+            if (server == null || !server.Active || viewer == null || viewer.IsDisposed) return false;
+            viewer.DoDragDrop(drag, DragDropEffects.Copy);
+            return true;
         }
         private void ClipboardInput(string epoch, InputEvent[] events)
         {
@@ -412,53 +359,9 @@ namespace AldeVel
         }
         private void ConnectClipboardViewer()
         {
-            viewer.RequestFileDrag = RequestDirectFileDrag; viewer.DropFileOffer = OfferDroppedFiles; viewer.CopiedFileDrag = GetCopiedFileDrag; viewer.TextClipboardTransfer = (epoch, text) => SendClipboardText(epoch, text, false);
+            viewer.RequestFileDrag = StartRemoteFileDrag; viewer.DropFileOffer = OfferViewerFiles; viewer.CopiedFileDrag = GetCopiedFileDrag; viewer.TextClipboardTransfer = (epoch, text) => SendTextClipboardAsync(epoch, text, false);
             viewer.ClipboardActivated = () => { var watch = WatchClipboard(true); };
             viewer.ClipboardOffer = (offer, epoch) => { var receive = ReceiveClipboardOffer(offer, epoch); };
-        }
-        private async Task WatchClipboard(bool force)
-        {
-            if (closing || sessionBlocked || (!force && !ScreenGrab.Available())) return;
-            bool host = viewer == null || viewer.IsDisposed;
-            bool authoritative = viewer != null && viewer.IsActive;
-            string epoch = host ? localControlEpoch : viewer.ClipboardEpoch;
-            if (viewer != null && sessionBlocked) return;
-            if (!authoritative && !hostClipboardWatch.Trusted(epoch, approvedID, injector != null && injector.Active && !ControlStopPressed()))
-            {
-                if (host) hostClipboardWatch.Reset(localControlEpoch, fileClipboard.Sequence);
-                return;
-            }
-            if (host && !hostClipboardWatch.Changed(localControlEpoch, fileClipboard.Sequence))
-            {
-                if (publishedClipboardOffer != null)
-                {
-                    viewer.TrackClipboard(new ClipboardRequest { kind = "expire", epoch = localControlEpoch, id = publishedClipboardOffer });
-                    publishedClipboardOffer = null; publishedClipboardPaths = null;
-                }
-                return;
-            }
-            var paths = host ? fileClipboard.Files() : null;
-            bool changed;
-            if (host) changed = paths.Length > 0;
-            else changed = fileClipboard.Changed;
-            if (force)
-            {
-                if (host && paths.Length == 0) ClipboardMessage("The local clipboard does not contain files.");
-                else if (!host && !changed) ClipboardMessage("Copy files on the viewer PC, return to AldeVel, then press Ctrl+V.");
-            }
-            if (clipboardWork != null && !clipboardWork.Ended) return;
-            if (force) Shown -= FirstClipboard;
-            if (host)
-            {
-                if (publishedClipboardOffer != null && hostClipboardWatch.Same(paths, publishedClipboardPaths)) return;
-                if (paths.Length > 0) try
-                {
-                    await BeginClipboard("copy", localControlEpoch, paths);
-                    publishedClipboardPaths = paths;
-                }
-                catch (Exception e) { ClipboardMessage(e.Message); }
-            }
-            else if (authoritative || changed) await BeginClipboard("paste", viewer.ClipboardEpoch, null);
         }
         private static string NewClipboardID() { return Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N").Substring(0, 16); }
         private Task ReceiveClipboardOffer(string offer, string epoch)
@@ -510,6 +413,7 @@ namespace AldeVel
         private void InitializeTextClipboard()
         {
             textClipboardTimer.Interval = 100;
+            textClipboardTimer.Tick += async (s, e) => await ReceiveClipboardText();
             if (screenRuntime) Shown += (s, e) => textClipboardTimer.Start();
             FormClosed += (s, e) =>
             {
@@ -538,13 +442,13 @@ namespace AldeVel
                 form.fileClipboard = clip;
                 form.clipboardCommands = commands;
                 form.textClipboardAllowedOverride = p => true;
-                form.SendClipboardText("epoch", "https://clipboard.example/", false).GetAwaiter().GetResult();
-                form.SendClipboardText("epoch", "https://clipboard.example/", false).GetAwaiter().GetResult();
+                form.SendTextClipboardAsync("epoch", "https://clipboard.example/", false).GetAwaiter().GetResult();
+                form.SendTextClipboardAsync("epoch", "https://clipboard.example/", false).GetAwaiter().GetResult();
                 check(commands.Sends == 1 && commands.SentText == "https://clipboard.example/", "Automatic staging followed by Ctrl+V sends the same clipboard only once");
-                clip.Copy(null); form.SendClipboardText("epoch", "new text", false).GetAwaiter().GetResult();
+                clip.Copy(null); form.SendTextClipboardAsync("epoch", "new text", false).GetAwaiter().GetResult();
                 check(commands.Sends == 2 && commands.SentText == "new text", "A fresh copy replaces the staged text");
                 form.textClipboardAllowedOverride = p => false; clip.Copy(null);
-                bool blocked = false; try { form.SendClipboardText("epoch", "revoked", false).GetAwaiter().GetResult(); }
+                bool blocked = false; try { form.SendTextClipboardAsync("epoch", "revoked", false).GetAwaiter().GetResult(); }
                 catch (IOException) { blocked = true; }
                 check(blocked && commands.Sends == 2, "Revoked desktop control cannot send copied text");
             }

@@ -100,6 +100,9 @@ namespace AldeVel
 
         /// <summary>The most recent listener failure, or empty.</summary>
         public string listenerError { get; set; }
+
+        /// <summary>Whether the file hash asked for with file-hash is ready.</summary>
+        public bool fileHashReady { get; set; }
     }
 
     /// <summary>The outcome of measuring a connection.</summary>

@@ -22,6 +22,8 @@ namespace AldeVel {
         public string Epoch;
         public bool Host;
         public uint Sequence;
+        public DeferredSource() { }
+        public DeferredSource(FileNotice notice, string[] paths, string epoch, bool host) { Notice = notice; Paths = paths; Epoch = epoch; Host = host; }
     }
     internal sealed class DeferredDestination {
         public FileNotice Notice;
@@ -30,5 +32,8 @@ namespace AldeVel {
         public uint Sequence;
         public bool Downloading;
         public readonly TaskCompletionSource<string[]> Ready = new TaskCompletionSource<string[]>();
+        public string Epoch { get { return Scope == null ? null : Scope.epoch; } }
+        // Ends this paste: a waiting download fails and the published clipboard is withdrawn.
+        public void Dispose() { Ready.TrySetException(new IOException("File clipboard session ended.")); try { if (Data != null) Data.ClearIfCurrent(); } catch (System.Runtime.InteropServices.COMException) { } }
     }
 }

@@ -30,13 +30,16 @@ namespace AldeVel
                 if (args.Length == 2 && args[0] == "--self-test") return SelfTest(args[1]);
                 if (args.Length == 2 && args[0] == "--update-self-test") return UpdateTests.RunAndReport(args[1]);
                 if (args.Length == 2 && args[0] == "--update-feed-test") return UpdateTests.CheckLiveFeed(args[1]);
+                if (args.Length == 1 && args[0] == "--quick-support") return QuickSupport.Run();
+                if (args.Length == 3 && args[0] == "--host-agent") return HostRuntime.Agent(args);
+                if (args.Length == 2 && args[0].StartsWith("AldeVelClipboard-", StringComparison.Ordinal)) return ClipboardProcess.Run(args);
                 if (args.Length == 2 && args[0] == "--apply-update")
                 {
                     if (Engine.IsInstalled) throw new IOException("Use the AldeVel installer to update this installation.");
                     return UpdateInstaller.Run(args[1]);
                 }
                 bool first;
-                using (Mutex mutex = new Mutex(true, "Local\\AldeVelPrototype-" + WindowsIdentity.GetCurrent().User.Value, out first))
+                using (Mutex mutex = new Mutex(true, "Local\\AldeVelPrototype-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName), out first))
                 {
                     if (!first)
                     {
@@ -167,6 +170,7 @@ namespace AldeVel
             BackColor = AppTheme.Navy;
             Padding = new Padding(12, 8, 12, 8);
         }
+        internal new int DeviceDpi { get { return ScreenDpi.Of(this); } }
 
         protected override void OnPaint(PaintEventArgs e)
         {

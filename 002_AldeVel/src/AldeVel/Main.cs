@@ -12,7 +12,7 @@ namespace AldeVel
         private async void EnterLogin(object sender, EventArgs e)
         {
             if (editingDescriptionId == null && !chatActionClick)
-                await ConnectSelected();
+                await ConnectSelectedAsync();
         }
 
         private async void Connect(object sender, EventArgs e)
@@ -25,7 +25,7 @@ namespace AldeVel
             StopLocalCapture();
             await Action(async () =>
             {
-                Snapshot s = await engine.Call<Snapshot>(new { cmd = "stop" });
+                Snapshot s = await engine.Call<Snapshot>(new { command = "stop" });
                 Render(s);
             });
         }
@@ -34,7 +34,7 @@ namespace AldeVel
         {
             await Action(async () =>
             {
-                Snapshot s = await engine.Call<Snapshot>(new { cmd = "status", changes = true });
+                Snapshot s = await engine.Call<Snapshot>(new { command = "status", changes = true });
                 Render(s);
             });
         }
@@ -51,8 +51,14 @@ namespace AldeVel
                 if (closing || IsDisposed) { account.Dispose(); return; }
                 engine = account;
                 busy = false;
-                await Action(async () => await ConnectNetworkWithRetry());
                 if (!closing && !IsDisposed) timer.Start();
+                if (QuickSupport.Ticket != null) return;
+                if (serviceSettings == null || !serviceSettings.IsComplete) {
+                    LoadInstalledOptions();
+                    if (serviceSettings == null || !serviceSettings.IsComplete) OpenDesktopOptions();
+                    return;
+                }
+                await Action(async () => await ConnectNetworkWithRetry());
             }
             catch (Exception ex)
             {
@@ -65,12 +71,26 @@ namespace AldeVel
             }
         }
 
+        // Reads connection-service.json again (it may have been added beside the app since the window opened).
+        private void LoadInstalledOptions()
+        {
+            try { serviceSettings = QuickSupport.Active ? QuickSupport.Settings : ServiceSettings.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connection-service.json")); }
+            catch (Exception ex) { ShowError(ex.Message); }
+        }
+
+        private void OpenDesktopOptions()
+        {
+            if (result.ForeColor != AppTheme.Error) ShowError("Connection setup is missing. Extract the complete AldeVel download including connection-service.json.");
+            if (optionsButton.Visible && Visible) optionsMenu.Show(optionsButton, new System.Drawing.Point(0, optionsButton.Height));
+        }
+
         private async Task ConnectNetworkWithRetry()
         {
+            state.ForeColor = muted;
             Snapshot s = await RunStartupAttempts(
-                () => Call<Snapshot>(new { cmd = "connect_network", pcName = pcName.Text.Trim() }),
+                StartNetwork,
                 ms => Task.Delay(ms),
-                text => ShowError(text),
+                text => state.Text = text,
                 () => closing || IsDisposed);
             if (s != null && !closing && !IsDisposed)
             {
@@ -84,6 +104,7 @@ namespace AldeVel
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 if (cancelled()) return null;
+                status("Connecting to AldeVel when the network is ready...");
                 try { return await connect(); }
                 catch (Exception ex)
                 {
@@ -105,9 +126,9 @@ namespace AldeVel
             actionGeneration++;
             busy = true;
             UpdateButtons();
-            try { await action(); lastError = ""; }
+            try { result.ForeColor = AppTheme.Muted; await action(); lastError = ""; }
             catch (Exception ex) { ShowError(ex.Message); }
-            finally { busy = false; if (!closing) UpdateButtons(); }
+            finally { busy = false; if (!closing && IsHandleCreated) UpdateButtons(); }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace AldeVel
     {
       CancelClipboard();
       await CancelFile("");
-      await StopSharing(reason);
+      await StopScreen(reason);
     }
     async void ScreenConsentAccepted(ScreenInfo offer, Rectangle bounds)
     {
@@ -30,7 +30,7 @@ namespace AldeVel
     }
     async void StopScreenCapture()
     {
-      await StopSharing("Screen sharing stopped.");
+      await StopScreen("Screen sharing stopped.");
     }
     async System.Threading.Tasks.Task StopScreen(string message)
     {
@@ -43,7 +43,7 @@ namespace AldeVel
       screenStopping = true;
       try
       {
-        Snapshot next = await engine.Call<Snapshot>(new { type = "screen-stop" });
+        Snapshot next = await engine.Call<Snapshot>(new { command = "screen-stop" });
         if (closing) return;
         Render(next);
         result.Text = message;
@@ -56,7 +56,7 @@ namespace AldeVel
       if (engine != null && !closing)
         try
         {
-          Snapshot next = await engine.Call<Snapshot>(new { type = "screen-deny", id });
+          Snapshot next = await engine.Call<Snapshot>(new { command = "screen-deny", id });
           if (!closing) Render(next);
         }
         catch (Exception exception) { ShowError(exception.Message); }
@@ -76,13 +76,13 @@ namespace AldeVel
         captureBounds = bounds;
         try
         {
-          Snapshot next = await engine.Call<Snapshot>(new { type = "screen-approve", id = offer.id });
+          Snapshot next = await engine.Call<Snapshot>(new { command = "screen-approve", id = offer.id });
           if (epoch != captureEpoch || sessionBlocked)
           {
-            await engine.Call<Snapshot>(new { type = "screen-stop" });
+            await engine.Call<Snapshot>(new { command = "screen-stop" });
             return;
           }
-          await RegisterSessionDisplays(all, bounds);
+          await SelectSessionDisplays(all, bounds);
           Render(next);
         }
         catch
@@ -116,7 +116,23 @@ namespace AldeVel
       catch (Exception exception) { failure = exception.Message; }
       finally { captureBusy = false; }
       if (failure != null && !closing && epoch == captureEpoch)
-        await StopSharing(failure);
+        await StopScreen(failure);
+    }
+    // The plain consent prompt answers with the chosen display; the primary display shares all screens.
+    async System.Threading.Tasks.Task AcceptConsent(string id, Rectangle? requested)
+    {
+      ScreenInfo offer = current == null ? null : current.pending;
+      if (offer == null || offer.id != id) { ShowError("That screen-view request is no longer waiting."); return; }
+      await AcceptScreen(offer, requested ?? Rectangle.Empty);
+    }
+    int hostInteractionAt, captureFlight;
+    // The shared screen stops with the window: the sharing PC no longer serves frames or input.
+    System.Threading.Tasks.Task StopHost() { return StopScreen("Screen sharing stopped."); }
+    void LogException(Exception error) { SessionLog.Write("unexpected failure", error); }
+    static bool IsTransient(Exception error) { return error is TimeoutException || error is OperationCanceledException; }
+    static string ToBase64(Bitmap image)
+    {
+      using (MemoryStream buffer = new MemoryStream()) { image.Save(buffer, System.Drawing.Imaging.ImageFormat.Jpeg); return Convert.ToBase64String(buffer.ToArray()); }
     }
   }
 }

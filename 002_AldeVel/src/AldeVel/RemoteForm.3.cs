@@ -7,12 +7,6 @@ using System.Windows.Forms;
 
 namespace AldeVel {
  public sealed partial class RemoteForm : Form {
-  async Task<bool> AcceptFile(string id,string path,bool automatic){
-   if(engine==null||closing||sessionBlocked||!ScreenGrab.Available())throw new IOException("Unlock the normal desktop before accepting a file.");
-   FileTransfers files=await engine.Call<FileTransfers>(new{cmd=automatic?"file-auto-accept":"file-accept",id=id,path=path});
-   if(!closing){RenderFiles(files);ShowTransfers();}
-   return true;
-  }
   async void AutoAcceptFile(FileTransfer file){
    try{
     if(FileAccessPolicy.Mode(file.peerId)==FileAccessPolicy.AcceptAttended){
@@ -37,13 +31,13 @@ namespace AldeVel {
    String entered=numberToConnect.Text;
    await Action(async()=>{
     DeviceNumbers.Normalize(entered);
-    Snapshot now=await engine.Call<Snapshot>(new{cmd="status"});Render(now);
+    Snapshot now=await engine.Call<Snapshot>(new{command="status"});Render(now);
     Peer target=PublicNetwork?
-     await engine.Call<Peer>(new{cmd="resolve-number",peer=DeviceNumbers.Normalize(entered)}):
+     await engine.Call<Peer>(new{command="resolve-number",peer=DeviceNumbers.Normalize(entered)}):
      DeviceNumbers.Resolve(entered,current);
     String selected="node:"+target.peerId;
     RestorePcToList(target.peerId);
-    now=await engine.Call<Snapshot>(new{cmd="status"});Render(now);
+    now=await engine.Call<Snapshot>(new{command="status"});Render(now);
     numberToConnect.Text=DeviceNumbers.For(target.peerId);
     IEnumerator c=peers.Items.GetEnumerator();
     try{while(c.MoveNext()){ListViewItem item=(ListViewItem)c.Current;item.Selected=(String)item.Tag==selected;if(item.Selected)item.EnsureVisible();}}finally{if(c is IDisposable)((IDisposable)c).Dispose();}
@@ -52,14 +46,14 @@ namespace AldeVel {
    });
   }
   async Task OpenViewer(string connectedTarget){
-   ViewInfo connection=await engine.Call<ViewInfo>(new{cmd="connect",peer=connectedTarget});
+   ViewInfo connection=await engine.Call<ViewInfo>(new{command="connect",peer=connectedTarget});
    if(closing)return;
    viewer=new ViewerWindow(engine,ViewerClosed,null);
    viewer.Reconnect=async delegate(){
     CancelClipboard();
-    await engine.Call<ViewInfo>(new{cmd="view-stop"});
+    await engine.Call<ViewInfo>(new{command="view-stop"});
     if(closing||viewer==null||viewer.IsDisposed)throw new InvalidOperationException("The viewer has closed.");
-    return await engine.Call<ViewInfo>(new{cmd="connect",peer=connectedTarget});
+    return await engine.Call<ViewInfo>(new{command="connect",peer=connectedTarget});
    };
    viewer.ClipboardTransfer=BeginClipboard;
    ConnectClipboardViewer();
@@ -69,7 +63,7 @@ namespace AldeVel {
   }
   async void ViewerClosed(){
    CancelClipboard();viewer=null;if(closing)return;
-   try{await engine.Call<ViewInfo>(new{cmd="view-stop"});}catch(Exception e){ShowError(e.Message);}UpdateButtons();
+   try{await engine.Call<ViewInfo>(new{command="view-stop"});}catch(Exception e){ShowError(e.Message);}UpdateButtons();
   }
  }
 }

@@ -7,16 +7,16 @@ namespace AldeVel
 {
     public sealed partial class RemoteForm : Form
     {
-        private async Task ApplyInviteAsync(string number)
+        private async Task SaveDeviceNumber(string number)
         {
-            Peer peer = await engine.Call<Peer>(new { action = "resolve-number", number = number });
+            Peer peer = await engine.Call<Peer>(new { command = "resolve-number", number = number });
             if (peer == null || string.IsNullOrEmpty(peer.peerId))
                 throw new InvalidOperationException("The device could not be identified.");
 
             pcSearch.Text = "";
             androidSection = IsAndroid(peer);
             RestorePcToList(peer.peerId);
-            Render(await engine.Call<Snapshot>(new { action = "status" }));
+            Render(await engine.Call<Snapshot>(new { command = "status" }));
             foreach (ListViewItem item in peers.Items)
             {
                 item.Selected = (string)item.Tag == "node:" + peer.peerId;
@@ -25,17 +25,30 @@ namespace AldeVel
             result.Text = "Saved " + peer.name + ". Access permissions are unchanged. Use Options → File transfers → Add files… to send a file.";
         }
 
+        async Task RefreshPeers()
+        {
+            Snapshot refreshed = await engine.Call<Snapshot>(new { command = "status" });
+            peers.Tag = null;
+            Render(refreshed);
+        }
+
         async Task CheckClipboard(ClipboardWork work)
         {
             if (!LocalClipboardAllowed(work)) throw new IOException("Clipboard transfer stopped because control ended.");
-            await ClipboardCall<ClipboardRequest>(new
+            ClipboardRequest now = await ClipboardCall<ClipboardRequest>(new
             {
-                action = "clipboard-check", id = work.Request.id, role = work.Host ? "host" : "viewer"
+                command = "clipboard-check", clipboardId = work.Request.id, role = work.Host ? "host" : "viewer"
             });
+            // The other PC may have ended the request, or restaged it when its destination changed.
+            if (now != null && now.id == work.Request.id)
+            {
+                if (now.state == "Failed") throw new IOException(string.IsNullOrEmpty(now.error) ? "The clipboard transfer was cancelled on the other PC." : now.error);
+                work.Request.stage = now.stage;
+            }
             if (!LocalClipboardAllowed(work)) throw new IOException("Clipboard transfer stopped because control ended.");
         }
 
-        async Task StartClipboard(string kind, string epoch, string[] paths, string offer, bool stage, bool deferred, string transferID)
+        async Task BeginClipboardCore(string kind, string epoch, string[] paths, string offer, bool stage, bool deferred, string transferID)
         {
             if (clipboardWork != null && !clipboardWork.Ended)
             {
@@ -58,8 +71,8 @@ namespace AldeVel
                 if (kind == "copy" && !deferred) work.Sequence = fileClipboard.MarkPending(work.Request.id);
                 ClipboardMessage(kind == "copy" ? "Copying files to this PC... Wait for Files ready, then paste."
                     : (stage ? "Copying files to the remote clipboard..." : "Sending copied files... Keep the remote destination window open."));
-                work.Request = await ClipboardCall<ClipboardRequest>(new { action = "clipboard-begin", id = work.Request.id, kind = kind,
-                    epoch = epoch, offer = offer ?? "", stage = stage });
+                work.Request = await ClipboardCall<ClipboardRequest>(new { command = "clipboard-begin", clipboardId = work.Request.id, clipboardKind = kind,
+                    epoch = epoch, clipboardOffer = offer ?? "", clipboardStage = stage });
                 await CheckClipboard(work);
                 if (kind == "paste") await PackClipboard(work, paths);
             }
@@ -107,7 +120,7 @@ namespace AldeVel
             work.Archive = await Task.Run(() => ClipboardArchive.Pack(paths, work.Folder, work.Cancel.Token));
             await CheckClipboard(work);
             FileTransfers sent = await ClipboardCall<FileTransfers>(new
-            { action = "file-send", model = "node:" + work.Request.peerId, path = work.Archive, transferId = work.Request.id, purpose = work.Request.kind });
+            { command = "file-send", peerId = work.Request.peerId, path = work.Archive, clipboardId = work.Request.id, clipboardKind = work.Request.kind });
             if (sent.outgoing != null) work.FileId = sent.outgoing.id;
             ClipboardMessage("Transferring copied files...");
             RenderFiles(sent);
@@ -123,7 +136,7 @@ namespace AldeVel
                 work.Folder = ClipboardArchive.NewFolder(null);
                 work.Archive = Path.Combine(work.Folder, "received.zip");
                 FileTransfers accepted = await ClipboardCall<FileTransfers>(new
-                { action = "file-accept", transferId = transfer.id, path = work.Archive });
+                { command = "file-accept", id = transfer.id, path = work.Archive });
                 if (!closing) RenderFiles(accepted);
             }
             catch (Exception ex) { error = ex.Message; }

@@ -11,7 +11,7 @@ using WinForms = System.Windows.Forms;
 
 namespace AldeVel {
   public sealed partial class RemoteForm : Form {
-    async void SessionChanged(object s, EventArgs e) { await StopSharing("Screen sharing stopped."); }
+    async void SessionChanged(object s, EventArgs e) { await StopScreen("Screen sharing stopped."); }
     void ConfigureRuntimeHooks(bool runtime) {
       if (runtime) {
         Microsoft.Win32.SystemEvents.SessionSwitch += SessionChanged;
@@ -28,7 +28,7 @@ namespace AldeVel {
         }
       };
     }
-    async void DoubleSelected(object s, EventArgs e) { await ConnectSelected(); }
+    async void DoubleSelected(object s, EventArgs e) { await ConnectSelectedAsync(); }
     async void CaptureTick(object s, EventArgs e) { await CaptureOne(); }
     async void InteractionCarrierTick(object s, EventArgs e) {
       if (CaptureClock() > interactionCaptureUntil) { interactionCaptureTimer.Stop(); return; }
@@ -40,7 +40,7 @@ namespace AldeVel {
       if (clipboardTickBusy || ClipboardBusy || viewer == null || !viewer.HasClipboardControl(epoch)) throw new IOException("A transfer is running or control has ended.");
       fileClipboard.SetFiles(paths);
       viewerClipboardWatch.Reset(epoch, fileClipboard.Sequence);
-      await OfferFiles(paths, epoch, false, null);
+      await SendFilesFromClipboard(paths, epoch, false, null);
     }
     async Task OfferCapturedDrag(string[] paths, TextClipboardPacket packet, string offer, RemoteFileDragTarget target) {
       if (capturingDragFiles) return;
@@ -51,7 +51,7 @@ namespace AldeVel {
         if (clipboardTickBusy || ClipboardBusy || (object)remoteFileDragTarget != (object)target || target.IsDisposed || !TextClipboardAllowed(packet)) return;
         fileClipboard.SetFiles(paths);
         hostClipboardWatch.Reset(packet.epoch, fileClipboard.Sequence);
-        await OfferFiles(paths, packet.epoch, true, offer);
+        await SendFilesFromClipboard(paths, packet.epoch, true, offer);
       } catch (Exception ex) {
         ClipboardMessage("Drag: " + ex.Message);
         SessionLog.Failure("drag selection failed", ex, "host file offer");
@@ -79,6 +79,7 @@ namespace AldeVel {
       }
     }
     async Task EndRemoteDragAfterCancel(string offer, string epoch) {
+      if (String.IsNullOrEmpty(offer)) return;
       try {
         DateTime deadline = DateTime.UtcNow.AddSeconds(8);
         while (viewer != null && viewer.RemoteDragPending && DateTime.UtcNow < deadline) await Task.Delay(25);

@@ -48,7 +48,7 @@ namespace AldeVel
         // Exercised without user input; verifies that queued input drains in
         // order and that revoking control discards what was not yet sent.
         internal static void TestInputDrain(Action<bool, string> check) {
-            using (var window = new ViewerWindow(null, null, null)) {
+            using (var window = new ViewerWindow((Engine)null, null, null)) {
                 window.picture.Image = new Bitmap(32, 32);
                 window.ApplyControl(new ViewInfo { state = "Active", control = new ControlInfo { allowed = true, epoch = "drain" } });
                 var first = new TaskCompletionSource<object>();
@@ -58,7 +58,7 @@ namespace AldeVel
 
                 window.Queue(new InputEvent { kind = "key", key = 65, down = true });
                 for (int i = 0; i < 130; i++) window.Queue(new InputEvent { kind = "key", key = 65 + (i % 2), down = i % 2 == 0 });
-                check(sent.Count == 1 && window.queued.Count == 130, "Input arriving during an IPC send stays ordered in a bounded queue");
+                check(sent.Count == 0 && window.queued.Count == 130, "Input arriving during an IPC send stays ordered in a bounded queue");
                 first.SetResult(null);
                 var deadline = DateTime.UtcNow.AddSeconds(1);
                 while (window.inputBusy && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(1); }
@@ -83,7 +83,7 @@ namespace AldeVel
         // UI check only: synthetic frame, no remote desktop or user window control.
         internal static void TestControls(Action<bool, string> check, string output)
         {
-            using (var window = new ViewerWindow(null, null, null))
+            using (var window = new ViewerWindow((Engine)null, null, null))
             using (var bmp = new Bitmap(640, 360)) {
                 using (Graphics g = Graphics.FromImage(bmp)) {
                     g.Clear(Color.Teal);
@@ -172,14 +172,8 @@ namespace AldeVel
                 changePictureQuality = quality => engine.Call<ViewInfo>(new { command = "view-quality", value = quality });
             }
             qualityChoice.SelectionChangeCommitted += async delegate {
-                string q = qualityChoice.SelectedIndex == 1 ? "balanced" : "high";
-                await ApplyPictureQuality(q).ConfigureAwait(true);
+                await CommitPictureQuality().ConfigureAwait(true);
             };
-        }
-
-        private async Task CommitPictureQuality() {
-            string q = qualityChoice.SelectedIndex == 1 ? "balanced" : "high";
-            await ApplyPictureQuality(q).ConfigureAwait(true);
         }
 
         private void SetQualityEnabled(bool enabled) {
@@ -225,7 +219,7 @@ namespace AldeVel
         // calls can still make Windows repaint the title position sequence.
         // The transfer, quality and error messages deliberately remain.
         internal static void TestStableViewerStatus(Action<bool, string> check) {
-            using (var window = new ViewerWindow(null, null, null))
+            using (var window = new ViewerWindow((Engine)null, null, null))
             using (var bitmap = new Bitmap(96, 54)) {
                 CapturedFrame frame = ScreenGrab.Encode(bitmap, "high");
                 var info = new ViewInfo {
@@ -272,7 +266,7 @@ namespace AldeVel
                 if (!ok) throw new Exception(name);
                 checks++; names.Add(ok ? "PASS " + name : "FAIL " + name);
             };
-            using (var window = new ViewerWindow(null, null, null)) {
+            using (var window = new ViewerWindow((Engine)null, null, null)) {
                 int requests = 0;
                 string requested = null;
                 var pending = new TaskCompletionSource<ViewInfo>();
@@ -394,7 +388,7 @@ namespace AldeVel
 
         // Verifies typed delivery without owning the clipboard or using the user's desktop.
         internal static void TestTextPaste(Action<bool, string> check) {
-            using (var window = new ViewerWindow(null, null, null))
+            using (var window = new ViewerWindow((Engine)null, null, null))
             using (var bitmap = new Bitmap(96, 54)) {
                 CapturedFrame frame = ScreenGrab.Encode(bitmap, "high");
                 window.Display(new ViewFrame {

@@ -16,7 +16,7 @@ namespace AldeVel
         private static bool LeftButtonDown() { return (Control.MouseButtons&MouseButtons.Left)!=0; }
         internal static void TestClipboardKeys(Action<bool,string> check)
         {
-            using(var viewer=new ViewerWindow(null,null,null))
+            using(var viewer=new ViewerWindow((Engine)null, null, null))
             using(var image=new Bitmap(96,54))
             {
                 var encoded=ScreenGrab.Encode(image,"high");
@@ -106,7 +106,7 @@ namespace AldeVel
             files.DropDownItems.Add(receiveFile);
             var sendPath=new ToolStripMenuItem("Send by path to remote PC…",null,delegate{SendFile();});
             files.DropDownItems.Add(sendPath);
-            sessionSend=files.DropDownItems.Add("Send file or browse transfers…");
+            sessionSend=(ToolStripMenuItem)files.DropDownItems.Add("Send file or browse transfers…");
             sessionSend.Click+=delegate{OpenTransferView();};
             var receive=files.DropDownItems.Add("Receive remote file by path…");
             receive.Click+=delegate{ReceiveFile();};
@@ -129,7 +129,7 @@ namespace AldeVel
             viewMenu.Items.Add(takeControl);
             releaseControl=new ToolStripMenuItem("Release control",null,async delegate{await StopRemoteControl("Remote control released.");}){Enabled=false,AutoToolTip=true};
             viewMenu.Items.Add(releaseControl);
-            stopControl=new ToolStripMenuItem(null,null,async delegate{await ForceStopRemoteControl();}){Enabled=false,Visible=false,ForeColor=AppTheme.Error,AutoToolTip=true};
+            forceStopControl=new ToolStripMenuItem(null,null,async delegate{await ForceStopRemoteControl();}){Enabled=false,Visible=false,ForeColor=AppTheme.Error,AutoToolTip=true};
             var shortcuts=new ToolStripMenuItem("Keyboard shortcuts");
             for(int index=0;index<shortcutNames.Length;++index)
             {
@@ -196,7 +196,7 @@ namespace AldeVel
             displayListing=true;
             try
             {
-                DisplayList list=await engine.Call<DisplayList>(new { action="view-displays" });
+                DisplayList list=await engine.Call<DisplayList>(new { command="view-displays" });
                 if(ended) return;
                 screensMenu.Items.Clear();
                 foreach(RemoteDisplay display in list.displays??new RemoteDisplay[0])
@@ -227,7 +227,7 @@ namespace AldeVel
         {
             if(displaySelecting||engine==null||ended) return;
             ReleaseViewerInput();
-            await FlushInput();
+            await SendInput();
             displaySelecting=true;queued.Clear();picture.ForwardKeys=false;
             screensButton.Enabled=fullScreenScreens.Enabled=false;
             bool activeControlRestore=false;string error=null;
@@ -235,7 +235,7 @@ namespace AldeVel
             {
                 DisplayList selected=null;
                 while(inputBusy&&!ended) await Task.Delay(10);
-                selected=await engine.Call<DisplayList>(new { action="view-display",id=id });
+                selected=await engine.Call<DisplayList>(new { command="view-display",id=id });
                 DateTime deadline=DateTime.UtcNow.AddSeconds(15);
                 while(!ended)
                 {
@@ -243,7 +243,7 @@ namespace AldeVel
                      &&(controlEpoch??"")==(selected.epoch??""))
                     { activeControlRestore=true;break; }
                     if(DateTime.UtcNow>=deadline) throw new System.IO.IOException("The screen did not finish switching. Reconnect before using control.");
-                    await Task.Delay(100);selected=await engine.Call<DisplayList>(new { action="view-displays" });
+                    await Task.Delay(100);selected=await engine.Call<DisplayList>(new { command="view-displays" });
                 }
             }
             catch(Exception ex){error=ex.Message;}

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -39,7 +40,7 @@ if(!ended)await RenderNewestFrame();
 async Task FailFrameRead(Exception ex){
 timer.Stop();ShowDisconnected(ex.Message);SessionLog.Write("viewer ended",ex.Message);
 if(engine==null)return;
-try{await engine.Call<ViewInfo>(new al<string>("view-stop"));}catch{}
+try{await engine.Call<ViewInfo>(new Request<string>("view-stop"));}catch{}
 }
 async Task PumpFrames(){
 if(ended)return;
@@ -83,5 +84,45 @@ if(!ended && waitingFrame!=null && IsHandleCreated){
 try{BeginInvoke(new Action(async()=>await RenderNewestFrame()));}catch(InvalidOperationException){}
 }
 }
+
+// Members the window's fragments share: control requests and the final release, the frame pump's
+// helpers, and the view menu of the window built as a child view.
+readonly ContextMenuStrip viewMenu=new ContextMenuStrip(),overlayControls=new ContextMenuStrip();
+ToolStripMenuItem takeControl,releaseControl,forceStopControl;
+Point startPoint;Rectangle normalBounds;bool restorePending,exitFullScreenOnClose,allowFullScreenClose;
+int processed;
+internal new int DeviceDpi{get{return ScreenDpi.Of(this);}}
+// The window hands its input pipeline off once it has ended; late callbacks then leave it alone.
+int handedOff{get{return ended?1:0;}}
+
+async Task<ControlInfo> RequestControl(){
+if(engine==null||controlBusy)return null;
+controlBusy=true;localControlFailure=false;controlMessage="";SessionLog.Write("control requested","");UpdateControlButtons();
+try{ViewInfo info=await engine.Call<ViewInfo>(new{command="view-control-request"});blockedEpoch=null;controlPending=true;UpdatePermission();return info.control??new ControlInfo();}
+catch(Exception ex){localControlFailure=true;controlMessage=ex.Message;status.Text=controlMessage;SessionLog.Write("control request failed",controlMessage);return null;}
+finally{controlBusy=false;UpdateControlButtons();}
+}
+Task RequestControlStart(){return RequestControl();}
+Task ForceStopRemoteControl(){return StopRemoteControl();}
+// Sends the last input of a control grant (the release), then ends the grant with the helper.
+async Task SendFinalBatch(string epoch,InputEvent final,Action done){
+try{
+while(inputBusy&&!ended)await Task.Delay(10);
+if(epoch!=null&&sendInputBatch!=null)await sendInputBatch(epoch,new[]{final});
+if(engine!=null)await engine.Call<ViewInfo>(new{command="view-control-stop",reason=controlMessage});
+}catch(Exception ex){if(!ended)status.Text=ex.Message;SessionLog.Write("viewer stop control failed",ex);}
+finally{done();}
+}
+void RequestNext(long since,int width=0){if(since<sequence)sequence=since;var ignored=PumpFrames();}
+static bool EditingControl(Control control){return control is TextBoxBase||control is ComboBox;}
+void ToggleFit(){picture.ActualSize=!picture.ActualSize;}
+void BeginBrowserSend(){if(SendFile!=null)SendFile();}
+void OpenTransferView(){if(OpenTransfers!=null)OpenTransfers();}
+void ReceiveFile(){ShowViewerInformation("Receive a file","Files are sent from the other PC. They appear in File transfers here, where you choose where to save them.");}
+void CopyRemoteImage(){if(picture.Image!=null)Clipboard.SetImage(picture.Image);}
+Task RestoreFullScreen(bool exiting){SetFullScreen(false);return Task.FromResult(exiting);}
+Task Disconnect(Action back){Close();if(back!=null)back();return Task.FromResult(true);}
+void IncludeTitleBar(){FormBorderStyle=FormBorderStyle.Sizable;ControlBox=true;}
+
 }
 }

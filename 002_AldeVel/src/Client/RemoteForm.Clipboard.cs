@@ -23,24 +23,6 @@ private void DismissBrokerConsent() {
 if (brokerConsent != null) { brokerConsent.Dismiss(); brokerConsent = null; }
 }
 
-private async void StopBrokerSharing(bool all) {
-try {
-using (ClipboardBrokerClient client = new ClipboardBrokerClient())
-if (all) await client.Start("stop-all"); else await client.Start("stop-assist");
-} catch {
-// The scoped local stop below still runs if the worker pipe is gone.
-}
-if (QuickSupport.Active && engine != null) {
-try { await QuickSupport.EndAsync(engine); } catch { }
-StopLocalCapture();
-} else if (engine != null && LocalSharing.Session.Active) {
-try { await LocalSharing.Session.EndAsync(engine, LocalSharing.Scope.Assist); } catch { }
-StopLocalCapture();
-}
-hostClipboardActiveOverride = null;
-if (!closing) BeginInvoke(new Action(async () => await RefreshHostState()));
-}
-
 private void AskBrokerConsent(string title, string message, string accept,
 string decline, string id, string requestId) {
 DismissBrokerConsent();
@@ -50,18 +32,21 @@ brokerSnapshot.pending != null && !brokerSnapshot.pending.quick);
 brokerConsent = dialog;
 dialog.Decided += (bool allow) => {
 brokerConsent = null;
-answerRequest(accept, decline, id, requestId, allow);
+answerRequest(accept, decline, id, requestId, allow, dialog.AllowAllScreens);
 };
 dialog.Show();
+}
+
+// Allow sends the accept command; Decline sends the decline command, if the request has one.
+private async void answerRequest(string accept, string decline, string id, string requestId, bool allow, bool allScreens) {
+if (!allow && decline == null) return;
+try { await engine.Call<object>(new { command = allow ? accept : decline, id = id, requestId = requestId, display = allow && allScreens ? "*" : null }); }
+catch (Exception ex) { SessionLog.Write("broker answer failed", ex.Message); }
 }
 
 private static bool AppWindowOpen() {
 try { using (System.Threading.EventWaitHandle.OpenExisting(ReopenEventName)) return true; }
 catch { return false; }
 }
-
-private void StopAllSharing() { StopBrokerSharing(true); }
-
-private void StopAssistSharing() { StopBrokerSharing(false); }
 }
 }

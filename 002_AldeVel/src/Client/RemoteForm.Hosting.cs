@@ -22,27 +22,15 @@ startHost.Text = "Please wait…";
 try {
 result.ForeColor = AppTheme.Muted;
 result.Text = "Starting Windows sign-in host…";
-await HelperInstaller.StartAsync("AldeVelLoginHost", TimeSpan.FromSeconds(12));
-await RefreshHostState();
+await StartHostFromConsole();
 } catch (Exception ex) {
 ShowError("Could not start the Windows sign-in host: " + ex.Message);
 }
 };
+hostStateTimer.Interval = 5000;
 hostStateTimer.Tick += async (s, e) => await RefreshHostState();
-Shown += async (s, e) => { try { await RefreshHostState(); } catch {} };
+Shown += async (s, e) => { hostStateTimer.Start(); try { await RefreshHostState(); } catch {} };
 Disposed += delegate { hostStateTimer.Dispose(); };
-}
-
-private async Task RefreshHostState() {
-if (!hostNoticeRuntime) return;
-try {
-string peer = current == null ? null : current.peerId;
-var state = peer == null ? null : await Task.Run(() => HelperInstaller.Service("AldeVelLoginHost"));
-if (current == null || current.peerId != peer) return;
-hostServiceState = state;
-hostStatePeer = peer;
-UpdateHostStartNotice();
-} catch { }
 }
 
 private void UpdateHostStartNotice() {
@@ -62,22 +50,6 @@ state.ForeColor = AppTheme.Error;
 } else if (current != null) {
 state.Text = current.state == "Running" ? "Connected" : current.state == "NeedsLogin" ? "Sign-in needed" : current.state == "NeedsMachineAuth" ? "Device approval needed" : current.state;
 state.ForeColor = current.state == "Running" ? AppTheme.Success : AppTheme.Muted;
-}
-}
-
-private async Task StartHostFromConsole() {
-startingHost = true;
-UpdateHostStartNotice();
-try {
-await HelperInstaller.StartAsync("AldeVelLoginHost", TimeSpan.FromSeconds(12));
-hostServiceState = HelperInstaller.Service("AldeVelLoginHost");
-result.ForeColor = AppTheme.Muted;
-result.Text = "Windows sign-in host started. Please wait while it finishes.";
-} catch (Exception ex) {
-ShowError("Could not start the Windows sign-in host: " + ex.Message);
-} finally {
-startingHost = false;
-UpdateHostStartNotice();
 }
 }
 }

@@ -18,7 +18,7 @@ result.Text = message;
 }
 private bool IsClosing() => closing || this.IsDisposed;
 private System.Threading.Tasks.Task<Snapshot> RequestStatus() {
-return engine.Call<Snapshot>(new be<string,bool,bool>("status", IncomingDesktopAvailable, !sessionBlocked && ScreenGrab.Available()));
+return engine.Call<Snapshot>(new Request<string,bool,bool>("status", IncomingDesktopAvailable, !sessionBlocked && ScreenGrab.Available()));
 }
 private static bool AcceptVirtualClipboard(VirtualClipboard d) => true;
 private void ReportPasteFailure(System.Exception ex) {

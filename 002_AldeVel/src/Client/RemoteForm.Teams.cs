@@ -10,7 +10,7 @@ if (engine == null || current == null) return;
 if (activating) {
 activating = false;
 try {
-await engine.Call<object>(new QuickSession<string>("quick-cancel", incoming ? "viewer_answer" : "support_services"));
+await engine.Call<object>(new Request<string, string>("quick-cancel", incoming ? "viewer_answer" : "support_services"));
 RestoreFromSupportError("Instant support cancelled.");
 } catch (Exception ex) { ShowError(ex.Message); }
 finally { UpdateButtons(); }

@@ -46,6 +46,8 @@ namespace AldeVel {
 
     internal sealed class ViewerGlyphButton : Button {
         private readonly string glyph; private bool hover;
+        internal static ViewerGlyphButton Dots() { return new ViewerGlyphButton("more"); }
+        internal new int DeviceDpi { get { return ScreenDpi.Of(this); } }
         internal ViewerGlyphButton(string icon) {
             glyph = icon;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);

@@ -9,11 +9,11 @@ public sealed partial class ViewerWindow : Form {
         try {
             TextClipboardRules.Validate(text);
             while (inputBusy && !ended) await Task.Delay(10);
-            await FlushInput();
+            await SendInput();
             if (!HasClipboardControl(epoch)) return;
             Queue(new InputEvent { kind = "release" });
             while (inputBusy && !ended) await Task.Delay(10);
-            await FlushInput();
+            await SendInput();
             if (!HasClipboardControl(epoch)) return;
             await TextClipboardTransfer(epoch, text);
             if (!PasteStagedClipboard(epoch, revision)) ClipboardMessage("Text is ready. Click the remote destination and paste.");

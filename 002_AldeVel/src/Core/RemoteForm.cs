@@ -18,8 +18,8 @@ namespace AldeVel {
             await textClipboardSend.WaitAsync();
             try {
                 if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended.");
-                string id = NewClipboardID(); await ClipboardCall<object>(new { method = "clipboard-text-send", id, epoch, text, host, images = true }); DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-                while (DateTime.UtcNow < deadline) { if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended."); TextClipboardResult result = await ClipboardCall<TextClipboardResult>(new { method = "clipboard-text-result" }); if (result != null && result.id == id && result.done) { if (!string.IsNullOrEmpty(result.error)) throw new IOException("Update AldeVel on both PCs, then copy again. " + result.error); return; } await Task.Delay(50); }
+                string id = NewClipboardID(); await ClipboardCall<object>(new { command = "clipboard-text-send", clipboardId = id, epoch, text, host, images = true }); DateTime deadline = DateTime.UtcNow.AddSeconds(10);
+                while (DateTime.UtcNow < deadline) { if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended."); TextClipboardResult result = await ClipboardCall<TextClipboardResult>(new { command = "clipboard-text-result" }); if (result != null && result.id == id && result.done) { if (!string.IsNullOrEmpty(result.error)) throw new IOException("Update AldeVel on both PCs, then copy again. " + result.error); return; } await Task.Delay(50); }
                 throw new IOException("File clipboard did not respond. Update both PCs and copy again.");
             } finally { textClipboardSend.Release(); }
         }
@@ -48,6 +48,13 @@ namespace AldeVel {
             if (notice == null || string.IsNullOrEmpty(notice.offer) || notice.offer.Length != 48) throw new IOException("Invalid file clipboard offer.");
             foreach (char ch in notice.offer) if ((ch < '0' || ch > '9') && (ch < 'a' || ch > 'f')) throw new IOException("Invalid file clipboard offer.");
             if (notice.action == "drag-start" || notice.action == "drag-end") { ReceiveDragRequest(notice, packet); return; }
+            if (notice.action == "cancel") {
+                DeferredSource cancelled = packet.host ? hostFileSource : viewerFileSource;
+                if (cancelled != null && cancelled.Notice.offer == notice.offer && cancelled.Epoch == packet.epoch && cancelled.Host == packet.host) { if (packet.host) hostFileSource = null; else viewerFileSource = null; }
+                DeferredDestination destination = deferredDestination;
+                if (destination != null && destination.Notice.offer == notice.offer && destination.Scope.epoch == packet.epoch && destination.Scope.host == packet.host) { ClearDeferredClipboard(); ClipboardMessage("File clipboard was ended by the other person."); }
+                return;
+            }
             if (notice.action == "offer") {
                 VirtualSelection.Validate(notice.entries);
                 if (deferredDestination != null && deferredDestination.Downloading) throw new IOException("Finish the current paste first.");
@@ -71,7 +78,7 @@ namespace AldeVel {
                 publishedClipboardOffer = source.Notice.offer;
                 publishedClipboardPaths = source.Paths;
                 publishedClipboardSequence = source.Sequence;
-                await ClipboardCall<object>(new { method = "clipboard-offer", session = approvedID, epoch = packet.epoch, offer = source.Notice.offer });
+                await ClipboardCall<object>(new { command = "clipboard-offer", session = approvedID, epoch = packet.epoch, offer = source.Notice.offer });
             } else task = BeginClipboardCore("paste", packet.epoch, source.Paths, null, true, false, source.Notice.offer);
         }
         async Task<string[]> FetchDeferredFiles(DeferredDestination d) {
@@ -102,7 +109,7 @@ namespace AldeVel {
                     int previous = desktopOptions.SessionHours;
                     desktopOptions.SetSessionHours(hours);
                     try {
-                        if (engine != null) await engine.Call<int>(new { method = "session-limit", hours });
+                        if (engine != null) await engine.Call<int>(new { command = "session-limit", value = hours });
                     } catch { desktopOptions.SetSessionHours(previous); throw; }
                     result.Text = hours == 0 ? "New connections to this PC can stay open until disconnected." : "New connections to this PC can last up to " + hours + (hours == 1 ? " hour." : " hours.");
                     result.ForeColor = AppTheme.Ink;

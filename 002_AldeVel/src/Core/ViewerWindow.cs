@@ -64,43 +64,6 @@ namespace AldeVel
             }
         }
 
-        async Task ShowScreens(Control anchor)
-        {
-            if (engine == null || displaySelecting || displayListing) return;
-            try
-            {
-                displayListing = true; UpdateDisplayMenu(new ViewInfo { state = fullScreen ? "Active" : "" });
-                var displays = (await HttpClient.GetStringAsync(baseUrl + "/displays")).Parse<DisplayList>();
-                if (displays.version != 2 || displays.displays == null || displays.displays.Length == 0)
-                    throw new IOException("The remote PC returned an unsupported screen list.");
-                screensMenu.SuspendLayout();
-                screensMenu.Items.Clear();
-                bool hasPrimary = Array.Exists(displays.displays, i => i.primary), hasPrevious = false;
-                foreach (var item in displays.displays)
-                {
-                    if (!item.primary && !hasPrimary) continue;
-                    if (!item.primary && !hasPrevious) screensMenu.Items.Add(new ToolStripSeparator());
-                    var screen = item; var selected = screen.id == selectedDisplayId;
-                    var menu = new ToolStripMenuItem(string.Format("Screen {0} - {1}", displayTab, screen.left + "," + screen.top));
-                    menu.Checked = selected;
-                    menu.Enabled = !selected;
-                    menu.Click += async delegate { await SelectScreen(screen.id); };
-                    screensMenu.Items.Add(menu);
-                    hasPrevious = !screen.primary;
-                }
-                screensMenu.ResumeLayout();
-                screensMenu.Show(anchor, new Point(0, anchor.Height + 5));
-            }
-            catch (Exception e) { status.Text = "Screens: " + e.Message; }
-            finally { displayListing = false; UpdateDisplayMenu(new ViewInfo { state = fullScreen ? "Active" : (info == null ? "" : info.state) }); }
-        }
-
-        async Task SelectScreen(string id)
-        {
-            DisplayIntent = id;
-            await RefreshDisplaySelection();
-        }
-
         internal void DisplayTiles(ViewInfo info, DecodedTiles tiles)
         {
             if (info.state != "Active") throw new IOException("Screen tiles require an active session.");
@@ -202,13 +165,7 @@ namespace AldeVel
             {
                 int choice = index;
                 var item = new ToolStripMenuItem(choice == 0 ? "High quality" : "Less data");
-                item.Click += delegate
-                {
-                    qualityChoice.SelectedIndex = choice;
-                    intent[localSession] = choice == 0 ? "high" : "low";
-                    ViewState.write(intent, root);
-                    ApplyQuality(info);
-                };
+                item.Click += new QualityChoiceClick { window = this, index = choice }.OnClick;
                 fullScreenQualityMenu.Items.Add(item);
             }
             fullScreenQualityMenu.Opening += delegate
@@ -337,30 +294,6 @@ namespace AldeVel
             disconnectPanel.BringToFront();
             reconnectButton.Enabled = !reconnecting && Reconnect != null;
             if (fullScreen) PositionFullScreenScreens();
-        }
-
-        async Task RetryConnection()
-        {
-            var task = Reconnect; if (task == null || reconnecting) return;
-            reconnecting = true; reconnectButton.Enabled = false; status.Text = "Reconnecting...";
-            try
-            {
-                var next = await task(); info = next; ApplyConsent(); ApplyControl(info); UpdateViewerChrome(info); ApplyQuality(info); UpdateDisplayMenu(info);
-                if (info.state != "Ended")
-                {
-                    disconnectPanel.Visible = false;
-                    timer.Enabled = true;
-                    if (CanControl()) picture.Focus();
-                    ApplyQuality(info);
-                }
-                else ShowDisconnected(string.IsNullOrEmpty(info.error) ? "Connection lost" : info.error);
-            }
-            catch (Exception e) { ShowDisconnected(e.Message); }
-            finally
-            {
-                reconnecting = false;
-                if (!IsDisposed && disconnectPanel.Visible) reconnectButton.Enabled = Reconnect != null;
-            }
         }
 
         internal static Rectangle FitPlacement(Rectangle bounds, Rectangle area)

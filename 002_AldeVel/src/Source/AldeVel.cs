@@ -38,32 +38,6 @@ namespace AldeVel
             await SendFileTo(target.Text, null);
         }
 
-        async Task SendFileTo(string pc, IWin32Window owner)
-        {
-            if (engine == null || closing || String.IsNullOrEmpty(pc)) return;
-            using (OpenFileDialog picker = new OpenFileDialog())
-            {
-                picker.Title = "Choose files to add to the queue";
-                picker.Filter = "All files (*.*)|*.*";
-                picker.CheckFileExists = true;
-                picker.Multiselect = true;
-                if (picker.ShowDialog(owner ?? this) != DialogResult.OK) return;
-                try
-                {
-                    foreach (string selected in picker.FileNames)
-                    {
-                        FileTransfers state = await engine.Call<FileTransfers>("file-send", pc, selected);
-                        RenderFiles(state);
-                    }
-                    ShowTransfers();
-                }
-                catch (Exception ex)
-                {
-                    ShowError(ex.Message);
-                    MessageBox.Show(this, ex.Message, "Could not send file", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-            }
-        }
         async Task FileActionAsync(string id, bool pause)
         {
             if (engine == null || closing) return;
@@ -132,7 +106,7 @@ namespace AldeVel
                             captureBounds = display.Bounds;
                             Snapshot snapshot = await engine.Call<Snapshot>("screen-approve-control", offer.id, automatic && trusted.Find(offer.peerId) != null ? (int?)trusted.Find(offer.peerId).sessionHours : null);
                             if (closing || sessionBlocked || epoch != captureEpoch || approvedID != offer.id || !hotkey) throw new IOException("Sharing changed before the connection could start.");
-                            await RegisterSessionDisplays(all, display.Bounds);
+                            await SelectSessionDisplays(all, display.Bounds);
                             ControlInfo control = snapshot.sharing == null ? null : snapshot.sharing.control;
                             if (control == null || !control.allowed || String.IsNullOrEmpty(control.epoch)) throw new IOException("That connection request has expired.");
                             controlDesktop = SystemInformation.VirtualScreen;

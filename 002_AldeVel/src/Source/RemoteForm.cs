@@ -19,13 +19,13 @@ namespace AldeVel
 {
     public sealed partial class RemoteForm : Form
     {
-        async Task PollBroker()
+        async Task PollClipboardBroker()
         {
             if (brokerPolling || closing) return;
             brokerPolling = true;
             try
             {
-                var g = await engine.Call<Snapshot>(new object[]{"broker-status"});
+                var g = await engine.Call<Snapshot>(new { command = "broker-status" });
                 var localEpoch = g.sharing == null || g.sharing.control == null ? null : g.sharing.control.epoch;
                 if (localEpoch != localControlEpoch)
                 {
@@ -42,7 +42,7 @@ namespace AldeVel
                     else if (appOpen && auto.Find(g.sharing.peerId) != null && auto.Find(g.sharing.peerId).display == appAutoDisplay) { }
                     else
                     {
-                        await engine.Call<object>(new object[]{"broker-stop", appAutoSession});
+                        await engine.Call<object>(new { command = "broker-stop", id = appAutoSession });
                         appAutoSession = null;
                         return;
                     }
@@ -60,8 +60,8 @@ namespace AldeVel
                     if (banner == null)
                     {
                         banner = new SharingBanner(g.sharing.peer, Screen.PrimaryScreen.Bounds,
-                            delegate { CancelClipboard(); DecideBroker("broker-stop"); },
-                            delegate { engine.Call<object>(new object[]{"broker-firewall", false}); });
+                            delegate { CancelClipboard(); EndBrokerAccess(true); },
+                            delegate { EndBrokerAccess(false); });
                         banner.Show();
                     }
                     banner.SetControl(g.sharing.control != null && g.sharing.control.allowed);
@@ -76,7 +76,7 @@ namespace AldeVel
                     var p = g.pending; brokerOffer = p.id; var peer = new TrustedPcStore(null).Find(p.peerId);
                     if (p.quick && peer != null && AppWindowOpen())
                     {
-                        await engine.Call<object>(new object[]{"broker-approve", p.id, peer.sessionHours, peer.display});
+                        await engine.Call<object>(new { command = "broker-approve", id = p.id, sessionHours = peer.sessionHours, display = peer.display });
                         appAutoSession = p.id; appAutoDisplay = peer.display;
                         return;
                     }
@@ -106,7 +106,7 @@ namespace AldeVel
         }
         async Task RefreshHostState()
         {
-            if (checkingHost || closing || IsDisposed || current == null || string.IsNullOrEmpty(current.peerId)) return;
+            if (!hostNoticeRuntime || checkingHost || closing || IsDisposed || current == null || string.IsNullOrEmpty(current.peerId)) return;
             string peer = current.peerId;
             checkingHost = true;
             Func<ServiceControllerStatus?> readState = delegate { return HostStart.ReadState(peer); };

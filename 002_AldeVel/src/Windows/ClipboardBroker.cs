@@ -78,7 +78,7 @@ namespace AldeVel {
 					security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 					security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(user), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 					using (NamedPipeServerStream waiter = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
-						PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384, security)) {
+						PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384, Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null)) {
 						pipe = waiter;
 						IAsyncResult connect = waiter.BeginWaitForConnection(null, null);
 						using (InstalledHostNative.Child helper = InstalledHostNative.StartUserBroker(session, name, Process.GetCurrentProcess().Id, user)) {
@@ -98,7 +98,7 @@ namespace AldeVel {
 										object reply;
 										try {
 											if (user != InstalledHostNative.ActiveUserSid(session)) throw new IOException("The Windows user changed.");
-											reply = new { ok = true, value = Handle(request).GetAwaiter().GetResult() };
+											reply = new { ok = true, data = Handle(request).GetAwaiter().GetResult() };
 										} catch (Exception ex) { reply = new { ok = false, error = ex.Message }; }
 										string response = serializer.Serialize(reply);
 										if (response.Length > BrokerWire.Limit) throw new IOException("Clipboard reply too large.");

@@ -11,12 +11,12 @@ using System.Windows.Forms;
 namespace AldeVel {
 public sealed partial class RemoteForm : Form {
     private async void SendPeersSelected(object sender,EventArgs e) { if(CanSendContextFile()) await SendFileTo(peers.SelectedItems[0].Tag as string,null); }
-    private async void ConnectPeersSelected(object sender,EventArgs e) { if(CanConnectContext()) await ConnectSelected(); }
+    private async void ConnectPeersSelected(object sender,EventArgs e) { if(CanConnectContext()) await ConnectSelectedAsync(); }
     private async void PollBrokerTick(object sender,EventArgs e) { await PollClipboardBroker(); }
     private async void EndBrokerAccess(bool all) {
         string id=approvedID;
         if(id==null) return;
-        try { await engine.Call<object>(new{action=all?"broker-stop":"broker-revoke",id=id}); } catch {}
+        try { await engine.Call<object>(new{command=all?"broker-stop":"broker-revoke",id=id}); } catch {}
     }
     internal async Task SendTextClipboardAsync(string epoch,string text,bool host) {
         TextClipboardRules.Validate(text);
@@ -27,11 +27,11 @@ public sealed partial class RemoteForm : Form {
             TextClipboardPacket packet=new TextClipboardPacket{epoch=epoch,host=host,session=host?approvedID:null};
             if(!TextClipboardAllowed(packet)||fileClipboard.Sequence!=input) throw new IOException("The clipboard or control session changed. Copy again.");
             string id=NewClipboardID();
-            await ClipboardCall<object>(new{action="clipboard-text-send",id=id,epoch=epoch,text=text,host=host});
+            await ClipboardCall<object>(new{command="clipboard-text-send",clipboardId=id,epoch=epoch,text=text,host=host});
             DateTime end=DateTime.UtcNow.AddSeconds(10);
             while(DateTime.UtcNow<end) {
                 if(!TextClipboardAllowed(packet)) throw new IOException("Text clipboard sharing stopped because control ended.");
-                TextClipboardResult r=await ClipboardCall<TextClipboardResult>(new{action="clipboard-text-result"});
+                TextClipboardResult r=await ClipboardCall<TextClipboardResult>(new{command="clipboard-text-result"});
                 if(r!=null&&r.id==id&&r.done) {
                     if(!string.IsNullOrEmpty(r.error)) throw new IOException(r.error);
                     textSentSequence=input; textSentEpoch=epoch; textSentHost=host; return;
@@ -41,7 +41,7 @@ public sealed partial class RemoteForm : Form {
             throw new IOException("Text copy timed out. Update AldeVel on both PCs and copy again.");
         } finally { textClipboardSend.Release(); }
     }
-    private async Task PollTextClipboardAsync() {
+    private async Task ReceiveClipboardText() {
         if(textClipboardPolling||closing||sessionBlocked||(engine==null&&clipboardCommands==null)||(textClipboardAllowedOverride!=null&&localControlEpoch==null)||(textClipboardAllowedOverride==null&&localControlEpoch==null&&(viewer==null||viewer.ClipboardEpoch==null))) return;
         string epoch = localControlEpoch ?? (viewer==null ? null : viewer.ClipboardEpoch);
         if(epoch!=textPollEpoch) { textPollEpoch=epoch; textPollFailures=0; textPollRetryAfter=DateTime.MinValue; }
@@ -49,19 +49,19 @@ public sealed partial class RemoteForm : Form {
         textClipboardPolling=true;
         string op="poll";
         try {
-            uint input=fileClipboard.Sequence;
-            TextClipboardPacket p=await ClipboardCall<TextClipboardPacket>(new{action="clipboard-text-poll"});
+            uint input=fileClipboard.Sequence; string previous=fileClipboard.Text();
+            TextClipboardPacket p=await ClipboardCall<TextClipboardPacket>(new{command="clipboard-text-poll"});
             if(p==null) { textPollFailures=0; return; }
             string error=null;
             try {
                 if(!p.notice) TextClipboardRules.Validate(p.text);
-                if(!TextClipboardAllowed(p)||ClipboardBusy||fileClipboard.Sequence!=input) throw new IOException("Clipboard changed during text copy.");
+                if(!TextClipboardAllowed(p)||ClipboardBusy||fileClipboard.Sequence!=input||fileClipboard.Text()!=previous) throw new IOException("Clipboard changed during text copy.");
                 if(p.notice) await ReceiveFileNotice(p); else fileClipboard.SetText(p.text);
                 hostClipboardWatch.Reset(localControlEpoch,fileClipboard.Sequence);
                 viewerClipboardWatch.Reset(viewer==null?null:viewer.ClipboardEpoch,fileClipboard.Sequence);
             } catch(Exception ex) { error="Clipboard unavailable or changed."; if(p.notice) { ClipboardMessage("File clipboard: "+ex.Message); SessionLog.Write("file clipboard notice rejected",ex.GetType().Name); } }
             op="ack";
-            await ClipboardCall<object>(new{action="clipboard-text-ack",id=p.id,error=error??""});
+            await ClipboardCall<object>(new{command="clipboard-text-ack",clipboardId=p.id,reason=error??""});
             textPollFailures=0;
         } catch(Exception ex) {
             textPollFailures=Math.Min(5,textPollFailures+1);

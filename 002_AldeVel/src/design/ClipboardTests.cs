@@ -122,6 +122,8 @@ namespace AldeVel {
 		public uint MarkPending(string id) { Copy(null); pending = id; return Value; }
 		public bool IsPending(string id, uint sequence) { return Value == sequence && pending == id; }
 		public void Clear() { Copy(null); }
+		public string[] Prepare(string archive) { return ClipboardArchive.Unpack(archive, Path.GetDirectoryName(archive), CancellationToken.None); }
+		public bool IsAccepted(string id, uint sequence) { return Value == sequence && Imported; }
 		public uint Value = 1;
 		public IntPtr Foreground = new IntPtr(123);
 		public string Caption = "Destination";

@@ -9,6 +9,7 @@ namespace AldeVel {
 	public sealed class ServiceSettings {
 		public string url { get; set; }
 		public string enrollmentKey { get; set; }
+		[System.Web.Script.Serialization.ScriptIgnore] public bool IsComplete { get { return !string.IsNullOrEmpty(url) && !string.IsNullOrEmpty(enrollmentKey); } }
 
 		public static ServiceSettings Load(string path) {
 			if (!File.Exists(path)) return null;

@@ -67,7 +67,7 @@ namespace AldeVel {
                             check(identical, "Incremental screen matches a fresh complete tile render without stale pixels");
                         }
                     }
-                    using (ViewerWindow viewer = new ViewerWindow(null, null, null)) {
+                    using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
                         bool rejected = false;
                         using (DecodedTiles partial = DecodedTiles.Decode(text.Tiles, text.Bytes, 2560, 1440)) {
                             try {

@@ -101,7 +101,7 @@ namespace AldeVel {
                 checks++;
                 report.AppendLine("PASS: " + name);
             };
-            using (ViewerWindow viewer = new ViewerWindow(null, null, null)) {
+            using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
                 using (Bitmap frame = new Bitmap(1280, 720)) {
                     using (Graphics g = Graphics.FromImage(frame))
                     using (Font f = new Font("Segoe UI", 30)) {
@@ -150,7 +150,7 @@ namespace AldeVel {
                 try { engine.PublishFrame("unapproved", new CapturedFrame { Bytes = new byte[] { 1, 2, 3 }, Width = 1, Height = 1 }).GetAwaiter().GetResult(); }
                 catch (IOException) { invalidRejected = true; }
                 check(invalidRejected, "Binary frame channel rejects invalid publication");
-                check(engine.Call<Snapshot>(new Command<string>("status")).GetAwaiter().GetResult().state == "Offline",
+                check(engine.Call<Snapshot>(new Request<string>("status")).GetAwaiter().GetResult().state == "Offline",
                     "Status remains usable after frame rejection");
             }
             using (Bitmap screen = new Bitmap(2560, 1440)) {

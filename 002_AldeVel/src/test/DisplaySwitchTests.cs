@@ -56,7 +56,7 @@ namespace AldeVel
                 pump.Stop();
             } finally { pumped.Dispose(); }
 
-            using (ViewerWindow viewer = new ViewerWindow(null, null, null)) {
+            using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
                 const System.Reflection.BindingFlags f=System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic;
                 Type type = typeof(ViewerWindow);
                 using (Bitmap frame = new Bitmap(64,48)) {

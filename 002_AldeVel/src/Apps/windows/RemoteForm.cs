@@ -141,7 +141,7 @@ namespace AldeVel
             peers.ItemActivate += async (sender, e) => {
                 if (peers.SelectedItems.Count == 0) return;
                 target.Text = (string)peers.SelectedItems[0].Tag;
-                await Action(delegate { return ConnectTo(target.Text); });
+                await ConnectSelectedAsync();
             };
             pcLayout.Controls.Add(peers, 0, 0);
             pcLayout.SetColumnSpan(peers, 4);
@@ -210,27 +210,19 @@ namespace AldeVel
                 }
                 await Action(ConnectNetworkWithRetry);
             };
-            stop.Click += async (sender, e) => await Action(delegate { StopLocalCapture(); return engine.Call<Snapshot>(new { cmd = "stop" }); });
+            stop.Click += async (sender, e) => await Action(delegate { StopLocalCapture(); return engine.Call<Snapshot>(new { command = "stop" }); });
             refresh.Click += async (sender, e) => await Action(RefreshPeers);
             timer.Interval = 750;
-            timer.Tick += async (sender, e) => { if (refreshInFlight || result.ForeColor == AppTheme.Error) return; try { await RefreshSnapshot(); } catch (Exception error) { ShowError(error.Message); } };
+            timer.Tick += async (sender, e) => { if (polling || result.ForeColor == AppTheme.Error) return; try { await RefreshStatus(); } catch (Exception error) { ShowError(error.Message); } };
             UpdateButtons();
-            if (startEngine) Shown += async (sender, e) => {
-                if (quickSupportTicket != null) return;
-                if (serviceSettings == null || !serviceSettings.IsComplete) {
-                    LoadInstalledOptions();
-                    if (serviceSettings == null || !serviceSettings.IsComplete) OpenDesktopOptions();
-                    return;
-                }
-                await Action(ConnectNetworkWithRetry);
-            };
+            if (startEngine) Shown += Start;
             FormClosing += delegate(object sender, FormClosingEventArgs e) {
                 if (!FinishDescriptionEdit(true)) { e.Cancel = true; return; }
                 closing = true; timer.Stop();
                 if (QuickSupport.Active && engine != null)
                 {
                     StopLocalCapture();
-                    try { engine.Call<object>(new { cmd = "support-end", id = QuickSupport.Ticket.id }).Wait(2000); }
+                    try { engine.Call<object>(new { command = "support-end", id = QuickSupport.Ticket.id }).Wait(2000); }
                     catch { }
                 }
                 if (engine != null) engine.Dispose();
@@ -301,50 +293,12 @@ namespace AldeVel
         }
         void SaveName(string n) { try { Engine.Protect(Engine.Root); File.WriteAllText(Path.Combine(Engine.Root, "pc-name.txt"), n.Trim().ToLowerInvariant()); } catch (Exception e) { ShowError(e.Message); } }
         static string FormatCode(string c) { return c != null && c.Length == 16 ? c.Substring(0, 4) + "-" + c.Substring(4, 4) + "-" + c.Substring(8, 4) + "-" + c.Substring(12, 4) : c ?? ""; }
-        async Task ConnectNetworkWithRetry()
-        {
-            state.ForeColor = muted;
-            await RunStartupAttempts(delegate
-            {
-                return Task.Factory.StartNew(delegate { return Engine.Connect(Engine.DefaultServer, Engine.DefaultCode); });
-            },
-            Task.Delay,
-            delegate(string status) { state.Text = status; },
-            delegate { return closing; });
-        }
-        internal static async Task<Snapshot> RunStartupAttempts(
-            Func<Task<Snapshot>> connect,
-            Func<int, Task> delay,
-            Action<string> status,
-            Func<bool> cancelled)
-        {
-            ShownService.ConnectionProgress startup = new ShownService.ConnectionProgress();
-            for (int attempt = 1; attempt <= 3; attempt++)
-            {
-                status("Connecting to AldeVel when the network is ready...");
-                Snapshot connected = await connect();
-                startup.ObserveSnapshot(connected);
-                ShownService.ConnectionFailureReason? failure = startup.FailureIfPresent();
-                if (failure == null) return connected;
-                if (attempt == 3 || failure.Value != ShownService.ConnectionFailureReason.UnableToConnect || (cancelled != null && cancelled())) return connected;
-                int wait = 5 * attempt;
-                status("AldeVel could not connect. Retrying in " + wait + " seconds...");
-                await delay(wait * 1000);
-            }
-            throw new InvalidOperationException("Startup connection attempts were exhausted.");
-        }
         void ShowError(string message)
         {
             if (closing) return;
             SessionLog.Write("app error", message);
             result.ForeColor = AppTheme.Error;
             result.Text = message;
-        }
-        async Task Action(Func<Task> action)
-        {
-            try { result.ForeColor = AppTheme.Muted; await action(); }
-            catch (Exception e) { ShowError(e.Message); }
-            finally { if (IsHandleCreated) UpdateButtons(); }
         }
     }
 }

@@ -5,12 +5,12 @@ using System.Windows.Forms;
 namespace AldeVel{
 public sealed partial class ViewerWindow:Form{
  async void PullClicked(object s,EventArgs e){
-   await Pull();
+   await PumpFrames();
  }
  async void BeginControlRequest(object s,EventArgs e){
    if(engine==null||controlBusy)return;
    controlBusy=true;localControlFailure=false;controlMessage="";SessionLog.Write("control requested","");UpdateControlButtons();
-   try{await engine.Call<object>(new{cmd="view-control-request"});blockedEpoch=null;controlPending=true;UpdatePermission();}
+   try{await engine.Call<object>(new{command="view-control-request"});blockedEpoch=null;controlPending=true;UpdatePermission();}
    catch(Exception ex){localControlFailure=true;controlMessage=ex.Message;status.Text=controlMessage;SessionLog.Write("control request failed",controlMessage);}
    finally{controlBusy=false;UpdateControlButtons();}
  }
@@ -19,7 +19,7 @@ public sealed partial class ViewerWindow:Form{
  }
  async void HandleLocalClick(object s,EventArgs e){
    ConsumeLocalClick();
-   await FlushInput();
+   await SendInput();
  }
  async Task SendInput(){
    if(inputBusy||sendInputBatch==null||!CanControl()||queued.Count==0)return;
@@ -39,19 +39,6 @@ int count=Math.Min(64,queued.Count);int firstSas=queued.FindIndex(e=>e.kind=="sa
      localControlFailure=true;controlMessage=failure;status.Text=failure;SessionLog.Write("input stopped",failure);
    }
  }
- async Task StopRemoteControl(string reason){
-   if(controlStopping)return;
-   controlStopping=true;
-   shortcutRouting.Release();
-   localControlFailure=false;
-   controlMessage=string.IsNullOrEmpty(reason)?"Control stopped. Screen viewing continues.":reason;
-   SessionLog.Write("viewer stopped control",controlMessage);
-   blockedEpoch=controlEpoch;controlEpoch=null;controlPending=false;
-   queued.Clear();mouseHeld.Clear();picture.ForwardKeys=false;picture.Capture=false;
-   UpdateControlButtons();UpdatePermission();
-   try{if(engine!=null)await engine.Call<ViewInfo>(new{cmd="view-control-stop",reason=controlMessage});}catch(Exception ex){if(!ended)status.Text=ex.Message;}
-   finally{controlStopping=false;if(!ended)UpdateControlButtons();}
- }
  async void PictureQualityChanged(object s,EventArgs e){
    await CommitPictureQuality();
  }
@@ -70,11 +57,11 @@ int count=Math.Min(64,queued.Count);int firstSas=queued.FindIndex(e=>e.kind=="sa
  async Task RunClipboardTransfer(string kind,string epoch,string[] files){
    try{
      while(inputBusy&&!ended)await Task.Delay(10);
-     await FlushInput();
+     await SendInput();
      if(!HasClipboardControl(epoch))throw new IOException("Control ended. Reconnect before copying files.");
      Queue(new InputEvent{kind="release"});
      while(inputBusy&&!ended)await Task.Delay(10);
-     await FlushInput();
+     await SendInput();
      if(!HasClipboardControl(epoch))throw new IOException("Control ended. Reconnect before copying files.");
      await ClipboardTransfer(kind,epoch,files);
    }catch(Exception ex){ClipboardMessage(ex.Message);}

@@ -24,7 +24,7 @@ namespace AldeVel
                     VirtualSelection.Resolve(deferredDestination.Notice.entries, files);
                     work.Keep = true; deferredDestination.Ready.TrySetResult(files);
                 }
-                else if (work.Host) { IntPtr owner = fileClipboard.Window; if (work.Sequence != fileClipboard.Sequence) throw new IOException("The remote clipboard changed. Copy the files again."); bool paste = !work.Request.stage && ClipboardRules.SameDestination(work.Window, work.Title, work.Sequence, owner, fileClipboard.Title(owner), fileClipboard.Sequence); fileClipboard.SetFiles(files); work.Keep = true; if (paste) ClipboardInput(work.Request.epoch, ClipboardRules.Shortcut(Keys.V)); }
+                else if (work.Host) { IntPtr owner = fileClipboard.Window; if (work.Sequence != fileClipboard.Sequence) throw new IOException("The remote clipboard changed. Copy the files again."); bool paste = !work.Request.stage && ClipboardRules.SameDestination(work.Window, work.Title, work.Sequence, owner, fileClipboard.Title(owner), fileClipboard.Sequence); fileClipboard.SetFiles(files); work.Keep = true; if (paste) ClipboardInput(work.Request.epoch, ClipboardRules.Shortcut((int)Keys.V)); }
                 else { if (!fileClipboard.IsPending(work.Request.id, work.Sequence)) throw new IOException("Your local clipboard changed. Copy the remote files again when ready."); fileClipboard.SetFiles(files); work.Keep = true; }
                 try { File.Delete(archive); } catch { }
                 await EndClipboard(work, null, true);
@@ -33,8 +33,8 @@ namespace AldeVel
             finally { work.Working = false; if (work.Ended) CleanClipboard(work); }
             if (error != null) await EndClipboard(work, error, true);
         }
-        private async Task EndClipboard(ClipboardWork work, string error, bool notify)
-        { if (work.Ended) return; work.Ended = true; work.Cancel.Cancel(); bool ok = string.IsNullOrEmpty(error); if (!ok && work.Deferred && IsDeferredReceive(work)) deferredDestination.Ready.TrySetException(new IOException(error)); if (ok && !work.Host && work.Request.stage) { stagedClipboardEpoch = work.Request.epoch; stagedClipboardSequence = work.Sequence; } ClipboardMessage(ok && work.Deferred ? "Files transferred. Windows is completing the paste." : ok ? (work.Request.kind == "copy" ? "Files ready. Paste into a local folder." : "Files ready on the remote PC. Use Paste in the destination folder.") : error); SessionLog.Write(ok ? "clipboard complete" : "clipboard failed", work.Request.kind + (work.Request.stage ? " staged" : "")); try { if (!work.Deferred && !work.Host && work.Request.kind == "copy" && fileClipboard.IsPending(work.Request.id, work.Sequence)) fileClipboard.Clear(); } catch { } try { if (!closing && (engine != null || clipboardCommands != null)) { if (!string.IsNullOrEmpty(error) && !string.IsNullOrEmpty(work.FileId)) await ClipboardCall<FileTransfers>(new { type = "file-cancel", id = work.FileId }); if (notify) await ClipboardCall<object>(new { type = "clipboard-finish", id = work.Request.id, message = error ?? "" }); } } catch { }
+        private async Task EndClipboard(ClipboardWork work, string error, bool notify = true)
+        { if (work == null || work.Ended) return; work.Ended = true; work.Cancel.Cancel(); bool ok = string.IsNullOrEmpty(error); if (!ok && work.Deferred && IsDeferredReceive(work)) deferredDestination.Ready.TrySetException(new IOException(error)); if (ok && !work.Host && work.Request.stage) { stagedClipboardEpoch = work.Request.epoch; stagedClipboardSequence = work.Sequence; } ClipboardMessage(ok && work.Deferred ? "Files transferred. Windows is completing the paste." : ok ? (work.Request.kind == "copy" ? "Files ready. Paste into a local folder." : "Files ready on the remote PC. Use Paste in the destination folder.") : error); SessionLog.Write(ok ? "clipboard complete" : "clipboard failed", work.Request.kind + (work.Request.stage ? " staged" : "")); try { if (!work.Deferred && !work.Host && work.Request.kind == "copy" && fileClipboard.IsPending(work.Request.id, work.Sequence)) fileClipboard.Clear(); } catch { } try { if (!closing && (engine != null || clipboardCommands != null)) { if (!string.IsNullOrEmpty(error) && !string.IsNullOrEmpty(work.FileId)) await ClipboardCall<FileTransfers>(new { command = "file-cancel", id = work.FileId }); if (notify) await ClipboardCall<object>(new { command = "clipboard-finish", clipboardId = work.Request.id, reason = error ?? "" }); } } catch { }
             work.Completion.TrySetResult(ok);
             CleanClipboard(work);
         }
@@ -52,18 +52,18 @@ namespace AldeVel
                 {
                     currentWatch = hostClipboardWatch;
                     var files = fileClipboard.Files(); hostClipboardWatch.Reset(localControlEpoch, fileClipboard.Sequence);
-                    if (files != null) await OfferFiles(files, localControlEpoch, true, null);
+                    if (files != null) await SendFilesFromClipboard(files, localControlEpoch, true, null);
                     else
                     {
                         hostFileSource = null;
                         string text = fileClipboard.Text();
-                        if (text != null) { currentWatch = null; await SendClipboardText(localControlEpoch, text, true); }
+                        if (text != null) { currentWatch = null; await SendTextClipboardAsync(localControlEpoch, text, true); }
                     }
 }
             }
             else hostClipboardWatch.Reset(null, transferSequence);
             string epoch = viewer == null ? null : viewer.ClipboardEpoch; if (epoch != null && viewerClipboardWatch.Changed(epoch, transferSequence, fileClipboard.Received(), busy, force))
-            { currentWatch = viewerClipboardWatch; var files = fileClipboard.Files(); transferSequence = fileClipboard.Sequence; viewerClipboardWatch.Reset(epoch, transferSequence); if (files != null) await OfferFiles(files, epoch, false, null); else if (files == null) { viewerFileSource = null; string text = fileClipboard.Text(); if (text != null) { currentWatch = null; await SendClipboardText(epoch, text, false); } } }
+            { currentWatch = viewerClipboardWatch; var files = fileClipboard.Files(); transferSequence = fileClipboard.Sequence; viewerClipboardWatch.Reset(epoch, transferSequence); if (files != null) await SendFilesFromClipboard(files, epoch, false, null); else if (files == null) { viewerFileSource = null; string text = fileClipboard.Text(); if (text != null) { currentWatch = null; await SendTextClipboardAsync(epoch, text, false); } } }
             else if (epoch == null) { viewerClipboardWatch.Reset(null, transferSequence); stagedClipboardEpoch = null; } }
             catch (Exception ex) { if (currentWatch != null) { if (ex is ClipboardSelectionException) currentWatch.IgnoreCurrent(); else currentWatch.Retry(); } clipboardRetryAfter = DateTime.UtcNow.AddSeconds(1); ClipboardMessage("Clipboard: " + ex.Message); SessionLog.Failure("clipboard sync failed", ex, "offer or send"); }
             finally { clipboardTickBusy = false; }
@@ -73,7 +73,7 @@ namespace AldeVel
             if (kind != "paste") throw new IOException("Paste in the destination folder to transfer files.");
             long destinationRevision = viewer == null ? 0 : viewer.ClipboardDestinationRevision;
             var source = viewerFileSource;
-            if (source == null || source.Sequence != fileClipboard.Sequence || source.Epoch != epoch) await OfferFiles(paths, epoch, false, null);
+            if (source == null || source.Sequence != fileClipboard.Sequence || source.Epoch != epoch) await SendFilesFromClipboard(paths, epoch, false, null);
             if (viewer == null || !viewer.PasteStagedClipboard(epoch, destinationRevision)) ClipboardMessage("Files copied. Choose the remote destination and paste.");
         }
         private async void OnClipboardPollRequested(object s, EventArgs e) => await ReceiveClipboardText();

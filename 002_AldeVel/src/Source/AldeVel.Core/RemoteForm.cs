@@ -38,7 +38,7 @@ public sealed partial class RemoteForm : Form {
         }
     }
     async System.Threading.Tasks.Task ConnectByNumber(string number) { numberToConnect.Text = number; await ConnectByNumber(); }
-    async void StartSupport(object s, EventArgs e) {
+    async System.Threading.Tasks.Task StartSupportInvitation() {
         Func<string, System.Threading.Tasks.Task> callback = null;
         if (engine == null || busy) return;
         try {
@@ -49,7 +49,9 @@ public sealed partial class RemoteForm : Form {
         } catch (Exception exc) { ShowError(exc.Message); }
     }
 
-    async void SupportPoll(object s, EventArgs e) {
+    System.Threading.Tasks.Task PanelRequest(string guest) { return ConnectByNumber(guest); }
+
+    async System.Threading.Tasks.Task EnsureQuickSupport() {
         if (engine == null || closing || supportPoll) return;
         supportPoll = true;
         try {

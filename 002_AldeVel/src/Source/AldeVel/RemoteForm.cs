@@ -15,51 +15,6 @@ namespace AldeVel
 {
     public sealed partial class RemoteForm : Form
     {
-        private async Task RegisterSessionDisplays(bool all, Rectangle bounds)
-        {
-            ClearDisplayRegistration();
-            registeringDisplays = true;
-            supportDisplay = currentDisplayName = null;
-            servingDisplay = false;
-            await ClearServerDisplay(null);
-            var request = new DisplaySelectionRequest(all ? "all" : "one", bounds, DisplaySelection.PrimaryName);
-            var outcome = new DisplaySelectionOutcome { error = "Display information is unavailable." };
-            try { outcome = await BridgeFetch<DisplaySelectionOutcome>("/display/register", 20000, true, request); }
-            catch (Exception ex) { outcome.error = DisplaySelection.Readable(ex); }
-            registeringDisplays = false;
-            if (closing) return;
-            if (outcome == null || !outcome.ok)
-            {
-                selectedDisplays = Array.Empty<string>();
-                extendedDisplays = false;
-                hostDisplayNames = Array.Empty<string>();
-                hasDisplayChoice = true;
-                result.Text = outcome == null || string.IsNullOrWhiteSpace(outcome.error) ? "Display information is unavailable." : outcome.error;
-                result.ForeColor = Color.Firebrick;
-                return;
-            }
-            selectedDisplays = outcome.selected ?? Array.Empty<string>();
-            extendedDisplays = string.Equals(outcome.mode, "extended", StringComparison.OrdinalIgnoreCase);
-            hostDisplayNames = outcome.displays == null ? Array.Empty<string>() : outcome.displays.Select(v => v.device).ToArray();
-            hasDisplayChoice = true;
-            supportDisplay = currentDisplayName = selectedDisplays.Length == 1 ? selectedDisplays[0] : null;
-            if (closing) return;
-            foreach (var display in outcome.displays ?? Array.Empty<RemoteDisplay>())
-            {
-                if (!display.offscreen) continue;
-                bool restored = false;
-                try { restored = await BridgeFetch<bool>("/display/restore", 10000, true, new DisplaySelectionRequest("one", display.bounds, display.device)); }
-                catch { }
-                if (!restored) { await DisplaySelection.Recover(isInput: currentInput != null); await ApplyDisplays(); return; }
-                restoredDisplayBounds[display.device] = display.bounds;
-            }
-            if (!DisplaySelection.Visible(selectedDisplays, outcome.displays) || !await ApplyDisplays())
-            {
-                result.Text = "The selected displays are no longer available. Connect the display or choose again.";
-                result.ForeColor = Color.Firebrick;
-            } else { result.Text = outcome.message; result.ForeColor = AppTheme.Slate; }
-        }
-
         private void ShowAccessPermissions()
         {
             try { UnifiedApplication.Settings(current == null ? null : current.peerId); }
@@ -111,7 +66,7 @@ namespace AldeVel
                         var pasting = host ? viewer : host_;
                         var files = host ? hostFiles : remoteFiles;
                         files.Copy(sources);
-                        var copyTask = copying.OfferFiles(sources, "epoch", host);
+                        var copyTask = copying.SendFilesFromClipboard(sources, "epoch", host, null);
                         while (!copyTask.IsCompleted) { Application.DoEvents(); Thread.Sleep(2); }
                         copyTask.GetAwaiter().GetResult();
                         check(network.Outgoing == null && network.Accepted == 0 && copying.clipboardWork == null,
@@ -142,38 +97,6 @@ namespace AldeVel
             }
         }
 
-        private async Task SwitchSharedDisplay(DisplayChange change)
-        {
-            if (current?.sharing == null) return;
-            await await Task.WhenAny(transitionTask ?? Task.CompletedTask, Task.Delay(800));
-            selectedDisplays = change.selected ?? Array.Empty<string>();
-            extendedDisplays = string.Equals(change.mode, "extended", StringComparison.OrdinalIgnoreCase);
-            if (change.destroyed != null && change.destroyed == supportDisplay) await MoveSupportDisplay();
-            await ApplyDisplays();
-        }
-
-        private async Task SendFileNotice(FileNotice notice, string epoch, bool host)
-        {
-            bool sent;
-            if (fileNoticeSendOverride != null) { await fileNoticeSendOverride(notice, epoch, host); sent = true; }
-            else try
-            {
-                var json = new JavaScriptSerializer().Serialize(notice);
-                if (host) sent = await BridgeFetch<bool>("/control/clipboard-text", 4000, false, new TextClipboardPacket { notice = true, text = json, epoch = epoch }); else
-                {
-                    var p = await SendClipboard(null, csrf, new TextClipboardPacket { notice = true, text = json, epoch = epoch, host = false });
-                    sent = p != null && p.ok != false; if (p != null && p.viewerState != null) CaptureClipboard(p.viewerState);
-                }
-                if (notice.action != "pull" && notice.action != "status" && notice.action != "release" && notice.action != "cancel")
-                {
-                    ClipboardTransfer.Raise("received", notice.offer ?? string.Empty, epoch, host);
-                    Raise();
-                }
-            }
-            catch { sent = false; }
-            if (!sent && notice.action == "pull") throw new IOException("Could not request clipboard files. Check your connection and try again.");
-        }
-
         private async Task OfferFiles(string[] paths, string epoch, bool host, string offerID = null)
         {
             var notice = await ClipboardTransfer.Offer(paths, offerID);
@@ -182,80 +105,7 @@ namespace AldeVel
             await SendFileNotice(notice, epoch, host);
         }
 
-        private async Task ReceiveFileNotice(TextClipboardPacket packet)
-        {
-            if (closing || current?.sharing == null || screenRuntime == false) return;
-            var notice = new JavaScriptSerializer().Deserialize<FileNotice>(packet.text);
-            if (notice == null) return;
-            if (notice.action == "cancel")
-            {
-                var cancelled = packet.host ? hostFileSource : viewerFileSource;
-                if (cancelled != null && cancelled.Notice.offer == notice.offer && cancelled.Epoch == packet.epoch && cancelled.Host == packet.host) cancelled.Dispose();
-                var destination = deferredDestination;
-                if (destination != null && destination.Notice.offer == notice.offer && destination.Scope.epoch == packet.epoch && destination.Scope.host == packet.host)
-                { ClearDeferredClipboard(); try { NativeClipboard.Clear(); } catch { } SetClipboardStatus("Clipboard", "File clipboard was ended by the other person.", "error", false); }
-                return;
-            }
-            if (notice.files != null && notice.files.Length > 0)
-            {
-                var old = packet.host ? hostFileSource : viewerFileSource;
-                if (old != null && old.Notice.offer != notice.offer && old.Epoch == packet.epoch && old.Host == packet.host)
-                {
-                    old.Dispose();
-                    var oldDestination = deferredDestination;
-                    if (oldDestination != null && oldDestination.Scope.epoch == packet.epoch && oldDestination.Scope.host == packet.host)
-                    { ClearDeferredClipboard(); try { NativeClipboard.Clear(); } catch { } }
-                }
-                var work = new ClipboardWork { Host = false, Applied = 1, Request = new ClipboardRequest { id = notice.offer, kind = "paste", stage = false, state = "Pending", version = 1, epoch = packet.epoch } };
-                clipboardWork = work;
-                try { await OpenDeferredClipboard(notice, packet.epoch, packet.host, work); }
-                finally { if (clipboardWork == work) clipboardWork = null; }
-                return;
-            }
-            if (notice.action != "pull") return;
-            var source = packet.host ? hostFileSource : viewerFileSource;
-            if (source == null || source.Notice.offer != notice.offer || source.Epoch != packet.epoch || source.Host != packet.host) { ClipboardTransfer.Raise("error", notice.offer ?? string.Empty, packet.epoch, !packet.host); Raise(); return; }
-            var send = ClipboardTransfer.Prepare(source.Paths, source.Notice);
-            var work_ = new ClipboardWork { Host = packet.host, Applied = 1, Request = new ClipboardRequest { id = notice.offer, kind = packet.host ? "paste" : "copy", stage = true, state = "Pending", version = 1, direction = packet.host ? "remoteToLocal" : "localToRemote", archive = true, epoch = packet.epoch }, Send = send.Stream, SendHash = send.Hash, SendLength = send.Length };
-            SetClipboardStatus("Files clipboard", packet.host ? "Sending files to this PC" : "Sending files", "active", true);
-            clipboardWork = work_;
-            try
-            {
-                if (packet.host) await HostSend(work_, send.Stream, send.Hash, null);
-                else await NativeClipboard.Write(new PendingClipboardFile(send.Stream, send.Hash),
-                    files => { SendViewerFiles(null, csrf, work_, false); },
-                    new ClipboardFormatLease(false, packet.epoch));
-            }
-            catch (Exception ex) { ClipboardTransfer.Raise("error", notice.offer, packet.epoch, false); await HandleClipboardFailure(ex, false); }
-            finally { if (clipboardWork == work_) clipboardWork = null; source.Dispose(); send.Dispose(); }
-        }
-
         private bool DeferredAllowed(DeferredDestination d) => !closing && deferredDestination == d && TextClipboardAllowed(d.Scope) && (virtualCurrentOverride != null ? virtualCurrentOverride(d.Data) : d.Data.IsCurrent);
-
-        private async Task<string[]> FetchDeferredFiles(DeferredDestination d)
-        {
-            var tasks = new List<Task>();
-            var status = new ClipboardProgressForm(d.ClipboardText, d.Scope.host, "Files clipboard", d.Scope.host ? "Receiving files" : "Downloading files to this PC", false);
-            if (Application.OpenForms.Count == 0) status.Show();
-            try
-            {
-                foreach (var file in d.Notice.files)
-                {
-                    var temp = Path.Combine(ClipboardTransfer.Root, ".download-" + d.Notice.offer + "-" + file.file.id + ".tmp");
-                    tasks.Add(Transfer.Receive(serverUrl, current.peerId ?? "default", DeviceIdentity.Id, file.file, temp, () => closing || !DeferredAllowed(d) || !(ClipboardTransfer.IsSafeId(d.Notice.offer) && ClipboardTransfer.IsSafeId(d.Scope.epoch)) ? "deferred" : null,
-                        p => { if (p.error == null && d.Ready.TrySetResult(p.paths)) Raise(); }, d.Scope.host ? d.LocalDownload : d.RemoteDownload));
-                }
-                var all = Task.WhenAll(tasks);
-                while (!all.IsCompleted)
-                {
-                    if (!DeferredAllowed(d)) throw new IOException("File clipboard session ended.");
-                    await Task.WhenAny(all, Task.Delay(250));
-                    await status.Tick();
-                }
-                return await d.Ready.Task;
-            }
-            finally { await Task.WhenAll(tasks.Select(t => t.ContinueWith(_ => { }))); if (!status.IsDisposed) status.Dispose(); }
-        }
 
         private void ObserveDeferredFailure(ClipboardState state)
         {
@@ -283,7 +133,7 @@ namespace AldeVel
             }
         }
 
-        internal static string ReopenEventName => @"Local\AldeVel-Open-" + WindowsIdentity.GetCurrent().User.Value;
+        internal static string ReopenEventName => @"Local\AldeVel-Open-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName);
 
         internal static bool ReopenExisting()
         {
@@ -418,22 +268,6 @@ namespace AldeVel
                     if (item is ToolStripMenuItem choice && choice.Tag is int hours) choice.Checked = hours == desktopOptions.SessionHours;
             }
             catch (Exception ex) { ShowError("Could not read startup options: " + ex.Message); }
-        }
-
-        private async Task ChangeSessionHours(int hours)
-        {
-            if (desktopOptions == null) return;
-            try
-            {
-                var response = await WebRequest.CreateHttp(serverUrl.TrimEnd('/') + "/desktop/session-hours").PostJsonAsync(new { hours }, 8000);
-                if (response.StatusCode != 200) throw new InvalidOperationException(await Transfer.Message(response));
-                desktopOptions.SetSessionHours(hours);
-                if (current != null) current.sessionHours = hours;
-                RefreshDesktopOptions();
-                result.Text = "Hosting session length updated. Connect again to apply the change just after sign-in.";
-                result.ForeColor = AppTheme.Ink;
-            }
-            catch (Exception ex) { ShowError("Could not update hosting session length: " + ex.Message); }
         }
 
         private void ChangeDesktopOption(bool windows)

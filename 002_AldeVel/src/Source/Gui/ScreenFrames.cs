@@ -139,7 +139,8 @@ namespace AldeVel
             using (Graphics graphics = Graphics.FromImage(target))
             {
                 graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                for (int i = 0; i < Images.Count; i++) graphics.DrawImageUnscaled(Images[i], Bounds[i].Location);
+                // The clip keeps Mono's (cairo's) unbounded SourceCopy from clearing the rest of the target.
+                for (int i = 0; i < Images.Count; i++) { graphics.SetClip(Bounds[i]); graphics.DrawImageUnscaled(Images[i], Bounds[i].Location); }
             }
         }
     }

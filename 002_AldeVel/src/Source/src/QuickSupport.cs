@@ -47,7 +47,7 @@ namespace AldeVel
                     if (!Regex.IsMatch(digits, "^[0-9]{12}$")) throw new IOException("Enter all 12 digits.");
                     SupportTicket value;
                     using (var client = new Engine((string)null))
-                        value = await client.Call<SupportTicket>(new { action = "support-redeem", code = digits });
+                        value = await client.Call<SupportTicket>(new { command = "support-redeem", code = digits });
                     if (IsDisposed) return;
                     QuickSupport.Ticket = value;
                     QuickSupport.Settings = new ServiceSettings { url = QuickSupport.Service, enrollmentKey = value.token };

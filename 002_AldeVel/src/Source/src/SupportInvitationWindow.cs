@@ -48,19 +48,19 @@ namespace AldeVel
             connect.Text = "Connect to guest"; DialogDesign.Button(connect, true); connect.Enabled = false;
             connect.Click += async (s, e) => { connect.Enabled = false; try { await open(ticket.guest); } catch (Exception x) { status.Text = x.Message; } finally { if (!IsDisposed) connect.Enabled = ticket.active && ticket.online; } };
             var end = new ThemeButton { Text = "End invitation" }; DialogDesign.Button(end, false, true);
-            end.Click += async (s, e) => { try { await engine.Call<object>(new { action = "support-end", id = initial.id }); Close(); } catch (Exception x) { status.Text = x.Message; } };
+            end.Click += async (s, e) => { try { await engine.Call<object>(new { command = "support-end", id = initial.id }); Close(); } catch (Exception x) { status.Text = x.Message; } };
             layout.Controls.Add(DialogDesign.Actions(end, connect, 178, 220));
             UpdateTicket(initial);
             poll.Interval = 3000;
             poll.Tick += async (s, e) => {
                 if (busy) return; busy = true;
                 try {
-                    ticket = await engine.Call<SupportTicket>(new { action = "support-status", id = initial.id });
+                    ticket = await engine.Call<SupportTicket>(new { command = "support-status", id = initial.id });
                     if (!IsDisposed) { UpdateTicket(ticket); if (!ticket.active) poll.Stop(); }
                 } catch (Exception x) { if (!IsDisposed) status.Text = x.Message; } finally { busy = false; }
             };
             if (engine != null) poll.Start();
-            FormClosed += async (s, e) => { poll.Dispose(); try { await engine.Call<object>(new { action = "support-end", id = initial.id }); } catch { } };
+            FormClosed += async (s, e) => { poll.Dispose(); try { await engine.Call<object>(new { command = "support-end", id = initial.id }); } catch { } };
         }
 
         internal void UpdateTicket(SupportTicket value)

@@ -25,8 +25,10 @@ namespace AldeVel
         private string remoteCursorShape = "arrow";
         private readonly Button sendKeysButton = new Button();
         private readonly ContextMenuStrip sendKeysMenu = new ContextMenuStrip();
-        private static readonly string[] shortcutNames;
-        private static readonly int[][] shortcutKeys;
+        private static readonly string[] shortcutNames = { "Ctrl+Shift+Esc — Task Manager", "Alt+Tab — switch windows", "Alt+F4 — close window",
+            "Windows — Start menu", "Windows+D — show desktop", "Windows+E — File Explorer", "Windows+L — lock" };
+        private static readonly int[][] shortcutKeys = { new[] { 17, 16, 27 }, new[] { 18, 9 }, new[] { 18, 115 },
+            new[] { 91 }, new[] { 91, 68 }, new[] { 91, 69 }, new[] { 91, 76 } };
         private DateTime nextSecureAttention = DateTime.MinValue;
         private readonly LocalClickBoundary localClicks = new LocalClickBoundary();
         private readonly ShortcutRouting shortcutRouting = new ShortcutRouting();

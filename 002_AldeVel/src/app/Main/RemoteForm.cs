@@ -300,32 +300,6 @@ namespace AldeVel
             remoteFileDragTarget = target; target.Show();
         }
 
-        private async Task OfferCapturedDrag(string[] paths, TextClipboardPacket packet,
-            string offer, RemoteFileDragTarget target)
-        {
-            try {
-                VirtualSelection selection = VirtualSelection.Enumerate(paths);
-                // The viewer shows an ordinary native file drop and treats it
-                // as an authoritative pull when the drag actually completes.
-                FileNotice reply = new FileNotice {
-                    action = Engine.FilePullResult, bytes = selection.Bytes,
-                    entries = selection.Metadata };
-                await TaskCapture.TimedWithCancellation(
-                    SendDirectDragNotice(packet, reply, null),
-                    () => capturedDragOffer == null || capturedDragOffer != offer);
-                if (capturedDragOffer == offer) StopRemoteFileDrag();
-            } catch (Exception e) {
-                // Replying to a stopped drag is unnecessary and must not turn
-                // the viewer's clean cancellation back into an error.
-                if (!(e is TimeoutException) || capturedDragOffer == offer) LogException(e);
-                delayedFileClipboard.Clear();
-                if (capturedDragOffer == offer) {
-                    capturedDragOffer = capturedDragEpoch = null;
-                    if (target != null && !target.IsDisposed) target.Close();
-                }
-            }
-        }
-
         private async Task<Action> RequestDirectFileDrag(string epoch,
             Func<Task> pulse, Func<bool> keepGoing)
         {
@@ -337,7 +311,7 @@ namespace AldeVel
                 WindowsFileClipboard.FilePath path =
                     WindowsFileClipboard.TryGetPath(out copiedPath);
                 if (path != null) { previous = path.bytes; exactSelection = true; }
-                expectedSequence = WindowsFileClipboard.Sequence;
+                expectedSequence = fileClipboard.Sequence;
                 byte[] random = SecureBytes.New(24);
                 offer = ServiceSecurity.Hex(random);
                 CryptoPk.Zero(random);
@@ -363,10 +337,10 @@ namespace AldeVel
                 if (reply.action != "files-ready") return null;
                 VirtualClipboardServer delayed = new VirtualClipboardServer(epoch,
                     Engine.FilePushStart, delegate(long length) {
-                        return !file.Active ||
+                        return !delayedFileClipboard.Active ||
                             DirectSelectionResolver.Matches(new DirectSelectionRequest {
                                 exact = exactSelection, sequence = expectedSequence,
-                                currentSequence = WindowsFileClipboard.Sequence,
+                                currentSequence = fileClipboard.Sequence,
                                 previousIsDirectory = copiedPath, previous = previous,
                                 destination = deferredDestination, reply = reply, minimum = length,
                                 pathAtOrAfter = WindowsFileClipboard.CopiedAtOrAfter,
@@ -388,7 +362,7 @@ namespace AldeVel
                     // this capture caused, but keep Paste suppressed until the
                     // remote clipboard has produced a genuinely newer offer.
                     DataObject drag = AsyncFutureDrop.UnwrapOrCaller(handoff.Item2);
-                    if (TryStartClipboardDrag(file, drag, delegate { target(); }))
+                    if (TryStartClipboardDrag(delayedFileClipboard, drag, delegate { target(); }))
                         target();
                     else { offerTransfer = null; delayedFileClipboard = null; }
                 };
@@ -397,15 +371,6 @@ namespace AldeVel
                 LogException(e);
                 return null;
             }
-        }
-
-        private async Task EndRemoteDragAfterCancel(string offer, string epoch)
-        {
-            if (String.IsNullOrEmpty(offer) || ClipboardBusy || capturingDragFiles)
-                return;
-            await SendDirectDragNotice(new TextClipboardPacket {
-                host = false, epoch = epoch, session = currentID },
-                new FileNotice { action = "drag-end", offer = offer }, null);
         }
 
         internal static void TestDragHandoff(ViewerWindow v, string output,
@@ -420,7 +385,7 @@ namespace AldeVel
                 f.virtualPublishOverride = delegate { };
                 string fresh = Path.Combine(output, "handoff.txt");
                 File.WriteAllText(fresh, "fresh drag");
-                VirtualSelection entries = VirtualSelection.Describe(new[] { fresh });
+                VirtualEntry[] entries = VirtualSelection.Describe(new[] { fresh });
                 string requested = null;
                 int ended = 0, pulses = 0;
                 f.fileNoticeSendOverride = async delegate(FileNotice n, string offer, bool limit) {
@@ -498,7 +463,7 @@ namespace AldeVel
             stopSharing.Dock = DockStyle.Fill; stopSharing.Margin = new Padding(4, 0, 0, 0);
             AppTheme.Button(stopSharing, false, true);
             stopSharing.Click += async delegate(object s, EventArgs e) {
-                await StopSharing("Sharing stopped. You can request access again.");
+                await StopScreen("Sharing stopped. You can request access again.");
             };
             requests.Controls.Add(stopSharing, 2, 0);
             screenStatus.Text = "Not sharing. New PCs need approval; trusted PCs can connect while this app is open.";
@@ -507,11 +472,11 @@ namespace AldeVel
             requests.Controls.Add(screenStatus, 0, 0);
             layout.Controls.Add(requests, 0, 3);
             requestView.Click += async delegate(object s, EventArgs e) {
-                await RequestView("");
+                await ConnectSelectedAsync();
             };
             captureTimer.Interval = 150;
             captureTimer.Tick += async delegate(object s, EventArgs e) {
-                await CaptureIfReady();
+                await CaptureAndPublish();
             };
             interactionCaptureTimer.Interval = 15;
             interactionCaptureTimer.Tick += async delegate(object s, EventArgs e) {
@@ -521,7 +486,7 @@ namespace AldeVel
                 // Capture work itself bounds cadence. A timer tick while the
                 // previous screenshot/encode is still in flight must not stop
                 // the action-driven feedback that follows a delivered event.
-                await CaptureIfReady();
+                await CaptureAndPublish();
             };
             if (runtime) {
                 SystemEvents.SessionSwitch += SessionChanged;
@@ -540,7 +505,7 @@ namespace AldeVel
             sessionBlocked = true;
             if (hostInputPump != null) hostInputPump.Stop();
             if (!closing && IsHandleCreated) {
-                try { BeginInvoke(new Action(delegate { TaskCapture.Catch(StopSharing(reason), e => LogException(e)); })); }
+                try { BeginInvoke(new Action(delegate { TaskCapture.Catch(StopScreen(reason), e => LogException(e)); })); }
                 catch (InvalidOperationException) { }
             }
         }
@@ -569,106 +534,6 @@ namespace AldeVel
             interactionCaptureTimer.Stop(); interactionCaptureUntil = 0;
             lastCaptureTick = 0; lastCaptureBytes = 0;
             if (banner != null) { banner.Dispose(); banner = null; }
-        }
-
-        private async Task StopSharing(string message)
-        {
-            captureEpoch++; captureTimer.Stop(); interactionCaptureTimer.Stop(); interactionCaptureUntil = 0;
-            await Engine.SendGuarded(currentID, currentKey, new Envelope { type = EndType, session = currentID });
-            if (engine != null) engine.Close();
-            // Remove every viewer route and pending request with a fresh
-            // token. A later allow must ask for control again.
-            start.PerformClick();
-            StopLocalCapture();
-            if (viewer != null) viewer.Unapprove(message);
-        }
-
-        private async Task AcceptScreen(ScreenInfo offer, Rectangle bounds)
-        {
-            int epoch = ++captureEpoch;
-            // Private Beta intentionally captures the primary display only.
-            // A non-primary or differently sized connection is refused before
-            // any approval state or background encoder/timer is created.
-            Rectangle primary = new Rectangle(
-                SystemInformation.VirtualScreen.Left, SystemInformation.VirtualScreen.Top,
-                Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height);
-            Rectangle entireVirtual = SystemInformation.VirtualScreen;
-            bool freshSplitException = bounds.Left >= (long)entireVirtual.Left &&
-                bounds.Top >= (long)entireVirtual.Top &&
-                bounds.Width == (long)entireVirtual.Width &&
-                bounds.Height == (long)entireVirtual.Height &&
-                !sessionDisplays.Any(x => String.Equals(x.displayId, offer.displayId, StringComparison.Ordinal));
-            if (!bounds.Equals(primary) && !freshSplitException)
-            {
-                await DeclineScreen(offer.id);
-                return;
-            }
-            if (trusted.remember) { await SendConsent("allow", false); return; }
-            if (!offer.remember)
-            {
-                consent = new ConsentWindow();
-                consent.FormClosed += async delegate(object s, FormClosedEventArgs e) { if (consent == s) { await SendConsent(consent.Allowed ? "allow" : "deny", false); consent = null; } };
-                consent.Show();
-                Activate();
-                return;
-            }
-            if (InvokeRequired)
-            {
-                Invoke(new Action(delegate { TaskCapture.Catch(AcceptScreen(offer, bounds), e => LogException(e)); }));
-                return;
-            }
-            // This issuer host may already have an authority for the same
-            // viewer from its bootstrap. Establish a new authority only for a
-            // viewer with none: accepting a second identity is a startup
-            // bootstrap prompt, not attendance or unattended access.
-            bool needsBootstrap = offer.remember && !TrustedConnections.CanServe(TrustedConnections.LoadHost(), offer.viewerFingerprint);
-            bool aliasedOffer = false;
-            if (needsBootstrap)
-            {
-                LiveTrustedConnection reused = LiveTrustedConnections.TakeForClaim(offer.viewerFingerprint);
-                if (reused != null)
-                {
-                    aliasedOffer = String.Equals(offer.viewerFingerprint, reused.id, StringComparison.Ordinal);
-                    consent = new ConsentWindow();
-                    consent.Show();
-                    Activate();
-                    bool remember = offer.remember && consent.TrustIt;
-                    bool allow = consent.Allowed;
-                    consent.Dismiss();
-                    consent = null;
-                    if (!closing && epoch == captureEpoch)
-                    {
-                        if (allow) trusted.Remember(remember, aliasedOffer ? reused.remember : reused.fingerprint, aliasedOffer ? reused.name : reused.name);
-                        reused.Restore();
-                        if (allow) await SendConsent("allow", remember);
-                        else await DeclineScreen(offer.id);
-                    }
-                    else reused.Restore();
-                    return;
-                }
-            }
-            consent = new ConsentWindow();
-            consent.Show();
-            Activate();
-            bool rememberChoice = offer.remember && needsBootstrap && consent.TrustIt;
-            bool allowed = consent.Allowed;
-            consent.Dismiss();
-            consent = null;
-            if (!closing && epoch == captureEpoch)
-            {
-                // RD resets display ownership across this async boundary.
-                // Capture its preparation payload only after that boundary.
-                FileNotice bootstrap = rememberChoice ? BootstrapForViewer(offer.viewerFingerprint) : null;
-                await SendConsent(allowed ? "allow" : "deny", rememberChoice, bootstrap);
-            }
-            else if (needsBootstrap && !allowed)
-                if (aliasedOffer) TrustedConnections.DenyWaitingHost(offer.viewerFingerprint);
-                else TrustedConnections.DenyAttendedHost(offer.viewerFingerprint);
-        }
-
-        private async Task DeclineScreen(string id)
-        {
-            await SendConsent("deny", false);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace AldeVel
                 }
                 var conversations = latestChats.ContainsKey(peerItem.Replace("node:", ""))
                     ? await engine.Call<ChatConversation[]>(
-                        new { action = "chat-reopen", peerId = peerItem.Replace("node:", "") })
+                        new { command = "chat-reopen", peerId = peerItem.Replace("node:", "") })
                     : await ChatExchange(peerItem, "", true);
                 foreach (var item in conversations ?? new ChatConversation[0])
                     if ("node:" + item.peerId == peerItem)
@@ -49,53 +49,6 @@ namespace AldeVel
             }
         }
 
-        void ShowChat(ChatConversation c, bool focus)
-        {
-            ChatWindow w;
-            if (chats.TryGetValue(c.peerId, out w))
-            {
-                w.Apply(c);
-            }
-            else
-            {
-                w = new ChatWindow("node:" + c.peerId);
-                w.SendText = async text =>
-                {
-                    if (engine == null || closing) throw new InvalidOperationException("Connect AldeVel first.");
-                    RenderChats(await ChatExchange("node:" + c.peerId, text, false));
-                };
-                ChatWindow created = w;
-                w.SendFile = async () =>
-                {
-                    if (engine == null || closing || current == null || current.state != "Running")
-                        throw new InvalidOperationException("Connect AldeVel before sending files.");
-                    ChatWindow destination;
-                    chats.TryGetValue(c.peerId, out destination);
-                    await SendFileTo("node:" + c.peerId, destination);
-                };
-                w.FormClosed += async (s, e) =>
-                {
-                    chats.Remove(c.peerId);
-                    closedChats.Add(c.peerId);
-                    if (engine == null || closing) return;
-                    try { await engine.Call<object>(new { action = "chat-close", peerId = c.peerId }); } catch { }
-                };
-                w.Activated += (s, e) =>
-                {
-                    ChatConversation read;
-                    if (latestChats.TryGetValue(c.peerId, out read))
-                    {
-                        chatRead.Read(read);
-                        UpdateChatBadges();
-                    }
-                };
-                w.AcceptFileUpload = files => AcceptPeerFileUpload("node:" + c.peerId, created, files);
-                chats.Add(c.peerId, w);
-                w.Apply(c);
-            }
-            if (focus) { w.Show(); w.BringToFront(); w.Focus(); }
-        }
-
         async Task SelectSessionDisplays(bool all, Rectangle bounds)
         {
             var displays = MonitorCatalog.Read();
@@ -106,7 +59,7 @@ namespace AldeVel
             sessionDisplays = all ? displays : new[] { selected };
             await engine.Call<object>(new
             {
-                action = "screen-displays", id = approvedID, displays = sessionDisplays, displayId = selected.id
+                command = "screen-displays", id = approvedID, displays = sessionDisplays, displayId = selected.id
             });
         }
 
@@ -144,7 +97,7 @@ namespace AldeVel
                     if (closing || sessionBlocked || approvedID != session || epoch != captureEpoch) return;
                     var snapshot = await engine.Call<Snapshot>(new
                     {
-                        action = "screen-display-ready", id = session, token = change.token
+                        command = "screen-display-ready", id = session, token = change.token
                     });
                     if (closing || sessionBlocked || approvedID != session || epoch != captureEpoch) return;
                     var control = snapshot.sharing == null ? null : snapshot.sharing.control;
@@ -172,7 +125,7 @@ namespace AldeVel
                 displaySwitchBusy = false;
             }
             if ((object)failure != null && approvedID == session && epoch == captureEpoch && !closing)
-                await StopSharing(failure);
+                await StopScreen(failure);
         }
     }
 }

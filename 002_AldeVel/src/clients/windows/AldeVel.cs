@@ -37,6 +37,7 @@ namespace AldeVel {
    else if(m=="Clipboard changed during text copy.")reason="clipboard-changed";
    Write(action,"stage="+stage+"; reason="+reason+"; type="+error.GetType().Name+"; hresult=0x"+error.HResult.ToString("X8"));}
   internal static void Rotate(string path){if(!File.Exists(path)||new FileInfo(path).Length<262144L)return;string oldest=path+".3";if(File.Exists(oldest))File.Delete(oldest);for(int i=2;i>=1;i--)if(File.Exists(path+"."+i))File.Move(path+"."+i,path+"."+(i+1));File.Move(path,path+".1");}
+  public static void Write(string action,Exception error){Write(action,error==null?"":error.GetType().Name+": "+error.Message);}
   public static void Write(string action,string detail){if(!Enabled)return;lock(sync){try{detail=(detail??"").Replace('\r',' ').Replace('\n',' '); if(detail.Length>500)detail=detail.Substring(0,500); string signature=action+"|"+detail; DateTime now=DateTime.UtcNow; DateTime previous; if(action.IndexOf("failed",StringComparison.OrdinalIgnoreCase)>=0&&recent.TryGetValue(signature,out previous)&&(now-previous).TotalSeconds<30)return; if(recent.Count>128)recent.Clear(); recent[signature]=now; writer.Enqueue(Engine.Root,DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz")+" | "+action+" | "+detail+Environment.NewLine);}catch{}}}
  }
  internal static class PerformanceTiming {
@@ -58,6 +59,9 @@ namespace AldeVel {
   private void Save(List<TrustedPc> updated) { if(!Directory.Exists(Path.GetDirectoryName(path)))Engine.Protect(Path.GetDirectoryName(path)); if(File.Exists(path))CheckFile();string temporary=Path.Combine(Path.GetDirectoryName(path),Guid.NewGuid().ToString("N")+".tmp");try{File.WriteAllText(temporary,json.Serialize(updated)); if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path); entries=updated; } finally { if(File.Exists(temporary))File.Delete(temporary); } }
   public void Remember(string id,string name,string display){TrustedPc p=new TrustedPc{peerId=id,name=name,display=display};if(!Valid(p))throw new IOException("That PC could not be identified for future connections.");var updated=new List<TrustedPc>(entries);updated.RemoveAll(delegate(TrustedPc x){return x.peerId==id;});if(updated.Count>=100)throw new IOException("Remove an old trusted PC before adding another.");updated.Add(p);Save(updated);}
   public void Remove(string id){var updated=new List<TrustedPc>(entries);updated.RemoveAll(delegate(TrustedPc p){return p.peerId==id;});Save(updated);}
+  // Forgetting a trusted PC also ends the connection it may hold through that trust (revoked gets this store's epoch and revision).
+  private readonly string epoch=Guid.NewGuid().ToString("N");private long revision;
+  public bool Forget(string id,Func<string,long,Task> revoked){if(Find(id)==null)return false;Remove(id);revision++;if(revoked!=null)TaskCapture.Catch(revoked(epoch,revision));return true;}
   public bool CanConnect(string id,string display,bool desktopAvailable,bool paused){TrustedPc p=Find(id);return desktopAvailable&&!paused&&p!=null; }
  }
  public sealed class QuickConsentWindow:Form {

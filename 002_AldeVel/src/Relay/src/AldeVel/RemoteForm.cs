@@ -65,8 +65,8 @@ public sealed partial class RemoteForm : Form {
  bool IncomingDesktopAvailable{get{return ScreenGrab.Available()&&!HostAvailability.OwnsIncoming(current==null?null:current.peerId);}}
  object StartNetworkRequest(){
   if(serviceSettings==null)throw new IOException("Connection setup is missing. Extract the complete AldeVel download including connection-service.json.");
-  return new{action="start",statePath=IncomingAccess.StatePath,kind="desktop",available=IncomingDesktopAvailable,
-   hours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?(string)null:serviceSettings.url,enrollmentKey=serviceSettings==null?(string)null:serviceSettings.enrollmentKey};}
+  return new{command="start",statePath=IncomingAccess.StatePath,kind="desktop",available=IncomingDesktopAvailable,
+   sessionHours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?(string)null:serviceSettings.url,enrollmentKey=serviceSettings==null?(string)null:serviceSettings.enrollmentKey};}
  bool PublicNetwork{get{return current!=null&&current.mode=="public"||serviceSettings!=null;}}
  internal static void TestPublicLayout(string output,Action<bool,string> check){
   using(var f=new RemoteForm(false,null,null)){
@@ -89,7 +89,7 @@ public sealed partial class RemoteForm : Form {
   var right=new Panel{Width=230,Dock=DockStyle.Right};
   right.Controls.Add(new Label{Text="VERSION "+UpdateTrust.Installed,Dock=DockStyle.Top,Height=24,TextAlign=ContentAlignment.MiddleRight,ForeColor=AppTheme.OnNavyMuted});
   Setup(checkUpdates,"Check for updates",false);checkUpdates.Dock=DockStyle.None;checkUpdates.Size=new Size(180,32);checkUpdates.Location=new Point(50,30);checkUpdates.Anchor=AnchorStyles.Top|AnchorStyles.Right;right.Controls.Add(checkUpdates);header.Controls.Add(right);
-  checkUpdates.Click+=delegate{using(var window=new InstalledUpdateWindow(new InstalledUpdateClient(UpdateSigner()),InstalledUpdateRestart.Launch)){if(window.ShowDialog(this)==DialogResult.OK)ExitApplication();}};
+  checkUpdates.Click+=delegate{using(Form window=Engine.IsInstalled?new InstalledUpdateWindow(new InstalledUpdateClient(UpdateSigner()),InstalledUpdateRestart.Launch):(Form)new UpdateWindow()){if(window.ShowDialog(this)==DialogResult.OK)ExitApplication();}};
  }
  bool CanSendContextFile(){return engine!=null&&!closing&&!busy&&current!=null&&current.state=="Running"&&peers.SelectedItems.Count==1&&peers.SelectedItems[0].SubItems[1].Text=="Online"&&!string.IsNullOrEmpty(peers.SelectedItems[0].Tag as string);}
  bool CanConnectContext(){return !closing&&!busy&&!androidSection&&requestView.Enabled&&peers.SelectedItems.Count==1&&peers.SelectedItems[0].SubItems[1].Text=="Online";}
@@ -116,13 +116,13 @@ public sealed partial class RemoteForm : Form {
   descriptionMenu.Items.Add(new ToolStripSeparator());
   contextConnect.Click+=async delegate{
    if(!CanConnectContext())return;
-   int index=peers.SelectedItems[0].Index;int sctx=sessionToken;await Passphrase(index,sctx);
+   await ConnectSelectedAsync();
   };
   descriptionMenu.Items.Add("Edit description...",null,delegate{if(peers.SelectedItems.Count==1)BeginDescriptionEdit(peers.SelectedItems[0]);});
   descriptionMenu.Items.Add("Remove PC",null,delegate{RemoveSelectedPc();});
   descriptionMenu.Items.Add(new ToolStripSeparator());
   descriptionMenu.Items.Add(contextSendFile);
-  contextSendFile.Click+=async delegate{if(!CanSendContextFile())return;var tag=peers.SelectedItems[0].Tag as string;await StartContextTransfer(tag.Substring(5));};
+  contextSendFile.Click+=async delegate{if(!CanSendContextFile())return;var tag=peers.SelectedItems[0].Tag as string;await SendFileTo(tag,null);};
   peers.MouseDown+=delegate(object s,MouseEventArgs e){if(e.Button==MouseButtons.Right)SelectContextPc(e.Location);};
   descriptionMenu.Opening+=delegate(object s,System.ComponentModel.CancelEventArgs e){
    bool one=peers.SelectedItems.Count==1;

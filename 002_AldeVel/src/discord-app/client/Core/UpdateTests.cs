@@ -254,7 +254,7 @@ namespace AldeVel {
         Directory.CreateDirectory(outside);
         File.WriteAllText(Path.Combine(outside, "precious.txt"), "untouched");
         string link = Path.Combine(linked, "linked-folder");
-        System.Diagnostics.ProcessStartInfo mk = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c mklink /J \"" + link + "\" \"" + outside + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        bool unix = Path.DirectorySeparatorChar == '/'; System.Diagnostics.ProcessStartInfo mk = new System.Diagnostics.ProcessStartInfo(unix ? "ln" : "cmd.exe", unix ? "-s \"" + outside + "\" \"" + link + "\"" : "/c mklink /J \"" + link + "\" \"" + outside + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(mk)) { process.WaitForExit(); check(process.ExitCode == 0, "Created isolated junction fixture"); }
         UpdateCleanup.Run(target, stages, key.ToXmlString(false));
         check(Directory.Exists(linked) && File.ReadAllText(Path.Combine(outside, "precious.txt")) == "untouched", "Cleanup rejects linked folders and preserves their targets");

@@ -12,6 +12,9 @@ namespace AldeVel {
         public string state { get; set; }
         public string error { get; set; }
         public string until { get; set; }
+        public int count { get; set; }
+        public long durationCeiling { get; set; }
+        public string conversation { get; set; }
     }
     public sealed class ClipboardState {
         public ClipboardRequest incoming { get; set; }

@@ -8,7 +8,7 @@ namespace AldeVel {
   public static class DeviceNumbers {
     public static string For(string peerId) {
       if(string.IsNullOrEmpty(peerId)) return "Unavailable";
-      byte[] digest; using(SHA256 sha=SHA256.Create()) digest=sha.ComputeHash(Encoding.UTF8.GetBytes("aldevel-device-number-v1\n"+peerId));
+      byte[] digest; using(SHA256 sha=SHA256.Create()) digest=sha.ComputeHash(Encoding.UTF8.GetBytes("mbremote-device-number-v1\n"+peerId));
       ulong numeric=0; for(int i=0;i<8;i++) numeric=(numeric<<8)|digest[i];
       string text=(numeric%1000000000000UL).ToString("D12",CultureInfo.InvariantCulture);
       return text.Substring(0,3)+" "+text.Substring(3,3)+" "+text.Substring(6,3)+" "+text.Substring(9,3);

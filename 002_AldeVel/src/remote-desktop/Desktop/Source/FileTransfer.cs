@@ -22,11 +22,15 @@ namespace AldeVel {
     public bool retryable { get; set; }
     public string clipboardId { get; set; }
     public string clipboardKind { get; set; }
+    public string destination { get; set; }
+    public string sourceFolder { get; set; }
+    public long revision { get; set; }
   }
   public sealed class FileTransfers {
     public FileTransfer[] items { get; set; }
     public FileTransfer incoming { get; set; }
     public FileTransfer outgoing { get; set; }
+    public string DownloadFolder { get; set; }
   }
   public static class FileDisplay {
     public static bool Busy(FileTransfer f) { return f!=null && (f.state=="Paused" || f.state=="Interrupted" || f.state=="Reconnecting" || f.state=="Queued" || f.state=="Connecting" || f.state=="Waiting" || f.state=="Sending" || f.state=="Receiving" || f.state=="Verifying"); }

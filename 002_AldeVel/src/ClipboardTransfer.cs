@@ -1,0 +1,19 @@
+using System;
+using System.Threading.Tasks;
+
+namespace AldeVel
+{
+    /// <summary>Builds the offer notice for copied files: the names and sizes only, no contents.</summary>
+    internal static class ClipboardTransfer
+    {
+        public static Task<FileNotice> Offer(string[] paths, string offerID)
+        {
+            return Task.Run(() => new FileNotice
+            {
+                action = "offer",
+                offer = offerID ?? Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N").Substring(0, 16),
+                entries = VirtualSelection.Describe(paths)
+            });
+        }
+    }
+}
