@@ -152,6 +152,7 @@ public sealed partial class ViewerWindow : Form
     void InitializeSendKeys(TableLayoutPanel top)
     {
         top.Controls.Add(sendKeysButton, 5, 0);
+        sendKeysButton.Text = "Send keys";
         AppTheme.Button(sendKeysButton, false, false);
         sendKeysMenu.Renderer = new NightMenuRenderer();
         sendKeysMenu.Font = new Font("Segoe UI", 10F); sendKeysMenu.ShowImageMargin = false; sendKeysMenu.ShowItemToolTips = true;

@@ -89,7 +89,7 @@ namespace AldeVel
                 engine.Call<Snapshot>(new
                 {
                     command = "start", statePath = IncomingAccess.StatePath, kind = "host", available = true, sessionHours = config.sessionHours, pcName = config.name,
-                    connectionService = config.service.url, enrollmentKey = config.service.enrollmentKey
+                    connectionService = config.service.url, enrollmentKey = config.service.enrollmentKey, secureAttention = global::AldeVel.SecureAttention.Available()
                 }).GetAwaiter().GetResult();
                 while (ServiceRuns())
                 {
@@ -245,10 +245,10 @@ namespace AldeVel
             void Serve()
             {
                 JavaScriptSerializer json = new JavaScriptSerializer();
-                using (StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, true))
-                using (StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true })
-                    try
-                    {
+                try
+                {
+                    using (StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, true))
+                    using (StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true })
                         while (true)
                         {
                             Dictionary<string, object> request = json.Deserialize<Dictionary<string, object>>(BrokerWire.Read(reader).GetAwaiter().GetResult());
@@ -263,14 +263,15 @@ namespace AldeVel
                             catch (Exception error) { HostDiagnostics.Write("secure-attention-failed", error); reply = new { ok = false, error = error.Message }; }
                             writer.WriteLine(json.Serialize(reply));
                         }
-                    }
-                    catch (Exception error) { if (!(error is EndOfStreamException || error is ObjectDisposedException)) HostDiagnostics.Write("agent-link-failed", error); }
+                }
+                catch (Exception error) { if (!(error is EndOfStreamException || error is ObjectDisposedException)) HostDiagnostics.Write("agent-link-failed", error); }
             }
 
             public void Dispose()
             {
                 child.Dispose();
                 pipe.Dispose();
+                worker.Wait(2000);
             }
         }
     }

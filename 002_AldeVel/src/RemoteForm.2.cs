@@ -124,6 +124,14 @@ namespace AldeVel {
             ResumeLayout(true);
         }
         internal new int DeviceDpi { get { return ScreenDpi.Of(this); } }
+        // Mono mend: Mono's Form.WindowState reports what X shows, and X without a window manager (Xvfb) neither
+        // minimises nor maximises. Under Mono the requested state is kept and Resize raised, as Windows does.
+        static readonly bool monoRuntime = Type.GetType("Mono.Runtime") != null;
+        FormWindowState requestedWindowState;
+        internal new FormWindowState WindowState {
+            get { FormWindowState shown = base.WindowState; return monoRuntime && shown == FormWindowState.Normal ? requestedWindowState : shown; }
+            set { requestedWindowState = value; base.WindowState = value; if (monoRuntime && base.WindowState != value) OnResize(EventArgs.Empty); }
+        }
         // Keeps the console rows at their designed size on every DPI.
         void RecalculateConsoleScale() {
             if (consoleLayout == null || IsDisposed) return;

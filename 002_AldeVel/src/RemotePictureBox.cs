@@ -83,18 +83,20 @@ namespace AldeVel
             e.Graphics.DrawImageUnscaled(Image, ImageArea().Location);
         }
 
-        public override bool PreProcessMessage(ref Message msg)
+        public override bool PreProcessMessage(ref Message msg) { return HandleKey(ref msg) || base.PreProcessMessage(ref msg); }
+
+        // Key messages go to the viewer's handlers while the picture forwards input; true when they were taken.
+        bool HandleKey(ref Message msg)
         {
             int message = msg.Msg;
-            if (message == WM_KEYDOWN || message == WM_KEYUP || message == WM_SYSKEYDOWN || message == WM_SYSKEYUP)
-            {
-                int key = (int)msg.WParam & 0xffff;
-                bool down = message == WM_KEYDOWN || message == WM_SYSKEYDOWN;
-                if (LocalKey != null && LocalKey(key, down)) return true;
-                if (ForwardKeys && LocalShellKeys != null && LocalShellKeys()) return base.PreProcessMessage(ref msg);
-                if (ForwardKeys && RemoteKey != null) { RemoteKey(key, down); return true; }
-            }
-            return base.PreProcessMessage(ref msg);
+            if (message != WM_KEYDOWN && message != WM_KEYUP && message != WM_SYSKEYDOWN && message != WM_SYSKEYUP) return false;
+            int key = (int)msg.WParam & 0xffff;
+            bool down = message == WM_KEYDOWN || message == WM_SYSKEYDOWN;
+            if (LocalKey != null && LocalKey(key, down)) return true;
+            if (ForwardKeys && LocalShellKeys != null && LocalShellKeys()) return false;
+            if (!ForwardKeys || RemoteKey == null) return false;
+            RemoteKey(key, down);
+            return true;
         }
 
         protected override bool IsInputKey(Keys keyData) { return ForwardKeys || base.IsInputKey(keyData); }
@@ -102,6 +104,8 @@ namespace AldeVel
         protected override void WndProc(ref Message m)
         {
             // Windows releases mouse capture while a button-up is handled; the viewer must not read that as focus loss.
+            // Mono's message loop pre-processes key-down messages only; key-ups reach the window procedure.
+            if (m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP) { if (HandleKey(ref m)) return; }
             bool release = m.Msg == 0x202 || m.Msg == 0x205 || m.Msg == 0x208;
             if (release) ReleasingMouseButton = true;
             try { base.WndProc(ref m); }

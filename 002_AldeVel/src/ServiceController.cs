@@ -40,7 +40,10 @@ namespace AldeVel
             if (scm) { base.Start(); return; }
             string image = Registered();
             if (Status != ServiceControllerStatus.Stopped) throw new InvalidOperationException("Cannot start service " + name + ": it is already running.");
-            Process.Start(new ProcessStartInfo("mono-service", "-l:\"" + LockFile + "\" -n:" + name + " -d:\"" + Path.GetDirectoryName(image) + "\" \"" + image + "\"") { UseShellExecute = false }).Dispose();
+            // As the mono-service script does, minus its word splitting of paths with spaces ("AldeVel Host.exe").
+            string service = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+            string script = "exec mono '" + service + "' -l:'" + LockFile + "' -n:" + name + " -d:'" + Path.GetDirectoryName(image) + "' '" + image + "' </dev/null >/dev/null 2>&1 &";
+            Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + script + "\"") { UseShellExecute = false }).Dispose();
         }
 
         public new void Stop()

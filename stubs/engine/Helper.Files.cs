@@ -204,28 +204,24 @@ namespace AldeVelHelper
 
         object FilePause(string id, bool pause)
         {
-            Transfer t;
+            List<Transfer> changed;
             lock (gate)
             {
                 if (id == "")
                 {
-                    foreach (Transfer each in transfers.Where(x => !x.Terminal && x.state != "Waiting").ToList()) SetPaused(each, pause);
+                    changed = Active();
                     string marker = Path.Combine(stateFolder, "files.paused");
                     if (pause) File.WriteAllText(marker, ""); else if (File.Exists(marker)) File.Delete(marker);
                 }
+                else
+                {
+                    Transfer t = Find(id);
+                    if (t.Terminal || t.state == "Waiting") throw new IOException("That transfer cannot be paused now.");
+                    changed = new List<Transfer> { t };
+                }
+                foreach (Transfer t in changed) SetPaused(t, pause);
             }
-            if (id == "")
-            {
-                foreach (Transfer each in Active()) TrySend(each.peerId, new Dictionary<string, object> { { "type", "file-pause" }, { "id", each.id }, { "pause", pause } });
-                return FilesReply();
-            }
-            lock (gate)
-            {
-                t = Find(id);
-                if (t.Terminal || t.state == "Waiting") throw new IOException("That transfer cannot be paused now.");
-                SetPaused(t, pause);
-            }
-            TrySend(t.peerId, new Dictionary<string, object> { { "type", "file-pause" }, { "id", t.id }, { "pause", pause } });
+            foreach (Transfer t in changed) TrySend(t.peerId, new Dictionary<string, object> { { "type", "file-pause" }, { "id", t.id }, { "pause", pause } });
             return FilesReply();
         }
 

@@ -14,7 +14,7 @@ namespace AldeVelHelper
 {
     sealed class ControlGrant
     {
-        public bool allowed;
+        public bool allowed, secureAttention;
         public string epoch = "", requested, reason = "";
         public long revision;
 
@@ -23,7 +23,7 @@ namespace AldeVelHelper
             return new Dictionary<string, object>
             {
                 { "allowed", allowed }, { "epoch", allowed ? epoch : "" }, { "revision", revision }, { "requested", requested },
-                { "reason", reason }, { "windowsKeys", allowed }, { "secureAttention", false }, { "clipboard", allowed },
+                { "reason", reason }, { "windowsKeys", allowed }, { "secureAttention", allowed && secureAttention }, { "clipboard", allowed },
             };
         }
     }
@@ -152,6 +152,7 @@ namespace AldeVelHelper
             {
                 if (state != "Running") throw new IOException("Connect to the AldeVel service first.");
                 if (host == peerId) throw new IOException("That is this PC. Choose another PC.");
+                if (!online.ContainsKey(host)) { wake.Set(); long until = Json.Now() + 3000; while (!online.ContainsKey(host) && Json.Now() < until) Monitor.Wait(gate, 100); }
                 if (!online.ContainsKey(host)) throw new IOException(PeerName(host) + " is offline. Open AldeVel on it, then try again.");
                 old = viewing; viewing = null;
             }
@@ -596,10 +597,12 @@ namespace AldeVelHelper
             lock (gate)
             {
                 if (state != "Running") throw new IOException("That PC is offline.");
+                if (!available) throw new IOException("That PC is not taking screen-sharing requests right now.");
                 if (from == null || !online.ContainsKey(from)) throw new IOException("The other PC does not know this PC yet. Try again in a moment.");
                 if (pending != null && pending.viewerId != from) throw new IOException(PeerName(from) + " cannot connect now: the other PC is answering another request.");
                 if (sharing != null && sharing.viewerId != from) throw new IOException("The other PC is already sharing its screen with someone else.");
                 pending = new HostSession { id = session, viewerId = from, viewerName = viewerName == "" ? PeerName(from) : viewerName, created = Json.Now(), lastSeen = Json.Now(), quick = IsSupportOwner(from) };
+                pending.control.secureAttention = secureAttention;
             }
         }
 

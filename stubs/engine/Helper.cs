@@ -35,7 +35,7 @@ namespace AldeVelHelper
         readonly AutoResetEvent wake = new AutoResetEvent(false);
 
         string state = "Offline";
-        bool receiving, available = true;
+        bool receiving, available = true, secureAttention;
         int sessionHours = 1;
         string name = Environment.MachineName.ToLowerInvariant();
         string peerId;
@@ -46,6 +46,9 @@ namespace AldeVelHelper
         long lastContact, connectStarted;
         string listenerError, startError;
         readonly Dictionary<string, PeerInfo> online = new Dictionary<string, PeerInfo>();
+        readonly Dictionary<string, long> lastListed = new Dictionary<string, long>();
+        readonly Dictionary<string, int> lastPort = new Dictionary<string, int>();
+        const long GoneMs = 15000;
 
         public Helper(string stateFolder, string appFolder)
         {
@@ -76,11 +79,11 @@ namespace AldeVelHelper
             using (SHA256 sha = SHA256.Create()) return "public:" + Hex(sha.ComputeHash(Encoding.ASCII.GetBytes("aldevel-public-identity\n" + Convert.ToBase64String(seed))));
         }
 
-        /// <summary>The 12-digit PC number of a PC ID: SHA-256 of "aldevel-device-number-v1\n"+id, first 8 bytes big-endian, mod 10^12.</summary>
+        /// <summary>The 12-digit PC number of a PC ID: SHA-256 of "mbremote-device-number-v1\n"+id, first 8 bytes big-endian, mod 10^12.</summary>
         public static string NumberFor(string id)
         {
             byte[] digest;
-            using (SHA256 sha = SHA256.Create()) digest = sha.ComputeHash(Encoding.UTF8.GetBytes("aldevel-device-number-v1\n" + id));
+            using (SHA256 sha = SHA256.Create()) digest = sha.ComputeHash(Encoding.UTF8.GetBytes("mbremote-device-number-v1\n" + id));
             ulong value = 0;
             for (int i = 0; i < 8; i++) value = (value << 8) | digest[i];
             return (value % 1000000000000UL).ToString("D12", CultureInfo.InvariantCulture);
@@ -139,7 +142,7 @@ namespace AldeVelHelper
         {
             switch (r.Command)
             {
-                case "status": return Status();
+                case "status": return StatusWith(r);
                 case "start": case "connect_network": return Start(r);
                 case "stop": return Stop();
                 case "enable": return Enable();
@@ -174,8 +177,8 @@ namespace AldeVelHelper
             lock (gate)
             {
                 PeerInfo peer;
-                if (state != "Running" || !online.TryGetValue(to ?? "", out peer)) throw new IOException(PeerName(to) + " is offline.");
-                port = peer.port; self = peerId;
+                if (state != "Running" || (!online.TryGetValue(to ?? "", out peer) && !lastPort.ContainsKey(to ?? ""))) throw new IOException(PeerName(to) + " is offline.");
+                port = peer != null ? peer.port : lastPort[to]; self = peerId;
             }
             header["from"] = self;
             return link.Send(port, header, body, timeoutMs);
@@ -194,6 +197,18 @@ namespace AldeVelHelper
         }
 
         // ---- status ----
+
+        /// <summary>A status poll; the app also says whether this helper takes incoming sessions (the installed host may own them).</summary>
+        Dictionary<string, object> StatusWith(Req r)
+        {
+            if (r.Has("available"))
+            {
+                bool now = r.Bool("available", true), changed;
+                lock (gate) { changed = now != available; available = now; }
+                if (changed) wake.Set();
+            }
+            return Status();
+        }
 
         public Dictionary<string, object> Status()
         {
@@ -330,13 +345,14 @@ namespace AldeVelHelper
                 if (pcName != "") name = pcName;
                 if (hours.HasValue) sessionHours = (int)hours.Value;
                 available = r.Bool("available", true);
+                secureAttention = r.Bool("secureAttention", false);
                 string statePath = r.Str("statePath");
                 accessFolder = statePath == "" ? null : Path.GetDirectoryName(statePath);
                 EnsureIdentity();
                 if (state == "Running" && directory != null && directory.Equals(endpoint) && serviceKey == key) return Status();
                 directory = endpoint; serviceKey = key; directoryKey = shippedKey ?? key;
                 state = "Connecting"; startError = null; listenerError = null; lastContact = 0; connectStarted = Json.Now();
-                online.Clear();
+                online.Clear(); lastListed.Clear(); lastPort.Clear();
             }
             wake.Set();
             long deadline = Json.Now() + 5000;
@@ -359,16 +375,16 @@ namespace AldeVelHelper
             lock (gate)
             {
                 endpoint = directory; self = peerId;
-                state = "Offline"; receiving = false; online.Clear(); lastContact = 0; listenerError = null;
+                state = "Offline"; receiving = false; online.Clear(); lastListed.Clear(); lastPort.Clear(); lastContact = 0; listenerError = null;
             }
-            Leave(endpoint, self);
+            Leave(endpoint, self, link.Port);
             return Status();
         }
 
-        static void Leave(IPEndPoint endpoint, string self)
+        static void Leave(IPEndPoint endpoint, string self, int port)
         {
             if (endpoint == null || self == null) return;
-            try { Rendezvous.Call(endpoint, new Dictionary<string, object> { { "op", "leave" }, { "peerId", self } }); }
+            try { Rendezvous.Call(endpoint, new Dictionary<string, object> { { "op", "leave" }, { "peerId", self }, { "port", port } }); }
             catch (Exception) { }
         }
 
@@ -456,7 +472,7 @@ namespace AldeVelHelper
                 endpoint = directory; hostKey = directoryKey;
                 request = new Dictionary<string, object>
                 {
-                    { "op", "register" }, { "key", serviceKey }, { "peerId", peerId }, { "name", name }, { "os", "windows" }, { "port", link.Port },
+                    { "op", "register" }, { "key", serviceKey }, { "peerId", peerId }, { "name", name }, { "os", "windows" }, { "port", link.Port }, { "available", available },
                     { "tickets", OwnedTickets() },
                 };
             }
@@ -488,11 +504,14 @@ namespace AldeVelHelper
                         PeerInfo peer = new PeerInfo { peerId = Field(p, "peerId"), name = Field(p, "name"), os = Field(p, "os"), port = Convert.ToInt32(p["port"]) };
                         seen[peer.peerId] = peer;
                     }
-                    foreach (string id in online.Keys) if (!seen.ContainsKey(id)) gone.Add(id);
+                    // A PC missing from one list may be a slow heartbeat: it is gone once it has been missing for a while.
+                    foreach (KeyValuePair<string, long> listed in lastListed) if (!seen.ContainsKey(listed.Key) && now - listed.Value > GoneMs) gone.Add(listed.Key);
+                    foreach (string id in gone) { lastListed.Remove(id); lastPort.Remove(id); }
                     online.Clear();
                     foreach (PeerInfo peer in seen.Values)
                     {
                         online[peer.peerId] = peer;
+                        lastListed[peer.peerId] = now; lastPort[peer.peerId] = peer.port;
                         if (!IsGuest && !TicketGuest(peer.peerId)) Remember("public-peers.json", peer.peerId, peer.name, peer.os, false);
                     }
                     lastContact = now; listenerError = null;
@@ -502,12 +521,12 @@ namespace AldeVelHelper
                 {
                     string error = Field(reply, "error");
                     if (state == "Connecting") startError = error; else listenerError = error;
-                    gone.AddRange(online.Keys); online.Clear();
+                    gone.AddRange(lastListed.Keys); online.Clear(); lastListed.Clear(); lastPort.Clear();
                 }
                 else
                 {
                     if (state == "Connecting" && now - connectStarted > 4000) startError = "The network is temporarily unavailable during startup.";
-                    if (lastContact > 0 && now - lastContact > Rendezvous.ExpiryMs) { gone.AddRange(online.Keys); online.Clear(); }
+                    if (lastContact > 0 && now - lastContact > Rendezvous.ExpiryMs) online.Clear();
                 }
                 Monitor.PulseAll(gate);
             }
@@ -536,7 +555,7 @@ namespace AldeVelHelper
             EndEverything("The other PC closed AldeVel.");
             IPEndPoint endpoint; string self;
             lock (gate) { endpoint = state == "Offline" ? null : directory; self = peerId; state = "Offline"; }
-            Leave(endpoint, self);
+            Leave(endpoint, self, link.Port);
             link.Close();
             if (hosted != null) hosted.Close();
         }

@@ -17,6 +17,7 @@ namespace AldeVelHelper
         {
             public string peerId, name, os, key;
             public int port;
+            public bool available;
             public long seen;
             public List<Dictionary<string, object>> tickets = new List<Dictionary<string, object>>();
         }
@@ -110,7 +111,7 @@ namespace AldeVelHelper
             lock (entries)
             {
                 List<string> old = new List<string>();
-                foreach (Entry e in entries.Values) if (now - e.seen > ExpiryMs) old.Add(e.peerId);
+                foreach (KeyValuePair<string, Entry> e in entries) if (now - e.Value.seen > ExpiryMs) old.Add(e.Key);
                 foreach (string id in old) entries.Remove(id);
                 string op = request.Str("op");
                 if (op == "register")
@@ -120,20 +121,28 @@ namespace AldeVelHelper
                     if (string.IsNullOrEmpty(peerId)) throw new System.IO.IOException("The PC identity is missing.");
                     if (key != serviceKey && !IsTicketKey(key, now, out owner))
                         return new Dictionary<string, object> { { "ok", false }, { "refused", true }, { "error", "The connection service refused this PC's enrollment key." } };
+                    // One PC may run two helpers with one identity (the portable app and the installed host): the one that takes incoming sessions is listed.
+                    int port = (int)(request.Long("port") ?? 0);
                     Entry entry;
-                    if (!entries.TryGetValue(peerId, out entry)) entries[peerId] = entry = new Entry { peerId = peerId };
+                    if (!entries.TryGetValue(peerId + "@" + port, out entry)) entries[peerId + "@" + port] = entry = new Entry { peerId = peerId, port = port };
                     entry.name = request.Str("name"); entry.os = request.Str("os"); entry.key = key;
-                    entry.port = (int)(request.Long("port") ?? 0); entry.seen = now;
+                    entry.available = request.Bool("available", true); entry.seen = now;
                     entry.tickets = request.List("tickets");
-                    List<object> peers = new List<object>();
+                    Dictionary<string, Entry> listed = new Dictionary<string, Entry>();
                     foreach (Entry e in entries.Values)
-                        if (e != entry && Visible(entry, e, now))
-                            peers.Add(new Dictionary<string, object> { { "peerId", e.peerId }, { "name", e.name }, { "os", e.os }, { "port", e.port } });
+                    {
+                        Entry other;
+                        if (e.peerId == peerId || !Visible(entry, e, now)) continue;
+                        if (!listed.TryGetValue(e.peerId, out other) || (e.available && !other.available) || (e.available == other.available && e.seen > other.seen)) listed[e.peerId] = e;
+                    }
+                    List<object> peers = new List<object>();
+                    foreach (Entry e in listed.Values)
+                        peers.Add(new Dictionary<string, object> { { "peerId", e.peerId }, { "name", e.name }, { "os", e.os }, { "port", e.port } });
                     return new Dictionary<string, object> { { "ok", true }, { "peers", peers } };
                 }
                 if (op == "leave")
                 {
-                    entries.Remove(request.Str("peerId"));
+                    entries.Remove(request.Str("peerId") + "@" + request.Long("port"));
                     return new Dictionary<string, object> { { "ok", true } };
                 }
                 if (op == "find-code")

@@ -52,13 +52,10 @@ namespace AldeVelHelper
 
         public static Conn Open(IPEndPoint endpoint, int timeoutMs)
         {
+            // Loopback connects are answered at once (accepted or refused), so a blocking connect needs no thread pool.
             TcpClient client = new TcpClient(AddressFamily.InterNetwork);
-            try
-            {
-                if (!client.ConnectAsync(endpoint.Address, endpoint.Port).Wait(timeoutMs)) throw new IOException("The connection timed out.");
-            }
-            catch (AggregateException e) { client.Close(); throw new IOException(e.InnerException.Message, e.InnerException); }
-            catch { client.Close(); throw; }
+            try { client.Connect(endpoint); }
+            catch (SocketException e) { client.Close(); throw new IOException(e.Message, e); }
             Conn conn = new Conn(client);
             conn.Timeout = timeoutMs;
             return conn;

@@ -1,8 +1,10 @@
-// Stand-in for the AldeVel update server (https://remote-updates.example), which cannot be had. It signs a release
-// envelope for a newer build of this project with the feed's private key (signing-key.xml, the pair of the
-// AldeVel.UpdatePublicKey resource) and serves it over HTTPS on this machine, as the portable UpdateClient reads it:
-// GET /stable.json (the envelope) and GET /<release file> (the build itself), 200 only, no redirects.
-//   UpdateFeed.exe make <newer AldeVel.exe> <feed folder> <signing-key.xml>
+// Stand-in for the AldeVel update servers (https://remote-updates.example, https://updates.example), which cannot be had.
+// It signs release envelopes for a newer build of this project with the feed's private key (signing-key.xml, the pair of
+// the AldeVel.UpdatePublicKey resource) and serves them over HTTPS on this machine as the update clients read them, 200 only:
+// portable GET /stable.json and GET /MB-Remote-<version>.exe (the build itself); installed GET /remote-installed-signed.json
+// (or, for a PC in public mode, GET https://update-service.example/v1/updates/installed) and GET /download/remote-installed
+// (the installer package, here a tar.gz of the programs for stubs/install/msiexec.exe).
+//   UpdateFeed.exe make <newer AldeVel.exe> <feed folder> <signing-key.xml> [installer package]
 //   UpdateFeed.exe serve <feed folder> <certificate.pfx> [port, default 443]
 using System;
 using System.IO;
@@ -23,35 +25,47 @@ namespace UpdateFeed
     {
         static int Main(string[] args)
         {
-            if (args.Length == 4 && args[0] == "make") return Make(args[1], args[2], args[3]);
+            if ((args.Length == 4 || args.Length == 5) && args[0] == "make") return Make(args[1], args[2], args[3], args.Length == 5 ? args[4] : null);
             if ((args.Length == 3 || args.Length == 4) && args[0] == "serve") return Serve(args[1], new X509Certificate2(args[2], ""), args.Length == 4 ? int.Parse(args[3]) : 443);
             Console.Error.WriteLine("usage: UpdateFeed.exe make <newer AldeVel.exe> <feed folder> <signing-key.xml> | serve <feed folder> <certificate.pfx> [port]");
             return 2;
         }
 
-        static int Make(string build, string folder, string keyFile)
+        static int Make(string build, string folder, string keyFile, string package)
         {
             Version v = AssemblyName.GetAssemblyName(build).Version;
-            string version = v.Major + "." + v.Minor + "." + v.Build, file = "MB-Remote-" + version + ".exe";
+            string version = v.Major + "." + v.Minor + "." + v.Build;
             Directory.CreateDirectory(folder);
-            File.Copy(build, Path.Combine(folder, file), true);
-            byte[] bytes = File.ReadAllBytes(build);
+            Sign(build, "AldeVel", "MB-Remote-" + version + ".exe", version, Path.Combine(folder, "MB-Remote-" + version + ".exe"), Path.Combine(folder, "stable.json"), keyFile);
+            if (package != null)
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "download"));
+                Sign(package, "AldeVelInstalled", "AldeVel-" + version + "-Setup.msi", version, Path.Combine(folder, "download", "remote-installed"), Path.Combine(folder, "remote-installed-signed.json"), keyFile);
+                Directory.CreateDirectory(Path.Combine(folder, "v1", "updates"));
+                File.Copy(Path.Combine(folder, "remote-installed-signed.json"), Path.Combine(folder, "v1", "updates", "installed"), true);
+            }
+            return 0;
+        }
+
+        static void Sign(string source, string product, string file, string version, string target, string envelope, string keyFile)
+        {
+            File.Copy(source, target, true);
+            byte[] bytes = File.ReadAllBytes(source);
             string sha256;
             using (SHA256 sha = SHA256.Create()) sha256 = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
             JavaScriptSerializer json = new JavaScriptSerializer();
             byte[] payload = Encoding.UTF8.GetBytes(json.Serialize(new
             {
-                format = 1, product = "AldeVel", channel = "stable", version, publishedUtc = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+                format = 1, product, channel = "stable", version, publishedUtc = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
                 file, size = bytes.LongLength, sha256, notes = "AldeVel " + version + " (a local build served by the update feed stand-in)."
             }));
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 rsa.PersistKeyInCsp = false;
                 rsa.FromXmlString(File.ReadAllText(keyFile));
-                File.WriteAllText(Path.Combine(folder, "stable.json"), json.Serialize(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(rsa.SignData(payload, CryptoConfig.MapNameToOID("SHA256"))) }));
+                File.WriteAllText(envelope, json.Serialize(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(rsa.SignData(payload, CryptoConfig.MapNameToOID("SHA256"))) }));
             }
-            Console.WriteLine("Release " + version + ": " + Path.Combine(folder, "stable.json") + ", " + file + " (" + bytes.Length + " bytes, sha256 " + sha256 + ")");
-            return 0;
+            Console.WriteLine(product + " " + version + ": " + envelope + ", " + target + " (" + bytes.Length + " bytes, sha256 " + sha256 + ")");
         }
 
         static int Serve(string folder, X509Certificate2 certificate, int port)
@@ -79,7 +93,7 @@ namespace UpdateFeed
                     string[] request = head.ToString().Split(' ');
                     string name = request.Length > 1 && request[0] == "GET" ? Uri.UnescapeDataString(request[1].TrimStart('/')) : "";
                     string path = Path.Combine(folder, name);
-                    bool found = name.Length > 0 && name.IndexOfAny(new[] { '/', '\\' }) < 0 && !name.StartsWith(".") && File.Exists(path);
+                    bool found = name.Length > 0 && name.IndexOf('\\') < 0 && !name.StartsWith(".") && !name.Contains("/.") && File.Exists(path);
                     byte[] body = found ? File.ReadAllBytes(path) : Encoding.ASCII.GetBytes("Not found");
                     Console.WriteLine((found ? "200 " : "404 ") + (request.Length > 1 ? request[1] : "?"));
                     byte[] header = Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: application/octet-stream\r\nContent-Length: " + body.Length + "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");

@@ -228,6 +228,13 @@ uint32_t SendInput(uint32_t count, INPUT *inputs, int size)
     return sent;
 }
 
+/* The older keyboard entry point: one key event, as SendInput. */
+void keybd_event(uint8_t vk, uint8_t scan, uint32_t flags, uintptr_t extra)
+{
+    INPUT input = { 1, { .ki = { vk, scan, flags, 0, extra } } };
+    SendInput(1, &input, sizeof input);
+}
+
 BOOL GetCursorPos(POINT *point)
 {
     Window root, child;
@@ -649,7 +656,8 @@ HRESULT OleIsCurrentClipboard(void *data)
     return current ? S_OK : S_FALSE;
 }
 
-typedef struct { uint32_t tymed; void *handle; void *release; } STGMEDIUM;
+/* Mono declares ComTypes.STGMEDIUM with pUnkForRelease first, so that is the layout its callers pass here. */
+typedef struct { void *release; uint32_t tymed; void *handle; } STGMEDIUM;
 
 void ReleaseStgMedium(STGMEDIUM *medium)
 {
@@ -698,7 +706,8 @@ static const GUID IID_IEnumFORMATETC = { 0x103, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 
 static const GUID IID_IStream = { 0xC, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID IID_ISequentialStream = { 0x0c733a30, 0x2a1c, 0x11ce, { 0xad, 0xe5, 0x00, 0xaa, 0x00, 0x44, 0x77, 0x3d } };
 
-typedef struct { uint16_t cfFormat; void *ptd; uint32_t dwAspect; int32_t lindex; uint32_t tymed; } FORMATETC;
+/* Mono declares ComTypes.FORMATETC in this field order (Windows: cfFormat, ptd, dwAspect, lindex, tymed). */
+typedef struct { uint16_t cfFormat; uint32_t dwAspect; int32_t lindex; void *ptd; uint32_t tymed; } FORMATETC;
 typedef struct FormatList { void **vtable; int refs; uint32_t count, position; FORMATETC items[]; } FormatList;
 static void *format_vtable[7];
 
@@ -743,7 +752,8 @@ static FormatList *format_list(uint32_t count, const FORMATETC *items, uint32_t 
 {
     FormatList *list = calloc(1, sizeof *list + count * sizeof(FORMATETC));
     if (!list) return NULL;
-    void *methods[] = { format_query, format_addref, format_release, format_next, format_skip, format_reset, format_clone };
+    /* the slots of Mono's ComTypes.IEnumFORMATETC, whose methods are declared Clone, Next, Reset, Skip */
+    void *methods[] = { format_query, format_addref, format_release, format_clone, format_next, format_reset, format_skip };
     memcpy(format_vtable, methods, sizeof methods);
     list->vtable = format_vtable; list->refs = 1; list->count = count; list->position = position;
     for (uint32_t i = 0; i < count; i++) { list->items[i] = items[i]; list->items[i].ptd = NULL; }

@@ -125,6 +125,7 @@ namespace AldeVel
         }
         private void InitializeClipboard()
         {
+            fileClipboard = new WindowsFileClipboard();
             InitializeClipboardSync();
             FormClosed += (s, e) => ClearDeferredClipboard();
             FormClosing += (s, e) =>

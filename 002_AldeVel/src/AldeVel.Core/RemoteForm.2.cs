@@ -156,11 +156,11 @@ namespace AldeVel {
   string LocalPeerName(){return current!=null&&!string.IsNullOrEmpty(current.name)?current.name:Environment.MachineName;}
   bool isTrustedPeer{get{return trusted!=null&&current!=null&&current.sharing!=null&&trusted.Find(current.sharing.peerId)!=null;}}
   async Task RefreshFileState(){if(engine!=null&&!closing)RenderFiles(await FileCall<FileTransfers>(new{command="file-list"}));}
-  Task ShowTransferOffer(string kind,FileTransfer job,string path,object owner){ShowTransfers();result.Text=kind=="send"?"Offered "+job.name+" to "+job.peer+". Waiting for that PC to choose where to save it.":"Receiving "+job.name+".";return Task.FromResult(0);}
+  Task ShowTransferOffer(string kind,FileTransfer job,string path,object owner){ShowTransfers();result.ForeColor=AppTheme.Ink;result.Text=kind=="send"?"Offered "+job.name+" to "+job.peer+". Waiting for that PC to choose where to save it.":"Receiving "+job.name+".";return Task.FromResult(0);}
   async Task ConfirmSendFile(FileTransfer job){
    while(!closing&&engine!=null){var files=await FileCall<FileTransfers>(new{command="file-list"});var now=files==null||files.items==null?null:files.items.FirstOrDefault(j=>j.id==job.id);
-    if(now==null||now.state=="Failed"){ShowError(Filer.Friendly(now==null?null:now.error,job.name+" was not sent."));return;}
-    if(now.state!="Waiting"&&now.state!="Queued"){result.Text=now.peer+" accepted "+now.name+".";return;}
+    if(now==null||now.state=="Failed"){result.ForeColor=AppTheme.Ink;result.Text=Filer.Friendly(now==null?null:now.error,job.name+" was not sent.");return;}
+    if(now.state!="Waiting"&&now.state!="Queued"){result.ForeColor=AppTheme.Ink;result.Text=now.peer+" accepted "+now.name+".";return;}
     await Task.Delay(500);}}
   Task ReplaceTransferWindow(FileHashWindow window){window.Dismiss();ShowTransfers();return Task.FromResult(0);}
   void ReleaseFileHash(string id){if(engine!=null&&!closing)FileCall<object>(new{command="file-hash-cancel",id=id}).ContinueWith(t=>t.Exception,TaskContinuationOptions.OnlyOnFaulted);}

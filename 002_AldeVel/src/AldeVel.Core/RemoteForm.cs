@@ -75,7 +75,7 @@ namespace AldeVel
         readonly System.Windows.Forms.Timer captureTimer=new System.Windows.Forms.Timer(),interactionCaptureTimer=new System.Windows.Forms.Timer();
         long lastCaptureTick,interactionCaptureUntil;
         int lastCaptureBytes;
-        ScreenTileEncoder tileEncoder;
+        ScreenTileEncoder tileEncoder=new ScreenTileEncoder();
         ViewerWindow viewer;
         ConsentWindow consent;
         SharingBanner banner;

@@ -139,6 +139,7 @@ namespace AldeVel
             }
             checks += AccessPermissionTests.Run(output);
             checks += HostAvailabilityTests.Run(output);
+            checks += InstalledHostTests.Run(output);
             checks += PublicNetworkingTests.Run(output);
             checks += ClipboardTests.Run(output);
             checks += TextClipboardTests.Run(output);

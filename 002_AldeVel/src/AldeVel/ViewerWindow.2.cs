@@ -94,8 +94,8 @@ namespace AldeVel
                 window.Display(new ViewFrame { info = info, image = Convert.ToBase64String(f.Bytes) });
                 window.Show();
                 Application.DoEvents();
-                check(window.qualityChoice.Visible && window.qualityChoice.Enabled
-                    && window.qualityChoice.Parent.ClientRectangle.Contains(window.qualityChoice.Bounds), "Picture quality selector is visible and available while connected");
+                check(window.windowQuality.Visible && window.windowQuality.Enabled
+                    && window.windowQuality.Parent.ClientRectangle.Contains(window.windowQuality.Bounds), "Picture quality selector is visible and available while connected");
                 check(!window.CanControl() && window.requestControl.Enabled, "Viewing alone does not enable input");
                 info.control = new ControlInfo { allowed = true, epoch = "test" };
                 window.Display(new ViewFrame { info = info });

@@ -92,6 +92,20 @@ ToolStripMenuItem takeControl,releaseControl,forceStopControl;
 Point startPoint;Rectangle normalBounds;bool restorePending,exitFullScreenOnClose,allowFullScreenClose;
 int processed;
 internal new int DeviceDpi{get{return ScreenDpi.Of(this);}}
+// Mono mends: its ContextMenuStrip.Show(control, point) leaves SourceControl empty, and its DrawToBitmap paints
+// only the form's background; there the shown window is read back from the screen instead.
+static readonly bool mono=Type.GetType("Mono.Runtime")!=null;
+static void MonoMenuSource(ContextMenuStrip menu,Control source){
+if(mono)typeof(ContextMenuStrip).GetMethod("SetSourceControl",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(menu,new object[]{source});
+}
+// Mono does not report a maximized window as such; the state this window asked for stands in.
+FormWindowState requestedState;
+internal new FormWindowState WindowState{get{return mono?requestedState:base.WindowState;}set{requestedState=value;base.WindowState=value;}}
+internal new void DrawToBitmap(Bitmap bitmap,Rectangle target){
+if(!mono){base.DrawToBitmap(bitmap,target);return;}
+Update();Application.DoEvents();
+using(Graphics graphics=Graphics.FromImage(bitmap))graphics.CopyFromScreen(Left,Top,target.X,target.Y,target.Size);
+}
 // The window hands its input pipeline off once it has ended; late callbacks then leave it alone.
 int handedOff{get{return ended?1:0;}}
 

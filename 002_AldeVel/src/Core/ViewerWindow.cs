@@ -151,6 +151,7 @@ namespace AldeVel
                 if (button is ThemeButton) ConsoleDesign.Button(button);
                 fullScreenDock.Controls.Add(button);
             }
+            fullScreenSendKeys.Text = "Send keys"; fullScreenQuality.Text = "Quality"; fullScreenDisconnect.Text = "Disconnect"; fullScreenOptions.Text = "...";
             fullScreenSendKeys.AccessibleName = "Send keys to remote PC"; fullScreenQuality.AccessibleName = "Remote screen quality"; fullScreenDisconnect.AccessibleName = "Disconnect and close viewer";
             viewerTips.SetToolTip(fullScreenSendKeys, "Send a keyboard shortcut to the remote PC"); viewerTips.SetToolTip(fullScreenQuality, "Choose High quality or Less data"); viewerTips.SetToolTip(fullScreenDisconnect, "Disconnect and close this viewer");
             fullScreenSendKeys.Click += delegate { sendKeysMenu.Show(fullScreenSendKeys, new Point(0, fullScreenSendKeys.Height + 5)); };

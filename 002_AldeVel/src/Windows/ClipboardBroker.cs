@@ -82,7 +82,7 @@ namespace AldeVel {
 						pipe = waiter;
 						IAsyncResult connect = waiter.BeginWaitForConnection(null, null);
 						using (InstalledHostNative.Child helper = InstalledHostNative.StartUserBroker(session, name, Process.GetCurrentProcess().Id, user)) {
-							using (WaitHandle wait = connect.AsyncWaitHandle) {
+							using (WaitHandle wait = Environment.OSVersion.Platform == PlatformID.Win32NT ? connect.AsyncWaitHandle : null) {
 								if (WaitHandle.WaitAny(new[] { connect.AsyncWaitHandle, stop }, 15000) != 0) continue;
 								waiter.EndWaitForConnection(connect);
 								uint clientProcess; if (!InstalledHostNative.GetNamedPipeClientProcessId(waiter.SafePipeHandle, out clientProcess) || clientProcess != helper.Id)

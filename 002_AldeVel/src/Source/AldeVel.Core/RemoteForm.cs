@@ -55,6 +55,7 @@ public sealed partial class RemoteForm : Form {
         if (engine == null || closing || supportPoll) return;
         supportPoll = true;
         try {
+            if (current == null || current.state == "Offline") Render(await StartNetwork());
             SupportTicket ticket = await engine.Call<SupportTicket>(new Request<string, string>("support-status", QuickSupport.Ticket.id));
             if (IsDisposed) return;
             if (!ticket.active) { ExitApplication(); return; }

@@ -241,7 +241,7 @@ namespace AldeVel
                     {
                         desktopOptions.RepairStartupLocation();
                         RefreshDesktopOptions();
-                        if (Program.ReopenAfterUpdate ? desktopOptions.MinimiseAfterUpdate : desktopOptions.StartMinimised) BeginInvoke(new Action(HideToTray));
+                        if (desktopOptions.StartMinimised || Program.ReopenAfterUpdate && desktopOptions.MinimiseAfterUpdate) BeginInvoke(new Action(HideToTray));
                     }
                     catch (Exception ex) { ShowError("Could not read startup options: " + ex.Message); }
                 };

@@ -63,7 +63,7 @@ namespace AldeVel
         private bool toolbarDragging;
         private int toolbarDragStart;
         private int toolbarDragLeft;
-        private double toolbarPosition;
+        private double toolbarPosition = .5;
         private DateTime toolbarLastUse = DateTime.UtcNow;
         private DateTime toolbarHover = DateTime.MinValue;
         private readonly HashSet<int> localShortcutKeys = new HashSet<int>();
@@ -183,10 +183,12 @@ namespace AldeVel
             top.Controls.Add(screensButton, 4, 0);
             qualityChoice.Visible = false;
             DialogDesign.Button(windowQuality);
+            windowQuality.Text = "Quality";
             windowQuality.Margin = new Padding(0, 4, 8, 4);
             windowQuality.Enabled = qualityChoice.Enabled;
             top.Controls.Add(windowQuality, 6, 0);
             windowQuality.Click += (s, e) => fullScreenQualityMenu.Show(windowQuality, new Point(0, windowQuality.Height + 5));
+            windowQuality.Click += (s, e) => MonoMenuSource(fullScreenQualityMenu, windowQuality);
             viewerTips.SetToolTip(windowQuality, "Choose High quality or Less data");
             fullScreenButton.Text = "Full screen";
             fullScreenButton.Margin = new Padding(0, 0, 8, 0);

@@ -84,7 +84,7 @@ public sealed partial class RemoteForm : Form {
    check(PeerStatus(new Peer{online=true},"public")=="Unknown","Legacy cached online flag is not trusted in public mode");
   }
  }
- Func<string,Task<UpdateRequest>> UpdateSigner(){return PublicNetwork&&engine!=null?new Func<string,Task<UpdateRequest>>(path=>engine.Call<UpdateRequest>(new{action="update-sign",file=path})):null;}
+ Func<string,Task<UpdateRequest>> UpdateSigner(){return PublicNetwork&&engine!=null?new Func<string,Task<UpdateRequest>>(path=>engine.Call<UpdateRequest>(new{command="update-sign",file=path})):null;}
  void InitializeUpdates(Panel header){
   var right=new Panel{Width=230,Dock=DockStyle.Right};
   right.Controls.Add(new Label{Text="VERSION "+UpdateTrust.Installed,Dock=DockStyle.Top,Height=24,TextAlign=ContentAlignment.MiddleRight,ForeColor=AppTheme.OnNavyMuted});
