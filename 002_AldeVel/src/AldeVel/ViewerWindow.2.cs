@@ -359,8 +359,9 @@ namespace AldeVel
         }
         private async Task StartClipboardShortcut(string kind, string epoch, string[] files) {
             // A completed clipboard callback could otherwise release modifiers
-            // while the keyboard handler is still delivering its trigger.
-            await Task.Yield();
+            // while the keyboard handler is still delivering its trigger:
+            // the clicks that chose the destination go out first.
+            await SendInput();
             try { await ClipboardTransfer(kind, epoch, files).ConfigureAwait(true); }
             catch (Exception e) { if (HasClipboardControl(epoch)) ClipboardMessage(e.Message); }
         }
