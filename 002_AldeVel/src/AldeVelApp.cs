@@ -254,7 +254,7 @@ namespace AldeVel
          {
             if (e == null || string.IsNullOrEmpty(e.name) || e.name.Length > 239 || e.name.Contains("/") || Path.IsPathRooted(e.name) || e.size < 0 || e.size > (8L << 30) - bytes || (e.directory && e.size != 0) || names.ContainsKey(e.name)) throw new IOException("Invalid copied item.");
             foreach (string part in e.name.Split('\\')) ClipboardArchive.NormalName(part);
-            string parent = Path.GetDirectoryName(e.name); bool parentDirectory; if (!string.IsNullOrEmpty(parent) && !(names.TryGetValue(parent, out parentDirectory) && parentDirectory)) throw new IOException("Missing copied parent folder.");
+            string parent = e.name.LastIndexOf('\\') < 0 ? "" : e.name.Substring(0, e.name.LastIndexOf('\\')); bool parentDirectory; if (!string.IsNullOrEmpty(parent) && !(names.TryGetValue(parent, out parentDirectory) && parentDirectory)) throw new IOException("Missing copied parent folder.");
             names.Add(e.name, e.directory); bytes += e.size;
          }
       }

@@ -30,6 +30,5 @@ namespace AldeVel
     /// <summary>The reply of a typed command that only succeeds or fails.</summary>
     public sealed class boolResult
     {
-        public bool value { get; set; }
     }
 }

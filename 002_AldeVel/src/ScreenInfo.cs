@@ -6,11 +6,8 @@ namespace AldeVel
         public string id { get; set; }
         public string peer { get; set; }
         public string peerId { get; set; }
-        public string peerName { get; set; }
         public string ip { get; set; }
         public bool quick { get; set; }
-        public string files { get; set; }
-        public string filesFingerprint { get; set; }
         public ControlInfo control { get; set; }
         public string quality { get; set; }
         public DisplayChange displayChange { get; set; }

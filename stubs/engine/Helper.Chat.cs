@@ -6,14 +6,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 
 namespace AldeVelHelper
 {
     sealed class Conversation
     {
         public string peerId, name;
-        public bool pending, declined, blocked, closed;
+        public bool pending, declined, blocked;
         public int received;
         public ulong revision;
         public long last;
@@ -33,8 +32,6 @@ namespace AldeVelHelper
     {
         const int MaxChatText = 16 * 1024;
         readonly Dictionary<string, Conversation> conversations = new Dictionary<string, Conversation>();
-        readonly Dictionary<string, Dictionary<string, object>> chatJobs = new Dictionary<string, Dictionary<string, object>>();
-        string lastChatJob;
 
         List<object> Chats()
         {
@@ -51,8 +48,8 @@ namespace AldeVelHelper
         /// <summary>The chat permission for a PC from chat-access.json beside the access state: 0 ask, 1 allow, 2 block.</summary>
         int ChatMode(string id)
         {
-            if (accessFolder == null) return 0;
-            string path = Path.Combine(accessFolder, "chat-access.json");
+            if (accessState == null) return 0;
+            string path = Path.Combine(Path.GetDirectoryName(accessState), "chat-access.json");
             try
             {
                 if (!File.Exists(path)) return 0;
@@ -66,19 +63,10 @@ namespace AldeVelHelper
         bool HandleChat(Req r, out object reply)
         {
             reply = null;
-            string id = r.PeerId("peerId", "peer", "id", "target");
+            string id = r.PeerId("peerId");
             switch (r.Command)
             {
                 case "chat-exchange": reply = ChatExchange(id, r.Str("text"), r.Bool("open", false)); return true;
-                case "chat-open": case "chat-send": reply = ChatJob(r.Str("jobId"), id, r.Str("text"), r.Command == "chat-open"); return true;
-                case "chat-result":
-                    lock (gate)
-                    {
-                        Dictionary<string, object> job;
-                        string wanted = r.Str("id", "jobId") == "" ? lastChatJob : r.Str("id", "jobId");
-                        reply = wanted != null && chatJobs.TryGetValue(wanted, out job) ? new Dictionary<string, object>(job) : null;
-                    }
-                    return true;
                 case "chat-read":
                     lock (gate)
                     {
@@ -92,12 +80,7 @@ namespace AldeVelHelper
                     TrySend(id, new Dictionary<string, object> { { "type", "chat-declined" } });
                     lock (gate) reply = Chats();
                     return true;
-                case "chat-approve": case "chat-reopen":
-                    lock (gate) { Conversation c = ChatWith(id); c.declined = c.blocked = false; c.pending = false; c.closed = false; c.revision++; reply = Chats(); }
-                    return true;
-                case "chat-close":
-                    lock (gate) { Conversation c; if (conversations.TryGetValue(id, out c)) c.closed = true; }
-                    reply = true; return true;
+                case "chat-close": reply = true; return true;
             }
             return false;
         }
@@ -111,7 +94,7 @@ namespace AldeVelHelper
             {
                 if (id == peerId) throw new IOException("That is this PC. Choose another PC.");
                 Conversation c = ChatWith(id);
-                if (open || text != "") { if (c.pending || c.declined) c.revision++; c.pending = c.declined = c.blocked = false; c.closed = false; }
+                if (open || text != "") { if (c.pending || c.declined) c.revision++; c.pending = c.declined = c.blocked = false; }
                 peerName = c.name;
                 if (text == "") return Chats();
             }
@@ -131,20 +114,6 @@ namespace AldeVelHelper
             }
         }
 
-        object ChatJob(string jobId, string id, string text, bool open)
-        {
-            if (jobId == "") jobId = Json.NewId();
-            lock (gate) { chatJobs[jobId] = new Dictionary<string, object> { { "id", jobId }, { "done", false }, { "error", "" }, { "chats", null } }; lastChatJob = jobId; }
-            new Thread(() =>
-            {
-                Dictionary<string, object> job = new Dictionary<string, object> { { "id", jobId }, { "done", true }, { "error", "" } };
-                try { job["chats"] = ChatExchange(id, text, open); }
-                catch (IOException e) { job["error"] = e.Message; lock (gate) job["chats"] = Chats(); }
-                lock (gate) chatJobs[jobId] = job;
-            }) { IsBackground = true, Name = "chat" }.Start();
-            return true;
-        }
-
         bool PeerChat(Req r, string from, out Dictionary<string, object> data)
         {
             data = null;
@@ -160,7 +129,7 @@ namespace AldeVelHelper
                         c = ChatWith(from);
                         if (r.Str("name") != "") c.name = r.Str("name");
                         if (!known) c.pending = mode != 1;
-                        c.closed = false; c.declined = false;
+                        c.declined = false;
                         c.messages.Add(new Dictionary<string, object> { { "incoming", true }, { "text", r.Str("text") }, { "at", DateTimeOffset.UtcNow.ToUnixTimeSeconds() } });
                         c.received++; c.revision++; c.last = Json.Now();
                     }

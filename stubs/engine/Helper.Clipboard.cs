@@ -38,14 +38,14 @@ namespace AldeVelHelper
             reply = null;
             switch (r.Command)
             {
-                case "clipboard-begin": reply = ClipboardBegin(r.Str("id", "clipboardId"), r.Str("kind", "clipboardKind"), r.Str("epoch"), r.Str("offer", "clipboardOffer"), r.Bool("stage", r.Bool("clipboardStage", false))); return true;
-                case "clipboard-paste": reply = ClipboardBegin(r.Str("requestID", "requestId", "id"), "paste", r.Str("epoch"), "", false); return true;
-                case "clipboard-check": reply = ClipboardCheck(r.Str("id", "clipboardId")); return true;
-                case "clipboard-finish": reply = ClipboardFinish(r.Str("id", "clipboardId"), r.Str("reason", "message", "error"), true); return true;
-                case "clipboard-offer": reply = ClipboardOffer(r.Str("session", "id"), r.Str("offer")); return true;
-                case "clipboard-text-send": reply = TextSend(r.Map("packet") != null ? new Req(r.Map("packet")) : r, r.Str("epoch")); return true;
+                case "clipboard-begin": reply = ClipboardBegin(r.Str("clipboardId"), r.Str("clipboardKind"), r.Str("epoch"), r.Str("clipboardOffer"), r.Bool("clipboardStage", false)); return true;
+                case "clipboard-paste": reply = ClipboardBegin(r.Str("requestID"), "paste", r.Str("epoch"), "", false); return true;
+                case "clipboard-check": reply = ClipboardCheck(r.Str("clipboardId")); return true;
+                case "clipboard-finish": reply = ClipboardFinish(r.Str("clipboardId"), r.Str("reason"), true); return true;
+                case "clipboard-offer": reply = ClipboardOffer(r.Str("session"), r.Str("offer")); return true;
+                case "clipboard-text-send": reply = TextSend(r); return true;
                 case "clipboard-text-poll": lock (gate) reply = textInbox.Count == 0 ? null : textInbox.Dequeue(); return true;
-                case "clipboard-text-ack": reply = TextAck(r.Str("id", "clipboardId"), r.Str("error", "reason")); return true;
+                case "clipboard-text-ack": reply = TextAck(r.Str("clipboardId"), r.Str("reason")); return true;
                 case "clipboard-text-result": lock (gate) reply = textResult; return true;
             }
             return false;
@@ -118,10 +118,9 @@ namespace AldeVelHelper
             return null;
         }
 
-        object TextSend(Req packet, string epoch)
+        object TextSend(Req packet)
         {
-            string text = packet.Str("text"), id = packet.Str("id", "clipboardId");
-            if (epoch == "") epoch = packet.Str("epoch");
+            string text = packet.Str("text"), id = packet.Str("clipboardId"), epoch = packet.Str("epoch");
             if (text.Length > MaxClipboardText) throw new IOException("The copied text is too large to send.");
             if (id == "") id = Json.NewId();
             string to;

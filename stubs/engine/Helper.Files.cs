@@ -14,9 +14,10 @@ namespace AldeVelHelper
 {
     sealed class Transfer
     {
-        public string id, direction, peerId, peer, name, path = "", state, error = "", clipboardId = "", clipboardKind = "", hash = "";
+        public string id, direction, peerId, peer, name, path = "", state, error = "", clipboardId = "", clipboardKind = "";
         public long size, done, speed, created, finished, started, generation;
         public bool paused;
+        public SHA256 received;
 
         public bool Terminal { get { return state == "Completed" || state == "Failed"; } }
         public string Temp { get { return path + ".aldevel-part"; } }
@@ -62,12 +63,11 @@ namespace AldeVelHelper
             s["fileHashReady"] = hashReady != null;
         }
 
-        /// <summary>The status with the transfer lists also at the top level, so it reads as a Snapshot, FileTransfers or boolResult.</summary>
+        /// <summary>The status with the transfer lists also at the top level, so it reads as a Snapshot or as FileTransfers.</summary>
         Dictionary<string, object> FilesReply()
         {
             Dictionary<string, object> s = Status();
             lock (gate) foreach (KeyValuePair<string, object> pair in FileTransfers()) s[pair.Key] = pair.Value;
-            s["value"] = true;
             return s;
         }
 
@@ -85,15 +85,13 @@ namespace AldeVelHelper
             {
                 case "file-send": reply = FileSend(r); return true;
                 case "file-list": reply = FilesReply(); return true;
-                case "file-accept": case "file-auto-accept": case "file-approve":
-                    reply = FileAccept(r.Str("id", "transferId"), r.Str("path")); return true;
+                case "file-accept": reply = FileAccept(r.Str("id"), r.Str("path")); return true;
                 case "file-resolve":
                     if (!r.Bool("accept", true)) { FileDecline(r.Str("id")); return true; }
                     reply = FileAccept(r.Str("id"), ResolvePath(r)); return true;
-                case "file-decline": case "file-reject": reply = FileDecline(r.Str("id", "transferId")); return true;
-                case "file-cancel": reply = FileCancel(r.Str("id", "transferId")); return true;
+                case "file-decline": case "file-reject": reply = FileDecline(r.Str("id")); return true;
+                case "file-cancel": reply = FileCancel(r.Str("id")); return true;
                 case "file-pause": reply = FilePause(r.Str("id"), r.Bool("pause", true)); return true;
-                case "file-resume": reply = FilePause(r.Str("id"), false); return true;
                 case "file-retry": reply = FileRetry(r.Str("id")); return true;
                 case "file-hash": reply = FileHash(r.Str("id")); return true;
                 case "file-hash-cancel": lock (gate) hashReady = null; reply = FilesReply(); return true;
@@ -116,7 +114,7 @@ namespace AldeVelHelper
 
         object FileSend(Req r)
         {
-            string to = r.PeerId("peerId", "peer", "pc", "target", "model"), path = r.Str("path");
+            string to = r.PeerId("peerId"), path = r.Str("path");
             if (!File.Exists(path)) throw new IOException(Directory.Exists(path) ? "Choose a file, not a folder." : "The file no longer exists.");
             Transfer t;
             lock (gate)
@@ -127,7 +125,7 @@ namespace AldeVelHelper
                 {
                     id = Json.NewId(), direction = "Sending", peerId = to, peer = PeerName(to), name = Path.GetFileName(path), path = Path.GetFullPath(path),
                     size = new FileInfo(path).Length, state = "Waiting", created = Json.Now(),
-                    clipboardId = r.Str("clipboardId", "transferId"), clipboardKind = r.Str("clipboardKind", "purpose"),
+                    clipboardId = r.Str("clipboardId"), clipboardKind = r.Str("clipboardKind"),
                 };
                 transfers.Add(t);
             }
@@ -166,7 +164,7 @@ namespace AldeVelHelper
                 if (string.IsNullOrWhiteSpace(path)) throw new IOException("Choose where to save the file.");
                 path = Path.GetFullPath(path);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                t.path = path; t.done = 0; t.state = "Receiving"; t.started = Json.Now();
+                t.path = path; t.done = 0; t.state = "Receiving"; t.started = Json.Now(); t.received = SHA256.Create();
                 File.WriteAllBytes(t.Temp, new byte[0]);
             }
             try { SendPeer(t.peerId, new Dictionary<string, object> { { "type", "file-accepted" }, { "id", t.id } }); }
@@ -255,11 +253,9 @@ namespace AldeVelHelper
             string path;
             lock (gate) { Transfer t = Find(id); path = t.Terminal && t.state == "Completed" ? t.path : t.direction == "Sending" ? t.path : null; }
             if (path == null || !File.Exists(path)) throw new IOException("The file is not available to check yet.");
-            string hash = Sha256(path);
-            lock (gate) { Find(id).hash = hash; hashReady = id; }
-            Dictionary<string, object> reply = FilesReply();
-            reply["hash"] = hash;
-            return reply;
+            Sha256(path);
+            lock (gate) hashReady = id;
+            return FilesReply();
         }
 
         static string Sha256(string path)
@@ -353,6 +349,7 @@ namespace AldeVelHelper
                         {
                             if (t.done + packet.Body.Length > t.size) throw new IOException("The file is larger than announced.");
                             using (FileStream f = new FileStream(t.Temp, FileMode.Open, FileAccess.Write)) { f.Position = offset; f.Write(packet.Body, 0, packet.Body.Length); }
+                            t.received.TransformBlock(packet.Body, 0, packet.Body.Length, null, 0);
                             t.done += packet.Body.Length;
                             t.speed = t.done * 1000 / Math.Max(1, Json.Now() - t.started);
                         }
@@ -360,25 +357,18 @@ namespace AldeVelHelper
                     }
                     return true;
                 case "file-end":
+                    lock (gate)
                     {
-                        Transfer t;
-                        lock (gate)
-                        {
-                            t = Find(id, "Receiving");
-                            if (t.peerId != from || t.Terminal) throw new IOException("The transfer was cancelled on the receiving PC.");
-                            t.state = "Verifying";
-                        }
-                        string hash = Sha256(t.Temp);
-                        lock (gate)
-                        {
-                            if (t.Terminal) throw new IOException("The transfer was cancelled on the receiving PC.");
-                            if (hash != r.Str("sha256") || t.done != t.size) { Fail(t, "The file did not arrive intact."); throw new IOException("The file did not arrive intact on the other PC."); }
-                            if (File.Exists(t.path)) File.Delete(t.path);
-                            File.Move(t.Temp, t.path);
-                            t.hash = hash; t.state = "Completed"; t.finished = Json.Now();
-                        }
-                        return true;
+                        // The bytes arrive in order from the start, so their SHA-256 is complete once the last one is written.
+                        Transfer t = Find(id, "Receiving");
+                        if (t.peerId != from || t.Terminal || t.state == "Waiting") throw new IOException("The transfer was cancelled on the receiving PC.");
+                        t.received.TransformFinalBlock(new byte[0], 0, 0);
+                        if (Hex(t.received.Hash) != r.Str("sha256") || t.done != t.size) { Fail(t, "The file did not arrive intact."); throw new IOException("The file did not arrive intact on the other PC."); }
+                        if (File.Exists(t.path)) File.Delete(t.path);
+                        File.Move(t.Temp, t.path);
+                        t.state = "Completed"; t.finished = Json.Now();
                     }
+                    return true;
                 case "file-cancel":
                     lock (gate)
                     {

@@ -23,7 +23,7 @@ namespace AldeVelHelper
             return new Dictionary<string, object>
             {
                 { "allowed", allowed }, { "epoch", allowed ? epoch : "" }, { "revision", revision }, { "requested", requested },
-                { "reason", reason }, { "windowsKeys", allowed }, { "secureAttention", allowed && secureAttention }, { "clipboard", allowed },
+                { "reason", reason }, { "windowsKeys", allowed }, { "secureAttention", allowed && secureAttention },
             };
         }
     }
@@ -33,7 +33,6 @@ namespace AldeVelHelper
     {
         public string id, viewerId, viewerName, changeId, changeToken, current = "", quality = "high", clipboardOffer = "";
         public bool quick, approved;
-        public int hours;
         public long created, expires, published, displaySequence, rev, lastSeen, lastPoll;
         public readonly ControlGrant control = new ControlGrant();
         public List<object> displays = new List<object>();
@@ -44,7 +43,7 @@ namespace AldeVelHelper
     sealed class ViewSession
     {
         public string id, hostId, hostName, state = "Waiting", error = "", quality = "high", clipboardOffer = "", cursor = "arrow";
-        public bool textInput, tiled;
+        public bool tiled;
         public int width, height;
         public long sequence, resetSequence, rev, lastSeen;
         public Dictionary<string, object> control = new ControlGrant().ToJson();
@@ -57,7 +56,7 @@ namespace AldeVelHelper
     sealed partial class Helper
     {
         const long PendingMs = 120000, PingMs = 2000, PollGraceMs = 3000, PollTimeoutMs = 2000;
-        static readonly string[] Qualities = { "high", "balanced", "ultra", "desktop" };
+        static readonly string[] Qualities = { "high", "balanced" };
         HostSession pending, sharing;
         ViewSession viewing;
 
@@ -72,8 +71,7 @@ namespace AldeVelHelper
         {
             return new Dictionary<string, object>
             {
-                { "id", h.id }, { "peer", h.viewerName }, { "peerId", h.viewerId }, { "peerName", h.viewerName }, { "ip", "127.0.0.1" },
-                { "quick", h.quick }, { "control", h.control.ToJson() }, { "quality", h.quality }, { "sessionHours", h.hours },
+                { "id", h.id }, { "peer", h.viewerName }, { "peerId", h.viewerId }, { "quick", h.quick }, { "control", h.control.ToJson() }, { "quality", h.quality },
                 { "displayChange", h.changeId == null ? null : new Dictionary<string, object> { { "id", h.changeId }, { "token", h.changeToken } } },
             };
         }
@@ -86,7 +84,7 @@ namespace AldeVelHelper
             {
                 { "state", v.state }, { "error", v.error }, { "peer", v.hostName }, { "peerId", v.hostId }, { "width", v.width }, { "height", v.height },
                 { "sequence", v.sequence }, { "control", v.control }, { "controlError", !allowed && reason != "Control connection resumed." ? reason : "" },
-                { "quality", v.quality }, { "transport", "direct" }, { "clipboardOffer", v.clipboardOffer }, { "cursor", v.cursor }, { "textInput", v.textInput }, { "tiles", null },
+                { "quality", v.quality }, { "transport", "direct" }, { "clipboardOffer", v.clipboardOffer }, { "cursor", v.cursor }, { "tiles", null },
             };
         }
 
@@ -99,7 +97,7 @@ namespace AldeVelHelper
         {
             return new Dictionary<string, object>
             {
-                { "version", 2 }, { "protocol", "aldevel-displays-v1" }, { "displays", h.displays }, { "current", h.current },
+                { "protocol", "aldevel-displays-v1" }, { "displays", h.displays }, { "current", h.current },
                 { "pending", h.changeId != null }, { "sequence", h.displaySequence }, { "epoch", h.control.allowed ? h.control.epoch : "" },
             };
         }
@@ -109,29 +107,27 @@ namespace AldeVelHelper
             reply = null;
             switch (r.Command)
             {
-                case "connect": reply = Connect(r.PeerId("peer", "peerId", "target")); return true;
-                case "request-view": Connect(r.PeerId("peerId", "peer")); reply = Status(); return true;
+                case "connect": reply = Connect(r.PeerId("peer")); return true;
                 case "view-stop": reply = ViewStop(); return true;
-                case "view-quality": reply = ViewQuality(r.Str("value", "quality")); return true;
+                case "view-quality": reply = ViewQuality(r.Str("value")); return true;
                 case "view-control-request": reply = ToHost("control-request", new Dictionary<string, object> { { "requestId", Json.NewId() } }); return true;
                 case "view-control-stop": reply = ToHost("control-stop", new Dictionary<string, object> { { "reason", r.Str("reason") == "" ? "The viewer stopped control." : r.Str("reason") } }); return true;
                 case "view-input": reply = ViewInput(r); return true;
                 case "view-displays": lock (gate) { reply = viewing == null ? EmptyDisplays() : viewing.displays; } return true;
-                case "view-display": reply = ViewDisplay(r.Str("id", "displayId")); return true;
+                case "view-display": reply = ViewDisplay(r.Str("id")); return true;
                 case "view-frame": reply = ViewFrameJson(); return true;
                 case "screen-approve": case "screen-approve-control":
-                    reply = Approve(r.Str("id"), r.Long("sessionHours", "hours"), r.Command == "screen-approve-control"); return true;
+                    reply = Approve(r.Str("id"), r.Long("sessionHours"), r.Command == "screen-approve-control"); return true;
                 case "screen-deny": reply = Deny(r.Str("id")); return true;
                 case "screen-stop": EndHost(null, "The other PC stopped sharing."); reply = Status(); return true;
-                case "screen-frame": reply = PublishJsonFrame(r); return true;
                 case "screen-displays": reply = ScreenDisplays(r); return true;
-                case "screen-display-ready": reply = DisplayReady(r.Str("id", "session"), r.Str("token")); return true;
-                case "control-approve": reply = ControlApprove(r.Str("id", "peer", "session"), r.Str("requestId", "requestID", "request")); return true;
+                case "screen-display-ready": reply = DisplayReady(r.Str("id"), r.Str("token")); return true;
+                case "control-approve": reply = ControlApprove(r.Str("id", "peer"), r.Str("requestId")); return true;
                 case "control-revoke": case "control-stop":
-                    reply = ControlEnd(r.Str("id", "peer", "session"), r.Str("reason", "message") == "" ? "Control stopped on the shared PC." : r.Str("reason", "message"), false); return true;
-                case "control-decline": case "decline-control":
-                    reply = ControlEnd(r.Str("id", "peer", "session"), "The other PC declined control.", true); return true;
-                case "control-poll": reply = ControlPoll(r.Str("id", "session"), r.Str("epoch")); return true;
+                    reply = ControlEnd(r.Str("id", "peer"), r.Str("reason", "message") == "" ? "Control stopped on the shared PC." : r.Str("reason", "message"), false); return true;
+                case "control-decline":
+                    reply = ControlEnd(r.Str("id"), "The other PC declined control.", true); return true;
+                case "control-poll": reply = ControlPoll(r.Str("id"), r.Str("epoch")); return true;
                 case "trusted-revoked": reply = TrustRevoked(r.PeerId("peerId")); return true;
             }
             return false;
@@ -139,7 +135,7 @@ namespace AldeVelHelper
 
         static Dictionary<string, object> EmptyDisplays()
         {
-            return new Dictionary<string, object> { { "version", 2 }, { "displays", new object[0] }, { "current", "" }, { "pending", false }, { "sequence", 0L }, { "epoch", "" } };
+            return new Dictionary<string, object> { { "displays", new object[0] }, { "current", "" }, { "pending", false }, { "sequence", 0L }, { "epoch", "" } };
         }
 
         // ---- viewer side ----
@@ -199,7 +195,7 @@ namespace AldeVelHelper
 
         object ViewInput(Req r)
         {
-            string token = r.Str("token", "epoch");
+            string token = r.Str("token");
             ViewSession v;
             lock (gate)
             {
@@ -207,7 +203,7 @@ namespace AldeVelHelper
                 if (v == null || v.state == "Ended" || !true.Equals(v.control["allowed"]) || (string)v.control["epoch"] != token)
                     throw new IOException("The control session changed.");
             }
-            IList batch = r.Raw("batch") as IList ?? r.Raw("events") as IList ?? new object[0];
+            IList batch = r.Raw("batch") as IList ?? new object[0];
             if (batch.Count > 1000) throw new IOException("Too many input events at once.");
             SendPeer(v.hostId, new Dictionary<string, object> { { "type", "input" }, { "session", v.id }, { "epoch", token }, { "events", batch } }, null, 5000);
             return true;
@@ -324,7 +320,7 @@ namespace AldeVelHelper
                 pending = null;
                 if (sharing != null) old = sharing;
                 sharing = h;
-                h.approved = true; h.created = Json.Now(); h.lastSeen = h.created; h.hours = length;
+                h.approved = true; h.created = Json.Now(); h.lastSeen = h.created;
                 h.expires = length == 0 ? 0 : h.created + length * 3600000L;
                 if (control) Grant(h);
             }
@@ -382,20 +378,9 @@ namespace AldeVelHelper
         /// <summary>One frame from the host's capture (binary channel): kept as the session's newest frame and pushed to the viewer.</summary>
         public object PublishFrame(Req r, Packet frame)
         {
-            return Publish(r.Str("session", "id"), new Req(frame.Header), frame.Body);
-        }
-
-        object PublishJsonFrame(Req r)
-        {
-            byte[] image;
-            try { image = Convert.FromBase64String(r.Str("image")); }
-            catch (FormatException) { throw new IOException("The screen image is not valid."); }
-            Publish(r.Str("id", "session"), r, image);
-            return (long)image.Length;
-        }
-
-        object Publish(string session, Req meta, byte[] image)
-        {
+            string session = r.Str("session");
+            Req meta = new Req(frame.Header);
+            byte[] image = frame.Body;
             HostSession h;
             Dictionary<string, object> message;
             lock (gate)
@@ -408,7 +393,7 @@ namespace AldeVelHelper
                 message = new Dictionary<string, object>
                 {
                     { "type", "frame" }, { "session", h.id }, { "sequence", h.published }, { "width", width }, { "height", height },
-                    { "tiles", meta.Map("tiles") }, { "cursor", meta.Str("cursor") }, { "textInput", meta.Bool("textInput", false) }, { "quality", h.quality },
+                    { "tiles", meta.Map("tiles") }, { "cursor", meta.Str("cursor") }, { "quality", h.quality },
                     { "view", ViewState(h, null) },
                 };
             }
@@ -426,12 +411,12 @@ namespace AldeVelHelper
             HostSession h;
             lock (gate)
             {
-                h = Session(r.Str("id", "session"), true);
+                h = Session(r.Str("id"), true);
                 List<object> list = new List<object>();
                 foreach (Dictionary<string, object> d in r.List("displays"))
                     list.Add(new Dictionary<string, object> { { "id", Field(d, "id") }, { "name", Field(d, "name") }, { "x", d.ContainsKey("x") ? d["x"] : 0 }, { "y", d.ContainsKey("y") ? d["y"] : 0 }, { "width", d.ContainsKey("width") ? d["width"] : 0 }, { "height", d.ContainsKey("height") ? d["height"] : 0 }, { "primary", true.Equals(d.ContainsKey("primary") ? d["primary"] : false) } });
                 h.displays = list;
-                string current = r.Str("displayId", "current");
+                string current = r.Str("displayId");
                 if (current != "" && h.changeId == null) h.current = current;
             }
             SyncViewer(h);
@@ -597,7 +582,7 @@ namespace AldeVelHelper
             lock (gate)
             {
                 if (state != "Running") throw new IOException("That PC is offline.");
-                if (!available) throw new IOException("That PC is not taking screen-sharing requests right now.");
+                if (!available || RequestsPaused()) throw new IOException("That PC is not taking screen-sharing requests right now.");
                 if (from == null || !online.ContainsKey(from)) throw new IOException("The other PC does not know this PC yet. Try again in a moment.");
                 if (pending != null && pending.viewerId != from) throw new IOException(PeerName(from) + " cannot connect now: the other PC is answering another request.");
                 if (sharing != null && sharing.viewerId != from) throw new IOException("The other PC is already sharing its screen with someone else.");
@@ -636,7 +621,7 @@ namespace AldeVelHelper
                 }
                 if (reset) v.resetSequence = sequence;
                 v.tiled = parts != null; v.width = width; v.height = height; v.sequence = sequence;
-                v.cursor = r.Str("cursor") == "" ? "arrow" : r.Str("cursor"); v.textInput = r.Bool("textInput", false);
+                v.cursor = r.Str("cursor") == "" ? "arrow" : r.Str("cursor");
                 v.quality = r.Str("quality"); v.state = "Active"; v.lastSeen = Json.Now();
             }
         }

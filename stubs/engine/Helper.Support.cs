@@ -15,7 +15,7 @@ namespace AldeVelHelper
     sealed class Ticket
     {
         public string id, code, token, guest = "";
-        public long created, expires, ends;
+        public long expires, ends;
         public bool active;
     }
 
@@ -100,7 +100,7 @@ namespace AldeVelHelper
                 byte[] token = new byte[32];
                 using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(token);
                 long now = Json.Now();
-                t = new Ticket { id = Json.NewId(), code = RandomDigits(12), token = Hex(token), created = now, expires = now + CodeMs, ends = now + CodeMs, active = true };
+                t = new Ticket { id = Json.NewId(), code = RandomDigits(12), token = Hex(token), expires = now + CodeMs, ends = now + CodeMs, active = true };
                 tickets.Add(t);
             }
             wake.Set();

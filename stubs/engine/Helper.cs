@@ -25,7 +25,7 @@ namespace AldeVelHelper
 
     sealed partial class Helper
     {
-        public const string Version = "0.10.13";
+        static readonly string Version = typeof(Helper).Assembly.GetName().Version.ToString(3);
         const int HeartbeatMs = 1500;
         static readonly int[] SessionChoices = { 1, 4, 8, 0 };
 
@@ -39,7 +39,7 @@ namespace AldeVelHelper
         int sessionHours = 1;
         string name = Environment.MachineName.ToLowerInvariant();
         string peerId;
-        string accessFolder;
+        string accessState;
         string serviceKey, directoryKey;
         IPEndPoint directory;
         Rendezvous hosted;
@@ -114,14 +114,8 @@ namespace AldeVelHelper
         /// <summary>Positional requests ({command, args:[...]}) get the field names the named form of the same command uses.</summary>
         static readonly Dictionary<string, string[]> Positional = new Dictionary<string, string[]>
         {
-            { "status", new[] { "available", "capturable" } },
-            { "support-status", new[] { "id" } }, { "support-end", new[] { "id" } }, { "support-redeem", new[] { "code" } },
-            { "chat-open", new[] { "peerId", "text", "jobId" } }, { "chat-send", new[] { "peerId", "text", "jobId" } },
-            { "chat-decline", new[] { "peerId" } }, { "chat-approve", new[] { "peerId" } }, { "chat-reopen", new[] { "peerId" } }, { "chat-close", new[] { "peerId" } },
-            { "file-send", new[] { "peerId", "path" } }, { "file-pause", new[] { "id" } }, { "file-resume", new[] { "id" } },
-            { "file-retry", new[] { "id" } }, { "file-cancel", new[] { "id" } }, { "file-approve", new[] { "id", "path", "automatic" } },
-            { "screen-approve", new[] { "id", "sessionHours" } }, { "screen-approve-control", new[] { "id", "sessionHours" } },
-            { "screen-deny", new[] { "id" } }, { "quick-cancel", new[] { "kind" } }, { "login", new[] { "name" } },
+            { "status", new[] { "available", "capturable" } }, { "support-status", new[] { "id" } }, { "chat-decline", new[] { "peerId" } },
+            { "screen-approve-control", new[] { "id", "sessionHours" } },
         };
 
         public static Req Normalize(Dictionary<string, object> raw)
@@ -143,14 +137,13 @@ namespace AldeVelHelper
             switch (r.Command)
             {
                 case "status": return StatusWith(r);
-                case "start": case "connect_network": return Start(r);
+                case "start": return Start(r);
                 case "stop": return Stop();
                 case "enable": return Enable();
                 case "session-limit": return SessionLimit(r);
                 case "identity-info": return IdentityInfo(r);
                 case "resolve-number": return ResolveNumber(r);
-                case "update-sign": return UpdateSign(r.Str("file", "path"));
-                case "login": return new Dictionary<string, object> { { "Info", "This PC uses the AldeVel connection service and PC numbers; no sign-in is needed." } };
+                case "update-sign": return UpdateSign(r.Str("file"));
             }
             object reply;
             if (HandleSharing(r, out reply) || HandleFiles(r, out reply) || HandleClipboard(r, out reply) || HandleChat(r, out reply) || HandleSupport(r, out reply)) return reply;
@@ -216,9 +209,8 @@ namespace AldeVelHelper
             {
                 Dictionary<string, object> s = new Dictionary<string, object>
                 {
-                    { "state", state }, { "version", Version }, { "mode", "public" }, { "receiving", receiving }, { "requestsPaused", false },
-                    { "peerId", peerId }, { "name", name }, { "address", state == "Running" ? "127.0.0.1" : "" },
-                    { "listenerError", listenerError ?? "" }, { "health", Health() }, { "sessionHours", sessionHours },
+                    { "state", state }, { "version", Version }, { "mode", "public" }, { "receiving", receiving }, { "requestsPaused", RequestsPaused() },
+                    { "peerId", peerId }, { "name", name }, { "listenerError", listenerError ?? "" }, { "health", Health() },
                     { "peers", Peers() },
                 };
                 AddSharingStatus(s);
@@ -227,6 +219,15 @@ namespace AldeVelHelper
                 s["chats"] = Chats();
                 return s;
             }
+        }
+
+        /// <summary>Whether incoming requests are paused: the access state (the statePath sent in start) says anything but
+        /// "active"; a missing file is active, an unreadable or oversized one paused.</summary>
+        bool RequestsPaused()
+        {
+            if (accessState == null) return false;
+            try { return File.Exists(accessState) && (new FileInfo(accessState).Length > 32 || File.ReadAllText(accessState).Trim() != "active"); }
+            catch (Exception) { return true; }
         }
 
         string[] Health()
@@ -331,23 +332,21 @@ namespace AldeVelHelper
 
         object Start(Req r)
         {
-            string url = r.Str("connectionService", "url"), key = r.Str("enrollmentKey");
-            if (r.Command == "connect_network" && url == "") { Dictionary<string, object> shipped = ShippedSettings(); url = Field(shipped, "url"); key = Field(shipped, "enrollmentKey"); }
+            string url = r.Str("connectionService"), key = r.Str("enrollmentKey");
             if (url == "" || key == "") throw new IOException("Connection setup is missing. Extract the complete AldeVel download including connection-service.json.");
             if (key.Length < 48 || key.Length > 128) throw new IOException("The connection service settings must contain a valid HTTPS address and enrollment key.");
             string shippedKey;
             IPEndPoint endpoint = ServiceEndpoint(url, out shippedKey);
-            long? hours = r.Long("sessionHours", "hours");
+            long? hours = r.Long("sessionHours");
             if (hours.HasValue && !SessionChoices.Contains((int)hours.Value)) throw new IOException("Choose a session length of 1, 4 or 8 hours, or permanent.");
             lock (gate)
             {
-                string pcName = r.Str("pcName", "name").Trim();
+                string pcName = r.Str("pcName").Trim();
                 if (pcName != "") name = pcName;
                 if (hours.HasValue) sessionHours = (int)hours.Value;
                 available = r.Bool("available", true);
                 secureAttention = r.Bool("secureAttention", false);
-                string statePath = r.Str("statePath");
-                accessFolder = statePath == "" ? null : Path.GetDirectoryName(statePath);
+                accessState = r.Str("statePath") == "" ? null : r.Str("statePath");
                 EnsureIdentity();
                 if (state == "Running" && directory != null && directory.Equals(endpoint) && serviceKey == key) return Status();
                 directory = endpoint; serviceKey = key; directoryKey = shippedKey ?? key;
@@ -400,7 +399,7 @@ namespace AldeVelHelper
 
         object SessionLimit(Req r)
         {
-            long? value = r.Long("value", "hours", "sessionHours");
+            long? value = r.Long("value");
             if (!value.HasValue || !SessionChoices.Contains((int)value.Value)) throw new IOException("Choose a session length of 1, 4 or 8 hours, or permanent.");
             lock (gate) sessionHours = (int)value.Value;
             return (int)value.Value;
@@ -412,8 +411,7 @@ namespace AldeVelHelper
             try { seed = Convert.FromBase64String(r.Str("seed")); }
             catch (FormatException) { throw new IOException("The PC identity is not valid."); }
             if (seed.Length != 32) throw new IOException("The PC identity is not valid.");
-            string id = PeerIdFor(seed);
-            return new Dictionary<string, object> { { "peerId", id }, { "number", NumberFor(id) } };
+            return new Dictionary<string, object> { { "peerId", PeerIdFor(seed) } };
         }
 
         /// <summary>Signs an update service request with this PC's identity: {url, headers X-Mb-Install/Key/Time/Nonce/Signature}.</summary>

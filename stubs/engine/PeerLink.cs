@@ -27,21 +27,10 @@ namespace AldeVelHelper
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            new Thread(Accept) { IsBackground = true, Name = "peer-listener" }.Start();
+            new Thread(() => Conn.AcceptEach(listener, () => closed, Serve)) { IsBackground = true, Name = "peer-listener" }.Start();
         }
 
         public void Close() { closed = true; listener.Stop(); }
-
-        void Accept()
-        {
-            while (!closed)
-            {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (Exception) { continue; }
-                new Thread(() => Serve(client)) { IsBackground = true, Name = "peer-connection" }.Start();
-            }
-        }
 
         void Serve(TcpClient client)
         {

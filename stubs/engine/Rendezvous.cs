@@ -37,7 +37,7 @@ namespace AldeVelHelper
             try { listener.Start(); }
             catch (SocketException) { return null; }
             Rendezvous served = new Rendezvous(listener, serviceKey);
-            new Thread(served.Accept) { IsBackground = true, Name = "rendezvous" }.Start();
+            new Thread(() => Conn.AcceptEach(listener, () => served.closed, served.Serve)) { IsBackground = true, Name = "rendezvous" }.Start();
             return served;
         }
 
@@ -54,30 +54,21 @@ namespace AldeVelHelper
 
         public void Close() { closed = true; listener.Stop(); }
 
-        void Accept()
+        void Serve(TcpClient client)
         {
-            while (!closed)
+            using (Conn conn = new Conn(client))
             {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (Exception) { continue; }
-                new Thread(() =>
+                try
                 {
-                    using (Conn conn = new Conn(client))
-                    {
-                        try
-                        {
-                            conn.Timeout = 5000;
-                            string line = conn.ReadLine();
-                            if (line == null) return;
-                            Dictionary<string, object> reply;
-                            try { reply = Handle(new Req(Json.Read(line))); }
-                            catch (Exception e) { reply = new Dictionary<string, object> { { "ok", false }, { "error", e.Message } }; }
-                            conn.WriteLine(Json.Write(reply));
-                        }
-                        catch (Exception) { }
-                    }
-                }) { IsBackground = true }.Start();
+                    conn.Timeout = 5000;
+                    string line = conn.ReadLine();
+                    if (line == null) return;
+                    Dictionary<string, object> reply;
+                    try { reply = Handle(new Req(Json.Read(line))); }
+                    catch (Exception e) { reply = new Dictionary<string, object> { { "ok", false }, { "error", e.Message } }; }
+                    conn.WriteLine(Json.Write(reply));
+                }
+                catch (Exception) { }
             }
         }
 

@@ -135,6 +135,18 @@ namespace AldeVelHelper
         }
 
         public void Dispose() { client.Close(); }
+
+        /// <summary>Serves each connection the listener accepts on its own thread until closed() says to stop.</summary>
+        public static void AcceptEach(TcpListener listener, Func<bool> closed, Action<TcpClient> serve)
+        {
+            while (!closed())
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (Exception) { continue; }
+                new System.Threading.Thread(() => serve(client)) { IsBackground = true }.Start();
+            }
+        }
     }
 
     /// <summary>A request's fields, read by name; the names are case-insensitive and a few take the aliases the callers use.</summary>

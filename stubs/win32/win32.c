@@ -11,6 +11,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <pwd.h>
+#include <poll.h>
 #include <signal.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -20,6 +21,7 @@
 #include <sys/socket.h>
 #include <sys/stat.h>
 #include <sys/syscall.h>
+#include <sys/un.h>
 #include <sys/wait.h>
 #include <time.h>
 #include <unistd.h>
@@ -618,12 +620,72 @@ static BOOL pipe_peer(intptr_t pipe, uint32_t *process)
 BOOL GetNamedPipeClientProcessId(intptr_t pipe, uint32_t *process) { return pipe_peer(pipe, process); }
 BOOL GetNamedPipeServerProcessId(intptr_t pipe, uint32_t *process) { return pipe_peer(pipe, process); }
 
-/* ---------------------------------------------------------------- ole32 / shell32 / shlwapi: the in-process OLE clipboard and COM objects */
+/* ---------------------------------------------------------------- ole32 / shell32 / shlwapi: the OLE clipboard and COM objects */
 
 typedef struct { HRESULT (*QueryInterface)(void *, const GUID *, void **); uint32_t (*AddRef)(void *); uint32_t (*Release)(void *); } IUnknownVtbl;
 #define UNKNOWN(p) (*(IUnknownVtbl **)(p))
+/* Mono declares ComTypes.FORMATETC in this field order (Windows: cfFormat, ptd, dwAspect, lindex, tymed). */
+typedef struct { uint16_t cfFormat; uint32_t dwAspect; int32_t lindex; void *ptd; uint32_t tymed; } FORMATETC;
+/* Mono declares ComTypes.STGMEDIUM with pUnkForRelease first, so that is the layout its callers pass here. */
+typedef struct { void *release; uint32_t tymed; void *handle; } STGMEDIUM;
+/* The slots of Mono's ComTypes.IDataObject, whose methods are declared in alphabetical order. */
+typedef struct { IUnknownVtbl unknown; void *DAdvise, *DUnadvise, *EnumDAdvise, *EnumFormatEtc, *GetCanonicalFormatEtc;
+    HRESULT (*GetData)(void *, FORMATETC *, STGMEDIUM *); void *GetDataHere; HRESULT (*QueryGetData)(void *, FORMATETC *); void *SetData; } IDataObjectVtbl;
+
+/* The clipboard belongs to the X display, as Windows' to the session. The process that sets it keeps the data object and
+ * lists it at /tmp/.aldevel-ole-<uid>/<display>, a Unix socket; other processes (the Shell's stand-in, clipboard-shell-test.exe)
+ * call QueryGetData/GetData through it. As in a COM apartment, their calls run on the thread that set the clipboard, while
+ * it waits in CoWaitForMultipleHandles. Request: uint32 op ('Q' or 'G'), format, tymed, int32 lindex. Reply: int32 HRESULT; for
+ * GetData then uint32 tymed and an HGLOBAL as uint64 size + bytes, or an IStream as uint32-sized chunks, 0, int32 HRESULT. */
 static pthread_mutex_t ole_lock = PTHREAD_MUTEX_INITIALIZER;
 static void *clipboard;
+static int clipboard_listener = -1, clipboard_client = -1, clipboard_serving;
+static uint32_t clipboard_thread;
+static ino_t clipboard_node;
+
+static int clipboard_path(struct sockaddr_un *address)
+{
+    const char *display_name = getenv("DISPLAY");
+    struct stat info;
+    memset(address, 0, sizeof *address);
+    address->sun_family = AF_UNIX;
+    int n = snprintf(address->sun_path, sizeof address->sun_path, "/tmp/.aldevel-ole-%u", (unsigned)getuid());
+    if (mkdir(address->sun_path, 0700) != 0 && errno != EEXIST) return 0;
+    if (lstat(address->sun_path, &info) != 0 || info.st_uid != getuid() || !S_ISDIR(info.st_mode)) return 0;
+    snprintf(address->sun_path + n, sizeof address->sun_path - n, "/%s", display_name && *display_name ? display_name : "none");
+    for (char *c = address->sun_path + n + 1; *c; c++) if (*c == '/') *c = '_';
+    return 1;
+}
+
+static int clipboard_ours(void) /* no other process has set the clipboard of this display since */
+{
+    struct sockaddr_un address;
+    struct stat info;
+    return clipboard_listener < 0 || (clipboard_path(&address) && stat(address.sun_path, &info) == 0 && info.st_ino == clipboard_node);
+}
+
+static void clipboard_close(void) /* with ole_lock held */
+{
+    struct sockaddr_un address;
+    if (clipboard_listener >= 0 && clipboard_ours() && clipboard_path(&address)) unlink(address.sun_path);
+    if (clipboard_listener >= 0) close(clipboard_listener);
+    if (clipboard_client >= 0 && !clipboard_serving) { close(clipboard_client); clipboard_client = -1; }
+    clipboard_listener = -1;
+}
+
+static void clipboard_listen(void) /* with ole_lock held */
+{
+    struct sockaddr_un address;
+    struct stat info;
+    clipboard_close();
+    if (!clipboard_path(&address)) return;
+    unlink(address.sun_path);
+    int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
+    if (fd < 0) return;
+    if (bind(fd, (struct sockaddr *)&address, sizeof address) != 0 || listen(fd, 4) != 0 || stat(address.sun_path, &info) != 0) { close(fd); return; }
+    clipboard_listener = fd;
+    clipboard_node = info.st_ino;
+}
 
 HRESULT OleSetClipboard(void *data)
 {
@@ -631,6 +693,8 @@ HRESULT OleSetClipboard(void *data)
     pthread_mutex_lock(&ole_lock);
     void *old = clipboard;
     clipboard = data;
+    clipboard_thread = GetCurrentThreadId();
+    if (data) clipboard_listen(); else clipboard_close();
     pthread_mutex_unlock(&ole_lock);
     if (old) UNKNOWN(old)->Release(old);
     pthread_mutex_lock(&xlock);
@@ -651,13 +715,10 @@ HRESULT OleGetClipboard(void **data)
 HRESULT OleIsCurrentClipboard(void *data)
 {
     pthread_mutex_lock(&ole_lock);
-    int current = data && data == clipboard;
+    int current = data && data == clipboard && clipboard_ours();
     pthread_mutex_unlock(&ole_lock);
     return current ? S_OK : S_FALSE;
 }
-
-/* Mono declares ComTypes.STGMEDIUM with pUnkForRelease first, so that is the layout its callers pass here. */
-typedef struct { void *release; uint32_t tymed; void *handle; } STGMEDIUM;
 
 void ReleaseStgMedium(STGMEDIUM *medium)
 {
@@ -668,11 +729,72 @@ void ReleaseStgMedium(STGMEDIUM *medium)
     memset(medium, 0, sizeof *medium);
 }
 
-/* Waits only for the time given: Mono's wait handles are not native handles, and callers pump in a loop. */
+static int put(int fd, const void *data, size_t size)
+{
+    for (ssize_t n; size > 0; data = (const char *)data + n, size -= (size_t)n)
+        if ((n = send(fd, data, size, MSG_NOSIGNAL)) <= 0) return 0;
+    return 1;
+}
+
+/* Answers one request of the connected process; 0 when it has gone. */
+static int clipboard_serve(int fd, void *data)
+{
+    static char buffer[65536];
+    uint32_t request[4];
+    if (recv(fd, request, sizeof request, MSG_WAITALL) != (ssize_t)sizeof request) return 0;
+    FORMATETC format = { (uint16_t)request[1], 1 /* DVASPECT_CONTENT */, (int32_t)request[3], NULL, request[2] };
+    STGMEDIUM medium = { NULL, 0, NULL };
+    IDataObjectVtbl *vt = *(IDataObjectVtbl **)data;
+    HRESULT hr = request[0] == 'Q' ? vt->QueryGetData(data, &format) : request[0] == 'G' ? vt->GetData(data, &format, &medium) : E_NOTIMPL;
+    if (hr >= 0 && request[0] == 'G' && medium.tymed != 1 && medium.tymed != 4) { ReleaseStgMedium(&medium); hr = (HRESULT)0x80040069; } /* DV_E_TYMED */
+    int ok = put(fd, &hr, sizeof hr);
+    if (hr >= 0 && request[0] == 'G') {
+        ok = ok && put(fd, &medium.tymed, sizeof medium.tymed);
+        if (medium.tymed == 1) {
+            uint64_t size = GlobalSize(medium.handle);
+            ok = ok && put(fd, &size, sizeof size) && put(fd, GlobalLock(medium.handle), (size_t)size);
+        } else {
+            typedef HRESULT (*Read)(void *, void *, uint32_t, uint32_t *);
+            Read read_from = (Read)(*(void ***)medium.handle)[3]; /* IStream::Read */
+            uint32_t n = 0;
+            while (ok && (hr = read_from(medium.handle, buffer, sizeof buffer, &n)) >= 0 && n > 0) ok = put(fd, &n, sizeof n) && put(fd, buffer, n);
+            n = 0;
+            ok = ok && put(fd, &n, sizeof n) && put(fd, &hr, sizeof hr);
+        }
+        ReleaseStgMedium(&medium);
+    }
+    return ok;
+}
+
+/* Waits the time given (Mono's wait handles are not native handles, and callers pump in a loop); on the thread that set the
+ * clipboard it meanwhile answers other processes' calls to the clipboard's data object. */
 HRESULT CoWaitForMultipleHandles(uint32_t flags, uint32_t milliseconds, uint32_t count, void **handles, uint32_t *index)
 {
+    struct timespec now, end;
     if (index) *index = 0;
-    usleep((milliseconds > 100 ? 100 : milliseconds) * 1000);
+    clock_gettime(CLOCK_MONOTONIC, &end);
+    int64_t until = end.tv_sec * 1000LL + end.tv_nsec / 1000000 + (milliseconds > 100 ? 100 : milliseconds), left;
+    do {
+        pthread_mutex_lock(&ole_lock);
+        int serve = clipboard && !clipboard_serving && clipboard_thread == GetCurrentThreadId(), connected = clipboard_client >= 0;
+        int fd = connected ? clipboard_client : clipboard_listener;
+        void *data = clipboard;
+        pthread_mutex_unlock(&ole_lock);
+        clock_gettime(CLOCK_MONOTONIC, &now);
+        left = until - (now.tv_sec * 1000LL + now.tv_nsec / 1000000);
+        struct pollfd ready = { fd, POLLIN, 0 };
+        if (!serve || fd < 0) { if (left > 0) usleep((useconds_t)left * 1000); break; }
+        if (poll(&ready, 1, left > 0 ? (int)left : 0) <= 0) continue;
+        if (!connected) { clipboard_client = accept4(fd, NULL, NULL, SOCK_CLOEXEC); continue; }
+        UNKNOWN(data)->AddRef(data);
+        clipboard_serving = 1;
+        int alive = clipboard_serve(fd, data);
+        pthread_mutex_lock(&ole_lock);
+        clipboard_serving = 0;
+        if (!alive || clipboard != data) { close(fd); clipboard_client = -1; }
+        pthread_mutex_unlock(&ole_lock);
+        UNKNOWN(data)->Release(data);
+    } while (left > 0);
     return (HRESULT)0x80010115; /* RPC_S_CALLPENDING */
 }
 
@@ -706,8 +828,6 @@ static const GUID IID_IEnumFORMATETC = { 0x103, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 
 static const GUID IID_IStream = { 0xC, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID IID_ISequentialStream = { 0x0c733a30, 0x2a1c, 0x11ce, { 0xad, 0xe5, 0x00, 0xaa, 0x00, 0x44, 0x77, 0x3d } };
 
-/* Mono declares ComTypes.FORMATETC in this field order (Windows: cfFormat, ptd, dwAspect, lindex, tymed). */
-typedef struct { uint16_t cfFormat; uint32_t dwAspect; int32_t lindex; void *ptd; uint32_t tymed; } FORMATETC;
 typedef struct FormatList { void **vtable; int refs; uint32_t count, position; FORMATETC items[]; } FormatList;
 static void *format_vtable[7];
 

@@ -125,7 +125,6 @@ namespace AldeVel
         }
         private void InitializeClipboard()
         {
-            fileClipboard = new WindowsFileClipboard();
             InitializeClipboardSync();
             FormClosed += (s, e) => ClearDeferredClipboard();
             FormClosing += (s, e) =>

@@ -9,7 +9,7 @@ namespace AldeVel
     {
         internal static readonly Color Canvas = Color.FromArgb(7, 26, 45), Background = Canvas, WindowBackground = Color.FromArgb(4, 19, 34);
         internal static readonly Color Surface = Color.FromArgb(9, 31, 53), Soft = Color.FromArgb(17, 52, 88), Navy = Color.FromArgb(11, 36, 62);
-        internal static readonly Color Ink = Color.FromArgb(232, 241, 250), Text = Ink, Muted = Color.FromArgb(148, 172, 196), Slate = Color.FromArgb(96, 122, 148);
+        internal static readonly Color Ink = Color.FromArgb(232, 241, 250), Text = Ink, Muted = Color.FromArgb(148, 172, 196);
         internal static readonly Color Accent = Color.FromArgb(0, 190, 170), Success = Color.FromArgb(52, 201, 126), Error = Color.FromArgb(240, 96, 96);
         internal static readonly Color Border = Color.FromArgb(44, 78, 110), Disabled = Color.FromArgb(92, 112, 134), Connection = Color.FromArgb(64, 170, 255);
         internal static readonly Color OnNavy = Color.White, OnNavyMuted = Color.FromArgb(160, 184, 208);

@@ -16,7 +16,7 @@ namespace AldeVel {
 public sealed partial class RemoteForm : Form {
     async System.Threading.Tasks.Task RefreshStatus() {
         if (engine == null) return;
-        await PollStatus(() => engine.Call<Snapshot>(new Request<string>("status")));
+        await PollStatus(RequestStatus);
     }
 
     async System.Threading.Tasks.Task PollStatus(Func<System.Threading.Tasks.Task<Snapshot>> readStatus) {
