@@ -7,6 +7,7 @@ using System.Windows.Forms;
 
 namespace AldeVel {
     public class AccessPermissionsWindow : Form {
+        internal new int DeviceDpi { get { return ScreenDpi.Of(this); } }
         private readonly SmoothListView list = new SmoothListView();
         private readonly ComboBox mode = new ThemeComboBox(), hours = new ThemeComboBox(), fileMode = new ThemeComboBox(), chatMode = new ThemeComboBox();
         private readonly Label status = new Label();
