@@ -11,7 +11,8 @@ using System.Windows.Forms;
 namespace AldeVel {
     public sealed partial class RemoteForm : Form {
         async Task SendFileNotice(FileNotice notice, string epoch, bool host) {
-            if (fileNoticeSendOverride != null) { await fileNoticeSendOverride(notice, epoch, host); return; }
+            // The override stands in for the helper's relay, which hands the other PC its own role (see TestDeferredWorkflows).
+            if (fileNoticeSendOverride != null) { await fileNoticeSendOverride(notice, epoch, !host); return; }
             string text = noticeJson.Serialize(notice);
             if (Encoding.UTF8.GetByteCount(text) > 524288) throw new IOException("Too many file names to copy together. Copy a smaller selection.");
             TextClipboardPacket packet = new TextClipboardPacket(); packet.epoch = epoch; packet.host = host; packet.session = host ? approvedID : null;

@@ -39,7 +39,7 @@ namespace AldeVel
                         host_.fileClipboard = hostFiles; viewer.fileClipboard = remoteFiles;
                         host_.clipboardCommands = network.Host; viewer.clipboardCommands = network.Viewer;
                         host_.clipboardAllowedOverride = viewer.clipboardAllowedOverride = work => true;
-                        host_.textClipboardAllowedOverride = viewer.textClipboardAllowedOverride = packet => true;
+                        host_.textClipboardAllowedOverride = viewer.textClipboardAllowedOverride = packet => network.Allowed;
                         host_.virtualPublishOverride = v => { };
                         viewer.virtualPublishOverride = v => { };
                         host_.virtualCurrentOverride = viewer.virtualCurrentOverride = d => true;
@@ -48,6 +48,7 @@ namespace AldeVel
                         tick = async () =>
                         {
                             await host_.TickClipboard();
+                            foreach (var f in new[] { host_, viewer }) { f.RenderClipboard(network.Snapshot(f == host_)); f.RenderFiles(network.Files(f == host_ ? network.Host : network.Viewer)); }
                             foreach (Form form in Application.OpenForms) if (form is ClipboardProgressForm p) await p.Tick();
                         };
                         timer.Tick += async (deferred, deferredEvent) =>
