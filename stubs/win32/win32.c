@@ -687,8 +687,6 @@ static void clipboard_listen(void) /* with ole_lock held */
     clipboard_node = info.st_ino;
 }
 
-static void clipboard_watch_start(void);
-
 HRESULT OleSetClipboard(void *data)
 {
     if (data) UNKNOWN(data)->AddRef(data);
@@ -698,7 +696,6 @@ HRESULT OleSetClipboard(void *data)
     clipboard_thread = GetCurrentThreadId();
     if (data) clipboard_listen(); else clipboard_close();
     pthread_mutex_unlock(&ole_lock);
-    if (data) clipboard_watch_start();
     if (old) UNKNOWN(old)->Release(old);
     pthread_mutex_lock(&xlock);
     clipboard_sequence++;
@@ -801,63 +798,6 @@ HRESULT CoWaitForMultipleHandles(uint32_t flags, uint32_t milliseconds, uint32_t
     return (HRESULT)0x80010115; /* RPC_S_CALLPENDING */
 }
 
-/* The calls also reach the data object while its thread idles in the Windows Forms message loop, as COM posts them to an
- * apartment: a watcher thread sees a request come in and has that thread run clipboard_posted (Control.BeginInvoke of a
- * hidden control made on it), which answers it there. */
-static uint32_t clipboard_invoker, clipboard_callback; /* GC handles of the control and the MethodInvoker */
-static volatile int clipboard_pending;
-
-static void clipboard_posted(void)
-{
-    clipboard_pending = 0;
-    CoWaitForMultipleHandles(0, 0, 0, NULL, NULL);
-}
-
-static void *clipboard_watch(void *unused)
-{
-    void *(*attach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_attach"), *(*root)(void) = dlsym(RTLD_DEFAULT, "mono_get_root_domain");
-    void (*detach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_detach");
-    MonoObject *(*target)(uint32_t) = dlsym(RTLD_DEFAULT, "mono_gchandle_get_target");
-    void *begin = forms_method("Control", "BeginInvoke", 1);
-    for (;;) {
-        pthread_mutex_lock(&ole_lock);
-        int fd = !clipboard || clipboard_pending ? -1 : clipboard_client >= 0 ? clipboard_client : clipboard_listener;
-        pthread_mutex_unlock(&ole_lock);
-        struct pollfd ready = { fd, POLLIN, 0 };
-        if (fd < 0 || poll(&ready, 1, 100) <= 0) { if (fd < 0) usleep(20000); continue; }
-        MonoObject *error = NULL;
-        void *thread = attach(root()), *args[] = { target(clipboard_callback) };
-        clipboard_pending = 1;
-        mono_runtime_invoke_(begin, target(clipboard_invoker), args, &error);
-        detach(thread);
-        if (error) { clipboard_pending = 0; usleep(100000); }
-    }
-    return unused;
-}
-
-static void clipboard_watch_start(void) /* on the thread that sets the clipboard */
-{
-    void *handle = clipboard_invoker ? NULL : forms_method("Control", "get_Handle", 0);
-    if (!handle) return;
-    void *(*domain)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get"), *(*type_object)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_type_get_object");
-    void *(*class_type)(void *) = dlsym(RTLD_DEFAULT, "mono_class_get_type"), (*init)(MonoObject *) = dlsym(RTLD_DEFAULT, "mono_runtime_object_init");
-    MonoObject *(*create)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_object_new");
-    uint32_t (*keep)(MonoObject *, int) = dlsym(RTLD_DEFAULT, "mono_gchandle_new");
-    void *forms = mono_image_loaded_("System.Windows.Forms"), *core = mono_image_loaded_("mscorlib");
-    void *marshal = core ? mono_class_from_name_(core, "System.Runtime.InteropServices", "Marshal") : NULL;
-    void *to_delegate = marshal ? mono_class_get_method_from_name_(marshal, "GetDelegateForFunctionPointer", 2) : NULL;
-    void *invoker = mono_class_from_name_(forms, "System.Windows.Forms", "MethodInvoker");
-    if (!to_delegate || !invoker) return;
-    MonoObject *error = NULL, *control = create(domain(), mono_class_from_name_(forms, "System.Windows.Forms", "Control")), *callback;
-    init(control);
-    mono_runtime_invoke_(handle, control, NULL, &error); /* the handle ties the control to this thread */
-    void *function = (void *)clipboard_posted, *args[] = { &function, type_object(domain(), class_type(invoker)) };
-    if (error || (callback = mono_runtime_invoke_(to_delegate, NULL, args, &error)) == NULL || error) return;
-    clipboard_invoker = keep(control, 0);
-    clipboard_callback = keep(callback, 0);
-    pthread_t watcher;
-    if (pthread_create(&watcher, NULL, clipboard_watch, NULL) == 0) pthread_detach(watcher);
-}
 
 /* A drag with no drop target on this display: ask the source until it drops or cancels, nothing takes the data. */
 typedef struct { IUnknownVtbl unknown; HRESULT (*QueryContinueDrag)(void *, BOOL, uint32_t); HRESULT (*GiveFeedback)(void *, uint32_t); } IDropSourceVtbl;
