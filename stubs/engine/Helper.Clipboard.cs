@@ -143,8 +143,7 @@ namespace AldeVelHelper
         object TextAck(string id, string error)
         {
             string to;
-            lock (gate) if (!textOrigins.TryGetValue(id, out to)) return null;
-            lock (gate) textOrigins.Remove(id);
+            lock (gate) { if (!textOrigins.TryGetValue(id, out to)) return null; textOrigins.Remove(id); }
             TrySend(to, new Dictionary<string, object> { { "type", "clipboard-text-ack" }, { "id", id }, { "error", error } });
             return null;
         }

@@ -336,6 +336,12 @@ namespace AldeVelHelper
             h.lastPoll = Json.Now() + PollGraceMs;
         }
 
+        static void Revoke(HostSession h, string reason)
+        {
+            h.control.allowed = false; h.control.epoch = ""; h.control.requested = null; h.control.reason = reason; h.control.revision++;
+            h.input.Clear();
+        }
+
         object Deny(string id)
         {
             HostSession h;
@@ -459,8 +465,7 @@ namespace AldeVelHelper
                 h = sharing;
                 if (h == null || (id != "" && id != h.id && id != h.viewerId)) return Status();
                 if (declineOnly && h.control.allowed) return Status();
-                h.control.allowed = false; h.control.epoch = ""; h.control.requested = null; h.control.reason = reason; h.control.revision++;
-                h.input.Clear();
+                Revoke(h, reason);
             }
             SyncViewer(h);
             return Status();
@@ -545,7 +550,7 @@ namespace AldeVelHelper
                     lock (gate)
                     {
                         if (!h.control.allowed && h.control.requested == null) break;
-                        h.control.allowed = false; h.control.epoch = ""; h.control.requested = null; h.control.reason = r.Str("reason"); h.control.revision++; h.input.Clear();
+                        Revoke(h, r.Str("reason"));
                     }
                     break;
                 case "input":

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 
 namespace AldeVelHelper
 {
@@ -73,9 +72,7 @@ namespace AldeVelHelper
 
         static string RandomDigits(int count)
         {
-            byte[] bytes = new byte[count];
-            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
-            return new string(bytes.Select(b => (char)('0' + b % 10)).ToArray());
+            return new string(RandomBytes(count).Select(b => (char)('0' + b % 10)).ToArray());
         }
 
         bool HandleSupport(Req r, out object reply)
@@ -97,10 +94,8 @@ namespace AldeVelHelper
             lock (gate)
             {
                 if (state != "Running") throw new IOException("Connect to the AldeVel service first.");
-                byte[] token = new byte[32];
-                using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(token);
                 long now = Json.Now();
-                t = new Ticket { id = Json.NewId(), code = RandomDigits(12), token = Hex(token), expires = now + CodeMs, ends = now + CodeMs, active = true };
+                t = new Ticket { id = Json.NewId(), code = RandomDigits(12), token = Hex(RandomBytes(32)), expires = now + CodeMs, ends = now + CodeMs, active = true };
                 tickets.Add(t);
             }
             wake.Set();

@@ -89,6 +89,13 @@ namespace AldeVelHelper
             return (value % 1000000000000UL).ToString("D12", CultureInfo.InvariantCulture);
         }
 
+        static byte[] RandomBytes(int count)
+        {
+            byte[] bytes = new byte[count];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
+            return bytes;
+        }
+
         static string Digits(string text)
         {
             string digits = Regex.Replace(text ?? "", "[\\s-]", "");
@@ -100,8 +107,7 @@ namespace AldeVelHelper
         string EnsureIdentity()
         {
             if (peerId != null) return peerId;
-            byte[] seed = new byte[32];
-            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(seed);
+            byte[] seed = RandomBytes(32);
             string temp = IdentityPath + ".tmp";
             File.WriteAllBytes(temp, seed);
             File.Move(temp, IdentityPath);

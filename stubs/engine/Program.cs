@@ -35,13 +35,9 @@ namespace AldeVelHelper
             Console.Out.Flush();
             new Thread(WatchInput) { IsBackground = true, Name = "stdin" }.Start();
             if (parent > 0) new Thread(() => WatchParent(parent)) { IsBackground = true, Name = "parent" }.Start();
-            while (true)
-            {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch (Exception) { if (exiting != 0) { Thread.Sleep(Timeout.Infinite); } continue; }
-                new Thread(() => Serve(client)) { IsBackground = true, Name = "engine-connection" }.Start();
-            }
+            Conn.AcceptEach(listener, () => exiting != 0, Serve);
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
         }
 
         static void WatchInput()

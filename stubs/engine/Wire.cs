@@ -106,6 +106,7 @@ namespace AldeVelHelper
         }
 
         static int ReadLength(byte[] b, int at) { return (b[at] << 24) | (b[at + 1] << 16) | (b[at + 2] << 8) | b[at + 3]; }
+        static void WriteLength(byte[] b, int at, int value) { b[at] = (byte)(value >> 24); b[at + 1] = (byte)(value >> 16); b[at + 2] = (byte)(value >> 8); b[at + 3] = (byte)value; }
 
         public Packet ReadPacket()
         {
@@ -127,8 +128,8 @@ namespace AldeVelHelper
             byte[] head = Encoding.UTF8.GetBytes(Json.Write(header));
             body = body ?? new byte[0];
             byte[] frame = new byte[8 + head.Length + body.Length];
-            frame[0] = (byte)(head.Length >> 24); frame[1] = (byte)(head.Length >> 16); frame[2] = (byte)(head.Length >> 8); frame[3] = (byte)head.Length;
-            frame[4] = (byte)(body.Length >> 24); frame[5] = (byte)(body.Length >> 16); frame[6] = (byte)(body.Length >> 8); frame[7] = (byte)body.Length;
+            WriteLength(frame, 0, head.Length);
+            WriteLength(frame, 4, body.Length);
             Buffer.BlockCopy(head, 0, frame, 8, head.Length);
             Buffer.BlockCopy(body, 0, frame, 8 + head.Length, body.Length);
             stream.Write(frame, 0, frame.Length);
