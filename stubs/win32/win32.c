@@ -73,7 +73,7 @@ static void *(*mono_object_get_class_)(MonoObject *);
 static int (*mono_class_is_subclass_of_)(void *, void *, int);
 static int (*mono_string_length_)(MonoObject *);
 
-static void *forms_method(const char *type, const char *name, int args)
+static void *forms_class(const char *type)
 {
     if (!mono_runtime_invoke_) {
         mono_image_loaded_ = dlsym(RTLD_DEFAULT, "mono_image_loaded");
@@ -89,7 +89,12 @@ static void *forms_method(const char *type, const char *name, int args)
     }
     if (!mono_runtime_invoke_ || !mono_image_loaded_) return NULL;
     void *image = mono_image_loaded_("System.Windows.Forms");
-    void *klass = image ? mono_class_from_name_(image, "System.Windows.Forms", type) : NULL;
+    return image ? mono_class_from_name_(image, "System.Windows.Forms", type) : NULL;
+}
+
+static void *forms_method(const char *type, const char *name, int args)
+{
+    void *klass = forms_class(type);
     return klass ? mono_class_get_method_from_name_(klass, name, args) : NULL;
 }
 
@@ -145,6 +150,19 @@ static Window x_toplevel(Display *d, Window w)
         w = parent;
     }
     return w;
+}
+
+/* The pointer's position, the window under it (child of the root) and the button/modifier state. */
+static int x_pointer(Display *d, POINT *at, Window *under, unsigned *mask) /* call with xlock held */
+{
+    Window root, child;
+    int x, y, wx, wy;
+    unsigned state;
+    if (!XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &state)) return 0;
+    if (at) { at->x = x; at->y = y; }
+    if (under) *under = child;
+    if (mask) *mask = state;
+    return 1;
 }
 
 /* ---------------------------------------------------------------- virtual keys <-> X key symbols */
@@ -239,27 +257,22 @@ void keybd_event(uint8_t vk, uint8_t scan, uint32_t flags, uintptr_t extra)
 
 BOOL GetCursorPos(POINT *point)
 {
-    Window root, child;
-    int x, y, wx, wy;
-    unsigned mask;
-    BOOL ok = 0;
     pthread_mutex_lock(&xlock);
     Display *d = X();
-    if (d && point && XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask)) { point->x = x; point->y = y; ok = 1; }
+    BOOL ok = d && point && x_pointer(d, point, NULL, NULL);
     pthread_mutex_unlock(&xlock);
     return ok;
 }
 
 short GetAsyncKeyState(int vk)
 {
-    Window root, child;
-    int x, y, wx, wy, down = 0;
+    int down = 0;
     unsigned mask;
     char keys[32];
     pthread_mutex_lock(&xlock);
     Display *d = X();
     if (d && (vk == 1 || vk == 2 || vk == 4)) {
-        if (XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask))
+        if (x_pointer(d, NULL, NULL, &mask))
             down = (mask & (vk == 1 ? Button1Mask : vk == 2 ? Button3Mask : Button2Mask)) != 0;
     } else if (d && XQueryKeymap(d, keys)) {
         down = key_down(d, keys, vk_keysym(vk));
@@ -325,13 +338,12 @@ void *GetAncestor(void *window, unsigned flags)
 void *GetForegroundWindow(void)
 {
     Window focus = 0, root, child;
-    int revert, x, y, wx, wy;
-    unsigned mask;
+    int revert;
     pthread_mutex_lock(&xlock);
     Display *d = X();
     if (d) {
         XGetInputFocus(d, &focus, &revert);
-        if (focus == PointerRoot && XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask)) focus = child;
+        if (focus == PointerRoot && x_pointer(d, NULL, &child, NULL)) focus = child;
         if (focus == PointerRoot || focus == DefaultRootWindow(d)) focus = 0;
         if (focus) focus = x_toplevel(d, focus);
     }
@@ -423,8 +435,7 @@ BOOL GetGUIThreadInfo(uint32_t thread, GUITHREADINFO *info)
     if (!focus || !info->active || forms_root(focus, 0) != (intptr_t)info->active) return 1;
     info->focus = (void *)focus;
     MonoObject *control = forms_control(focus);
-    void *image = mono_image_loaded_("System.Windows.Forms");
-    void *text = image ? mono_class_from_name_(image, "System.Windows.Forms", "TextBoxBase") : NULL;
+    void *text = forms_class("TextBoxBase");
     if (control && text && mono_class_is_subclass_of_(mono_object_get_class_(control), text, 0)) { info->caret = (void *)focus; info->flags = 1; }
     return 1;
 }
@@ -438,30 +449,28 @@ BOOL UnregisterHotKey(void *window, int id) { return 1; }
 
 typedef BOOL (*MONITORENUMPROC)(void *monitor, void *dc, RECT *rect, intptr_t data);
 
+/* The rectangle of X screen `index` (the monitor handle is index + 1); 0 when there is no such screen. */
+static int x_screen(int index, RECT *r)
+{
+    pthread_mutex_lock(&xlock);
+    int found = X() && index >= 0 && index < ScreenCount(display);
+    if (found) *r = (RECT){ 0, 0, DisplayWidth(display, index), DisplayHeight(display, index) };
+    pthread_mutex_unlock(&xlock);
+    return found;
+}
+
 BOOL EnumDisplayMonitors(void *dc, RECT *clip, MONITORENUMPROC callback, intptr_t data)
 {
     int count = 0;
-    pthread_mutex_lock(&xlock);
-    if (X()) count = ScreenCount(display);
-    pthread_mutex_unlock(&xlock);
-    for (int i = 0; i < count; i++) {
-        RECT r = { 0, 0, 0, 0 };
-        pthread_mutex_lock(&xlock);
-        r.right = DisplayWidth(display, i); r.bottom = DisplayHeight(display, i);
-        pthread_mutex_unlock(&xlock);
-        if (!callback((void *)(intptr_t)(i + 1), dc, &r, data)) break;
-    }
+    for (RECT r; x_screen(count, &r); ) if (!callback((void *)(intptr_t)++count, dc, &r, data)) break;
     return count > 0;
 }
 
 BOOL GetMonitorInfo(void *monitor, uint8_t *info)
 {
-    int index = (int)(intptr_t)monitor - 1, count = 0, size;
-    RECT r = { 0, 0, 0, 0 };
-    pthread_mutex_lock(&xlock);
-    if (X() && index >= 0 && index < ScreenCount(display)) { count = 1; r.right = DisplayWidth(display, index); r.bottom = DisplayHeight(display, index); }
-    pthread_mutex_unlock(&xlock);
-    if (!count || !info) return 0;
+    int index = (int)(intptr_t)monitor - 1, size;
+    RECT r;
+    if (!x_screen(index, &r) || !info) return 0;
     memcpy(&size, info, 4);
     if (size < 40) return 0;
     uint32_t primary = index == 0;
@@ -635,7 +644,7 @@ typedef struct { IUnknownVtbl unknown; void *DAdvise, *DUnadvise, *EnumDAdvise, 
 /* The clipboard belongs to the X display, as Windows' to the session. The process that sets it keeps the data object and
  * lists it at /tmp/.aldevel-ole-<uid>/<display>, a Unix socket; other processes (the Shell's stand-in, clipboard-shell-test.exe)
  * call QueryGetData/GetData through it. As in a COM apartment, their calls run on the thread that set the clipboard, while
- * it waits in CoWaitForMultipleHandles or idles in its message loop (clipboard_watch). Request: uint32 op ('Q' or 'G'), format, tymed, int32 lindex. Reply: int32 HRESULT; for
+ * it waits in CoWaitForMultipleHandles. Request: uint32 op ('Q' or 'G'), format, tymed, int32 lindex. Reply: int32 HRESULT; for
  * GetData then uint32 tymed and an HGLOBAL as uint64 size + bytes, or an IStream as uint32-sized chunks, 0, int32 HRESULT. */
 static pthread_mutex_t ole_lock = PTHREAD_MUTEX_INITIALIZER;
 static void *clipboard;
@@ -798,7 +807,6 @@ HRESULT CoWaitForMultipleHandles(uint32_t flags, uint32_t milliseconds, uint32_t
     return (HRESULT)0x80010115; /* RPC_S_CALLPENDING */
 }
 
-
 /* A drag with no drop target on this display: ask the source until it drops or cancels, nothing takes the data. */
 typedef struct { IUnknownVtbl unknown; HRESULT (*QueryContinueDrag)(void *, BOOL, uint32_t); HRESULT (*GiveFeedback)(void *, uint32_t); } IDropSourceVtbl;
 
@@ -807,13 +815,12 @@ HRESULT DoDragDrop(void *data, void *source, uint32_t allowed, uint32_t *effect)
     IDropSourceVtbl *vt = *(IDropSourceVtbl **)source;
     if (effect) *effect = 0;
     for (;;) {
-        Window root, child;
-        int x, y, wx, wy, escape = 0;
+        int escape = 0;
         unsigned mask = 0, keys = 0;
         char map[32];
         pthread_mutex_lock(&xlock);
         Display *d = X();
-        if (d && XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask) && XQueryKeymap(d, map)) escape = key_down(d, map, XK_Escape);
+        if (d && x_pointer(d, NULL, NULL, &mask) && XQueryKeymap(d, map)) escape = key_down(d, map, XK_Escape);
         pthread_mutex_unlock(&xlock);
         keys = ((mask & Button1Mask) ? 1 : 0) | ((mask & Button3Mask) ? 2 : 0) | ((mask & ShiftMask) ? 4 : 0)
             | ((mask & ControlMask) ? 8 : 0) | ((mask & Button2Mask) ? 0x10 : 0) | ((mask & Mod1Mask) ? 0x20 : 0);
@@ -830,7 +837,6 @@ static const GUID IID_IStream = { 0xC, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID IID_ISequentialStream = { 0x0c733a30, 0x2a1c, 0x11ce, { 0xad, 0xe5, 0x00, 0xaa, 0x00, 0x44, 0x77, 0x3d } };
 
 typedef struct FormatList { void **vtable; int refs; uint32_t count, position; FORMATETC items[]; } FormatList;
-static void *format_vtable[7];
 
 static HRESULT object_query(void *self, const GUID *iid, void **out, const GUID *own, const GUID *also)
 {
@@ -869,13 +875,13 @@ static HRESULT format_clone(FormatList *self, void **out)
     return (*out = format_list(self->count, self->items, self->position)) != NULL ? S_OK : E_OUTOFMEMORY;
 }
 
+/* the slots of Mono's ComTypes.IEnumFORMATETC, whose methods are declared Clone, Next, Reset, Skip */
+static void *format_vtable[] = { format_query, format_addref, format_release, format_clone, format_next, format_reset, format_skip };
+
 static FormatList *format_list(uint32_t count, const FORMATETC *items, uint32_t position)
 {
     FormatList *list = calloc(1, sizeof *list + count * sizeof(FORMATETC));
     if (!list) return NULL;
-    /* the slots of Mono's ComTypes.IEnumFORMATETC, whose methods are declared Clone, Next, Reset, Skip */
-    void *methods[] = { format_query, format_addref, format_release, format_clone, format_next, format_reset, format_skip };
-    memcpy(format_vtable, methods, sizeof methods);
     list->vtable = format_vtable; list->refs = 1; list->count = count; list->position = position;
     for (uint32_t i = 0; i < count; i++) { list->items[i] = items[i]; list->items[i].ptd = NULL; }
     return list;
@@ -887,9 +893,25 @@ HRESULT SHCreateStdEnumFmtEtc(uint32_t count, const FORMATETC *formats, void **r
     return (*result = format_list(count, formats, 0)) != NULL ? S_OK : E_OUTOFMEMORY;
 }
 
+static char *utf8(const uint16_t *text) /* UTF-16 -> malloc'd UTF-8 */
+{
+    size_t n = 0;
+    while (text && text[n]) n++;
+    char *out = malloc(3 * n + 1), *p = out;
+    for (size_t i = 0; out && i < n; i++) {
+        uint32_t u = text[i];
+        if (u >= 0xD800 && u < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000) u = 0x10000 + ((u - 0xD800) << 10) + (text[++i] - 0xDC00);
+        if (u < 0x80) *p++ = (char)u;
+        else if (u < 0x800) { *p++ = (char)(0xC0 | u >> 6); *p++ = (char)(0x80 | (u & 0x3F)); }
+        else if (u < 0x10000) { *p++ = (char)(0xE0 | u >> 12); *p++ = (char)(0x80 | (u >> 6 & 0x3F)); *p++ = (char)(0x80 | (u & 0x3F)); }
+        else { *p++ = (char)(0xF0 | u >> 18); *p++ = (char)(0x80 | (u >> 12 & 0x3F)); *p++ = (char)(0x80 | (u >> 6 & 0x3F)); *p++ = (char)(0x80 | (u & 0x3F)); }
+    }
+    if (out) *p = 0;
+    return out;
+}
+
 /* A read-only IStream over a file (the only use: handing a staged file to an OLE clipboard reader). */
 typedef struct FileStream { void **vtable; int refs, fd; } FileStream;
-static void *stream_vtable[14];
 #define STG_E_ACCESSDENIED ((HRESULT)0x80030005)
 #define STG_E_INVALIDFUNCTION ((HRESULT)0x80030001)
 
@@ -949,29 +971,21 @@ static HRESULT stream_copy(FileStream *self, void *target, uint64_t size, uint64
     return S_OK;
 }
 
+static void *stream_vtable[] = { stream_query, stream_addref, stream_release, stream_read, stream_denied, stream_seek, stream_denied, stream_copy,
+    stream_ok, stream_ok, stream_unsupported, stream_unsupported, stream_stat, stream_unsupported };
+
 HRESULT SHCreateStreamOnFileEx(const uint16_t *path, uint32_t mode, uint32_t attributes, BOOL create, void *template_, void **result)
 {
-    char name[4096];
-    size_t n = 0;
     if (!result || !path) return E_POINTER;
     *result = NULL;
     if (mode & 3) return STG_E_ACCESSDENIED; /* writing is never asked for */
-    for (const uint16_t *c = path; *c && n + 4 < sizeof name; c++) { /* UTF-16 -> UTF-8 */
-        uint32_t u = *c;
-        if (u >= 0xD800 && u < 0xDC00 && c[1] >= 0xDC00 && c[1] < 0xE000) { u = 0x10000 + ((u - 0xD800) << 10) + (c[1] - 0xDC00); c++; }
-        if (u < 0x80) name[n++] = (char)u;
-        else if (u < 0x800) { name[n++] = (char)(0xC0 | u >> 6); name[n++] = (char)(0x80 | (u & 0x3F)); }
-        else if (u < 0x10000) { name[n++] = (char)(0xE0 | u >> 12); name[n++] = (char)(0x80 | (u >> 6 & 0x3F)); name[n++] = (char)(0x80 | (u & 0x3F)); }
-        else { name[n++] = (char)(0xF0 | u >> 18); name[n++] = (char)(0x80 | (u >> 12 & 0x3F)); name[n++] = (char)(0x80 | (u >> 6 & 0x3F)); name[n++] = (char)(0x80 | (u & 0x3F)); }
-    }
-    name[n] = 0;
-    int fd = open(name, O_RDONLY | O_CLOEXEC);
-    if (fd < 0) return errno == ENOENT ? (HRESULT)0x80070002 : STG_E_ACCESSDENIED;
+    char *name = utf8(path);
+    if (!name) return E_OUTOFMEMORY;
+    int fd = open(name, O_RDONLY | O_CLOEXEC), error = errno;
+    free(name);
+    if (fd < 0) return error == ENOENT ? (HRESULT)0x80070002 : STG_E_ACCESSDENIED;
     FileStream *stream = calloc(1, sizeof *stream);
     if (!stream) { close(fd); return E_OUTOFMEMORY; }
-    void *methods[] = { stream_query, stream_addref, stream_release, stream_read, stream_denied, stream_seek, stream_denied, stream_copy,
-        stream_ok, stream_ok, stream_unsupported, stream_unsupported, stream_stat, stream_unsupported };
-    memcpy(stream_vtable, methods, sizeof methods);
     stream->vtable = stream_vtable; stream->refs = 1; stream->fd = fd;
     *result = stream;
     return S_OK;
@@ -1044,21 +1058,6 @@ BOOL GetTokenInformation(void *token, int type, uint8_t *buffer, uint32_t length
 
 BOOL CreateEnvironmentBlock(void **environment, void *token, BOOL inherit) { if (environment) *environment = NULL; return 1; }
 BOOL DestroyEnvironmentBlock(void *environment) { return 1; }
-
-static char *utf8(const uint16_t *text) /* UTF-16 (BMP) -> malloc'd UTF-8 */
-{
-    size_t n = 0;
-    while (text && text[n]) n++;
-    char *out = malloc(3 * n + 1), *p = out;
-    for (size_t i = 0; out && i < n; i++) {
-        uint32_t u = text[i];
-        if (u < 0x80) *p++ = (char)u;
-        else if (u < 0x800) { *p++ = (char)(0xC0 | u >> 6); *p++ = (char)(0x80 | (u & 0x3F)); }
-        else { *p++ = (char)(0xE0 | u >> 12); *p++ = (char)(0x80 | (u >> 6 & 0x3F)); *p++ = (char)(0x80 | (u & 0x3F)); }
-    }
-    if (out) *p = 0;
-    return out;
-}
 
 typedef struct { void *process, *thread; uint32_t processId, threadId; } PROCESS_INFORMATION;
 
