@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 
 namespace AldeVel
@@ -11,7 +10,7 @@ namespace AldeVel
             return Task.Run(() => new FileNotice
             {
                 action = "offer",
-                offer = offerID ?? Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N").Substring(0, 16),
+                offer = offerID ?? ServiceSecurity.Hex(SecureBytes.New(24)),
                 entries = VirtualSelection.Describe(paths)
             });
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace AldeVel
@@ -52,24 +50,7 @@ namespace AldeVel
         /// <summary>A random secret that binds a queued send to this app session.</summary>
         public static string NewSecret()
         {
-            byte[] bytes = new byte[32];
-            using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
-            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
-        }
-
-        /// <summary>Whether the local process with this id runs with administrator (root) rights.</summary>
-        public static bool ProcessElevated(int id)
-        {
-            try
-            {
-                using (Process.GetProcessById(id)) { }
-                string status = Path.Combine("/proc", id.ToString(), "status");
-                if (!File.Exists(status)) return false;
-                foreach (string line in File.ReadAllLines(status))
-                    if (line.StartsWith("Uid:", StringComparison.Ordinal)) return line.Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)[1] == "0";
-            }
-            catch (ArgumentException) { } catch (InvalidOperationException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
-            return false;
+            return ServiceSecurity.Hex(SecureBytes.New(32));
         }
 
         /// <summary>Removes the unfinished copy of a declined download (the helper writes <c>destination.aldevel-part</c> until the file is verified).</summary>
