@@ -151,15 +151,15 @@ namespace AldeVel {
     public bool IsAccepted(string id, uint sequence) { return Sequence == sequence && Received(); }
     internal sealed class FilePath { public string path; public byte[] bytes; }
     static uint seenSequence; static DateTime seenAt = DateTime.UtcNow;
+    static void ObserveSequence() { uint sequence = ClipboardNative.GetClipboardSequenceNumber(); if (sequence != seenSequence) { seenSequence = sequence; seenAt = DateTime.UtcNow; } }
     // The single file or folder on the clipboard, or null.
     public static FilePath TryGetPath(out bool directory) {
-      directory = false; uint sequence = ClipboardNative.GetClipboardSequenceNumber();
-      if (sequence != seenSequence) { seenSequence = sequence; seenAt = DateTime.UtcNow; }
+      directory = false; ObserveSequence();
       string[] files = ClipboardNative.Files(); if (files == null || files.Length != 1) return null;
       directory = Directory.Exists(files[0]); return new FilePath { path = files[0], bytes = Encoding.Unicode.GetBytes(files[0]) };
     }
     // The clipboard's current contents were copied at or after this time.
-    public static DateTime CopiedAtOrAfter { get { bool directory; TryGetPath(out directory); return seenAt; } }
+    public static DateTime CopiedAtOrAfter { get { ObserveSequence(); return seenAt; } }
   }
   internal sealed class ClipboardWatch {
     private string epoch;

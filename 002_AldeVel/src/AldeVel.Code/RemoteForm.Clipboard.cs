@@ -259,11 +259,7 @@ namespace AldeVel
         {
             return (clipboardCommands ?? engine).Call<T>(command);
         }
-        private void VirtualClipboardFailed(Exception e)
-        {
-            ClipboardMessage("Paste failed: " + e.Message);
-            SessionLog.Failure("file clipboard paste failed", e, "virtual clipboard");
-        }
+        private void VirtualClipboardFailed(Exception e) { ReportPasteFailure(e); }
         private async Task HandleClipboardFailure(Exception e, bool cancel)
         {
             ClipboardMessage("Clipboard: " + e.Message);
@@ -413,7 +409,7 @@ namespace AldeVel
         private void InitializeTextClipboard()
         {
             textClipboardTimer.Interval = 100;
-            textClipboardTimer.Tick += async (s, e) => await ReceiveClipboardText();
+            textClipboardTimer.Tick += OnClipboardPollRequested;
             if (screenRuntime) Shown += (s, e) => textClipboardTimer.Start();
             FormClosed += (s, e) =>
             {

@@ -39,7 +39,7 @@ namespace AldeVel
                     return UpdateInstaller.Run(args[1]);
                 }
                 bool first;
-                using (Mutex mutex = new Mutex(true, "Local\\AldeVelPrototype-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName), out first))
+                using (Mutex mutex = new Mutex(true, "Local\\AldeVelPrototype-" + RemoteForm.UserKey, out first))
                 {
                     if (!first)
                     {

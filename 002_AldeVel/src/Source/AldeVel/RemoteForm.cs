@@ -134,7 +134,9 @@ namespace AldeVel
             }
         }
 
-        internal static string ReopenEventName => @"Local\AldeVel-Open-" + (Type.GetType("Mono.Runtime") == null ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName);
+        // Keys the per-user names of the app; Mono has no Windows user SID, its user name stands in.
+        internal static string UserKey => monoRuntime ? Environment.UserName : WindowsIdentity.GetCurrent().User.Value;
+        internal static string ReopenEventName => @"Local\AldeVel-Open-" + UserKey;
 
         internal static bool ReopenExisting()
         {
