@@ -58,6 +58,7 @@ namespace AldeVelHelper
         const long PendingMs = 120000, PingMs = 2000, PollGraceMs = 3000, PollTimeoutMs = 2000;
         static readonly string[] Qualities = { "high", "balanced" };
         HostSession pending, sharing;
+        string endedSession, endedReason; // the last session its viewer left, and the reason the viewer gave
         ViewSession viewing;
 
         void AddSharingStatus(Dictionary<string, object> s)
@@ -392,7 +393,7 @@ namespace AldeVelHelper
             lock (gate)
             {
                 h = sharing;
-                if (h == null || session == "" || session != h.id) throw new IOException("That screen-sharing session is not approved.");
+                if (h == null || session == "" || session != h.id) throw new IOException(session == endedSession && endedReason != "" ? endedReason : "That screen-sharing session is not approved.");
                 int width = (int)(meta.Long("width") ?? 0), height = (int)(meta.Long("height") ?? 0);
                 if (width < 1 || height < 1 || width > 16384 || height > 16384) throw new IOException("The screen image has an invalid size.");
                 h.published++;
@@ -534,7 +535,7 @@ namespace AldeVelHelper
             }
             switch (r.Command)
             {
-                case "view-stop": EndHost(h.id, null); return true;
+                case "view-stop": lock (gate) { endedSession = h.id; endedReason = r.Str("reason"); } EndHost(h.id, null); return true;
                 case "quality":
                     lock (gate) h.quality = r.Str("value");
                     break;
@@ -591,9 +592,17 @@ namespace AldeVelHelper
                 if (from == null || !online.ContainsKey(from)) throw new IOException("The other PC does not know this PC yet. Try again in a moment.");
                 if (pending != null && pending.viewerId != from) throw new IOException(PeerName(from) + " cannot connect now: the other PC is answering another request.");
                 if (sharing != null && sharing.viewerId != from) throw new IOException("The other PC is already sharing its screen with someone else.");
-                pending = new HostSession { id = session, viewerId = from, viewerName = viewerName == "" ? PeerName(from) : viewerName, created = Json.Now(), lastSeen = Json.Now(), quick = IsSupportOwner(from) };
+                pending = new HostSession { id = session, viewerId = from, viewerName = viewerName == "" ? PeerName(from) : viewerName, created = Json.Now(), lastSeen = Json.Now(), quick = IsSupportOwner(from) || KnownPc(from) };
                 pending.control.secureAttention = secureAttention;
             }
+        }
+
+        /// <summary>A PC this one has saved (saved-devices.json) or trusts (the app's trusted-pcs.json beside the state folder)
+        /// is offered as one view-and-control request (pending.quick); a new PC asks for viewing first.</summary>
+        bool KnownPc(string id)
+        {
+            return ReadList("saved-devices.json").Any(x => "public:" + Field(x, "key") == id)
+                || ReadList(Path.Combine("..", "trusted-pcs.json")).Any(x => Field(x, "peerId") == id);
         }
 
         void ReceiveFrame(Req r, byte[] body, string from)
