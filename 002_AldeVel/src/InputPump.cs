@@ -51,9 +51,9 @@ namespace AldeVel
                     if (!allowed()) { error = "Control stopped on this PC."; break; }
                     HostInput input = await poll(id, epoch).ConfigureAwait(false);
                     if (current != Volatile.Read(ref generation)) break;
+                    if (input != null && !input.switching && !input.allowed) break;
                     if (input == null || input.epoch != epoch) { error = "Control stopped because the control session changed."; break; }
                     if (input.switching) { injector.Deactivate(); paused = true; await Task.Delay(50).ConfigureAwait(false); continue; }
-                    if (!input.allowed) break;
                     if (paused) { injector.Activate(epoch, display, desktop); paused = false; }
                     InputEvent[] events = input.events ?? new InputEvent[0];
                     injector.Apply(epoch, events);

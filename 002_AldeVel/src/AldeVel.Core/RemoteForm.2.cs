@@ -15,7 +15,7 @@ namespace AldeVel {
    if(!screenRuntime){RenderHostControl(s);return;}
    if(s.pending==null&&consent!=null){consent.Dismiss();consent=null;}
    if(s.pending==null&&quickConsent!=null){quickConsent.Dismiss();quickConsent=null;}
-   if(active&&s.sharing.id==approvedID&&!sessionBlocked&&!screenStopping){if(banner==null){banner=new SharingBanner(s.sharing.peer,captureBounds,async ()=>{screenStopping=true;StopLocalCapture();await StopScreen("Screen sharing ended.");screenStopping=false;},async ()=>{var id=approvedID;screenStopping=true;StopLocalCapture();await StopScreen("Control stopped.");screenStopping=false;if(id!=null){shownOffer=null;}});banner.Show();}captureTimer.Start();}else if(!active){if(approvedID!=null)StopLocalCapture();}else if(!screenStopping){StopLocalCapture();_=StopScreen("Screen sharing requires fresh local acceptance.");}
+   if(active&&s.sharing.id==approvedID&&!sessionBlocked&&!screenStopping){if(banner==null){banner=new SharingBanner(s.sharing.peer,captureBounds,async ()=>await StopScreen("Screen sharing ended."),async ()=>await StopHostControl("Control stopped."));banner.Show();}captureTimer.Start();}else if(!active){if(approvedID!=null)StopLocalCapture();}else if(!screenStopping){StopLocalCapture();_=StopScreen("Screen sharing requires fresh local acceptance.");}
    if(active&&s.sharing.id==approvedID&&s.sharing.displayChange!=null)_=SwitchDisplay(s.sharing.displayChange);
    else{RenderHostControl(s);
    if(s.pending!=null&&s.pending.id!=shownOffer&&!screenStopping){Action<Rectangle> approve=null;Action decline=null;shownOffer=s.pending.id;var offer=s.pending;if(offer.quick){HandleQuickOffer(offer);return;}

@@ -38,9 +38,9 @@ public static class InputPumpTests {
       SpinWait.SpinUntil(delegate { return injector.HeldCount == 2 && interactions > 0; }, 2000);
       check(InputPump.Enabled && injector.Active && injector.HeldCount == 2 && interactions == 1 && sink.events.Contains("key:65:True"), "Polled input is applied and requests an interaction capture");
 
-      // The helper revoking control ends the pump and releases what the viewer still held.
-      lock(replies) replies.Enqueue(new HostInput { allowed = false, epoch = "one" });
-      SpinWait.SpinUntil(delegate { return !injector.Active; }, 2000);
+      // The helper revoking control (its epoch cleared, as after a stop on either side) ends the pump quietly and releases what the viewer still held.
+      lock(replies) replies.Enqueue(new HostInput { allowed = false, epoch = "" });
+      SpinWait.SpinUntil(delegate { return !injector.Active; }, 2000); SpinWait.SpinUntil(delegate { return failure != null; }, 300);
       check(!injector.Active && injector.HeldCount == 0 && sink.events.Contains("key:16:False") && failure == null, "Revoked control stops input and releases held keys");
     }
 
