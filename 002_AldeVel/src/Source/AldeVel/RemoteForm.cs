@@ -329,8 +329,8 @@ namespace AldeVel
             {
                 CreateTrayIcon();
                 if (WindowState != FormWindowState.Minimized) trayRestoreState = WindowState;
-                Hide();
                 ShowInTaskbar = false;
+                Hide();
             }
             catch (Exception ex)
             {
