@@ -356,6 +356,7 @@ namespace AldeVel
         private void ConnectClipboardViewer()
         {
             viewer.RequestFileDrag = StartRemoteFileDrag; viewer.DropFileOffer = OfferViewerFiles; viewer.CopiedFileDrag = GetCopiedFileDrag; viewer.TextClipboardTransfer = (epoch, text) => SendTextClipboardAsync(epoch, text, false);
+            viewer.ReadClipboardFiles = () => fileClipboard.Files(); viewer.ClipboardReceived = () => fileClipboard.Received(); viewer.ReadClipboardText = () => fileClipboard.Text();
             viewer.ClipboardActivated = () => { var watch = WatchClipboard(true); };
             viewer.ClipboardOffer = (offer, epoch) => { var receive = ReceiveClipboardOffer(offer, epoch); };
         }

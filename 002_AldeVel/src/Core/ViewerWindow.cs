@@ -71,7 +71,8 @@ namespace AldeVel
             if (current == null || current.Width != info.width || current.Height != info.height)
             {
                 if (!tiles.Complete) throw new IOException("A complete screen is required before partial updates.");
-                var next = new Bitmap(info.width, info.height, PixelFormat.Format24bppRgb);
+                // Mono mend: libgdiplus paints nothing of a 24-bpp bitmap drawn unscaled over a double-buffered control.
+                var next = new Bitmap(info.width, info.height, mono ? PixelFormat.Format32bppRgb : PixelFormat.Format24bppRgb);
                 try { tiles.Apply(next); }
                 catch { next.Dispose(); throw; }
                 var previous = picture.Image;

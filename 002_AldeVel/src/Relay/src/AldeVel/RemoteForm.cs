@@ -19,6 +19,10 @@ public sealed partial class RemoteForm : Form {
   check(!watch.Changed("epoch",12u,true,false,false)&&!watch.Changed("epoch",12u,false,false,false),"Published remote files do not echo back to their sender");
   check(!watch.Changed("epoch",13u,false,true,false)&&watch.Changed("epoch",13u,false,false,false),"A new copy made during a transfer is deferred rather than lost");
   check(!watch.Changed(null,14u,false,false,false)&&!watch.Changed("new",14u,false,false,false),"Revocation and a new grant reset clipboard history");
+  using(var f=new RemoteForm(false,null,null))using(var v=new ViewerWindow((Engine)null,null,null)){
+   var board=new MemoryFileClipboard();board.SetText("copied");f.fileClipboard=board;f.viewer=v;f.ConnectClipboardViewer();f.viewer=null;
+   check(v.ReadClipboardFiles()==null&&v.ReadClipboardText()=="copied"&&v.ClipboardReceived(),"The connected viewer's Ctrl+V reads the program's clipboard");
+  }
   var modes=new[]{"remote-menu-copy","local-menu-copy","local-ctrl-v","destination-changed","clipboard-changed","revoked","stale-offer"};
   foreach(var mode in modes){
    var network=new ClipboardTestNetwork();

@@ -13,7 +13,8 @@ namespace AldeVel {
         public static string WindowTitle(IntPtr window) { var text=new System.Text.StringBuilder(1024); GetWindowText(window, text, text.Capacity); return text.ToString(); }
         public static string[] Files() {
             if (!Clipboard.ContainsFileDropList()) return null;
-            var list=Clipboard.GetFileDropList(); if (list.Count==0) return null;
+            // Mono mend: its GetFileDropList can be null while ContainsFileDropList is true (never on Windows).
+            var list=Clipboard.GetFileDropList(); if (list==null || list.Count==0) return null;
             var paths=new string[list.Count]; list.CopyTo(paths,0); return paths;
         }
         public static bool Received() { return Clipboard.ContainsData(ReceivedFormat); }
