@@ -151,6 +151,9 @@ namespace AldeVel {
         using (FileStream locked = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
           Refused(() => UpdateInstaller.ReplaceAndLaunch(payload, target, UpdateTrust.HashFile(target), release, path => { }), check, "Locked installation refused without removing original");
         check(File.ReadAllText(target) == "changed since download", "Locked installation still intact");
+        string byHand = UpdateInstaller.NewStage(), refusal = null;
+        check(UpdateInstaller.Run(Path.GetFileName(byHand), message => refusal = message) == 1 && refusal.StartsWith("Updates must be started with the app's update button.", StringComparison.Ordinal), "Update stage started by hand refused");
+        Directory.Delete(byHand, true);
 
         RenderWindow(output, signed, key, true, check);
         release.version = UpdateTrust.Installed.ToString();
