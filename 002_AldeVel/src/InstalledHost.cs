@@ -95,6 +95,7 @@ namespace AldeVel
         }
 
         [DllImport("libc", SetLastError = true)] private static extern int chmod(string path, int mode);
+        [DllImport("libc", SetLastError = true)] internal static extern int chown(string path, int owner, int group);
 
         public static InstalledHostConfig ReadConfig(string path)
         {

@@ -80,6 +80,8 @@ namespace AldeVel {
 					using (NamedPipeServerStream waiter = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
 						PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 16384, Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null)) {
 						pipe = waiter;
+						// Mono mend: the pipe is a Unix socket that takes no ACL; the signed-in user (the uid that ends its SID) owns it, for the ACL's read/write.
+						if (Environment.OSVersion.Platform != PlatformID.Win32NT) InstalledHost.chown(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CoreFxPipe_" + name), int.Parse(user.Substring(user.LastIndexOf('-') + 1)), -1);
 						IAsyncResult connect = waiter.BeginWaitForConnection(null, null);
 						using (InstalledHostNative.Child helper = InstalledHostNative.StartUserBroker(session, name, Process.GetCurrentProcess().Id, user)) {
 							using (WaitHandle wait = Environment.OSVersion.Platform == PlatformID.Win32NT ? connect.AsyncWaitHandle : null) {
