@@ -113,23 +113,6 @@ public sealed partial class ViewerWindow : Form {
     }
   }
 
-  private async void PictureDragDrop(object s, DragEventArgs e)
-  {
-    try
-    {
-      if (!FileDropAllowed(e)) return;
-      string[] files = e.Data.GetData(DataFormats.FileDrop, false) as string[];
-      if (files == null || files.Length == 0) return;
-      e.Effect = DragDropEffects.Copy;
-      await DropFiles(files, picture.PointToClient(new Point(e.X, e.Y)));
-    }
-    catch(Exception a)
-    {
-      ClipboardMessage("Drop failed: " + a.Message);
-      SessionLog.Failure("file drop failed", a, "viewer drop");
-    }
-  }
-
   private async Task DropFiles(string[] paths, Point point)
   {
     Point remote;

@@ -38,9 +38,9 @@ namespace AldeVel {
             picture.DragOver += (s, e) => UpdateFileDrop(e);
             picture.DragDrop += async (s, e) => {
                 if (!FileDropAllowed(e)) return;
-                fileDropBusy = true;
-                picture.AllowDrop = false;
                 string[] paths = (string[])e.Data.GetData(System.Windows.Forms.DataFormats.FileDrop, false);
+                if (paths == null || paths.Length == 0) return;
+                picture.AllowDrop = false;
                 try {
                     e.Effect = System.Windows.Forms.DragDropEffects.None;
                     await DropFiles(paths, picture.PointToClient(new System.Drawing.Point(e.X, e.Y)));
@@ -49,7 +49,6 @@ namespace AldeVel {
                     ClipboardMessage("Copy failed: " + ex.Message);
                     SessionLog.Failure("file copy failed", ex, "viewer drop");
                 } finally {
-                    fileDropBusy = false;
                     picture.AllowDrop = true;
                 }
             };

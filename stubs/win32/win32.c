@@ -545,8 +545,26 @@ int GetMessage(MSG *out, void *window, uint32_t min, uint32_t max)
 
 /* ---------------------------------------------------------------- user32: clipboard sequence (X CLIPBOARD owner changes) */
 
+/* Windows Forms sets the clipboard on its own X connection (XplatUIX11.DisplayHandle); flushed, its owner change is counted at once, as on Windows. */
+static Display *forms_display(void)
+{
+    static Display *forms;
+    void *klass = forms ? NULL : forms_class("XplatUIX11"), *(*field)(void *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_get_field_from_name");
+    void *(*vtable)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_class_vtable"), *(*domain)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
+    void (*get)(void *, void *, void *) = dlsym(RTLD_DEFAULT, "mono_field_static_get_value");
+    if (klass && field && vtable && domain && get) get(vtable(domain(), klass), field(klass, "DisplayHandle"), &forms);
+    return forms;
+}
+
+HRESULT CoWaitForMultipleHandles(uint32_t flags, uint32_t milliseconds, uint32_t count, void **handles, uint32_t *index);
+
+/* The program's timers ask this on its UI thread: there, as COM does in that thread's message loop, the OLE clipboard's
+ * data object meanwhile answers one call of another process (CoWaitForMultipleHandles). */
 uint32_t GetClipboardSequenceNumber(void)
 {
+    CoWaitForMultipleHandles(0, 0, 0, NULL, NULL);
+    Display *forms = forms_display();
+    if (forms) XFlush(forms);
     pthread_mutex_lock(&xlock);
     Display *d = X();
     if (d && fixes_event < 0) {
@@ -554,8 +572,8 @@ uint32_t GetClipboardSequenceNumber(void)
         if (XFixesQueryExtension(d, &fixes_event, &error))
             XFixesSelectSelectionInput(d, DefaultRootWindow(d), XInternAtom(d, "CLIPBOARD", False), XFixesSetSelectionOwnerNotifyMask);
         else fixes_event = 0;
-        XSync(d, False);
     }
+    if (d) XSync(d, False);
     while (d && XPending(d)) {
         XEvent event;
         XNextEvent(d, &event);

@@ -65,6 +65,12 @@ namespace AldeVel
                     "A click during a staged transfer prevents delayed paste into a changed destination");
                 check(viewer.PasteStagedClipboard("epoch",viewer.ClipboardDestinationRevision),
                     "An unchanged focused destination accepts a staged paste");
+                int offered=0; viewer.DropFileOffer=(epoch,paths)=>{ offered++; return Task.FromResult(0); };
+                Point center=viewer.picture.PointToScreen(new Point(viewer.picture.Width/2,viewer.picture.Height/2));
+                typeof(Control).GetMethod("OnDragDrop",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(viewer.picture,
+                    new object[]{new DragEventArgs(new DataObject(DataFormats.FileDrop,new[]{@"C:\synthetic.txt"}),0,center.X,center.Y,DragDropEffects.Copy,DragDropEffects.None)});
+                for(int i=0;i<400&&(offered==0||viewer.fileDropBusy);i++){ Application.DoEvents(); Thread.Sleep(5); }
+                check(offered==1,"Files dropped on the picture are offered to the remote PC");
                 viewer.controlEpoch=null;
                 check(!viewer.ClipboardKey(86,true,Keys.Control)&&calls==1,
                     "No clipboard transfer starts without control permission");
