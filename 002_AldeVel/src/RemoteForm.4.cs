@@ -216,7 +216,7 @@ namespace AldeVel {
         Task InterruptOn(SynchronizationContext ui) {
             var done = new TaskCompletionSource<bool>();
             ui.Post(async delegate {
-                try { if (controlEpoch != null) await sendInputBatch(controlEpoch, new[] { new InputEvent { kind = "release", button = 1, down = false } }); done.TrySetResult(true); }
+                try { if (controlEpoch != null) await sendInputBatch(controlEpoch, new[] { new InputEvent { kind = "release" } }); done.TrySetResult(true); }
                 catch (Exception ex) { done.TrySetException(ex); }
             }, null);
             return done.Task;
@@ -291,7 +291,7 @@ namespace AldeVel {
             InputEvent[] release = {
                 new InputEvent { kind = "key", key = 27, down = true },  // Escape
                 new InputEvent { kind = "key", key = 27, down = false },
-                new InputEvent { kind = "release", button = 1, down = false }
+                new InputEvent { kind = "release" }
             };
             await sendInputBatch(epoch, release);
             if (controlEpoch != epoch) return;

@@ -355,7 +355,7 @@ namespace AldeVel
         }
         private void ConnectClipboardViewer()
         {
-            viewer.RequestFileDrag = StartRemoteFileDrag; viewer.DropFileOffer = OfferViewerFiles; viewer.CopiedFileDrag = GetCopiedFileDrag; viewer.TextClipboardTransfer = (epoch, text) => SendTextClipboardAsync(epoch, text, false);
+            viewer.RequestFileDrag = RequestDirectFileDrag; viewer.DropFileOffer = OfferViewerFiles; viewer.CopiedFileDrag = GetCopiedFileDrag; viewer.TextClipboardTransfer = (epoch, text) => SendTextClipboardAsync(epoch, text, false);
             viewer.ClipboardActivated = () => { var watch = WatchClipboard(true); };
             viewer.ClipboardOffer = (offer, epoch) => { var receive = ReceiveClipboardOffer(offer, epoch); };
         }

@@ -48,7 +48,7 @@ namespace AldeVel {
             FileNotice notice = noticeJson.Deserialize<FileNotice>(packet.text);
             if (notice == null || string.IsNullOrEmpty(notice.offer) || notice.offer.Length != 48) throw new IOException("Invalid file clipboard offer.");
             foreach (char ch in notice.offer) if ((ch < '0' || ch > '9') && (ch < 'a' || ch > 'f')) throw new IOException("Invalid file clipboard offer.");
-            if (notice.action == "drag-start" || notice.action == "drag-end") { ReceiveDragRequest(notice, packet); return; }
+            if (notice.action == "drag-start" || notice.action == "drag-request" || notice.action == "pull-start" || notice.action == "drag-end") { ReceiveDragRequest(notice, packet); return; }
             if (notice.action == "cancel") {
                 DeferredSource cancelled = packet.host ? hostFileSource : viewerFileSource;
                 if (cancelled != null && cancelled.Notice.offer == notice.offer && cancelled.Epoch == packet.epoch && cancelled.Host == packet.host) { if (packet.host) hostFileSource = null; else viewerFileSource = null; }

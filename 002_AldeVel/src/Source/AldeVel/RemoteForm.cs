@@ -81,6 +81,16 @@ namespace AldeVel
                             "Separate-process Paste completes real pack/transfer/unpack workflow in the requested direction: " + host);
                         check(pasting.deferredDestination.Data != null && network.ViewerRequest.stage == !host,
                             "Paste preserves its virtual clipboard and never injects a second paste: " + host);
+                        if (host)
+                        {
+                            for (int i = 0; i < 2000 && host_.ClipboardBusy; i++) { Application.DoEvents(); Thread.Sleep(5); }
+                            var pull = viewer.RequestDirectFileDrag("epoch", null, () => true);
+                            for (int i = 0; i < 400 && host_.remoteFileDragTarget == null; i++) { Application.DoEvents(); Thread.Sleep(5); }
+                            var capture = host_.remoteFileDragTarget;
+                            if (capture != null) capture.Inspect(new DragEventArgs(new DataObject(DataFormats.FileDrop, sources), 1, 0, 0, DragDropEffects.Copy, DragDropEffects.None));
+                            while (!pull.IsCompleted) { Application.DoEvents(); Thread.Sleep(2); }
+                            check(capture != null && pull.Result != null, "A file dragged out of the viewer reaches the host's capture target and is offered back");
+                        }
                         files.Copy(null);
                         bool changedRejected = false;
                         try

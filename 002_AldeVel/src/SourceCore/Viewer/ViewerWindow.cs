@@ -80,7 +80,7 @@ namespace AldeVel
         private bool fileDropBusy;
         private bool fileDragBusy;
         internal Func<string, Func<Task>, Func<bool>, Task<Action>> RequestFileDrag;
-        internal Func<bool> FileDragButtonDown;
+        internal Func<bool> FileDragButtonDown = LeftButtonDown;
         private bool remoteDragPending;
         private bool dragCancelled;
         private string remoteDragEpoch;
