@@ -38,9 +38,9 @@ namespace AldeVel {
             picture.DragOver += (s, e) => UpdateFileDrop(e);
             picture.DragDrop += async (s, e) => {
                 if (!FileDropAllowed(e)) return;
-                fileDropBusy = true;
-                picture.AllowDrop = false;
                 string[] paths = (string[])e.Data.GetData(System.Windows.Forms.DataFormats.FileDrop, false);
+                if (paths == null || paths.Length == 0) return;
+                picture.AllowDrop = false;
                 try {
                     e.Effect = System.Windows.Forms.DragDropEffects.None;
                     await DropFiles(paths, picture.PointToClient(new System.Drawing.Point(e.X, e.Y)));
@@ -49,7 +49,6 @@ namespace AldeVel {
                     ClipboardMessage("Copy failed: " + ex.Message);
                     SessionLog.Failure("file copy failed", ex, "viewer drop");
                 } finally {
-                    fileDropBusy = false;
                     picture.AllowDrop = true;
                 }
             };
@@ -217,7 +216,7 @@ namespace AldeVel {
         Task InterruptOn(SynchronizationContext ui) {
             var done = new TaskCompletionSource<bool>();
             ui.Post(async delegate {
-                try { if (controlEpoch != null) await sendInputBatch(controlEpoch, new[] { new InputEvent { kind = "release", button = 1, down = false } }); done.TrySetResult(true); }
+                try { if (controlEpoch != null) await sendInputBatch(controlEpoch, new[] { new InputEvent { kind = "release" } }); done.TrySetResult(true); }
                 catch (Exception ex) { done.TrySetException(ex); }
             }, null);
             return done.Task;
@@ -292,7 +291,7 @@ namespace AldeVel {
             InputEvent[] release = {
                 new InputEvent { kind = "key", key = 27, down = true },  // Escape
                 new InputEvent { kind = "key", key = 27, down = false },
-                new InputEvent { kind = "release", button = 1, down = false }
+                new InputEvent { kind = "release" }
             };
             await sendInputBatch(epoch, release);
             if (controlEpoch != epoch) return;
