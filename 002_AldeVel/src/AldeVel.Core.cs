@@ -266,7 +266,7 @@ public sealed partial class ViewerWindow : Form
         remoteWindowsShortcuts.CheckedChanged += (s, e) =>
         {
             ReleaseViewerInput();
-            if (engine != null) { try { File.WriteAllText(ShortcutSetting, remoteWindowsShortcuts.Checked ? "true" : "false"); } catch (Exception ex) { status.Text = "Could not save shortcut setting: " + ex.Message; } }
+            if (engine != null && remoteWindowsShortcuts.Enabled) { try { File.WriteAllText(ShortcutSetting, remoteWindowsShortcuts.Checked ? "true" : "false"); } catch (Exception ex) { status.Text = "Could not save shortcut setting: " + ex.Message; } }
         };
         Shown += (s, e) =>
         {
@@ -277,7 +277,7 @@ public sealed partial class ViewerWindow : Form
                 localClickHook = new ViewerLocalClickHook(localClicks.Observe);
                 shortcutHook = new ViewerKeyboardHook(RouteWindowsShortcut);
             }
-            catch (Exception ex) { remoteWindowsShortcuts.Checked = false; remoteWindowsShortcuts.Enabled = false; status.Text = "Windows shortcut capture unavailable: " + ex.Message; }
+            catch (Exception ex) { remoteWindowsShortcuts.Enabled = false; remoteWindowsShortcuts.Checked = false; status.Text = "Windows shortcut capture unavailable: " + ex.Message; }
         };
         FormClosed += (s, e) =>
         {

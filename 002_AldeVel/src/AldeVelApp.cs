@@ -261,7 +261,7 @@ namespace AldeVel
       public static string[] Resolve(VirtualEntry[] entries, string[] roots)
       {
          Validate(entries); Dictionary<string, string> first = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-         foreach (string root in roots) first.Add(Path.GetFileName(root), root);
+         foreach (string root in roots) first.Add(Path.GetFileName(root.TrimEnd('\\')), root);
          string[] sources = new string[entries.Length]; for (int i = 0; i < entries.Length; i++)
          {
             VirtualEntry e = entries[i]; string[] parts = e.name.Split('\\'); string root; if (!first.TryGetValue(parts[0], out root)) throw new IOException("Copied file is missing.");

@@ -9,7 +9,7 @@ namespace AldeVel
         {
             var form = owner as Form;
             if (form != null && form.IsDisposed) owner = null;
-            MessageBox.Show(owner, message, "AldeVel", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(owner, message, "AldeVel", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

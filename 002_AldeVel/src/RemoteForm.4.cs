@@ -188,7 +188,7 @@ namespace AldeVel {
             if (fileDragBusy) return true;
             if (fileDropBusy || RequestFileDrag == null || !CanControl() || !mouseHeld.Contains(1) ||
                 e.Button != MouseButtons.Left || picture.ClientRectangle.Contains(e.Location)) return false;
-            DragDirectlyOut();
+            TaskCapture.Catch(DragDirectlyOut(), ex => OperationFailed("remote drag", ex));
             return true;
         }
         internal bool RemoteDragPending { get { return remoteDragPending; } }

@@ -57,6 +57,7 @@ namespace AldeVel
         void UpdateScrollBars()
         {
             bool wide = actualSize && Image != null && Image.Width > ClientSize.Width, tall = actualSize && Image != null && Image.Height > ClientSize.Height;
+            wide |= tall && Image.Width > ClientSize.Width - vertical.Width; tall |= wide && Image.Height > ClientSize.Height - horizontal.Height;
             horizontal.Visible = wide; vertical.Visible = tall;
             Size view = Viewport();
             if (wide) { horizontal.Maximum = Image.Width; horizontal.LargeChange = Math.Max(1, view.Width); horizontal.Value = Math.Min(horizontal.Value, Math.Max(0, Image.Width - view.Width)); }

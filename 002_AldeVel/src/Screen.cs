@@ -43,8 +43,11 @@ namespace AldeVel
                 {
                     g.Clear(Color.FromArgb(25, 65, 95));
                     g.FillRectangle(Brushes.Teal, 100, 200, 700, 600);
-                    g.DrawString("ALDEVEL - TEST DESKTOP", new Font("Segoe UI", 48, FontStyle.Bold), Brushes.White, 100, 80);
-                    g.DrawString("Synthetic pixels only - no private screen content", new Font("Segoe UI", 24), Brushes.White, 100, 900);
+                    using (Font title = new Font("Segoe UI", 48, FontStyle.Bold), body = new Font("Segoe UI", 24))
+                    {
+                        g.DrawString("ALDEVEL - TEST DESKTOP", title, Brushes.White, 100, 80);
+                        g.DrawString("Synthetic pixels only - no private screen content", body, Brushes.White, 100, 900);
+                    }
                 }
                 CapturedFrame frame = ScreenGrab.Encode(fixture, "high");
                 ok(frame.Width == 2560 && frame.Height == 1440, "Capture scales within frame bounds");

@@ -440,7 +440,7 @@ namespace AldeVelHelper
 
         object ResolveNumber(Req r)
         {
-            string wanted = Digits(r.Str("number", "peer"));
+            string wanted = Digits(r.Str("number"));
             lock (gate)
             {
                 if (state != "Running") throw new IOException("Connect to the AldeVel service first.");

@@ -178,7 +178,7 @@ namespace AldeVel
                 work.Window = fileClipboard.Window;
                 work.Title = fileClipboard.Title(work.Window);
                 work.Sequence = fileClipboard.Sequence;
-                if (incoming.kind == "copy") CopyHostClipboard(work);
+                if (incoming.kind == "copy") TaskCapture.Catch(CopyHostClipboard(work), e => { var end = EndClipboard(work, e.Message); });
                 else ClipboardMessage("Receiving copied files. Keep the destination window open.");
             }
             catch (Exception e) { EndClipboard(work, e.Message); }
@@ -238,7 +238,7 @@ namespace AldeVel
                     new LocalFileClipboard().Dispose();
                     ClipboardPackage.Unpack(archive);
                     LocalFileClipboard.Publish(ClipboardPackage.Payload(archive));
-                }).ConfigureAwait(false);
+                }).ConfigureAwait(true);
                 work.Keep = true; work.Working = false;
                 ClipboardMessage("Copied " + work.Request.count + " safely packaged item(s).");
             }
@@ -386,7 +386,7 @@ namespace AldeVel
                     {
                         request.durationCeiling = ClipboardRules.DurationCeiling(paths);
                         publishedClipboardOffer = request.id;
-                        viewer.TrackClipboard(request);
+                        if (viewer != null && !viewer.IsDisposed) viewer.TrackClipboard(request);
                     }
                     ClipboardMessage(work.Deferred ? "Prepared for the next copy." : kind == "copy" ? "Copied files prepared." : "Preparing copied files…");
                 }

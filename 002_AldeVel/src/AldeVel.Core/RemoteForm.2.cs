@@ -31,7 +31,7 @@ namespace AldeVel {
   async Task CaptureOne(){
    if(closing||sessionBlocked||busy)return;if(Interlocked.CompareExchange(ref captureFlight,1,0)!=0){captureTimer.Interval=50;return;}
    try{Bitmap image;bool interaction=CaptureClock()<interactionCaptureUntil;long quality=interaction?65:55,scale=interaction?75:50;
-    if(!ScreenGrab.TryCapture(captureBounds,scale,quality,0,out image))return;long sent=await engine.InputCall<long>(new{command="screen-frame",id=approvedID,width=image.Width,height=image.Height,scale,quality,changed=100,change=(object)null,image=ToBase64(image)},30000);
+    if(!ScreenGrab.TryCapture(captureBounds,scale,quality,0,out image))return;long sent;using(image)sent=await engine.InputCall<long>(new{command="screen-frame",id=approvedID,width=image.Width,height=image.Height,scale,quality,changed=100,change=(object)null,image=ToBase64(image)},30000);
     captureTimer.Interval=CaptureSpacing((int)Math.Min(int.MaxValue,sent<0?0:sent));SessionLog.Write("screen-frame","requested quality with normal transport pacing");
    }catch(Exception e){if(!IsTransient(e))await StopScreen("Stopped screen sharing: "+e.Message);
    }finally{Interlocked.Exchange(ref captureFlight,0);}

@@ -10,7 +10,7 @@ namespace AldeVel
   {
     async void Window_FormClosed(object s, FormClosedEventArgs e)
     {
-      await StopHostControl("Control stopped. Screen viewing continues.");
+      await StopHost();
     }
     async void StopSharingAfterClose(string reason)
     {

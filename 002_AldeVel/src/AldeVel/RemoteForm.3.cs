@@ -33,7 +33,7 @@ namespace AldeVel {
     DeviceNumbers.Normalize(entered);
     Snapshot now=await engine.Call<Snapshot>(new{command="status"});Render(now);
     Peer target=PublicNetwork?
-     await engine.Call<Peer>(new{command="resolve-number",peer=DeviceNumbers.Normalize(entered)}):
+     await engine.Call<Peer>(new{command="resolve-number",number=DeviceNumbers.Normalize(entered)}):
      DeviceNumbers.Resolve(entered,current);
     String selected="node:"+target.peerId;
     RestorePcToList(target.peerId);

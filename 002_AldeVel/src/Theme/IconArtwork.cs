@@ -59,6 +59,7 @@ namespace AldeVel
                 g.SetClip(over, CombineMode.Intersect);
                 g.DrawPath(pa, a);
                 g.Clip = keep;
+                keep.Dispose();
                 over.Dispose();
             }
         }

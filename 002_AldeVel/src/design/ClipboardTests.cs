@@ -42,6 +42,7 @@ namespace AldeVel {
 				File.WriteAllText(Path.Combine(source, "café.txt"), "Hello\r\nUnicode λ");
 				string emptyFile = Path.Combine(root, "Empty.txt");
 				File.WriteAllBytes(emptyFile, new byte[0]);
+				RemoteForm.TestHostClipboardCopy(emptyFile, check);
 				string folder = ClipboardArchive.NewFolder(root), destination = ClipboardArchive.NewFolder(root);
 				string archive = ClipboardArchive.Pack(new[] { source, emptyFile }, folder, CancellationToken.None);
 				string[] roots = ClipboardArchive.Unpack(archive, destination, CancellationToken.None);
@@ -179,6 +180,16 @@ namespace AldeVel {
 				return null;
 			default:
 				throw new Exception("Unexpected clipboard test command " + value("command"));
+			}
+		}
+	}
+	public sealed partial class RemoteForm {
+		internal static void TestHostClipboardCopy(string file, Action<bool, string> check) {
+			using (var form = new RemoteForm(false)) {
+				form.clipboardCommands = new FileTestCommands(); form.clipboardAllowedOverride = work => true;
+				var copy = form.BeginClipboard("copy", "host-epoch|true", new[] { file });
+				FileTestWait(() => copy.IsCompleted);
+				check(!form.clipboardWork.Ended && form.publishedClipboardOffer == form.clipboardWork.Request.id, "Files copied on the host side are offered while no viewer is open");
 			}
 		}
 	}

@@ -43,10 +43,37 @@ namespace AldeVel {
 				}
 				check(DeviceNumbers.For("public:" + new string('0', 64)) == "914 931 276 882", "Public PC number matches Go and service fixtures");
 				RemoteForm.TestPublicLayout(output, check);
+				RemoteForm.TestConnectByNumber(check);
 			}
 			finally { if (File.Exists(path)) File.Delete(path); }
 			File.WriteAllText(Path.Combine(output, "PUBLIC-NETWORK-CHECKS.txt"), string.Join("\r\n", lines) + "\r\nSynthetic public connection state. No account was created or service deployed.\r\n");
 			return n;
+		}
+	}
+	// Answers the main window's number connection as the helper would: the number is read from "number".
+	internal sealed class NumberTestCommands : IClipboardCommands {
+		public string Resolved;
+		public System.Threading.Tasks.Task<T> Call<T>(object command) {
+			var json = new System.Web.Script.Serialization.JavaScriptSerializer();
+			var values = json.Deserialize<Dictionary<string, object>>(json.Serialize(command));
+			object value;
+			if ((string)values["command"] == "status") return System.Threading.Tasks.Task.FromResult((T)(object)new Snapshot { mode = "public", state = "Running", peerId = "public:" + new string('0', 64) });
+			if ((string)values["command"] != "resolve-number") throw new IOException("Connect fixture reached.");
+			if (!values.TryGetValue("number", out value)) throw new IOException("Enter all 12 digits of the other PC's number.");
+			Resolved = (string)value;
+			return System.Threading.Tasks.Task.FromResult((T)(object)new Peer { peerId = "public:" + new string('2', 64), name = "office-pc" });
+		}
+	}
+	public sealed partial class RemoteForm {
+		internal static void TestConnectByNumber(Action<bool, string> check) {
+			using (var form = new RemoteForm(false)) {
+				var commands = new NumberTestCommands();
+				form.engine = new Engine(commands);
+				form.numberToConnect.Text = DeviceNumbers.For("public:" + new string('2', 64));
+				var connect = form.ConnectByNumber();
+				FileTestWait(() => connect.IsCompleted);
+				check(commands.Resolved == DeviceNumbers.Normalize(form.numberToConnect.Text) && form.result.Text == "Connect fixture reached.", "A PC number on the public network is resolved by the helper, then connected");
+			}
 		}
 	}
 	public sealed class UpdateRequest {

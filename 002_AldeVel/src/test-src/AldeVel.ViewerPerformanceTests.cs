@@ -38,11 +38,11 @@ namespace AldeVel {
             uint effects, out uint result);
         public FileCopyDrag(Func<bool> permitted) { allowed = permitted; }
         public int QueryContinueDrag(bool escape, uint keys) {
-            if (escape || !allowed()) return 0x00040201;
-            if ((keys & 0x1) == 0) { Dropped = true; return 0x00040200; }
+            if (escape || !allowed()) return 0x00040101;
+            if ((keys & 0x1) == 0) { Dropped = true; return 0x00040100; }
             return 0;
         }
-        public int GiveFeedback(uint effect) { return 0x00040202; }
+        public int GiveFeedback(uint effect) { return 0x00040102; }
         public uint Run(VirtualClipboard data) {
             Application.OleRequired();
             uint actual;
@@ -209,6 +209,9 @@ namespace AldeVel {
                 catch (IOException) { oversizedRejected = true; }
                 check(oversizedRejected, "Oversized raw payload rejected before allocation");
             }
+            FileCopyDrag drag = new FileCopyDrag(() => true);
+            check(drag.QueryContinueDrag(true, 1u) == 0x40101 && drag.QueryContinueDrag(false, 1u) == 0 && drag.QueryContinueDrag(false, 0u) == 0x40100 &&
+                drag.Dropped && drag.GiveFeedback(1u) == 0x40102, "A file drag answers OLE's cancel, drop and default-cursor codes");
             File.WriteAllText(Path.Combine(output, "VIEWER-081-CHECKS.txt"), report.ToString());
             return checks;
         }

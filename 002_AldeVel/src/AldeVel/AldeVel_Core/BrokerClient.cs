@@ -26,5 +26,5 @@ internal sealed class ClipboardBrokerClient : IClipboardCommands, IDisposable {
  // The service injects the chord itself: "input/<epoch>" with Ctrl+C or Ctrl+V becomes broker-input.
  internal void Clipboard(string path, InputEvent[] events){ bool copy=Array.Exists(events,e=>e.kind=="key"&&e.key==67);
   Call<object>(new{command="broker-input",epoch=path.Substring("input/".Length),key=copy?"copy":"paste"}).ContinueWith(t=>SessionLog.Write("clipboard input failed",t.Exception.InnerException.Message),TaskContinuationOptions.OnlyOnFaulted); }
- public void Dispose(){pipe.Dispose();reader.Dispose();writer.Dispose();}
+ public void Dispose(){writer.Dispose();reader.Dispose();pipe.Dispose();}
 }}

@@ -240,10 +240,10 @@ namespace AldeVel
             peers.BackColor = AppTheme.Surface; peers.ForeColor = navy; peers.HeaderStyle = ColumnHeaderStyle.Nonclickable; peers.StyleDesktopList(true);
             peers.Columns[2].Text = "PC number";
             peerIcons.ImageSize = new Size(28, 42); peerIcons.ColorDepth = ColorDepth.Depth32Bit;
-            peerIcon = new Bitmap(28, 30);
+            peerIcon = new Bitmap(28, 42);
             using (Graphics graphics = Graphics.FromImage(peerIcon))
             {
-                IconArtwork.Draw(graphics, new Rectangle(3, 4, 22, 22));
+                IconArtwork.Draw(graphics, new Rectangle(3, 10, 22, 22));
             }
             peerIcons.Images.Add(peerIcon); peerIcons.Images.Add(peerIcon); peers.SmallImageList = peerIcons;
 

@@ -34,7 +34,7 @@ namespace AldeVel
                     using (var timer = new System.Windows.Forms.Timer { Interval = 10 })
                     {
                         var json = new JavaScriptSerializer();
-                        Action tick = null;
+                        Func<Task> tick = null;
                         host_.screenRuntime = viewer.screenRuntime = true;
                         host_.fileClipboard = hostFiles; viewer.fileClipboard = remoteFiles;
                         host_.clipboardCommands = network.Host; viewer.clipboardCommands = network.Viewer;
@@ -53,7 +53,7 @@ namespace AldeVel
                         };
                         timer.Tick += async (deferred, deferredEvent) =>
                         {
-                            try { tick(); }
+                            try { await tick(); }
                             catch (Exception ex)
                             {
                                 if (ex is ObjectDisposedException || ex is IOException ||

@@ -251,10 +251,11 @@ namespace AldeVel
                     await fileNoticeSendOverride(notice, offer, false);
                 else await SendDirectDragNotice(packet, notice, offer);
             }
-            catch
+            catch (Exception e)
             {
                 if (deferredDestination != null && deferredDestination.Notice.offer == offer)
                     deferredDestination.Dispose();
+                ClipboardMessage(e.Message); SessionLog.Failure("file drop failed", e, "offer");
             }
         }
 

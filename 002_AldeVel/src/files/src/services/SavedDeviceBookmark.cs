@@ -15,11 +15,11 @@ namespace AldeVel {
             return Json.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(path)) ?? new List<Dictionary<string,object>>();
         }
         private static string Field(Dictionary<string,object> item, string field) { object value; return item.TryGetValue(field, out value) ? Convert.ToString(value) : ""; }
-        private static void Write(string path, object value) {
+        private static void Write(string path, object value, int limit = 64 * 1024) {
             UpdateInstaller.RequireNormalPath(path, false);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var text = Json.Serialize(value);
-            if (System.Text.Encoding.UTF8.GetByteCount(text) > 64 * 1024) throw new IOException("The saved device list is full.");
+            if (System.Text.Encoding.UTF8.GetByteCount(text) > limit) throw new IOException("The saved device list is full.");
             var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try {
                 File.WriteAllText(temp, text);
@@ -56,7 +56,7 @@ namespace AldeVel {
                 UpdateInstaller.RequireNormalPath(removed, true);
                 if (new FileInfo(removed).Length > 1024 * 1024) throw new IOException("The removed device list is too large.");
                 var map = Json.Deserialize<Dictionary<string,string>>(File.ReadAllText(removed));
-                if (map != null && map.Remove(pc.peerId)) Write(removed, map);
+                if (map != null && map.Remove(pc.peerId)) Write(removed, map, 1024 * 1024);
             }
         }
     }
