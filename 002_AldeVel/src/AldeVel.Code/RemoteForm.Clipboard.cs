@@ -178,7 +178,7 @@ namespace AldeVel
                 work.Window = fileClipboard.Window;
                 work.Title = fileClipboard.Title(work.Window);
                 work.Sequence = fileClipboard.Sequence;
-                if (incoming.kind == "copy") TaskCapture.Catch(CopyHostClipboard(work), e => { var end = EndClipboard(work, e.Message); });
+                if (incoming.kind == "copy") TaskCapture.Catch(CopyHostClipboard(work), e => EndClipboard(work, e.Message));
                 else ClipboardMessage("Receiving copied files. Keep the destination window open.");
             }
             catch (Exception e) { EndClipboard(work, e.Message); }
