@@ -1,86 +1,304 @@
-using Microsoft.Win32;
 using System;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using System.Drawing;
 using System.Collections.Generic;
-using System.Linq;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
 using System.Net.Http;
-using System.Security.Principal;
-using System.Text;
+using System.Runtime.ExceptionServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.IO;
+using System.Windows.Automation;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
-namespace AldeVel {
- public sealed partial class RemoteForm : Form {
-  async Task Poll() {
-   while(!IsDisposed) {
-    engine=Engine.IsInstalled?new Engine():null;
-    if(engine==null) Render(new Snapshot{state="Offline"});
-    while(engine!=null) { await PollStatus(() => Task.Run(() => engine.ReadStatus())); if(current==null||current.state=="Disabled") break; }
-    await Task.Delay(600);
-   }
-  }
-  void UpdateIncomingButtons(bool hostOwns) {
-  }
-  void UpdateButtons() { createSupportInvitation.Enabled=!QuickSupport.Active&&engine!=null&&!busy&&current!=null&&current.state=="Running"; bool installed=current!=null && current.state!="Offline"; bool running=current!=null && current.state=="Running"; start.Enabled=!busy&&!installed; pcName.Enabled=!installed&&!busy; stop.Enabled=installed && !busy; signIn.Visible=false; if(signIn.Parent is TableLayoutPanel topBar) { float signInWidth=(PublicNetwork?0:110)*DeviceDpi/96f; if(topBar.ColumnStyles[4].Width!=signInWidth) topBar.ColumnStyles[4].Width=signInWidth; } signIn.Enabled=false; requestView.Enabled=running && !busy && viewer==null && !string.IsNullOrEmpty(target.Text) && peers.SelectedItems.Count==1 && (PublicNetwork || peers.SelectedItems[0].SubItems[1].Text=="Online"); refresh.Enabled=installed && !busy; trustedButton.Enabled=trusted != null; trustedButton.Text="Access permissions"; UpdateIncomingButtons(Engine.IsInstalled&&HostAvailability.OwnsIncoming(current==null?null:current.peerId)); connectNumber.Enabled=running&&!busy&&viewer==null&&!string.IsNullOrWhiteSpace(numberToConnect.Text); UpdateFileButtons(); }
-  internal static string PeerStatus(Peer p,string mode) { return mode=="public" ? (p.presence=="online"?"Online":p.presence=="offline"?"Offline":p.presence=="checking"?"Checking...":"Unknown") : p.online ? "Online" : "Offline"; }
-  public void Render(Snapshot s) { if(trusted!=null) removedPcs=new PcDescriptionStore(Path.Combine(Engine.Root,"removed-pcs.json"),"PC descriptions");
-   current=s; RenderTray(s);
-   string deviceNumberText=string.IsNullOrEmpty(s.peerId)?"Connect to see your number":DeviceNumbers.For(s.peerId); if(deviceNumber.Text!=deviceNumberText) deviceNumber.Text=deviceNumberText; copyNumber.Enabled=!string.IsNullOrEmpty(s.peerId);
-   bool running=s.state=="Running"; state.Text=running ? "Connected" : s.state=="NeedsLogin" ? "Sign-in needed" : s.state=="NeedsMachineAuth" ? "Device approval needed" : s.state; state.ForeColor=running ? AppTheme.Success : muted;
-   string hint=running ? (s.requestsPaused ? "Incoming requests are paused." : PublicNetwork ? "Share your PC number so others can connect to this PC." : "") : s.state=="Offline" ? "Click Connect network to go online." : "Connecting to the AldeVel service...";if(!string.IsNullOrEmpty(s.listenerError)) hint=s.listenerError; else if(running&&s.health!=null&&s.health.Length>0) hint=s.health[0]; if(s.requestsPaused) hint="Incoming connections paused. Resume in Access permissions.";
-   bool healthy=running&&!s.requestsPaused&&string.IsNullOrEmpty(s.listenerError)&&(s.health==null||s.health.Length==0);hint=connectionHint.Select(hint,s.peerId,healthy,connectionHintClock.ElapsedMilliseconds); if(detail.Text!=hint) detail.Text=hint;
-   UpdateDeviceSections(s);
-   StringBuilder key=new StringBuilder(androidSection.ToString()+pcSearch.Text); foreach(Peer p in s.peers??new Peer[0]) if(!IsPcRemoved(p.peerId)&&MatchesPcSearch(p)) key.Append(p.peerId).Append('|').Append(p.ip).Append('|').Append(p.name).Append('|').Append(p.os).Append('|').Append(p.online).Append('|').Append(PeerStatus(p,s.mode)).Append(';');
-   if(editingDescriptionId==null&&!Equals(peers.Tag,key.ToString()))
-   { string selected=target.Text; refreshingPeers=true; peers.BeginUpdate();
-    try { peers.Items.Clear();
-    foreach(Peer p in s.peers??new Peer[0]) {
-     if(IsPcRemoved(p.peerId)||!MatchesPcSearch(p)) continue;
-     ListViewItem row=new ListViewItem(new[]{p.name,PeerStatus(p,s.mode),DeviceNumbers.For(p.peerId),"",""}) { ImageIndex=IsAndroid(p)?1:0, Tag=string.IsNullOrEmpty(p.peerId)?"":"node:"+p.peerId }; PaintDescription(row,p.peerId); peers.Items.Add(row); if((string)row.Tag==selected&&!string.IsNullOrEmpty(selected)) row.Selected=true;
-    } peers.Tag=key.ToString(); } finally { try { peers.EndUpdate(); } finally { refreshingPeers=false; } target.Text=peers.SelectedItems.Count==1?(string)peers.SelectedItems[0].Tag:""; }} emptyPeers.Visible=peers.Items.Count==0; peers.Visible=peers.Items.Count>0;
-   RenderScreens(s); UpdateConsoleSharing(s); RenderClipboard(s); RenderFiles(s.files); RenderChats(s.chats);
-   UpdateButtons(); UpdateSelectedDeviceSummary(); UpdateHostStartNotice();
-  }
-  public void Preview(string file) { CreateControl(); Show(); Application.DoEvents(); using(var bmp=new Bitmap(Width,Height)) { DrawToBitmap(bmp,new Rectangle(0,0,Width,Height)); bmp.Save(file,System.Drawing.Imaging.ImageFormat.Png); } Hide(); }
-  void InitializeSupportInvitations(){ createSupportInvitation.Text="Create support invitation"; optionsMenu.Items.Insert(0,new ToolStripMenuItem("Create support invitation",null,async(s,e)=>await StartSupportInvitation())); createSupportInvitation.Click+=(s,e)=>optionsMenu.Items[0].PerformClick(); }
-  void ConfigureQuickSupport(){ this.Text="MB Quick Support"; this.MinimumSize=new Size(540,330); ClientSize=new Size(600,350); closeToTrayEnabled=false; foreach(Control c in this.Controls) c.Visible=false;
-   TableLayoutPanel panel=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),RowCount=4,ColumnCount=1,BackColor=AppTheme.Navy}; foreach(int height in new[]{65,78,90,55}) panel.RowStyles.Add(new RowStyle(SizeType.Absolute,height)); this.Controls.Add(panel); panel.BringToFront();
-   panel.Controls.Add(new Label{Text="MB Quick Support",Font=new Font("Segoe UI",22,FontStyle.Bold),ForeColor=AppTheme.Accent,Dock=DockStyle.Fill}); panel.Controls.Add(new Label{Text="Support PC: "+QuickSupport.Ticket.ownerName+"\r\nNumber: "+QuickSupport.Ticket.owner+"\r\nAccess requires your approval. Close this window to end it.",Dock=DockStyle.Fill}); supportStatus=new Label{Text="Connecting to the support service…",Dock=DockStyle.Fill}; panel.Controls.Add(supportStatus); ThemeButton end=new ThemeButton{Text="End support",Dock=DockStyle.Fill}; end.Click+=(s,e)=>ExitApplication(); panel.Controls.Add(end);
-   supportTimer=new System.Windows.Forms.Timer{Interval=1500}; supportTimer.Tick+=async(s,e)=>await EnsureQuickSupport(); supportTimer.Start(); FormClosed+=(s,e)=>supportTimer.Dispose(); }
-  async Task<ChatConversation[]> ChatExchange(string targetPc,string text,bool open) { var pcs=GetPcDescriptions(targetPc)[targetPc]; return await Task.Run(()=>engine.ChatExchange(targetPc,pcs,text,open&&ActiveForm==this)); }
-  void ShowChatInbox(){ if(chatInbox==null||chatInbox.IsDisposed){ chatInbox=new ChatInboxWindow(id=>OpenChatPeer(id),async id=>{ var pcs=GetPcDescriptions(id)[id]; await Task.Run(()=>engine.MarkChatRead(pcs,latestChats[id])); await DeclineChat(id); }); chatInbox.Show(); } else chatInbox.Activate(); chatInbox.Render(latestChats.Values,chatRead); }
-  async Task OpenChatPeer(string id){ Peer peer=current.peers.FirstOrDefault(p=>p.peerId==id); try { if(peer!=null) RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],false); } catch(Exception ex){ Fail(ex); } }
-  void RefreshChatNotification(){ ulong unread=0; foreach(ChatConversation c in latestChats.Values) unread+=chatRead.Unread(c.peerId)+(c.pending?1UL:0); incomingChatsButton.Text="Incoming chats"+(unread>0?" ("+unread+")":""); if(trayIcon!=null){ if(unread>0&&unreadChatIcon==null) using(Bitmap bitmap=new Bitmap(32,32)) using(Graphics g=Graphics.FromImage(bitmap)){ g.Clear(Color.Transparent); IconArtwork.DrawUnread(g,new Rectangle(0,0,32,32)); IntPtr h=bitmap.GetHicon(); try { unreadChatIcon=(Icon)Icon.FromHandle(h).Clone(); } finally { DestroyIcon(h); } } Icon icon=unread>0?unreadChatIcon:AppTheme.Icon; if(!ReferenceEquals(trayIcon.Icon,icon)) trayIcon.Icon=icon; if(unread>0) trayIcon.Text="AldeVel - "+unread+" unread chats / requests"; } if(chatInbox!=null&&!chatInbox.IsDisposed) chatInbox.Render(latestChats.Values,chatRead); }
-  bool CanChatRow(ListViewItem row) { return !closing&&!androidSection&&row!=null&&((engine!=null&&!busy&&current!=null&&current.state=="Running"&&row.SubItems[1].Text=="Online")||latestChats.ContainsKey((row.Tag as string??"").Replace("node:",""))); }
-  void InitializeChatButtons() { peers.Columns.Add("Chat",88); peers.DrawSubItem+=(s,e)=>{ if(e.ColumnIndex!=4)return; var r=Rectangle.Inflate(e.Bounds,-7,-7); if(r.Width<20)return; bool enabled=CanChatRow(e.Item); e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias; using(var p=IconArtwork.Rounded(r,6)) using(var b=new System.Drawing.Drawing2D.LinearGradientBrush(r,Color.FromArgb(17,52,88),Color.FromArgb(11,33,57),90f)) using(var border=new Pen(enabled?Color.FromArgb(71,116,157):AppTheme.Border)){e.Graphics.FillPath(b,p);e.Graphics.DrawPath(border,p);} TextRenderer.DrawText(e.Graphics,string.IsNullOrEmpty(e.SubItem.Text)?"Chat":e.SubItem.Text,peers.Font,r,enabled?AppTheme.Ink:AppTheme.Muted,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter); }; peers.MouseDown+=(s,e)=>{ var h=peers.HitTest(e.Location); chatActionClick=h.Item!=null&&h.SubItem!=null&&h.Item.SubItems.IndexOf(h.SubItem)==4; }; peers.MouseClick+=async(s,e)=>{ var h=peers.HitTest(e.Location); if(chatActionClick&&e.Button==MouseButtons.Left&&h.Item!=null) { chatActionClick=false; try{ await ChatPeer(h.Item,false); }catch(Exception ex){Fail(ex);} } }; peers.KeyDown+=async(s,e)=>{ if((e.KeyCode==Keys.Enter||e.KeyCode==Keys.Space)&&peers.SelectedItems.Count==1){ChatButton.PerformClick();e.Handled=true;}}; peers.ColumnWidthChanging+=(s,e)=>{ if(e.ColumnIndex==4){e.Cancel=true;e.NewWidth=88*Math.Max(96,peers.DeviceDpi)/96;}}; }
-  void InitializeChat() {
-   InitializeChatButtons();
-   incomingChatsButton.Click+=(s,e)=>ShowChatInbox(); ChatButton.Click+=ChatButtonClick;
-   try { chatSound=File.ReadAllText(Path.Combine(Engine.Root,"chat-sound.txt")).Trim()=="on"; } catch { }
-   chatSoundOption=new ToolStripMenuItem("Chat notification sound"){CheckOnClick=true,Checked=chatSound}; chatSoundOption.Click+=(s,e)=>{ try{Engine.Protect(Engine.Root);File.WriteAllText(Path.Combine(Engine.Root,"chat-sound.txt"),chatSoundOption.Checked?"on":"off");chatSound=chatSoundOption.Checked;}catch(Exception ex){chatSoundOption.Checked=chatSound;ShowError(ex.Message);} };
-   optionsMenu.Items.Add(new ToolStripMenuItem("Incoming chats",null,(s,e)=>ShowChatInbox())); optionsMenu.Items.Add(chatSoundOption);
-   Disposed+=(s,e)=>{chatDing.Dispose();if(chatInbox!=null)chatInbox.Dispose();if(unreadChatIcon!=null)unreadChatIcon.Dispose();};
-   contextChat=new ToolStripMenuItem("Chat…",null,async(s,e)=>{ if(descriptionMenu.SourceControl==peers) try{await ChatPeer(peers.SelectedItems[0],false);}catch(Exception ex){Fail(ex);} else try{await OpenChat();}catch(Exception ex){Fail(ex);} }); descriptionMenu.Items.Add(contextChat); descriptionMenu.Opening+=(s,e)=>contextChat.Enabled=CanOpenChat();
-   FormClosed+=(s,e)=>{foreach(ChatWindow c in new List<ChatWindow>(chats.Values))c.Close();}; }
-  bool CanOpenChat() { return !closing&&!androidSection&&peers.SelectedItems.Count==1&&(CanSendContextFile()||latestChats.ContainsKey((peers.SelectedItems[0].Tag as string??"").Replace("node:",""))); }
-  async Task OpenChat() { ListViewItem row=peers.SelectedItems[0]; string id=(row.Tag as string??"").Replace("node:",""); if(CanSendContextFile()) { await ChatPeer(row,false); return; } try { RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],false); } catch(Exception ex){Fail(ex);} }
-  readonly ToolStripMenuItem ChatButton=new ToolStripMenuItem("Chat");
-  Dictionary<string,string> GetPcDescriptions(string id) { return new Dictionary<string,string>{{id,descriptions.Get(id.Replace("node:",""))}}; }
-  async Task ChatPeer(ListViewItem row,bool incoming) { if(!CanChatRow(row))return; string id=(row.Tag as string??"").Replace("node:",""); closedChats.Remove(id); RenderChats(await ChatExchange(id,"",true)); ShowChat(latestChats[id],incoming); }
-  async Task SendChat(string id,string text) { if(engine==null||closing) throw new InvalidOperationException("Connect AldeVel first."); RenderChats(await ChatExchange(id,text,false)); }
-  void Fail(Exception ex) { ShowError(ex.Message); }
-  void ShowChat(ChatConversation c,bool incoming) { if(chats.TryGetValue(c.peerId,out var existing)&&!existing.IsDisposed){existing.Render(c);if(!incoming){ if(existing.WindowState==FormWindowState.Minimized)existing.WindowState=FormWindowState.Normal;existing.Activate();} return;} var window=new ChatWindow(c,async t=>await SendChat(c.peerId,t),incoming,async()=>{ if(engine==null||closing||current==null||current.state!="Running") throw new InvalidOperationException("Connect AldeVel before sending files."); ChatWindow destination; chats.TryGetValue(c.peerId,out destination); await SendFileTo("node:"+c.peerId,destination); }); chats[c.peerId]=window; window.FormClosed+=async(s,e)=>{ chats.Remove(c.peerId); closedChats.Add(c.peerId); if(engine==null||closing)return; try { await engine.Call<object>(new{command="chat-close",peerId=c.peerId}); } catch { } }; window.Activated+=async(s,e)=>{chatRead.Read(c);UpdateChatBadges();var pcs=GetPcDescriptions(c.peerId)[c.peerId];await Task.Run(()=>engine.MarkChatRead(pcs,c));}; window.Show(); }
-  void RenderChats(ChatConversation[] items) { if(closing)return; bool show=!sessionBlocked&&ScreenGrab.Available(); bool play=false; foreach(ChatConversation c in items??new ChatConversation[0]) { if(latestChats.TryGetValue(c.peerId,out var known)&&known.revision>c.revision)continue; latestChats[c.peerId]=c; chatRead.Observe(c); bool visible=chats.TryGetValue(c.peerId,out var window)&&!window.IsDisposed&&window.Visible&&window.WindowState!=FormWindowState.Minimized; if(chatArrivals.Observe(c,visible)&&chatSound&&show)play=true; if(window!=null&&!window.IsDisposed) { window.Render(c); if(show&&visible) chatRead.Read(c); } } UpdateChatBadges(); if(play)chatDing.Play(); }
-  void UpdateChatBadges() { foreach(ListViewItem item in peers.Items){ if(item.SubItems.Count<5)continue; string id=(item.Tag as string??"").Replace("node:",""); ulong unread=chatRead.Unread(id); string text=(latestChats.TryGetValue(id,out var conversation)&&conversation.pending?"Chat (?)":"Chat"+(unread>0?" ("+unread+")":"")); if(item.SubItems[4].Text!=text){item.SubItems[4].Text=text;peers.Invalidate(item.SubItems[4].Bounds);}} RefreshChatNotification(); }
-  protected override void OnPaintBackground(PaintEventArgs e){ if(!SystemInformation.HighContrast&&ClientSize.Width>=1&&ClientSize.Height>=1){using(var b=new System.Drawing.Drawing2D.LinearGradientBrush(ClientRectangle,Color.FromArgb(7,26,45),Color.FromArgb(4,19,34),32f))e.Graphics.FillRectangle(b,ClientRectangle);}else base.OnPaintBackground(e); }
-  void PrepareStartupPresentation(){concealStartup=true;if(IsHandleCreated)ConcealStartupWindow();}
-  protected override void OnHandleCreated(EventArgs e){if(concealStartup)ConcealStartupWindow();base.OnHandleCreated(e);}
-  void ConcealStartupWindow(){startupCloaked=false;try{int cloaked=1;startupCloaked=StartupWindowAttribute(Handle,13,ref cloaked,sizeof(int))==0;}catch(DllNotFoundException){}catch(EntryPointNotFoundException){}if(!startupCloaked)Opacity=0;}
-  protected override void OnShown(EventArgs e){base.OnShown(e);if(concealStartup&&!IsDisposed&&!closing)BeginInvoke(new Action(FinishStartupPresentation));}
-  void FinishStartupPresentation(){if(IsDisposed||closing||!concealStartup)return;try{PerformLayout();if(Visible){Refresh();RedrawWindow(Handle,IntPtr.Zero,IntPtr.Zero,0x0585);}if(startupCloaked){try{DwmFlush();}catch(DllNotFoundException){}catch(EntryPointNotFoundException){}}}finally{concealStartup=false;if(!IsDisposed&&IsHandleCreated){if(startupCloaked){int visible=0;startupCloaked=false;if(StartupWindowAttribute(Handle,13,ref visible,sizeof(int))!=0)RecreateHandle();}if(Opacity!=1)Opacity=1;}}}
-  void InitializeMainWindowPlacement(){Load+=(s,e)=>{try{string saved=desktopOptions==null?null:desktopOptions.LoadMainWindow();string[] parts=saved==null?new string[0]:saved.Split(',');int[] values=new int[5];bool valid=parts.Length==5;for(int i=0;valid&&i<5;i++)valid=Int32.TryParse(parts[i],out values[i]);if(valid&&values[0]>=-100000&&values[0]<=100000&&values[1]>=-100000&&values[1]<=100000&&values[2]>=200&&values[2]<=32768&&values[3]>=200&&values[3]<=32768&&(values[4]==0||values[4]==1)){Rectangle work=Screen.FromRectangle(new Rectangle(values[0],values[1],values[2],values[3])).WorkingArea;int width=Math.Max(MinimumSize.Width,Math.Min(values[2],work.Width));int height=Math.Max(MinimumSize.Height,Math.Min(values[3],work.Height));StartPosition=FormStartPosition.Manual;Bounds=new Rectangle(Math.Max(work.Left,Math.Min(values[0],work.Right-width)),Math.Max(work.Top,Math.Min(values[1],work.Bottom-height)),width,height);mainWindowMaximized=values[4]==1;if(mainWindowMaximized)WindowState=FormWindowState.Maximized;}}catch(Exception ex){SessionLog.Write("Main window",ex.Message);}mainWindowReady=true;};ResizeEnd+=(s,e)=>SaveMainWindowPlacement();SizeChanged+=(s,e)=>{if(mainWindowReady&&WindowState!=FormWindowState.Minimized){mainWindowMaximized=WindowState==FormWindowState.Maximized;SaveMainWindowPlacement();}};FormClosing+=(s,e)=>SaveMainWindowPlacement();}
-  void SaveMainWindowPlacement(){if(!mainWindowReady||desktopOptions==null)return;Rectangle bounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;if(bounds.Width<200||bounds.Height<200)return;try{desktopOptions.SaveMainWindow(String.Join(",",new[]{bounds.X.ToString(),bounds.Y.ToString(),bounds.Width.ToString(),bounds.Height.ToString(),mainWindowMaximized?"1":"0"}));}catch(Exception ex){SessionLog.Write("Main window",ex.Message);}}}
+
+namespace AldeVel
+{
+    public sealed partial class RemoteForm : Form
+    {
+        readonly TextBox pcName = new TextBox(), deviceNumber = new TextBox(), target = new TextBox();
+        readonly Button copyNumber = new ThemeButton(), start = new ThemeButton(), stop = new ThemeButton(), signIn = new ThemeButton(), refresh = new ThemeButton();
+        readonly Label state = new Label(), detail = new Label(), result = new Label(), emptyPeers = new Label();
+        readonly SmoothListView peers = new SmoothListView();
+        readonly ImageList peerIcons = new ImageList();
+        readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        string lastError = "";
+        readonly Color navy = AppTheme.Ink, teal = AppTheme.Accent, muted = AppTheme.Muted;
+        readonly ConnectionHint connectionHint = new ConnectionHint();
+        readonly System.Diagnostics.Stopwatch connectionHintClock = System.Diagnostics.Stopwatch.StartNew();
+
+        public RemoteForm(bool startEngine = true, PcDescriptionStore descriptionStore = null, DesktopOptionsStore optionsStore = null)
+        {
+            if (startEngine) PrepareStartupPresentation();
+            if (startEngine) serviceSettings = QuickSupport.Active ? QuickSupport.Settings : ServiceSettings.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connection-service.json"));
+            Text = "AldeVel";
+            ClientSize = new Size(980, 840);
+            MinimumSize = new Size(920, 800);
+            StartPosition = FormStartPosition.CenterScreen;
+            AutoScaleMode = AutoScaleMode.Dpi;
+            Font = new Font("Segoe UI", 10);
+            BackColor = AppTheme.Canvas;
+            ForeColor = navy;
+            DoubleBuffered = true;
+            AppTheme.Apply(this);
+            TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 6 };
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 84));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 196));
+            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 64));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
+            Controls.Add(root);
+            AppHeader header = new AppHeader { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 6) };
+            header.Controls.Add(new BrandMark
+            {
+                MonogramOnly = true,
+                Light = true,
+                ForeColor = AppTheme.OnNavy,
+                Location = new Point(18, 15),
+                Size = new Size(76, 48)
+            });
+            header.Controls.Add(new Label
+            {
+                Text = "Remote",
+                Font = new Font("Segoe UI", 23f, FontStyle.Bold),
+                ForeColor = AppTheme.OnNavy,
+                AutoSize = true,
+                Location = new Point(110, 17)
+            });
+            InitializeUpdates(header);
+            InitializeDesktopOptions(header, startEngine, optionsStore);
+            root.Controls.Add(header, 0, 0);
+            if (startEngine) InitializeInstalledOptions();
+
+            AppCard mine = Card("This PC"); mine.BackColor = AppTheme.Soft; root.Controls.Add(mine, 0, 1);
+            TableLayoutPanel setup = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 4, Padding = new Padding(2, 0, 2, 0) };
+            setup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
+            setup.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            setup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145));
+            setup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 84));
+            setup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
+            setup.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
+            setup.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+            setup.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            setup.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            mine.Controls.Add(setup);
+            setup.Controls.Add(Caption("PC name"), 0, 0);
+            pcName.Text = LoadName(); pcName.Dock = DockStyle.Fill; pcName.MaxLength = 63; setup.Controls.Add(pcName, 1, 0);
+            Setup(start, "Connect network", true);
+            Setup(stop, "Stop", false);
+            Setup(signIn, "Sign in", false);
+            setup.Controls.Add(start, 2, 0);
+            setup.Controls.Add(stop, 3, 0);
+            setup.Controls.Add(signIn, 4, 0);
+            TableLayoutPanel joined = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = Padding.Empty };
+            joined.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145));
+            joined.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            joined.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145));
+            joined.Controls.Add(Caption("This PC's number"), 0, 0);
+            deviceNumber.ReadOnly = true; deviceNumber.Dock = DockStyle.Fill;
+            deviceNumber.BackColor = AppTheme.Surface;
+            deviceNumber.Font = new Font("Consolas", 17f, FontStyle.Bold); deviceNumber.Text = "Connecting...";
+            joined.Controls.Add(deviceNumber, 1, 0);
+            Setup(copyNumber, "Copy number", false);
+            copyNumber.Click += (sender, e) =>
+            {
+                if (current == null || string.IsNullOrEmpty(current.peerId)) return;
+                try
+                {
+                    Clipboard.SetText(DeviceNumbers.For(current.peerId));
+                    result.Text = "This PC's device number was copied.";
+                }
+                catch (Exception ex) { ShowError(ex.Message); }
+            };
+            joined.Controls.Add(copyNumber, 2, 0);
+            setup.Controls.Add(joined, 0, 1); setup.SetColumnSpan(joined, 5);
+            state.Text = "Starting..."; state.Font = new Font(Font, FontStyle.Bold); state.ForeColor = muted; state.Dock = DockStyle.Fill; state.TextAlign = ContentAlignment.MiddleLeft; setup.Controls.Add(state, 0, 2); setup.SetColumnSpan(state, 5);
+            detail.Text = "Your saved sign-in will connect automatically when you open the app.";
+            detail.ForeColor = muted; detail.Dock = DockStyle.Fill; setup.Controls.Add(detail, 0, 3); setup.SetColumnSpan(detail, 5);
+
+            AppCard pcs = Card("Computers"); pcs.Margin = new Padding(0, 12, 0, 8); root.Controls.Add(pcs, 0, 2);
+            TableLayoutPanel pcLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 4, Padding = Padding.Empty };
+            pcLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            pcLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            pcLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 0));
+            pcLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145));
+            pcLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            pcLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
+            pcLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));
+            pcLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
+            pcs.Controls.Add(pcLayout);
+            peers.View = View.Details;
+            peers.FullRowSelect = true; peers.MultiSelect = false; peers.HideSelection = false; peers.Dock = DockStyle.Fill;
+            peers.Columns.Add("PC", 365);
+            peers.Columns.Add("Status", 120);
+            peers.Columns.Add("Device number", 230);
+            peers.SelectedIndexChanged += (sender, e) => {
+                if (refreshingPeers) return;
+                target.Text = peers.SelectedItems.Count > 0 ? (string)peers.SelectedItems[0].Tag : "";
+                UpdateButtons();
+            };
+            peers.ItemActivate += async (sender, e) => {
+                if (peers.SelectedItems.Count == 0) return;
+                target.Text = (string)peers.SelectedItems[0].Tag;
+                await ConnectSelectedAsync();
+            };
+            pcLayout.Controls.Add(peers, 0, 0);
+            pcLayout.SetColumnSpan(peers, 4);
+            Setup(requestView, "Connect", true);
+            Setup(trustedButton, "Access permissions", false);
+            Setup(refresh, "Refresh list", false);
+            pcLayout.Controls.Add(requestView, 0, 1);
+            pcLayout.Controls.Add(trustedButton, 1, 1);
+            pcLayout.Controls.Add(refresh, 3, 1);
+            InitializeNumberConnect(pcLayout);
+            result.Text = "Choose a saved PC, or enter a PC number to get started.";
+            result.Dock = DockStyle.Fill;
+            result.Padding = new Padding(12, 8, 12, 8);
+            result.BackColor = AppTheme.Canvas;
+            result.ForeColor = navy;
+            result.TextAlign = ContentAlignment.MiddleLeft;
+            root.Controls.Add(result, 0, 4);
+            TableLayoutPanel notes = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = Padding.Empty };
+            notes.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            notes.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
+            root.Controls.Add(notes, 0, 5);
+            notes.Controls.Add(new Label {
+                Text = Engine.IsInstalled
+                    ? "When enabled, sign-in access stays on after closing this app. Manage it in Access permissions."
+                    : "X keeps AldeVel running in the tray. Right-click its tray icon to exit.",
+                Dock = DockStyle.Fill, ForeColor = muted, TextAlign = ContentAlignment.MiddleLeft
+            }, 0, 0);
+            ThemeButton support = new ThemeButton { Name = "DonateButton" };
+            Setup(support, "♥ Donate", false);
+            support.Dock = DockStyle.Fill; support.Margin = new Padding(8, 0, 0, 0);
+            support.Click += delegate {
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://ko-fi.com/exampledeveloper") { UseShellExecute = true }); }
+                catch (Exception supportError) { ShowError("Could not open Ko-fi: " + supportError.Message); }
+            };
+            notes.Controls.Add(support, 1, 0);
+            InitializeDescriptions(
+                descriptionStore
+                ?? new PcDescriptionStore(
+                    startEngine ? Path.Combine(Engine.Root, "pc-descriptions.json") : null,
+                    "PC descriptions"),
+                new PcDescriptionStore(
+                    startEngine ? Path.Combine(Engine.Root, "removed-pcs.json") : null,
+                    "removed PC list"));
+            InitializeFiles(pcLayout);
+            InitializeSaveDevice();
+            InitializeScreenViewing(root, startEngine);
+            InitializeClipboard();
+            InitializeQuickConnect(startEngine);
+            PolishPcList(pcLayout);
+            InitializeChat();
+            AppTheme.TextField(pcName); AppTheme.TextField(deviceNumber); AppTheme.TextField(numberToConnect);
+            deviceNumber.BorderStyle = BorderStyle.None;
+            deviceNumber.BackColor = AppTheme.Soft;
+            deviceNumber.ForeColor = AppTheme.Accent;
+            deviceNumber.Margin = new Padding(4, 5, 4, 0);
+            PolishConsole(root, header, mine, setup, pcs, pcLayout);
+            InitializePcColumnWidths();
+            if (!QuickSupport.Active) InitializeMainWindowPlacement();
+            InitializeSupportInvitations();
+            if (QuickSupport.Active) ConfigureQuickSupport();
+            start.Click += async (sender, e) => {
+                if (serviceSettings == null || !serviceSettings.IsComplete) {
+                    LoadInstalledOptions();
+                    if (serviceSettings == null || !serviceSettings.IsComplete) OpenDesktopOptions();
+                    return;
+                }
+                await Action(ConnectNetworkWithRetry);
+            };
+            stop.Click += async (sender, e) => await Action(delegate { StopLocalCapture(); return engine.Call<Snapshot>(new { command = "stop" }); });
+            refresh.Click += async (sender, e) => await Action(RefreshPeers);
+            timer.Interval = 750;
+            timer.Tick += async (sender, e) => { if (polling || result.ForeColor == AppTheme.Error) return; try { await RefreshStatus(); } catch (Exception error) { ShowError(error.Message); } };
+            UpdateButtons();
+            if (startEngine) Shown += Start;
+            FormClosing += delegate(object sender, FormClosingEventArgs e) {
+                if (!FinishDescriptionEdit(true)) { e.Cancel = true; return; }
+                closing = true; timer.Stop();
+                if (QuickSupport.Active && engine != null)
+                {
+                    StopLocalCapture();
+                    try { engine.Call<object>(new { command = "support-end", id = QuickSupport.Ticket.id }).Wait(2000); }
+                    catch { }
+                }
+                if (engine != null) engine.Dispose();
+            };
+        }
+
+        AppCard Card(string title) { return new AppCard(title); }
+        Label Caption(string s) { return new Label { Text = s, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = muted }; }
+        void Setup(Button b, string text, bool primary) { b.Text = text; b.Dock = DockStyle.Fill; b.Margin = new Padding(3); AppTheme.Button(b, primary, false); }
+        void PolishPcList(TableLayoutPanel grid)
+        {
+            Panel listFrame = new Panel { Dock = DockStyle.Fill, BackColor = AppTheme.Surface, Margin = new Padding(0, 0, 0, 4) };
+            grid.Controls.Remove(peers); listFrame.Controls.Add(peers); grid.Controls.Add(listFrame, 0, 0); grid.SetColumnSpan(listFrame, 4);
+            peers.BorderStyle = BorderStyle.None;
+            peers.BackColor = AppTheme.Surface; peers.ForeColor = navy; peers.HeaderStyle = ColumnHeaderStyle.Nonclickable; peers.StyleDesktopList(true);
+            peers.Columns[2].Text = "PC number";
+            peerIcons.ImageSize = new Size(28, 42); peerIcons.ColorDepth = ColorDepth.Depth32Bit;
+            peerIcon = new Bitmap(28, 42);
+            using (Graphics graphics = Graphics.FromImage(peerIcon))
+            {
+                IconArtwork.Draw(graphics, new Rectangle(3, 10, 22, 22));
+            }
+            peerIcons.Images.Add(peerIcon); peerIcons.Images.Add(peerIcon); peers.SmallImageList = peerIcons;
+
+            emptyPeers.Text = "No PCs here yet\r\n\r\nEnter a PC number below to make your first connection.";
+            emptyPeers.TextAlign = ContentAlignment.MiddleCenter; emptyPeers.ForeColor = muted;
+            emptyPeers.BackColor = AppTheme.Surface;
+            emptyPeers.Dock = DockStyle.Fill; emptyPeers.Padding = new Padding(10);
+            listFrame.Controls.Add(emptyPeers); emptyPeers.BringToFront();
+            peers.Visible = false;
+            peers.Resize += (s, e) => { if (peers.IsHandleCreated) peers.BeginInvoke((Action)(() => { if (!peers.IsDisposed) SizePeerColumns(); })); else SizePeerColumns(); };
+            Disposed += (s, e) => { peerIcons.Dispose(); if (peerIcon != null) peerIcon.Dispose(); };
+        }
+        void SizePeerColumns()
+        {
+            if (savedPcColumnWidths != null)
+            {
+                ApplyPcColumnWidths();
+                return;
+            }
+            if (!FinishDescriptionEdit(true)) return;
+            int scale = Math.Max(96, peers.DeviceDpi);
+            int statusWidth = Math.Max(90 * scale / 96, TextRenderer.MeasureText("Unknown", peers.Font).Width + 36 * scale / 96);
+            int numberWidth = Math.Max(175 * scale / 96, TextRenderer.MeasureText("999 999 999 999", peers.Font).Width + 20 * scale / 96);
+            int free = peers.ClientSize.Width - statusWidth - numberWidth - 88 * scale / 96;
+            int pcWidth = Math.Max(170 * scale / 96, free * 45 / 100);
+            int descriptionWidth = Math.Max(200 * scale / 96, free - pcWidth);
+            applyingPcColumnWidths = true;
+            peers.BeginUpdate();
+            int[] widths;
+            try
+            {
+                widths = new[] { pcWidth, statusWidth, numberWidth, descriptionWidth, 88 * scale / 96 };
+                for (int i = 0; i < widths.Length; i++)
+                    if (peers.Columns[i].Width != widths[i])
+                        peers.Columns[i].Width = widths[i];
+            }
+            finally
+            {
+                peers.EndUpdate();
+                applyingPcColumnWidths = false;
+            }
+        }
+        static string LoadName() {
+            try { string saved = File.ReadAllText(Path.Combine(Engine.Root, "pc-name.txt")).Trim(); if (Regex.IsMatch(saved, "^[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?$")) return saved; } catch { }
+            string normalized = Regex.Replace(Environment.MachineName.ToLowerInvariant(), "[^a-z0-9-]", "-").Trim('-');
+            return "aldevel-" + (normalized.Length > 45 ? normalized.Substring(0, 45) : normalized);
+        }
+        void SaveName(string n) { try { Engine.Protect(Engine.Root); File.WriteAllText(Path.Combine(Engine.Root, "pc-name.txt"), n.Trim().ToLowerInvariant()); } catch (Exception e) { ShowError(e.Message); } }
+        static string FormatCode(string c) { return c != null && c.Length == 16 ? c.Substring(0, 4) + "-" + c.Substring(4, 4) + "-" + c.Substring(8, 4) + "-" + c.Substring(12, 4) : c ?? ""; }
+        void ShowError(string message)
+        {
+            if (closing) return;
+            SessionLog.Write("app error", message);
+            result.ForeColor = AppTheme.Error;
+            result.Text = message;
+        }
+    }
 }
