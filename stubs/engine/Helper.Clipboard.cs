@@ -118,9 +118,9 @@ namespace AldeVelHelper
             return null;
         }
 
-        object TextSend(Req packet)
+        object TextSend(Req request)
         {
-            string text = packet.Str("text"), id = packet.Str("clipboardId"), epoch = packet.Str("epoch");
+            string text = request.Str("text"), id = request.Str("clipboardId"), epoch = request.Str("epoch");
             if (text.Length > MaxClipboardText) throw new IOException("The copied text is too large to send.");
             if (id == "") id = Json.NewId();
             string to;
@@ -132,7 +132,7 @@ namespace AldeVelHelper
                 message = new Dictionary<string, object>
                 {
                     { "type", "clipboard-text" }, { "id", id }, { "text", text }, { "epoch", EpochOf(epoch) }, { "session", session },
-                    { "notice", packet.Bool("notice", false) }, { "host", !host },
+                    { "notice", request.Bool("notice", false) }, { "host", !host },
                 };
                 textResult = new Dictionary<string, object> { { "id", id }, { "done", false }, { "error", "" } };
             }
