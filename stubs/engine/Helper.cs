@@ -202,8 +202,8 @@ namespace AldeVelHelper
         {
             if (r.Has("available"))
             {
-                bool now = r.Bool("available", true), changed;
-                lock (gate) { changed = now != available; available = now; }
+                bool availableNow = r.Bool("available", true), changed;
+                lock (gate) { changed = availableNow != available; available = availableNow; }
                 if (changed) wake.Set();
             }
             return Status();
