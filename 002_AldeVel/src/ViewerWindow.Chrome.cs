@@ -158,9 +158,8 @@ namespace AldeVel
             top.Controls.Add(viewerPeer, 0, 0);
             Panel controlPanel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 10, 0) };
             top.Controls.Add(controlPanel, 1, 0);
-            foreach (Button controlButton in new[] { requestControl, stopControl })
+            foreach (Button button in new[] { requestControl, stopControl })
             {
-                Button button = controlButton;
                 button.Dock = DockStyle.Fill;
                 button.Margin = Padding.Empty;
                 button.Font = new Font("Segoe UI", 9F);
