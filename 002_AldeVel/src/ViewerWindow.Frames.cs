@@ -66,7 +66,7 @@ if(raw.Info.tiles!=null)tiles=await Task.Run(()=>{PerformanceTiming.Record("deco
 else bitmap=await Task.Run(()=>{PerformanceTiming.Record("decode-worker-queue",PerformanceTiming.Now()-dispatchAt);double started=PerformanceTiming.Now();Bitmap decoded=ScreenGrab.Decode(raw.Bytes,raw.Info.width,raw.Info.height);PerformanceTiming.Record("jpeg-decode",PerformanceTiming.Now()-started);return decoded;});
 }
 if(ended || generation!=frameGeneration)return;
-if(waitingFrame!=null && waitingFrame.Info.state!="Active"){BinaryViewFrame status=waitingFrame;waitingFrame=null;Display(new ViewFrame{info=status.Info});return;}
+if(waitingFrame!=null && waitingFrame.Info.state!="Active"){BinaryViewFrame stateChange=waitingFrame;waitingFrame=null;Display(new ViewFrame{info=stateChange.Info});return;}
 if(skipped==0 && waitingFrame!=null && FrameHasPixels(waitingFrame) && waitingFrame.Info.sequence>raw.Info.sequence)continue;
 if(raw.Info.state=="Active" && raw.Info.sequence<sequence)continue;
 double applied=PerformanceTiming.Now();

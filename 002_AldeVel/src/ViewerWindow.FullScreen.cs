@@ -288,8 +288,8 @@ namespace AldeVel
         void ShowDisconnected(string reason)
         {
             ClearImage();
-            var ended = new ViewInfo { state = "Ended" };
-            ApplyControl(ended); UpdateViewerChrome(ended); ApplyQuality(ended); UpdateDisplayMenu(ended); viewerSendFile.Enabled = false;
+            var endedInfo = new ViewInfo { state = "Ended" };
+            ApplyControl(endedInfo); UpdateViewerChrome(endedInfo); ApplyQuality(endedInfo); UpdateDisplayMenu(endedInfo); viewerSendFile.Enabled = false;
             status.Text = reason;
             disconnectReason.Text = reason + "\r\nReconnect to request a new session with this PC.";
             disconnectPanel.Visible = true;
