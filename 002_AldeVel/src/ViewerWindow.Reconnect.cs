@@ -78,9 +78,9 @@ public sealed partial class ViewerWindow : Form {
       if (info != null && (info.state == "Active" || info.state == "Waiting" || info.state == "Connecting")) timer.Start();
       if (CanControl()) picture.Focus();
     }
-    catch(Exception a)
+    catch(Exception ex)
     {
-      if (!ended) ShowDisconnected(a.Message);
+      if (!ended) ShowDisconnected(ex.Message);
     }
     finally
     {
