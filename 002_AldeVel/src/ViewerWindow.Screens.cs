@@ -28,7 +28,7 @@ namespace AldeVel
                 viewer.picture.ForwardKeys=true;
                 Application.DoEvents();
                 int calls=0; string kind=null; string[] sent=null;
-                viewer.ClipboardTransfer=(viewerEpoch,epoch,paths)=>{ calls++; kind=viewerEpoch; sent=paths; return Task.FromResult(0); };
+                viewer.ClipboardTransfer=(transferKind,epoch,paths)=>{ calls++; kind=transferKind; sent=paths; return Task.FromResult(0); };
                 viewer.ReadClipboardFiles=()=>null;viewer.ClipboardReceived=()=>false;
                 check(!viewer.ClipboardKey(67,true,Keys.Control)&&calls==0,
                     "Ctrl+C reaches the remote app; clipboard watching handles files and leaves text copying intact");
@@ -52,7 +52,7 @@ namespace AldeVel
                     foreach(var e in events){ ordered.Add(e.kind); if(!e.down) ordered.Add("release"); }
                     return Task.FromResult(0);
                 };
-                viewer.ClipboardTransfer=(viewerEpoch,epoch,paths)=>
+                viewer.ClipboardTransfer=(transferKind,epoch,paths)=>
                 {
                     ordered.Add("clipboard");return Task.FromResult(0);
                 };
@@ -108,8 +108,8 @@ namespace AldeVel
             };
             viewMenu.Items.Add(new ToolStripSeparator());
             var files=new ToolStripMenuItem("Files");
-            var receiveFile=new ToolStripMenuItem("Send file to remote PC…",null,delegate{BeginBrowserSend();});
-            files.DropDownItems.Add(receiveFile);
+            var browseSend=new ToolStripMenuItem("Send file to remote PC…",null,delegate{BeginBrowserSend();});
+            files.DropDownItems.Add(browseSend);
             var sendPath=new ToolStripMenuItem("Send by path to remote PC…",null,delegate{SendFile();});
             files.DropDownItems.Add(sendPath);
             sessionSend=(ToolStripMenuItem)files.DropDownItems.Add("Send file or browse transfers…");
