@@ -84,9 +84,9 @@ public sealed partial class ViewerWindow : Form
             window.ClientSize = new Size(1280, 800); window.Show(); Application.DoEvents();
             check(window.viewerPeer.Text == "Home PC" && window.routeBadge.Text == "Relay" && window.viewerPeer.Connected, "Header displays actual session state");
             check(window.stopControl.Visible && !window.requestControl.Visible && window.status.Text == "Connected securely", "One control badge and quiet status");
-            Rectangle toolbarPosition = window.sessionButton.Bounds; int quietChanges = 0; window.status.TextChanged += delegate { quietChanges++; };
+            Rectangle sessionBounds = window.sessionButton.Bounds; int quietChanges = 0; window.status.TextChanged += delegate { quietChanges++; };
             for (int i = 0; i < 30; i++) window.Display(new ViewFrame { info = info });
-            check(window.sessionButton.Bounds == toolbarPosition && quietChanges == 0, "Repeated frames leave toolbar and status stable");
+            check(window.sessionButton.Bounds == sessionBounds && quietChanges == 0, "Repeated frames leave toolbar and status stable");
             window.Preview(Path.Combine(output, "viewer-connected.png"));
             window.Show(); Application.DoEvents();
             window.sessionButton.PerformClick(); Application.DoEvents();
