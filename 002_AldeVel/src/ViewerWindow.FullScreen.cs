@@ -46,17 +46,17 @@ namespace AldeVel
             if (fullScreen)
             {
                 int scale = Math.Max(96, DeviceDpi), edge = 10 * scale / 96, height = 40 * scale / 96;
-                int available = Math.Max(1, picture.ClientSize.Width - 2 * edge), maximum = Math.Min(available, 970 * scale / 96), rows = edge, x = edge;
+                int available = Math.Max(1, picture.ClientSize.Width - 2 * edge), maximum = Math.Min(available, 970 * scale / 96), y = edge, x = edge;
                 Control[] buttons = { toolbarGrip, fullScreenScreens, fullScreenSendKeys, fullScreenQuality, exitFullScreen, fullScreenOptions, toolbarPin, fullScreenDisconnect };
                 int[] widths = { 24, 120, 130, 145, 180, 44, 44, 145 };
                 for (int i = 0; i < buttons.Length; i++)
                 {
                     int width = Math.Min(widths[i] * scale / 96, Math.Max(1, maximum - 2 * edge));
-                    if (x > edge && x + width + edge > maximum) { x = edge; rows += height + edge; }
-                    buttons[i].SetBounds(x, rows, width, height);
+                    if (x > edge && x + width + edge > maximum) { x = edge; y += height + edge; }
+                    buttons[i].SetBounds(x, y, width, height);
                     x += width + edge;
                 }
-                fullScreenDock.Size = new Size(maximum, rows + height + edge);
+                fullScreenDock.Size = new Size(maximum, y + height + edge);
                 fullScreenDock.Location = new Point((int)(Math.Max(0, picture.ClientSize.Width - maximum) * toolbarPosition), edge);
                 fullScreenDock.BringToFront();
                 toolbarReveal.SetBounds(Math.Max(0, Math.Min(picture.ClientSize.Width - 140 * scale / 96, fullScreenDock.Left + (maximum - 140 * scale / 96) / 2)), 0, 140 * scale / 96, 30 * scale / 96);
