@@ -107,7 +107,7 @@ namespace AldeVel
             // Windows releases mouse capture while a button-up is handled; the viewer must not read that as focus loss.
             // Mono's message loop pre-processes key-down messages only; key-ups reach the window procedure.
             if (m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP) { if (HandleKey(ref m)) return; }
-            bool release = m.Msg == 0x202 || m.Msg == 0x205 || m.Msg == 0x208;
+            bool release = m.Msg == NativeMethods.WM_LBUTTONUP || m.Msg == NativeMethods.WM_RBUTTONUP || m.Msg == NativeMethods.WM_MBUTTONUP;
             if (release) ReleasingMouseButton = true;
             try { base.WndProc(ref m); }
             finally { if (release) ReleasingMouseButton = false; }
