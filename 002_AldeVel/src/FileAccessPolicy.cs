@@ -13,7 +13,7 @@ namespace AldeVel
         /// <summary>The mode "Allow automatically": files are saved without asking, while this app is open.</summary>
         public const int AcceptAttended = 1;
 
-        public static string Name(int mode) { return mode==1 ? "Allow automatically" : mode==2 ? "Block" : "Ask each time"; }
+        public static string Name(int mode) { return mode==AcceptAttended ? "Allow automatically" : mode==2 ? "Block" : "Ask each time"; }
 
         public static Dictionary<string,int> Read()
         {
