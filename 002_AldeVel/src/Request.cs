@@ -15,16 +15,16 @@ namespace AldeVel
 
     public sealed class Request<T1, T2> : Request
     {
-        public Request(T1 command, T2 a2) : base(command, a2) { }
+        public Request(T1 command, T2 first) : base(command, first) { }
     }
 
     public sealed class Request<T1, T2, T3> : Request
     {
-        public Request(T1 command, T2 a2, T3 a3) : base(command, a2, a3) { }
+        public Request(T1 command, T2 first, T3 second) : base(command, first, second) { }
     }
 
     public sealed class Request<T1, T2, T3, T4> : Request
     {
-        public Request(T1 command, T2 a2, T3 a3, T4 a4) : base(command, a2, a3, a4) { }
+        public Request(T1 command, T2 first, T3 second, T4 third) : base(command, first, second, third) { }
     }
 }
