@@ -267,11 +267,11 @@ namespace AldeVel {
             pass(revoked, "Revocation prevents extracting even previously staged file streams");
 
             bool cancelled = false;
-            VirtualClipboard would = new VirtualClipboard(entries, async delegate { await Task.Delay(20); cancelled = true; return sources; }, delegate { return !cancelled; });
+            VirtualClipboard pendingData = new VirtualClipboard(entries, async delegate { await Task.Delay(20); cancelled = true; return sources; }, delegate { return !cancelled; });
             bool rejectedPending = false;
             try {
                 FORMATETC pendingQuery = new FORMATETC { cfFormat = VirtualClipboard.Contents, dwAspect = DVASPECT.DVASPECT_CONTENT, lindex = Array.FindIndex(entries, e => !e.directory), tymed = TYMED.TYMED_ISTREAM };
-                STGMEDIUM pendingMedium; would.GetData(ref pendingQuery, out pendingMedium); ReleaseStgMedium(ref pendingMedium);
+                STGMEDIUM pendingMedium; pendingData.GetData(ref pendingQuery, out pendingMedium); ReleaseStgMedium(ref pendingMedium);
             } catch (IOException) { rejectedPending = true; }
             pass(cancelled && rejectedPending, "Revocation while download is pending prevents returning any file stream");
 
