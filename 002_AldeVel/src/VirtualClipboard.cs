@@ -99,7 +99,7 @@ namespace AldeVel {
             using (var stream = new MemoryStream()) using (var w = new BinaryWriter(stream, Encoding.Unicode)) {
                 w.Write(entries.Length);
                 foreach (VirtualEntry e in entries) {
-                    w.Write((uint)0x80004044); w.Write(new byte[32]);
+                    w.Write(0x80004044); w.Write(new byte[32]);
                     w.Write((uint)(e.directory ? 0x10 : 0x80)); w.Write(new byte[24]);
                     w.Write((uint)(e.size >> 32)); w.Write((uint)e.size);
                     byte[] name = Encoding.Unicode.GetBytes(e.name); w.Write(name); w.Write(new byte[520 - name.Length]);
