@@ -22,7 +22,7 @@ namespace AldeVel
             File.WriteAllText(hostPath, "[{\"key\":\""+existing+"\",\"name\":\"Duplicate\"},{\"key\":\""+incoming+"\",\"name\":\"Incoming PC\"},{\"key\":\"invalid\",\"name\":\"Invalid\"}]");
             Peer[] peers = AccessRules.ReadKnown(new[] { appPath, hostPath });
             List<PcAccess> rows = AccessRules.Merge(new TrustedPc[0], peers, 1);
-            pass(peers.Length == 2 && rows.Count == 2 && rows.TrueForAll(delegate(PcAccess r){ return r.Mode == 0; }), "Incoming and offline PCs appear once with no automatic access grant");
+            pass(peers.Length == 2 && rows.Count == 2 && rows.TrueForAll(delegate(PcAccess r){ return r.Mode == AccessMode.None; }), "Incoming and offline PCs appear once with no automatic access grant");
             AccessRules.MergeRemoved(rows, new TrustedPc[] { new TrustedPc { peerId = "public:" + incoming, name = "Incoming PC", display = "main" } });
             pass(rows.Find(delegate(PcAccess r){ return r.Pc.peerId == "public:" + incoming; }).Removed, "A removed PC remains removed when rediscovered from the service cache");
 
@@ -34,7 +34,7 @@ namespace AldeVel
             pass(MonitorCatalog.Permitted(displays, "*", true).Length == 1 && MonitorCatalog.Permitted(displays, "*", true)[0] == main, "Secure desktop exposes only its main screen");
             bool missing = false; try { MonitorCatalog.Permitted(displays, "missing", false); } catch (IOException) { missing = true; }
             pass(missing, "Missing permitted screen never silently expands access");
-            PcAccess row = new PcAccess { Pc = new TrustedPc { peerId = "fixture", display = "main" }, Mode = 1, Hours = 1 };
+            PcAccess row = new PcAccess { Pc = new TrustedPc { peerId = "fixture", display = "main" }, Mode = AccessMode.App, Hours = 1 };
             PcAccess copy = row.Copy(); copy.Pc.display = "*";
             pass(row.Pc.display == "main", "Discarding permission edits preserves original monitor scope");
             string wire = new JavaScriptSerializer().Serialize(left);
@@ -57,21 +57,21 @@ namespace AldeVel
             } finally { pumped.Dispose(); }
 
             using (ViewerWindow viewer = new ViewerWindow((Engine)null, null, null)) {
-                const System.Reflection.BindingFlags f=System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic;
+                const System.Reflection.BindingFlags flags=System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic;
                 Type type = typeof(ViewerWindow);
                 using (Bitmap frame = new Bitmap(64,48)) {
                     CapturedFrame encoded = ScreenGrab.Encode(frame, "high");
                     viewer.Display(new ViewFrame { info = new ViewInfo { state="Active", sequence=1, width=64, height=48, control = new ControlInfo { allowed=true, epoch="old" } },
                         image = Convert.ToBase64String(encoded.Bytes) });
                 }
-                pass((bool)type.GetMethod("CanControl", f).Invoke(viewer,null), "Fixture begins with approved control");
-                type.GetField("displaySelecting", f).SetValue(viewer, true);
-                pass(!(bool)type.GetMethod("CanControl", f).Invoke(viewer,null), "Viewer cannot send clicks while changing monitors");
+                pass((bool)type.GetMethod("CanControl", flags).Invoke(viewer,null), "Fixture begins with approved control");
+                type.GetField("displaySelecting", flags).SetValue(viewer, true);
+                pass(!(bool)type.GetMethod("CanControl", flags).Invoke(viewer,null), "Viewer cannot send clicks while changing monitors");
                 viewer.Show();
                 Application.DoEvents();
                 viewer.SetFullScreen(true);
                 Application.DoEvents();
-                Control control = (Control)type.GetField("fullScreenScreens", f).GetValue(viewer);
+                Control control = (Control)type.GetField("fullScreenScreens", flags).GetValue(viewer);
                 pass(control.Visible && control.Text == "Screens", "Screen selector remains available in full-screen mode");
                 viewer.SetFullScreen(false);
                 pass(!control.Visible, "Floating selector hides after leaving full screen");
