@@ -7,41 +7,41 @@ using System.Windows.Forms;
 namespace AldeVel {
   public static class QuickConnectTests {
     public static int Run(string output) {
-      int checks=0; var names=new List<string>(); Action<bool,string> t=delegate(bool ok,string name){ if(!ok) throw new Exception(name); checks++; names.Add("PASS: "+name); };
-      // 1. Trust defaults off and survives restart.
+      int checks=0; var names=new List<string>(); Action<bool,string> check=delegate(bool ok,string name){ if(!ok) throw new Exception(name); checks++; names.Add("PASS: "+name); };
+      // Trust defaults off and survives restart.
       string file=Path.Combine(output,"trust-fixture-"+Guid.NewGuid().ToString("N"),"trusted-pcs.json"); var store=new TrustedPcStore(file);
-      t(store.Find("a")==null,"Trust is off by default"); store.Remember("stable-a","same-name","DISPLAY-ONE"); var reopened=new TrustedPcStore(file);
-      t(reopened.CanConnect("stable-a","DISPLAY-ONE",true,false),"Explicit trust survives reopening"); t(!reopened.CanConnect("stable-b","DISPLAY-ONE",true,false),"Same-name or changed-identity PC is not trusted");
-      t(reopened.CanConnect("stable-a","DISPLAY-TWO",true,false),"Trusted control includes every display, including older saved grants");
-      t(!reopened.CanConnect("stable-a","DISPLAY-ONE",false,false) && !reopened.CanConnect("stable-a","DISPLAY-ONE",true,true),"Locked desktop and paused requests cannot auto-connect");
-      reopened.Remove("stable-a"); t(new TrustedPcStore(file).Find("stable-a")==null,"Removing trust persists");
-      File.WriteAllText(file,"malformed"); t(new TrustedPcStore(file).All.Length==0,"Malformed trust file grants no access");
+      check(store.Find("a")==null,"Trust is off by default"); store.Remember("stable-a","same-name","DISPLAY-ONE"); var reopened=new TrustedPcStore(file);
+      check(reopened.CanConnect("stable-a","DISPLAY-ONE",true,false),"Explicit trust survives reopening"); check(!reopened.CanConnect("stable-b","DISPLAY-ONE",true,false),"Same-name or changed-identity PC is not trusted");
+      check(reopened.CanConnect("stable-a","DISPLAY-TWO",true,false),"Trusted control includes every display, including older saved grants");
+      check(!reopened.CanConnect("stable-a","DISPLAY-ONE",false,false) && !reopened.CanConnect("stable-a","DISPLAY-ONE",true,true),"Locked desktop and paused requests cannot auto-connect");
+      reopened.Remove("stable-a"); check(new TrustedPcStore(file).Find("stable-a")==null,"Removing trust persists");
+      File.WriteAllText(file,"malformed"); check(new TrustedPcStore(file).All.Length==0,"Malformed trust file grants no access");
 
-      // 2. One prompt, unchecked by default, can either allow once or trust every display.
+      // One prompt, unchecked by default, can either allow once or trust every display.
       bool allowed=false, remembered=false, declined=false;
       var offer=new ScreenInfo{quick=true,peerId="fixture-a",peer="Family PC (test)",ip="100.64.0.11"};
       QuickConsentWindow combined=new QuickConsentWindow(offer, delegate(Screen display,bool trust){ allowed=true; remembered=trust; }, delegate{ declined=true; });
       try {
         Save(combined,Path.Combine(output,"ui-quick-consent.png"));
-        t(!allowed && !combined.Remember.Checked && combined.AcceptButton==combined.DeclineConnection,"Combined prompt defaults to decline and trust is unchecked");
-        t(combined.AllowConnection.Visible && combined.AllowConnection.Parent.ClientRectangle.Contains(combined.AllowConnection.Bounds),"Single approval button is visibly reachable");
-        combined.AllowConnection.PerformClick(); t(allowed && !remembered && !declined,"One approval allows this connection without silently saving trust");
+        check(!allowed && !combined.Remember.Checked && combined.AcceptButton==combined.DeclineConnection,"Combined prompt defaults to decline and trust is unchecked");
+        check(combined.AllowConnection.Visible && combined.AllowConnection.Parent.ClientRectangle.Contains(combined.AllowConnection.Bounds),"Single approval button is visibly reachable");
+        combined.AllowConnection.PerformClick(); check(allowed && !remembered && !declined,"One approval allows this connection without silently saving trust");
       } finally { combined.Dispose(); }
       allowed=false; combined=new QuickConsentWindow(offer, delegate(Screen display,bool trust){ allowed=true; remembered=trust; }, delegate{});
-      try { combined.Show(); Application.DoEvents(); combined.Remember.Checked=true; combined.AllowConnection.PerformClick(); t(allowed && remembered,"Remembering access requires the explicit trust choice"); } finally { combined.Dispose(); }
+      try { combined.Show(); Application.DoEvents(); combined.Remember.Checked=true; combined.AllowConnection.PerformClick(); check(allowed && remembered,"Remembering access requires the explicit trust choice"); } finally { combined.Dispose(); }
       allowed=false; declined=false; combined=new QuickConsentWindow(offer, delegate{ allowed=true; }, delegate{ declined=true; });
-      try { combined.Show(); Application.DoEvents(); combined.DeclineConnection.PerformClick(); t(declined && !allowed,"Combined decline grants no access"); } finally { combined.Dispose(); }
+      try { combined.Show(); Application.DoEvents(); combined.DeclineConnection.PerformClick(); check(declined && !allowed,"Combined decline grants no access"); } finally { combined.Dispose(); }
 
-      RemoteForm.TestQuickLayout(t, output);
-      RemoteForm.TestStableRefresh(t);
+      RemoteForm.TestQuickLayout(check, output);
+      RemoteForm.TestStableRefresh(check);
       var snapshot=new Snapshot{state="Running",peerId="fixture-local",peers=new[]{new Peer{peerId="fixture-work",name="Work",ip="100.64.0.11",online=true},new Peer{peerId="fixture-family",name="Family",online=false}}};
       string number=DeviceNumbers.For("fixture-work");
-      t(DeviceNumbers.Resolve(number,snapshot).peerId=="fixture-work" && DeviceNumbers.Resolve(number.Replace(" ","-"),snapshot).peerId=="fixture-work" && DeviceNumbers.Resolve(number.Replace(" ",""),snapshot).peerId=="fixture-work","PC number accepts spaces, hyphens and plain digits and resolves to the full identity");
-      t(DeviceNumbers.Normalize("001 002 003 004")=="001002003004","Leading zeroes in PC numbers are preserved");
+      check(DeviceNumbers.Resolve(number,snapshot).peerId=="fixture-work" && DeviceNumbers.Resolve(number.Replace(" ","-"),snapshot).peerId=="fixture-work" && DeviceNumbers.Resolve(number.Replace(" ",""),snapshot).peerId=="fixture-work","PC number accepts spaces, hyphens and plain digits and resolves to the full identity");
+      check(DeviceNumbers.Normalize("001 002 003 004")=="001002003004","Leading zeroes in PC numbers are preserved");
       snapshot.peers[0].ip="100.64.0.88"; snapshot.peers[0].name="Renamed";
-      t(DeviceNumbers.Resolve(number,snapshot).ip=="100.64.0.88","Number connection follows the same PC after address and name changes");
-      foreach(string invalid in new[]{"","123","1234567890123","node:fixture-work","12345678901A","１２３４５６７８９０１２",DeviceNumbers.For("fixture-local"),DeviceNumbers.For("unknown"),DeviceNumbers.For("fixture-family")}) { bool rejected=false; try { DeviceNumbers.Resolve(invalid,snapshot); } catch(IOException) { rejected=true; } t(rejected,"Invalid, self, unknown or offline PC number rejected: "+invalid); }
-      snapshot.peers=new[]{snapshot.peers[0],snapshot.peers[0]}; bool ambiguousRejected=false; try { DeviceNumbers.Resolve(number,snapshot); } catch(IOException) { ambiguousRejected=true; } t(ambiguousRejected,"Ambiguous PC-number matches never choose an arbitrary identity");
+      check(DeviceNumbers.Resolve(number,snapshot).ip=="100.64.0.88","Number connection follows the same PC after address and name changes");
+      foreach(string invalid in new[]{"","123","1234567890123","node:fixture-work","12345678901A","１２３４５６７８９０１２",DeviceNumbers.For("fixture-local"),DeviceNumbers.For("unknown"),DeviceNumbers.For("fixture-family")}) { bool rejected=false; try { DeviceNumbers.Resolve(invalid,snapshot); } catch(IOException) { rejected=true; } check(rejected,"Invalid, self, unknown or offline PC number rejected: "+invalid); }
+      snapshot.peers=new[]{snapshot.peers[0],snapshot.peers[0]}; bool ambiguousRejected=false; try { DeviceNumbers.Resolve(number,snapshot); } catch(IOException) { ambiguousRejected=true; } check(ambiguousRejected,"Ambiguous PC-number matches never choose an arbitrary identity");
       File.WriteAllText(Path.Combine(output,"QUICK-CONNECT-CHECKS.txt"),string.Join("\r\n",names.ToArray())+"\r\n");
       return checks;
     }
