@@ -11,9 +11,9 @@ public static class InputPumpTests {
     public readonly List<string> events = new List<string>();
     public bool Available { get { return true; } }
     public void Move(Point p) { lock(events) events.Add("move:" + p.X + "," + p.Y); }
-    public void Button(int b, bool d) { lock(events) events.Add("button:" + b + ":" + d); }
-    public void Wheel(int d) { lock(events) events.Add("wheel:" + d); }
-    public void Key(int k, bool d) { lock(events) events.Add("key:" + k + ":" + d); }
+    public void Button(int button, bool down) { lock(events) events.Add("button:" + button + ":" + down); }
+    public void Wheel(int delta) { lock(events) events.Add("wheel:" + delta); }
+    public void Key(int key, bool down) { lock(events) events.Add("key:" + key + ":" + down); }
   }
 
   public static int Run(string output) {
