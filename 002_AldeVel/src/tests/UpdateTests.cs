@@ -166,8 +166,8 @@ namespace AldeVel {
       return count;
     }
 
-    private static string Sign(UpdateRelease r, RSACryptoServiceProvider key) {
-      byte[] manifest = Encoding.UTF8.GetBytes(UpdateTrust.Json().Serialize(r));
+    private static string Sign(UpdateRelease release, RSACryptoServiceProvider key) {
+      byte[] manifest = Encoding.UTF8.GetBytes(UpdateTrust.Json().Serialize(release));
       return UpdateTrust.Json().Serialize(new UpdateEnvelope { payload = Convert.ToBase64String(manifest), signature = Convert.ToBase64String(key.SignData(manifest, CryptoConfig.MapNameToOID("SHA256"))) });
     }
 
@@ -263,18 +263,18 @@ namespace AldeVel {
         check(Directory.Exists(linked) && File.ReadAllText(Path.Combine(outside, "precious.txt")) == "untouched", "Cleanup rejects linked folders and preserves their targets");
         Directory.Delete(link, false);
 
-        string current_dir = write(outcome, envelope);
+        string currentDir = write(outcome, envelope);
         string interrupted = write("Update failed: fixture", envelope);
         string foreign = write(outcome, "{}");
-        string unrelated_dir = write(outcome, envelope);
+        string unrelatedDir = write(outcome, envelope);
         string locked = write(outcome, envelope);
-        File.WriteAllText(Path.Combine(unrelated_dir, "personal.txt"), "keep");
+        File.WriteAllText(Path.Combine(unrelatedDir, "personal.txt"), "keep");
         using (FileStream busy = new FileStream(Path.Combine(locked, "payload.exe"), FileMode.Open, FileAccess.Read, FileShare.Read)) {
           UpdateCleanup.Run(target, stages, key.ToXmlString(false));
           check(Directory.Exists(locked) && File.Exists(Path.Combine(locked, "plan.json")), "In-use staging folder remains intact");
         }
-        check(!Directory.Exists(current_dir), "Successful authenticated staging downloads are removed");
-        check(Directory.Exists(interrupted) && Directory.Exists(foreign) && File.Exists(Path.Combine(unrelated_dir, "personal.txt")), "Failed, unsigned and unfamiliar stages are preserved");
+        check(!Directory.Exists(currentDir), "Successful authenticated staging downloads are removed");
+        check(Directory.Exists(interrupted) && Directory.Exists(foreign) && File.Exists(Path.Combine(unrelatedDir, "personal.txt")), "Failed, unsigned and unfamiliar stages are preserved");
         UpdateCleanup.Run(target, stages, key.ToXmlString(false));
         check(!Directory.Exists(locked), "Previously locked completed stage is cleaned on a later pass");
       }
