@@ -28,14 +28,14 @@ namespace AldeVel {
 			int n = 0; List<string> lines = new List<string>();
 			Action<bool, string> check = delegate(bool ok, string name) { if (!ok) throw new Exception(name); n++; lines.Add("PASS: " + name); };
 			string path = Path.Combine(output, "service-settings-fixture.json");
-			System.Web.Script.Serialization.JavaScriptSerializer j = new System.Web.Script.Serialization.JavaScriptSerializer();
+			System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer();
 			try {
 				if (File.Exists(path)) File.Delete(path);
 				check(ServiceSettings.Load(path) == null, "Missing service configuration is detected");
-				File.WriteAllText(path, j.Serialize(new ServiceSettings { url = "https://relay.example", enrollmentKey = new string('0', 64) }));
+				File.WriteAllText(path, json.Serialize(new ServiceSettings { url = "https://relay.example", enrollmentKey = new string('0', 64) }));
 				check(ServiceSettings.Load(path).url == "https://relay.example", "HTTPS service configuration accepted");
 				foreach (string bad in new[] { "http://relay.example", "https://user@relay.example", "https://relay.example/path", "https://relay.example?key=secret", "file:///C:/file" }) {
-					File.WriteAllText(path, j.Serialize(new ServiceSettings { url = bad, enrollmentKey = new string('0', 64) }));
+					File.WriteAllText(path, json.Serialize(new ServiceSettings { url = bad, enrollmentKey = new string('0', 64) }));
 					bool refused = false;
 					try { ServiceSettings.Load(path); }
 					catch (IOException) { refused = true; }
