@@ -56,9 +56,9 @@ namespace AldeVel {
 				rejects(delegate { ClipboardArchive.Pack(new[] { @"\\server\share\file" }, ClipboardArchive.NewFolder(root), CancellationToken.None); }, "Network share paths rejected");
 				string[] unsafeNames = { "../escape", "/absolute", "C:/absolute", "file:stream", "CON.txt", @"a\b", "a/../escape", "name.", "name ", "a//b" };
 				foreach (string unsafeName in unsafeNames) {
-					string z = Path.Combine(root, Guid.NewGuid() + ".zip");
-					Zip(z, unsafeName);
-					rejects(delegate { ClipboardArchive.Unpack(z, ClipboardArchive.NewFolder(root), CancellationToken.None); }, "Unsafe archive entry rejected: " + unsafeName);
+					string unsafeArchive = Path.Combine(root, Guid.NewGuid() + ".zip");
+					Zip(unsafeArchive, unsafeName);
+					rejects(delegate { ClipboardArchive.Unpack(unsafeArchive, ClipboardArchive.NewFolder(root), CancellationToken.None); }, "Unsafe archive entry rejected: " + unsafeName);
 				}
 				string duplicate = Path.Combine(root, "duplicate.zip"); Zip(duplicate, "FILE.txt", "file.txt"); rejects(delegate { ClipboardArchive.Unpack(duplicate, ClipboardArchive.NewFolder(root), CancellationToken.None); }, "Case-insensitive archive collisions rejected");
 				string conflict = Path.Combine(root, "conflict.zip"); Zip(conflict, "a", "a/b"); rejects(delegate { ClipboardArchive.Unpack(conflict, ClipboardArchive.NewFolder(root), CancellationToken.None); }, "File-directory collision rejected");
@@ -197,7 +197,7 @@ namespace AldeVel {
 	internal sealed class ClipboardTestCommands : IClipboardCommands {
 		private readonly ClipboardTestNetwork network;
 		public readonly bool IsHost;
-		public ClipboardTestCommands(ClipboardTestNetwork n, bool host) { network = n; IsHost = host; }
+		public ClipboardTestCommands(ClipboardTestNetwork network, bool host) { this.network = network; IsHost = host; }
 		public async System.Threading.Tasks.Task<T> Call<T>(object command) { await System.Threading.Tasks.Task.Delay(2); return (T)network.Dispatch(this, command); }
 	}
 }
