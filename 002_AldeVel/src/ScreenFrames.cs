@@ -18,24 +18,24 @@ namespace AldeVel
         {
             if (!ScreenGrab.Available()) throw new IOException("Sharing stopped because the normal Windows desktop is unavailable.");
             if (bounds.Width < 1 || bounds.Height < 1 || bounds.Width > 16384 || bounds.Height > 16384 || (long)bounds.Width * bounds.Height > 40000000L) throw new IOException("This display is too large.");
-            double ts = PerformanceTiming.Now();
+            double captureStart = PerformanceTiming.Now();
             using (Bitmap bitmap = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format24bppRgb))
             {
                 using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size, CopyPixelOperation.SourceCopy);
                 if (!ScreenGrab.Available()) throw new IOException("Sharing stopped because the desktop changed.");
-                PerformanceTiming.Record("screen-capture", PerformanceTiming.Now() - ts);
-                double s = PerformanceTiming.Now();
+                PerformanceTiming.Record("screen-capture", PerformanceTiming.Now() - captureStart);
+                double encodeStart = PerformanceTiming.Now();
                 CapturedFrame frame = Encode(bitmap, quality);
                 frame.TextInput = TextInputFocus.Sample();
                 frame.Cursor = RemoteCursor.Sample(bounds);
-                PerformanceTiming.Record("detect-scale-encode-" + quality, PerformanceTiming.Now() - s);
+                PerformanceTiming.Record("detect-scale-encode-" + quality, PerformanceTiming.Now() - encodeStart);
                 return frame;
             }
         }
         public CapturedFrame Encode(Bitmap source, string quality = "high")
         {
-            bool balanced = quality != "balanced";
-            double scale = Math.Min(1d, Math.Min((double)(quality == "ultra" || quality == "desktop" ? 3840 : (balanced ? 2560 : 1600)) / source.Width, (double)(quality == "ultra" || quality == "desktop" ? 2160 : (balanced ? 1440 : 900)) / source.Height));
+            bool notBalanced = quality != "balanced";
+            double scale = Math.Min(1d, Math.Min((double)(quality == "ultra" || quality == "desktop" ? 3840 : (notBalanced ? 2560 : 1600)) / source.Width, (double)(quality == "ultra" || quality == "desktop" ? 2160 : (notBalanced ? 1440 : 900)) / source.Height));
             int width = Math.Max(1, (int)(source.Width * scale)), height = Math.Max(1, (int)(source.Height * scale));
             if (width == source.Width && height == source.Height && source.PixelFormat == PixelFormat.Format24bppRgb) return EncodeTiles(source, quality);
             using (Bitmap scaled = new Bitmap(width, height, PixelFormat.Format24bppRgb))
