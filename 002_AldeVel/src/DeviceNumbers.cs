@@ -14,9 +14,9 @@ namespace AldeVel {
       return text.Substring(0,3)+" "+text.Substring(3,3)+" "+text.Substring(6,3)+" "+text.Substring(9,3);
     }
     public static string Normalize(string text) {
-      StringBuilder value=new StringBuilder(); foreach(char c in text ?? "") { if(c>='0' && c<='9') value.Append(c); else if(!char.IsWhiteSpace(c) && c!='-') throw new IOException("Enter the other PC's 12-digit number. Spaces and hyphens are optional."); }
-      if(value.Length!=12) throw new IOException("Enter all 12 digits of the other PC's number.");
-      return value.ToString();
+      StringBuilder digits=new StringBuilder(); foreach(char c in text ?? "") { if(c>='0' && c<='9') digits.Append(c); else if(!char.IsWhiteSpace(c) && c!='-') throw new IOException("Enter the other PC's 12-digit number. Spaces and hyphens are optional."); }
+      if(digits.Length!=12) throw new IOException("Enter all 12 digits of the other PC's number.");
+      return digits.ToString();
     }
     public static Peer Resolve(string number,Snapshot snapshot) {
       string wanted=Normalize(number);
