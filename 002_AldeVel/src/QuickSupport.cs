@@ -45,12 +45,12 @@ namespace AldeVel
                 {
                     string digits = code.Text.Replace(" ", "").Replace("-", "");
                     if (!Regex.IsMatch(digits, "^[0-9]{12}$")) throw new IOException("Enter all 12 digits.");
-                    SupportTicket value;
+                    SupportTicket ticket;
                     using (var client = new Engine((string)null))
-                        value = await client.Call<SupportTicket>(new { command = "support-redeem", code = digits });
+                        ticket = await client.Call<SupportTicket>(new { command = "support-redeem", code = digits });
                     if (IsDisposed) return;
-                    QuickSupport.Ticket = value;
-                    QuickSupport.Settings = new ServiceSettings { url = QuickSupport.Service, enrollmentKey = value.token };
+                    QuickSupport.Ticket = ticket;
+                    QuickSupport.Settings = new ServiceSettings { url = QuickSupport.Service, enrollmentKey = ticket.token };
                     DialogResult = DialogResult.OK; Close();
                 }
                 catch (Exception x) { status.Text = x.Message; }
