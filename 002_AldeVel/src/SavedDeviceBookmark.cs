@@ -70,8 +70,7 @@ namespace AldeVel {
             AppTheme.Apply(this);
             Text = "AldeVel — Save device"; ClientSize = new System.Drawing.Size(490,235); MinimumSize=Size; StartPosition=FormStartPosition.CenterParent; Font=AppTheme.Body;
             var layout = new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(20),ColumnCount=1,RowCount=4};
-            int height=58;
-            foreach (var fixedHeight in new[]{58,42,48,48}) { height=fixedHeight; layout.RowStyles.Add(new RowStyle(SizeType.Absolute,height)); }
+            foreach (var height in new[]{58,42,48,48}) layout.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
             Controls.Add(layout);
             layout.Controls.Add(new Label{Text="Save a PC or phone to your main device list.\r\nThis does not grant access or request its screen.",Dock=DockStyle.Fill});
             number=new TextBox{Text=initial??"",AccessibleName="Device number",Dock=DockStyle.Fill}; AppTheme.TextField(number); layout.Controls.Add(number);
