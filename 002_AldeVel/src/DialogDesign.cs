@@ -91,7 +91,7 @@ namespace AldeVel
             b.Margin = new Padding(0, 4, 0, 4);
         }
         internal static TableLayoutPanel Actions(Button left, Button right,
-            int lw = 150, int rw = 180)
+            int leftWidth = 150, int rightWidth = 180)
         {
             var actions = new TableLayoutPanel
             {
@@ -99,9 +99,9 @@ namespace AldeVel
                 ColumnCount = 3,
                 Margin = Padding.Empty
             };
-            actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, lw));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, leftWidth));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, rw));
+            actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, rightWidth));
             left.Dock = right.Dock = DockStyle.None;
             left.Height = right.Height = 44;
             left.Anchor = right.Anchor = AnchorStyles.Left | AnchorStyles.Right;
@@ -228,8 +228,7 @@ namespace AldeVel
             var card = Card(12);
             card.Margin = new Padding(0, 4, 8, 8);
             var stack = Stack(new[] { 22, 0 });
-            Label titleLabel = Label(title, 8, false);
-            stack.Controls.Add(titleLabel);
+            stack.Controls.Add(Label(title, 8, false));
             Label valueLabel = Label(value, 11, true);
             valueLabel.Name = name;
             stack.Controls.Add(valueLabel);
