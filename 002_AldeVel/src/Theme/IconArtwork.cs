@@ -47,17 +47,17 @@ namespace AldeVel
             float width = r.Width * .62f, stroke = Math.Max(1.5f, r.Height / 7f);
             RectangleF left = new RectangleF(r.X + stroke / 2, r.Y + stroke / 2, width - stroke, r.Height - stroke);
             RectangleF right = new RectangleF(r.Right - width + stroke / 2, r.Y + stroke / 2, width - stroke, r.Height - stroke);
-            using (GraphicsPath a = Rounded(left, left.Height / 2))
-            using (GraphicsPath b = Rounded(right, right.Height / 2))
-            using (Pen pa = new Pen(first, stroke))
-            using (Pen pb = new Pen(second, stroke))
+            using (GraphicsPath leftLink = Rounded(left, left.Height / 2))
+            using (GraphicsPath rightLink = Rounded(right, right.Height / 2))
+            using (Pen firstPen = new Pen(first, stroke))
+            using (Pen secondPen = new Pen(second, stroke))
             {
-                g.DrawPath(pa, a);
-                g.DrawPath(pb, b);
+                g.DrawPath(firstPen, leftLink);
+                g.DrawPath(secondPen, rightLink);
                 Region over = new Region(new RectangleF(left.Right - stroke, r.Y, stroke * 2, r.Height / 2));
                 Region keep = g.Clip;
                 g.SetClip(over, CombineMode.Intersect);
-                g.DrawPath(pa, a);
+                g.DrawPath(firstPen, leftLink);
                 g.Clip = keep;
                 keep.Dispose();
                 over.Dispose();
