@@ -25,7 +25,7 @@ namespace AldeVel
             layout.Padding = new Padding(24);
             Controls.Add(layout);
             layout.Controls.Add(DialogDesign.Header("Create support invitation", "Invite someone for one temporary support session."));
-            var code = DialogDesign.Card(18);
+            var codeCard = DialogDesign.Card(18);
             var labelStack = DialogDesign.Stack(26, 0, 28);
             labelStack.Controls.Add(DialogDesign.Label("INVITATION CODE", 9, true));
             var field = new TextBox { ReadOnly = true, Text = Regex.Replace(initial.code ?? "", "([0-9]{3})(?=[0-9])", "$1 "), Font = new Font("Segoe UI", 27, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = HorizontalAlignment.Center, AccessibleName = "Invitation code" };
@@ -33,8 +33,8 @@ namespace AldeVel
             field.BorderStyle = BorderStyle.None;
             labelStack.Controls.Add(ConsoleDesign.Input(field));
             labelStack.Controls.Add(DialogDesign.Label("Code expires after 15 minutes", 9, false));
-            code.Controls.Add(labelStack);
-            layout.Controls.Add(code);
+            codeCard.Controls.Add(labelStack);
+            layout.Controls.Add(codeCard);
             var copy = new ThemeButton { Text = "Copy invitation link", Dock = DockStyle.Fill };
             DialogDesign.Button(copy);
             copy.Click += (s, e) => { try { Clipboard.SetText(initial.link); } catch (Exception x) { status.Text = x.Message; } };
