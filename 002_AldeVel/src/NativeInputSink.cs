@@ -37,8 +37,8 @@ namespace AldeVel
 
         public void Button(int button, bool down)
         {
-            uint flag = button == 1 ? 0x0002u : button == 2 ? 0x0008u : 0x0020u;
-            Mouse(0, 0, down ? flag : flag << 1, 0);
+            uint downFlag = button == 1 ? 0x0002u : button == 2 ? 0x0008u : 0x0020u;
+            Mouse(0, 0, down ? downFlag : downFlag << 1, 0);
         }
 
         public void Wheel(int delta) { Mouse(0, 0, 0x0800, delta); }
