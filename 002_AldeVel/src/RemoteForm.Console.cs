@@ -30,7 +30,7 @@ namespace AldeVel {
                 peers.Columns[4].Width = reserved;
                 int total = reserved;
                 for (int i = 0; i < 4; i++) total += peers.Columns[i].Width;
-                if (total > peers.ClientSize.Width) peers.Columns[3].Width = Math.Max(120, peers.Columns[3].Width - (total - peers.ClientSize.Width));
+                if (total > peers.ClientSize.Width) peers.Columns[DescriptionColumn].Width = Math.Max(120, peers.Columns[DescriptionColumn].Width - (total - peers.ClientSize.Width));
             } finally { applyingPcColumnWidths = false; }
         }
 
@@ -56,7 +56,7 @@ namespace AldeVel {
         void UpdateSelectedDeviceSummary() {
             if (peers.SelectedItems.Count == 0) { selectedDeviceSummary.Text = "Choose a saved device"; return; }
             ListViewItem item = peers.SelectedItems[0];
-            selectedDeviceSummary.Text = item.Text + "   ·   " + item.SubItems[2].Text + (item.SubItems.Count > 3 && item.SubItems[3].Text != "Click to add..." ? "   ·   " + item.SubItems[3].Text : "");
+            selectedDeviceSummary.Text = item.Text + "   ·   " + item.SubItems[2].Text + (item.SubItems.Count > DescriptionColumn && item.SubItems[DescriptionColumn].Text != "Click to add..." ? "   ·   " + item.SubItems[DescriptionColumn].Text : "");
         }
 
         static TableLayoutPanel ConsoleGrid(int columns, int rows) {

@@ -111,7 +111,7 @@ public sealed partial class RemoteForm : Form {
   peers.MouseClick+=delegate(object s,MouseEventArgs e){
    if(e.Button!=MouseButtons.Left)return;
    var hit=peers.HitTest(e.Location);
-   if(hit.Item!=null&&hit.SubItem!=null&&hit.Item.SubItems.IndexOf(hit.SubItem)==3)BeginDescriptionEdit(hit.Item);
+   if(hit.Item!=null&&hit.SubItem!=null&&hit.Item.SubItems.IndexOf(hit.SubItem)==DescriptionColumn)BeginDescriptionEdit(hit.Item);
   };
   peers.KeyDown+=delegate(object s,KeyEventArgs e){
    if(e.KeyCode==Keys.F2&&peers.SelectedItems.Count==1){e.SuppressKeyPress=true;e.Handled=true;BeginDescriptionEdit(peers.SelectedItems[0]);}
@@ -175,8 +175,8 @@ public sealed partial class RemoteForm : Form {
  void PaintDescription(ListViewItem item,string id){
   var description=descriptions.Get(id);
   item.UseItemStyleForSubItems=false;
-  item.SubItems[3].Text=description.Length==0?"Click to add...":description;
-  item.SubItems[3].ForeColor=description.Length==0?muted:navy;
+  item.SubItems[DescriptionColumn].Text=description.Length==0?"Click to add...":description;
+  item.SubItems[DescriptionColumn].ForeColor=description.Length==0?muted:navy;
   item.ToolTipText=(description.Length==0?"Add a description to recognise this PC.":description)+"\r\nClick the Description cell or press F2 to edit. Saved on this PC only.";
  }
  void BeginDescriptionEdit(ListViewItem item){
@@ -186,7 +186,7 @@ public sealed partial class RemoteForm : Form {
   item=null;foreach(ListViewItem candidate in peers.Items)if(DescriptionPeerId(candidate)==id){item=candidate;break;}
   if(item==null)return;
   item.EnsureVisible();
-  var bounds=Rectangle.Intersect(item.SubItems[3].Bounds,peers.ClientRectangle);
+  var bounds=Rectangle.Intersect(item.SubItems[DescriptionColumn].Bounds,peers.ClientRectangle);
   if(bounds.Width<30||bounds.Height<15)return;
   editingDescriptionId=id;
   descriptionEditor.Text=descriptions.Get(id);
