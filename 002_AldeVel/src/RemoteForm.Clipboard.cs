@@ -280,7 +280,7 @@ namespace AldeVel
             if (!access.files && work != null && !work.Ended) { var end = EndClipboard(work, "Clipboard file access was withdrawn.", true); }
         }
         // The remote destination changed while files are pasted: they are only staged on the remote clipboard.
-        private void RemoteDevices()
+        private void RemoteDestinationChanged()
         {
             var work = clipboardWork;
             if (work == null || work.Ended || work.Host || work.Request.stage) return;

@@ -34,12 +34,12 @@ public sealed partial class RemoteForm : Form {
     hostForm.clipboardCommands=network.Host;viewerForm.clipboardCommands=network.Viewer;
     hostForm.clipboardAllowedOverride=w=>true;
     viewerForm.clipboardAllowedOverride=w=>true;
-    hostForm.clipboardInputOverride=(e,b)=>{pasted++;};
+    hostForm.clipboardInputOverride=(epoch,events)=>{pasted++;};
     var source=Path.Combine(fixture,"Folder");var paths=new[]{source,Path.Combine(fixture,"Empty.txt")};
     bool remoteSource=mode=="remote-menu-copy"||mode=="stale-offer";
     bool localPaste=mode=="local-menu-copy";
     if(remoteSource){host.Copy(paths);hostForm.publishedClipboardOffer=new string('f',48);hostForm.publishedClipboardSequence=host.Sequence;hostForm.publishedClipboardPaths=paths;if(mode=="stale-offer")host.Copy(null);}else viewer.Copy(paths);
-    if(mode=="destination-changed")network.OnAccept=()=>viewerForm.RemoteDevices();
+    if(mode=="destination-changed")network.OnAccept=()=>viewerForm.RemoteDestinationChanged();
     if(mode=="clipboard-changed")network.OnAccept=()=>viewerForm.NoteLocalClipboardIntent();
     if(mode=="revoked")network.OnAccept=()=>viewerForm.ApplyClipboardAccess(new ClipboardAccess(false,false,false,"test-grant"));
     var done=viewerForm.BeginClipboardCore(remoteSource?"copy":"paste","epoch",remoteSource?null:paths,remoteSource?new string('f',48):null,localPaste,false,null);
@@ -62,7 +62,7 @@ public sealed partial class RemoteForm : Form {
     }else check(pasted==0&&!host.Imported&&!viewer.Imported,"Failed or revoked copy cannot publish files or inject paste: "+mode);
     if(mode=="stale-offer")check(network.Accepted==0,"Stale clipboard offer rejected before transferring any archive");
    }finally{
-    foreach(var x in new[]{hostForm,viewerForm})if(x.clipboardWork!=null&&!string.IsNullOrEmpty(x.clipboardWork.Folder)){x.clipboardWork.Keep=false;x.CleanClipboard(x.clipboardWork);}
+    foreach(var form in new[]{hostForm,viewerForm})if(form.clipboardWork!=null&&!string.IsNullOrEmpty(form.clipboardWork.Folder)){form.clipboardWork.Keep=false;form.CleanClipboard(form.clipboardWork);}
     hostForm.screenRuntime=viewerForm.screenRuntime=false;
    }}}
  }
@@ -70,7 +70,7 @@ public sealed partial class RemoteForm : Form {
  object StartNetworkRequest(){
   if(serviceSettings==null)throw new IOException("Connection setup is missing. Extract the complete AldeVel download including connection-service.json.");
   return new{command="start",statePath=IncomingAccess.StatePath,kind="desktop",available=IncomingDesktopAvailable,
-   sessionHours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?(string)null:serviceSettings.url,enrollmentKey=serviceSettings==null?(string)null:serviceSettings.enrollmentKey};}
+   sessionHours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?null:serviceSettings.url,enrollmentKey=serviceSettings==null?null:serviceSettings.enrollmentKey};}
  bool PublicNetwork{get{return current!=null&&current.mode=="public"||serviceSettings!=null;}}
  internal static void TestPublicLayout(string output,Action<bool,string> check){
   using(var f=new RemoteForm(false,null,null)){
