@@ -15,25 +15,25 @@ namespace AldeVel
     using System.Windows.Forms;
     public sealed partial class RemoteForm : Form
     {
-        async Task CloseChat()
+        async Task ReopenChat()
         {
             if (!CanOpenChat()) return;
-            var peerItem = peers.SelectedItems[0].Tag as string;
+            var peerTag = peers.SelectedItems[0].Tag as string;
             try
             {
                 ChatConversation active;
-                if (latestChats.TryGetValue(peerItem.Replace("node:", ""), out active)
+                if (latestChats.TryGetValue(peerTag.Replace("node:", ""), out active)
                     && (active.pending || active.declined))
                 {
                     await OpenChatPeer(active.peerId);
                     return;
                 }
-                var conversations = latestChats.ContainsKey(peerItem.Replace("node:", ""))
+                var conversations = latestChats.ContainsKey(peerTag.Replace("node:", ""))
                     ? await engine.Call<ChatConversation[]>(
-                        new { command = "chat-reopen", peerId = peerItem.Replace("node:", "") })
-                    : await ChatExchange(peerItem, "", true);
+                        new { command = "chat-reopen", peerId = peerTag.Replace("node:", "") })
+                    : await ChatExchange(peerTag, "", true);
                 foreach (var item in conversations ?? new ChatConversation[0])
-                    if ("node:" + item.peerId == peerItem)
+                    if ("node:" + item.peerId == peerTag)
                     {
                         closedChats.Remove(item.peerId);
                         ShowChat(item, false);
@@ -65,7 +65,7 @@ namespace AldeVel
 
         async Task SwitchDisplay(DisplayChange change)
         {
-            if (displaySwitchBusy || closing || (object)approvedID == null || handledDisplayToken == change.token) return;
+            if (displaySwitchBusy || closing || approvedID == null || handledDisplayToken == change.token) return;
             handledDisplayToken = change.token;
             displaySwitchBusy = true;
             var session = approvedID;
@@ -124,7 +124,7 @@ namespace AldeVel
             {
                 displaySwitchBusy = false;
             }
-            if ((object)failure != null && approvedID == session && epoch == captureEpoch && !closing)
+            if (failure != null && approvedID == session && epoch == captureEpoch && !closing)
                 await StopScreen(failure);
         }
     }

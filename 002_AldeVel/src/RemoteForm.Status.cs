@@ -39,12 +39,10 @@ public sealed partial class RemoteForm : Form {
     }
     async System.Threading.Tasks.Task ConnectByNumber(string number) { numberToConnect.Text = number; await ConnectByNumber(); }
     async System.Threading.Tasks.Task StartSupportInvitation() {
-        Func<string, System.Threading.Tasks.Task> callback = null;
         if (engine == null || busy) return;
         try {
             SupportTicket ticket = await engine.Call<SupportTicket>(new Request<string>("support-create"));
-            callback = PanelRequest;
-            SupportInvitationWindow invitation = new SupportInvitationWindow(ticket, engine, callback);
+            SupportInvitationWindow invitation = new SupportInvitationWindow(ticket, engine, PanelRequest);
             invitation.Show(this);
         } catch (Exception exc) { ShowError(exc.Message); }
     }
