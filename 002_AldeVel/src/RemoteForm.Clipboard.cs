@@ -29,7 +29,7 @@ namespace AldeVel
                 shownFile = incoming.id;
                 if (sessionBlocked || !ScreenGrab.Available()) CancelFile(incoming.id);
                 else if (FileAccessPolicy.Mode(incoming.peerId) == 2) CancelFile(incoming.id);
-                else if (FileAccessPolicy.Mode(incoming.peerId) == 1) AutoReceiveFile(incoming);
+                else if (FileAccessPolicy.Mode(incoming.peerId) == FileAccessPolicy.AcceptAttended) AutoReceiveFile(incoming);
                 else
                 {
                     fileConsent = new FileConsentWindow(incoming, async requested =>

@@ -96,7 +96,7 @@ namespace AldeVel
                     return;
                 }
                 IntPtr replacement = fileClipboard.Window; if (replacement != work.Window || fileClipboard.Title(replacement) != work.Title) throw new IOException("The source window changed. Select the files and copy again.");
-                ClipboardInput(work.Request.epoch, ClipboardRules.Shortcut(0x43));
+                ClipboardInput(work.Request.epoch, ClipboardRules.Shortcut((int)Keys.C));
                 for (int waited = 0; fileClipboard.Sequence == work.Sequence && waited < 2000; waited += 50)
                 {
                     await Task.Delay(50);

@@ -36,7 +36,7 @@ namespace AldeVel {
    }catch(Exception e){if(!IsTransient(e))await StopScreen("Stopped screen sharing: "+e.Message);
    }finally{Interlocked.Exchange(ref captureFlight,0);}
   }
-  static bool ControlStopPressed(){return (GetAsyncKeyState(0x11)&0x8000)!=0&&(GetAsyncKeyState(0x10)&0x8000)!=0&&(GetAsyncKeyState(0x7B)&0x8000)!=0;}
+  static bool ControlStopPressed(){return (GetAsyncKeyState((int)Keys.ControlKey)&0x8000)!=0&&(GetAsyncKeyState((int)Keys.ShiftKey)&0x8000)!=0&&(GetAsyncKeyState((int)Keys.F12)&0x8000)!=0;}
   void InitializeHostControl(TableLayoutPanel panel,bool runtime){hostStopControl.Text="Stop control";hostStopControl.Dock=DockStyle.Fill;hostStopControl.Enabled=false;hostStopControl.Click+=async(s,e)=>{if(hostStopControl.Enabled)await StopHostControl("Control stopped by the local user.");};panel.Controls.Add(hostStopControl,1,0);
    if(runtime){injector=new InputInjector(new NativeInputSink(null),null,null,true,epoch=>PostControlFailure(epoch,"Control stopped because input timed out."));hostInputPump=new InputPump(injector,(id,epoch)=>engine.InputCall<HostInput>(new{command="control-poll",id,epoch}),()=>!closing&&!sessionBlocked&&!ControlStopPressed()&&SystemInformation.VirtualScreen==controlDesktop&&SharedDisplayExists(),(epoch,error)=>PostControlFailure(epoch,error),epoch=>PostInteractionCapture(epoch));}
    FormClosed+=(s,e)=>{if(hostInputPump!=null)hostInputPump.Stop();if(injector!=null)injector.Dispose();};

@@ -36,7 +36,7 @@ reopenWait = ThreadPool.RegisterWaitForSingleObject(reopenSignal, (o, timedOut) 
 try {
 if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(ShowFromTray));
 } catch (InvalidOperationException) { }
-}, null, -1, false);
+}, null, Timeout.Infinite, false);
 }
 
 private void ApplyStartupOptions(System.Object s, System.EventArgs e) {

@@ -99,7 +99,7 @@ namespace AldeVel
                             bool found = false;
                             foreach (Screen candidate in Screen.AllScreens) if (candidate.DeviceName == display.DeviceName && candidate.Bounds == display.Bounds) found = true;
                             if (!found) throw new IOException("The selected display changed. Connect again.");
-                            if (!RegisterHotKey(Handle, StopControlHotkey, 0x4006, 0x7B)) throw new IOException("Ctrl+Shift+F12 is already in use. Close the other app using that shortcut, then connect again.");
+                            if (!RegisterHotKey(Handle, StopControlHotkey, 0x4006, (uint)Keys.F12)) throw new IOException("Ctrl+Shift+F12 is already in use. Close the other app using that shortcut, then connect again.");
                             hotkey = true;
                             sessionBlocked = false;
                             approvedID = offer.id;
