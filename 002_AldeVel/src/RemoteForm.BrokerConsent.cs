@@ -32,13 +32,13 @@ brokerSnapshot.pending != null && !brokerSnapshot.pending.quick);
 brokerConsent = dialog;
 dialog.Decided += (bool allow) => {
 brokerConsent = null;
-answerRequest(accept, decline, id, requestId, allow, dialog.AllowAllScreens);
+AnswerRequest(accept, decline, id, requestId, allow, dialog.AllowAllScreens);
 };
 dialog.Show();
 }
 
 // Allow sends the accept command; Decline sends the decline command, if the request has one.
-private async void answerRequest(string accept, string decline, string id, string requestId, bool allow, bool allScreens) {
+private async void AnswerRequest(string accept, string decline, string id, string requestId, bool allow, bool allScreens) {
 if (!allow && decline == null) return;
 try { await engine.Call<object>(new { command = allow ? accept : decline, id = id, requestId = requestId, display = allow && allScreens ? "*" : null }); }
 catch (Exception ex) { SessionLog.Write("broker answer failed", ex.Message); }

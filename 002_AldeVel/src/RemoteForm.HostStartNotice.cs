@@ -7,12 +7,12 @@ using System.Windows.Forms;
 
 namespace AldeVel {
 public sealed partial class RemoteForm {
-private void AttachHostStartButton(TableLayoutPanel network) {
+private void AttachHostStartButton(TableLayoutPanel hostActions) {
 startHost.Dock = DockStyle.Fill;
 startHost.Margin = new Padding(0, 1, 6, 1);
 AppTheme.Button(startHost, false, false);
 ConsoleDesign.Button(startHost, false, null, false);
-network.Controls.Add(startHost, 0, 0);
+hostActions.Controls.Add(startHost, 0, 0);
 }
 
 private void InitializeHostStartNotice() {
@@ -37,12 +37,12 @@ private void UpdateHostStartNotice() {
 if (!hostNoticeRuntime) return;
 bool connected = current != null && current.peerId == hostStatePeer;
 bool needsStart = connected && hostServiceState == ServiceControllerStatus.Stopped;
-bool busy = connected && (hostServiceState == ServiceControllerStatus.StartPending ||
+bool pending = connected && (hostServiceState == ServiceControllerStatus.StartPending ||
 hostServiceState == ServiceControllerStatus.StopPending);
-startHost.Visible = needsStart || busy || startingHost;
+startHost.Visible = needsStart || pending || startingHost;
 startHost.Enabled = needsStart && !startingHost;
-startHost.Text = startingHost || busy ? "Please wait…" : "Start host";
-if (needsStart || busy || startingHost) {
+startHost.Text = startingHost || pending ? "Please wait…" : "Start host";
+if (needsStart || pending || startingHost) {
 state.Text = startingHost || hostServiceState == ServiceControllerStatus.StartPending
 ? "Starting Windows sign-in host…"
 : hostServiceState == ServiceControllerStatus.StopPending ? "Windows sign-in host is stopping…" : "Windows sign-in host stopped";

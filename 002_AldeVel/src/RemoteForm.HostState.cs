@@ -25,8 +25,8 @@ namespace AldeVel
             brokerPolling = true;
             try
             {
-                var g = await engine.Call<Snapshot>(new { command = "broker-status" });
-                var localEpoch = g.sharing == null || g.sharing.control == null ? null : g.sharing.control.epoch;
+                var snapshot = await engine.Call<Snapshot>(new { command = "broker-status" });
+                var localEpoch = snapshot.sharing == null || snapshot.sharing.control == null ? null : snapshot.sharing.control.epoch;
                 if (localEpoch != localControlEpoch)
                 {
                     CancelClipboard();
@@ -35,11 +35,11 @@ namespace AldeVel
                 }
                 if (appAutoSession != null)
                 {
-                    var auto = new TrustedPcStore(null);
+                    var trustedPcs = new TrustedPcStore(null);
                     bool appOpen = AppWindowOpen();
-                    if (g.sharing == null || g.sharing.id != appAutoSession)
+                    if (snapshot.sharing == null || snapshot.sharing.id != appAutoSession)
                         appAutoSession = null;
-                    else if (appOpen && auto.Find(g.sharing.peerId) != null && auto.Find(g.sharing.peerId).display == appAutoDisplay) { }
+                    else if (appOpen && trustedPcs.Find(snapshot.sharing.peerId) != null && trustedPcs.Find(snapshot.sharing.peerId).display == appAutoDisplay) { }
                     else
                     {
                         await engine.Call<object>(new { command = "broker-stop", id = appAutoSession });
@@ -47,9 +47,9 @@ namespace AldeVel
                         return;
                     }
                 }
-                current = g; brokerSnapshot = g;
-                sessionBlocked = g.state != "Running";
-                approvedID = g.sharing == null ? null : g.sharing.id;
+                current = snapshot; brokerSnapshot = snapshot;
+                sessionBlocked = snapshot.state != "Running";
+                approvedID = snapshot.sharing == null ? null : snapshot.sharing.id;
                 localControlEpoch = localEpoch;
                 if (sessionBlocked || approvedID == null)
                 {
@@ -59,33 +59,33 @@ namespace AldeVel
                 {
                     if (banner == null)
                     {
-                        banner = new SharingBanner(g.sharing.peer, Screen.PrimaryScreen.Bounds,
+                        banner = new SharingBanner(snapshot.sharing.peer, Screen.PrimaryScreen.Bounds,
                             delegate { CancelClipboard(); EndBrokerAccess(true); },
                             delegate { EndBrokerAccess(false); });
                         banner.Show();
                     }
-                    banner.SetControl(g.sharing.control != null && g.sharing.control.allowed);
+                    banner.SetControl(snapshot.sharing.control != null && snapshot.sharing.control.allowed);
                 }
-                RenderClipboard(g);
-                RenderFiles(g.files);
-                var ctrl = g.sharing == null ? null : g.sharing.control;
-                if (sessionBlocked || (g.pending == null && (ctrl == null || ctrl.allowed || string.IsNullOrEmpty(ctrl.requested))))
+                RenderClipboard(snapshot);
+                RenderFiles(snapshot.files);
+                var ctrl = snapshot.sharing == null ? null : snapshot.sharing.control;
+                if (sessionBlocked || (snapshot.pending == null && (ctrl == null || ctrl.allowed || string.IsNullOrEmpty(ctrl.requested))))
                     DismissBrokerConsent();
-                if (!sessionBlocked && g.pending != null && g.pending.id != brokerOffer)
+                if (!sessionBlocked && snapshot.pending != null && snapshot.pending.id != brokerOffer)
                 {
-                    var p = g.pending; brokerOffer = p.id; var peer = new TrustedPcStore(null).Find(p.peerId);
-                    if (p.quick && peer != null && AppWindowOpen())
+                    var offer = snapshot.pending; brokerOffer = offer.id; var peer = new TrustedPcStore(null).Find(offer.peerId);
+                    if (offer.quick && peer != null && AppWindowOpen())
                     {
-                        await engine.Call<object>(new { command = "broker-approve", id = p.id, sessionHours = peer.sessionHours, display = peer.display });
-                        appAutoSession = p.id; appAutoDisplay = peer.display;
+                        await engine.Call<object>(new { command = "broker-approve", id = offer.id, sessionHours = peer.sessionHours, display = peer.display });
+                        appAutoSession = offer.id; appAutoDisplay = peer.display;
                         return;
                     }
-                    else AskBrokerConsent("Connection request", p.peer + " (" + DeviceNumbers.For(p.peerId) + ") requests " + (p.quick ? "viewing and control" : "screen viewing") + " on your current Windows desktop.\r\n\r\nManage access using the Access permissions button.", "broker-approve", "broker-deny", p.id, null);
+                    else AskBrokerConsent("Connection request", offer.peer + " (" + DeviceNumbers.For(offer.peerId) + ") requests " + (offer.quick ? "viewing and control" : "screen viewing") + " on your current Windows desktop.\r\n\r\nManage access using the Access permissions button.", "broker-approve", "broker-deny", offer.id, null);
                 }
                 if (!sessionBlocked && ctrl != null && !ctrl.allowed && !string.IsNullOrEmpty(ctrl.requested) && ctrl.requested != brokerControl)
                 {
                     brokerControl = ctrl.requested;
-                    AskBrokerConsent("Control request", g.sharing.peer + " requests mouse and keyboard control for this desktop session.", "broker-control", null, g.sharing.id, ctrl.requested);
+                    AskBrokerConsent("Control request", snapshot.sharing.peer + " requests mouse and keyboard control for this desktop session.", "broker-control", null, snapshot.sharing.id, ctrl.requested);
                 }
             }
             catch { Close(); }
@@ -113,10 +113,10 @@ namespace AldeVel
             try
             {
                 // The service query does not depend on UI state, so run it off the UI thread.
-                ServiceControllerStatus? state = await System.Threading.Tasks.Task.Run(readState);
+                ServiceControllerStatus? serviceState = await System.Threading.Tasks.Task.Run(readState);
                 if (!IsDisposed && !closing && current != null && current.peerId == peer)
                 {
-                    hostServiceState = state;
+                    hostServiceState = serviceState;
                     hostStatePeer = peer;
                     UpdateHostStartNotice();
                 }
