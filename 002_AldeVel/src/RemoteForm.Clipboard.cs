@@ -23,8 +23,8 @@ namespace AldeVel
                 fileConsent.Dismiss();
                 fileConsent = null;
             }
-            var race = RenderClipboardFile(incoming, outgoing);
-            if (race == false && screenRuntime && incoming != null && incoming.state == "Waiting" && incoming.id != shownFile && !closing)
+            var clipboardFile = RenderClipboardFile(incoming, outgoing);
+            if (clipboardFile == false && screenRuntime && incoming != null && incoming.state == "Waiting" && incoming.id != shownFile && !closing)
             {
                 shownFile = incoming.id;
                 if (sessionBlocked || !ScreenGrab.Available()) CancelFile(incoming.id);
@@ -304,11 +304,11 @@ namespace AldeVel
             DateTime deadline = DateTime.UtcNow.AddSeconds(10);
             while (active() && keepGoing())
             {
-                var d = deferredDestination;
-                if (d != null && d.Notice.offer == notice.offer && d.Scope.epoch == epoch)
+                var destination = deferredDestination;
+                if (destination != null && destination.Notice.offer == notice.offer && destination.Scope.epoch == epoch)
                 {
-                    long total = 0; foreach (var e in d.Notice.entries) total += e.size;
-                    return new FileNotice { action = "files-ready", offer = notice.offer, entries = d.Notice.entries, total = total };
+                    long total = 0; foreach (var entry in destination.Notice.entries) total += entry.size;
+                    return new FileNotice { action = "files-ready", offer = notice.offer, entries = destination.Notice.entries, total = total };
                 }
                 if (DateTime.UtcNow > deadline) throw new TimeoutException("The remote PC did not offer the dragged files.");
                 await Task.Delay(25);
@@ -321,8 +321,8 @@ namespace AldeVel
         }
         private void EndRemoteDrag()
         {
-            var d = deferredDestination;
-            if (d != null) TaskCapture.Catch(SendFileNotice(new FileNotice { action = "drag-end", offer = d.Notice.offer }, d.Scope.epoch, false));
+            var destination = deferredDestination;
+            if (destination != null) TaskCapture.Catch(SendFileNotice(new FileNotice { action = "drag-end", offer = destination.Notice.offer }, destination.Scope.epoch, false));
         }
         private bool TryStartClipboardDrag(VirtualClipboardServer server, DataObject drag, Action done)
         {

@@ -28,43 +28,43 @@ namespace AldeVel
                 var network = new ClipboardTestNetwork();
                 var hostFiles = new MemoryFileClipboard();
                 var remoteFiles = new MemoryFileClipboard();
-                using (var host_ = new RemoteForm(false))
-                using (var viewer = new RemoteForm(false))
+                using (var hostForm = new RemoteForm(false))
+                using (var viewerForm = new RemoteForm(false))
                 {
                     using (var timer = new System.Windows.Forms.Timer { Interval = 10 })
                     {
                         var json = new JavaScriptSerializer();
                         Func<Task> tick = null;
-                        host_.screenRuntime = viewer.screenRuntime = true;
-                        host_.fileClipboard = hostFiles; viewer.fileClipboard = remoteFiles;
-                        host_.clipboardCommands = network.Host; viewer.clipboardCommands = network.Viewer;
-                        host_.clipboardAllowedOverride = viewer.clipboardAllowedOverride = work => true;
-                        host_.textClipboardAllowedOverride = viewer.textClipboardAllowedOverride = packet => network.Allowed;
-                        host_.virtualPublishOverride = v => { };
-                        viewer.virtualPublishOverride = v => { };
-                        host_.virtualCurrentOverride = viewer.virtualCurrentOverride = d => true;
-                        host_.fileNoticeSendOverride = (n, e, h) => { viewer.ReceiveFileNotice(new TextClipboardPacket { notice = true, text = json.Serialize(n), epoch = e, host = h }); return Task.CompletedTask; };
-                        viewer.fileNoticeSendOverride = (n, e, h) => { host_.ReceiveFileNotice(new TextClipboardPacket { notice = true, text = json.Serialize(n), epoch = e, host = h }); return Task.CompletedTask; };
+                        hostForm.screenRuntime = viewerForm.screenRuntime = true;
+                        hostForm.fileClipboard = hostFiles; viewerForm.fileClipboard = remoteFiles;
+                        hostForm.clipboardCommands = network.Host; viewerForm.clipboardCommands = network.Viewer;
+                        hostForm.clipboardAllowedOverride = viewerForm.clipboardAllowedOverride = work => true;
+                        hostForm.textClipboardAllowedOverride = viewerForm.textClipboardAllowedOverride = packet => network.Allowed;
+                        hostForm.virtualPublishOverride = v => { };
+                        viewerForm.virtualPublishOverride = v => { };
+                        hostForm.virtualCurrentOverride = viewerForm.virtualCurrentOverride = d => true;
+                        hostForm.fileNoticeSendOverride = (n, e, h) => { viewerForm.ReceiveFileNotice(new TextClipboardPacket { notice = true, text = json.Serialize(n), epoch = e, host = h }); return Task.CompletedTask; };
+                        viewerForm.fileNoticeSendOverride = (n, e, h) => { hostForm.ReceiveFileNotice(new TextClipboardPacket { notice = true, text = json.Serialize(n), epoch = e, host = h }); return Task.CompletedTask; };
                         tick = async () =>
                         {
-                            await host_.TickClipboard();
-                            foreach (var f in new[] { host_, viewer }) { f.RenderClipboard(network.Snapshot(f == host_)); f.RenderFiles(network.Files(f == host_ ? network.Host : network.Viewer)); }
+                            await hostForm.TickClipboard();
+                            foreach (var f in new[] { hostForm, viewerForm }) { f.RenderClipboard(network.Snapshot(f == hostForm)); f.RenderFiles(network.Files(f == hostForm ? network.Host : network.Viewer)); }
                             foreach (Form form in Application.OpenForms) if (form is ClipboardProgressForm p) await p.Tick();
                         };
-                        timer.Tick += async (deferred, deferredEvent) =>
+                        timer.Tick += async (s, e) =>
                         {
                             try { await tick(); }
                             catch (Exception ex)
                             {
                                 if (ex is ObjectDisposedException || ex is IOException ||
                                     ex is HttpRequestException || ex is TaskCanceledException || ex is InvalidOperationException)
-                                    await host_.HandleClipboardFailure(ex, false);
+                                    await hostForm.HandleClipboardFailure(ex, false);
                                 else throw;
                             }
                         };
                         timer.Start();
-                        var copying = host ? host_ : viewer;
-                        var pasting = host ? viewer : host_;
+                        var copying = host ? hostForm : viewerForm;
+                        var pasting = host ? viewerForm : hostForm;
                         var files = host ? hostFiles : remoteFiles;
                         files.Copy(sources);
                         var copyTask = copying.SendFilesFromClipboard(sources, "epoch", host, null);
@@ -83,10 +83,10 @@ namespace AldeVel
                             "Paste preserves its virtual clipboard and never injects a second paste: " + host);
                         if (host)
                         {
-                            for (int i = 0; i < 2000 && host_.ClipboardBusy; i++) { Application.DoEvents(); Thread.Sleep(5); }
-                            var pull = viewer.RequestDirectFileDrag("epoch", null, () => true);
-                            for (int i = 0; i < 400 && host_.remoteFileDragTarget == null; i++) { Application.DoEvents(); Thread.Sleep(5); }
-                            var capture = host_.remoteFileDragTarget;
+                            for (int i = 0; i < 2000 && hostForm.ClipboardBusy; i++) { Application.DoEvents(); Thread.Sleep(5); }
+                            var pull = viewerForm.RequestDirectFileDrag("epoch", null, () => true);
+                            for (int i = 0; i < 400 && hostForm.remoteFileDragTarget == null; i++) { Application.DoEvents(); Thread.Sleep(5); }
+                            var capture = hostForm.remoteFileDragTarget;
                             if (capture != null) capture.Inspect(new DragEventArgs(new DataObject(DataFormats.FileDrop, sources), 1, 0, 0, DragDropEffects.Copy, DragDropEffects.None));
                             for (int i = 0; i < 5000 && !pull.IsCompleted; i++) { Application.DoEvents(); Thread.Sleep(2); }
                             check(capture != null && pull.IsCompleted && pull.Result != null, "A file dragged out of the viewer reaches the host's capture target and is offered back");
@@ -102,7 +102,7 @@ namespace AldeVel
                         catch (IOException) { changedRejected = true; }
                         check(changedRejected && network.Accepted == 1, "Changed source selection is rejected without another file transfer: " + host);
                         network.Allowed = false; check(!pasting.DeferredAllowed(pasting.deferredDestination), "Ended control invalidates the deferred file clipboard: " + host);
-                        timer.Stop(); host_.screenRuntime = viewer.screenRuntime = false;
+                        timer.Stop(); hostForm.screenRuntime = viewerForm.screenRuntime = false;
                     }
                 }
             }
@@ -116,31 +116,31 @@ namespace AldeVel
             await SendFileNotice(notice, epoch, host);
         }
 
-        private bool DeferredAllowed(DeferredDestination d) => !closing && deferredDestination == d && TextClipboardAllowed(d.Scope) && (virtualCurrentOverride != null ? virtualCurrentOverride(d.Data) : d.Data.IsCurrent);
+        private bool DeferredAllowed(DeferredDestination destination) => !closing && deferredDestination == destination && TextClipboardAllowed(destination.Scope) && (virtualCurrentOverride != null ? virtualCurrentOverride(destination.Data) : destination.Data.IsCurrent);
 
         private void ObserveDeferredFailure(ClipboardState state)
         {
-            var d = deferredDestination;
-            if (d == null || !d.Downloading || state == null) return;
-            var r = d.Scope.host ? state.incoming : state.outgoing;
-            if (r != null && r.id == d.Notice.offer && r.epoch == d.Scope.epoch && r.state == "Failed")
-                d.Ready.TrySetException(new IOException(string.IsNullOrEmpty(r.error) ? "File paste failed. Copy again." : r.error));
+            var destination = deferredDestination;
+            if (destination == null || !destination.Downloading || state == null) return;
+            var request = destination.Scope.host ? state.incoming : state.outgoing;
+            if (request != null && request.id == destination.Notice.offer && request.epoch == destination.Scope.epoch && request.state == "Failed")
+                destination.Ready.TrySetException(new IOException(string.IsNullOrEmpty(request.error) ? "File paste failed. Copy again." : request.error));
         }
 
         private bool IsDeferredReceive(ClipboardWork work)
         {
-            var d = deferredDestination;
-            return d != null && d.Downloading && d.Notice.offer == work.Request.id && d.Scope.epoch == work.Request.epoch && d.Scope.host == work.Host && ((work.Host && work.Request.kind == "paste") || (!work.Host && work.Request.kind == "copy"));
+            var destination = deferredDestination;
+            return destination != null && destination.Downloading && destination.Notice.offer == work.Request.id && destination.Scope.epoch == work.Request.epoch && destination.Scope.host == work.Host && ((work.Host && work.Request.kind == "paste") || (!work.Host && work.Request.kind == "copy"));
         }
 
         private void ClearDeferredClipboard()
         {
             StopRemoteFileDrag();
-            var d = deferredDestination; deferredDestination = null; hostFileSource = viewerFileSource = null;
-            if (d != null)
+            var destination = deferredDestination; deferredDestination = null; hostFileSource = viewerFileSource = null;
+            if (destination != null)
             {
-                if (d.Downloading) d.Ready.TrySetException(new IOException("File clipboard session ended."));
-                try { if (virtualCurrentOverride == null) d.Data.ClearIfCurrent(); } catch { }
+                if (destination.Downloading) destination.Ready.TrySetException(new IOException("File clipboard session ended."));
+                try { if (virtualCurrentOverride == null) destination.Data.ClearIfCurrent(); } catch { }
             }
         }
 
@@ -185,11 +185,11 @@ namespace AldeVel
             Setup(optionsButton, "Options", false);
             optionsButton.Size = new Size(100, 32);
             optionsButton.Dock = DockStyle.None;
-            var footer = checkUpdates.Parent;
-            footer.Width = 340;
+            var actions = checkUpdates.Parent;
+            actions.Width = 340;
             optionsButton.Location = new Point(38, 30);
             optionsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            footer.Controls.Add(optionsButton);
+            actions.Controls.Add(optionsButton);
             AppTheme.Menu(optionsMenu);
             optionsMenu.Font = AppTheme.Body;
             optionsMenu.ShowImageMargin = false;
@@ -218,8 +218,7 @@ namespace AldeVel
             AppTheme.Menu(sessionLength.DropDown);
             sessionLength.Enabled = desktopOptions != null;
             optionsMenu.Items.Add(new ToolStripSeparator());
-            var startupHelp = new ToolStripMenuItem("Startup applies after you sign in to Windows") { Enabled = false };
-            optionsMenu.Items.Add(startupHelp);
+            optionsMenu.Items.Add(new ToolStripMenuItem("Startup applies after you sign in to Windows") { Enabled = false });
             optionsMenu.Items.Add(new ToolStripSeparator());
             var minimise = optionsMenu.Items.Add("Minimise to tray", null, (s, e) => HideToTray());
             minimise.Enabled = runtime || supplied != null;

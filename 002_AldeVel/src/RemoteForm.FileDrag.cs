@@ -177,7 +177,7 @@ namespace AldeVel
         public static int TestRecoveryReliability(string output)
         {
             int count = 0;
-            Action<bool, string> check = delegate(bool t, string n) { if (!t) throw new Exception(n); count++; };
+            Action<bool, string> check = delegate(bool ok, string name) { if (!ok) throw new Exception(name); count++; };
             Directory.CreateDirectory(output);
             bool sessionLogging = SessionLog.Enabled;
             // The recovery fault fixtures intentionally produce path and
@@ -261,15 +261,15 @@ namespace AldeVel
 
         private Action GetCopiedFileDrag()
         {
-            DeferredDestination d = deferredDestination;
-            if (d == null || d.Scope.host || d.Downloading ||
-                ClipboardBusy || !DeferredAllowed(d)) return null;
+            DeferredDestination destination = deferredDestination;
+            if (destination == null || destination.Scope.host || destination.Downloading ||
+                ClipboardBusy || !DeferredAllowed(destination)) return null;
             return delegate {
                 // The remote host is the only side that can enumerate its own
                 // file clipboard. Ask it for a fresh bounded snapshot.
                 TaskCapture.Catch(SendDirectDragNotice(new TextClipboardPacket {
-                    host = false, epoch = d.Epoch, session = currentID }, new FileNotice {
-                    action = "drag-request", offer = d.Notice.offer, total = d.Notice.total }, null));
+                    host = false, epoch = destination.Epoch, session = currentID }, new FileNotice {
+                    action = "drag-request", offer = destination.Notice.offer, total = destination.Notice.total }, null));
             };
         }
 

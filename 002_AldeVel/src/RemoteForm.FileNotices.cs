@@ -59,12 +59,12 @@ namespace AldeVel {
             if (notice.action == "offer") {
                 VirtualSelection.Validate(notice.entries);
                 if (deferredDestination != null && deferredDestination.Downloading) throw new IOException("Finish the current paste first.");
-                DeferredDestination d = new DeferredDestination { Notice = notice, Scope = packet };
-                d.Data = new VirtualClipboard(notice.entries, () => FetchDeferredFiles(d), () => DeferredAllowed(d));
-                d.Data.Failed = VirtualClipboardFailed;
-                if (virtualPublishOverride != null) virtualPublishOverride(d.Data); else d.Data.Publish();
-                d.Sequence = fileClipboard.Sequence;
-                deferredDestination = d;
+                DeferredDestination destination = new DeferredDestination { Notice = notice, Scope = packet };
+                destination.Data = new VirtualClipboard(notice.entries, () => FetchDeferredFiles(destination), () => DeferredAllowed(destination));
+                destination.Data.Failed = VirtualClipboardFailed;
+                if (virtualPublishOverride != null) virtualPublishOverride(destination.Data); else destination.Data.Publish();
+                destination.Sequence = fileClipboard.Sequence;
+                deferredDestination = destination;
                 ClipboardMessage("Files are available. Paste to start their transfer.");
                 SessionLog.Write("file clipboard ready", "Paste required");
                 return;
@@ -72,8 +72,8 @@ namespace AldeVel {
             if (notice.action != "pull" || notice.entries != null) throw new IOException("Invalid file clipboard operation.");
             DeferredSource source = packet.host ? hostFileSource : viewerFileSource;
             if (source == null || source.Notice.offer != notice.offer || source.Epoch != packet.epoch || source.Sequence != fileClipboard.Sequence || source.Host != packet.host) throw new IOException("The copied selection changed. Copy again.");
-            VirtualEntry[] current = await Task.Run(() => VirtualSelection.Describe(source.Paths));
-            if (source.Sequence != fileClipboard.Sequence || noticeJson.Serialize(current) != noticeJson.Serialize(source.Notice.entries) || !TextClipboardAllowed(packet)) throw new IOException("The copied files changed. Copy again.");
+            VirtualEntry[] currentEntries = await Task.Run(() => VirtualSelection.Describe(source.Paths));
+            if (source.Sequence != fileClipboard.Sequence || noticeJson.Serialize(currentEntries) != noticeJson.Serialize(source.Notice.entries) || !TextClipboardAllowed(packet)) throw new IOException("The copied files changed. Copy again.");
             Task task;
             if (packet.host) {
                 publishedClipboardOffer = source.Notice.offer;
@@ -82,25 +82,25 @@ namespace AldeVel {
                 await ClipboardCall<object>(new { command = "clipboard-offer", session = approvedID, epoch = packet.epoch, offer = source.Notice.offer });
             } else task = BeginClipboardCore("paste", packet.epoch, source.Paths, null, true, false, source.Notice.offer);
         }
-        async Task<string[]> FetchDeferredFiles(DeferredDestination d) {
-            if (!DeferredAllowed(d) || ClipboardBusy) throw new IOException("Clipboard changed or another transfer is running. Copy again.");
-            d.Downloading = true;
+        async Task<string[]> FetchDeferredFiles(DeferredDestination destination) {
+            if (!DeferredAllowed(destination) || ClipboardBusy) throw new IOException("Clipboard changed or another transfer is running. Copy again.");
+            destination.Downloading = true;
             try {
                 ClipboardMessage("Pasting files: starting transfer. File transfers shows progress and Cancel.");
-                SessionLog.Write("file clipboard paste requested", d.Scope.host ? "to host" : "to viewer");
-                await SendFileNotice(new FileNotice { action = "pull", offer = d.Notice.offer }, d.Scope.epoch, d.Scope.host);
-                if (!DeferredAllowed(d)) throw new IOException("Clipboard or control changed during paste.");
-                if (!d.Scope.host) await BeginClipboardCore("copy", d.Scope.epoch, null, d.Notice.offer, false, true, d.Notice.offer);
+                SessionLog.Write("file clipboard paste requested", destination.Scope.host ? "to host" : "to viewer");
+                await SendFileNotice(new FileNotice { action = "pull", offer = destination.Notice.offer }, destination.Scope.epoch, destination.Scope.host);
+                if (!DeferredAllowed(destination)) throw new IOException("Clipboard or control changed during paste.");
+                if (!destination.Scope.host) await BeginClipboardCore("copy", destination.Scope.epoch, null, destination.Notice.offer, false, true, destination.Notice.offer);
                 DateTime deadline = DateTime.UtcNow.AddSeconds(60);
                 DateTime hardDeadline = DateTime.UtcNow.AddHours(2);
-                while (!d.Ready.Task.IsCompleted) {
-                    if (!DeferredAllowed(d) || DateTime.UtcNow > hardDeadline) throw new IOException("Paste cancelled or control ended.");
-                    if (d.Scope.host && DateTime.UtcNow > deadline && (clipboardWork == null || clipboardWork.Request.id != d.Notice.offer)) throw new IOException("The source PC did not start the paste. Copy again.");
+                while (!destination.Ready.Task.IsCompleted) {
+                    if (!DeferredAllowed(destination) || DateTime.UtcNow > hardDeadline) throw new IOException("Paste cancelled or control ended.");
+                    if (destination.Scope.host && DateTime.UtcNow > deadline && (clipboardWork == null || clipboardWork.Request.id != destination.Notice.offer)) throw new IOException("The source PC did not start the paste. Copy again.");
                     await Task.Delay(25);
                 }
-                return await d.Ready.Task;
+                return await destination.Ready.Task;
             } catch { CancelClipboard(); throw; }
-            finally { d.Downloading = false; }
+            finally { destination.Downloading = false; }
         }
         async Task ChangeSessionHours(int hours) {
             if (desktopOptions == null) return;
