@@ -95,7 +95,7 @@ namespace AldeVel
                     await PackClipboard(work, publishedClipboardPaths);
                     return;
                 }
-                IntPtr replacement = fileClipboard.Window; if (replacement != work.Window || fileClipboard.Title(replacement) != work.Title) throw new IOException("The source window changed. Select the files and copy again.");
+                IntPtr currentWindow = fileClipboard.Window; if (currentWindow != work.Window || fileClipboard.Title(currentWindow) != work.Title) throw new IOException("The source window changed. Select the files and copy again.");
                 ClipboardInput(work.Request.epoch, ClipboardRules.Shortcut((int)Keys.C));
                 for (int waited = 0; fileClipboard.Sequence == work.Sequence && waited < 2000; waited += 50)
                 {

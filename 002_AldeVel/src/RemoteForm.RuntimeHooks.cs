@@ -30,7 +30,7 @@ namespace AldeVel {
     }
     async void DoubleSelected(object s, EventArgs e) { await ConnectSelectedAsync(); }
     async void CaptureTick(object s, EventArgs e) { await CaptureOne(); }
-    async void InteractionCarrierTick(object s, EventArgs e) {
+    async void InteractionCaptureTick(object s, EventArgs e) {
       if (CaptureClock() > interactionCaptureUntil) { interactionCaptureTimer.Stop(); return; }
       await CaptureOne();
     }
@@ -48,7 +48,7 @@ namespace AldeVel {
       try {
         DateTime deadline = DateTime.UtcNow.AddSeconds(5);
         while (clipboardTickBusy && DateTime.UtcNow < deadline) await Task.Delay(25);
-        if (clipboardTickBusy || ClipboardBusy || (object)remoteFileDragTarget != (object)target || target.IsDisposed || !TextClipboardAllowed(packet)) return;
+        if (clipboardTickBusy || ClipboardBusy || remoteFileDragTarget != target || target.IsDisposed || !TextClipboardAllowed(packet)) return;
         fileClipboard.SetFiles(paths);
         hostClipboardWatch.Reset(packet.epoch, fileClipboard.Sequence);
         await SendFilesFromClipboard(paths, packet.epoch, true, offer);

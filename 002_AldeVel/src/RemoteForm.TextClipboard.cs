@@ -20,21 +20,21 @@ public sealed partial class RemoteForm : Form {
     }
     internal async Task SendTextClipboardAsync(string epoch,string text,bool host) {
         TextClipboardRules.Validate(text);
-        uint input=fileClipboard.Sequence;
+        uint sequence=fileClipboard.Sequence;
         await textClipboardSend.WaitAsync();
         try {
-            if(textSentSequence==input&&textSentEpoch==epoch&&textSentHost==host) return;
+            if(textSentSequence==sequence&&textSentEpoch==epoch&&textSentHost==host) return;
             TextClipboardPacket packet=new TextClipboardPacket{epoch=epoch,host=host,session=host?approvedID:null};
-            if(!TextClipboardAllowed(packet)||fileClipboard.Sequence!=input) throw new IOException("The clipboard or control session changed. Copy again.");
+            if(!TextClipboardAllowed(packet)||fileClipboard.Sequence!=sequence) throw new IOException("The clipboard or control session changed. Copy again.");
             string id=NewClipboardID();
             await ClipboardCall<object>(new{command="clipboard-text-send",clipboardId=id,epoch=epoch,text=text,host=host});
             DateTime end=DateTime.UtcNow.AddSeconds(10);
             while(DateTime.UtcNow<end) {
                 if(!TextClipboardAllowed(packet)) throw new IOException("Text clipboard sharing stopped because control ended.");
-                TextClipboardResult r=await ClipboardCall<TextClipboardResult>(new{command="clipboard-text-result"});
-                if(r!=null&&r.id==id&&r.done) {
-                    if(!string.IsNullOrEmpty(r.error)) throw new IOException(r.error);
-                    textSentSequence=input; textSentEpoch=epoch; textSentHost=host; return;
+                TextClipboardResult reply=await ClipboardCall<TextClipboardResult>(new{command="clipboard-text-result"});
+                if(reply!=null&&reply.id==id&&reply.done) {
+                    if(!string.IsNullOrEmpty(reply.error)) throw new IOException(reply.error);
+                    textSentSequence=sequence; textSentEpoch=epoch; textSentHost=host; return;
                 }
                 await Task.Delay(50);
             }
@@ -49,19 +49,19 @@ public sealed partial class RemoteForm : Form {
         textClipboardPolling=true;
         string op="poll";
         try {
-            uint input=fileClipboard.Sequence; string previous=fileClipboard.Text();
-            TextClipboardPacket p=await ClipboardCall<TextClipboardPacket>(new{command="clipboard-text-poll"});
-            if(p==null) { textPollFailures=0; return; }
+            uint sequence=fileClipboard.Sequence; string previous=fileClipboard.Text();
+            TextClipboardPacket packet=await ClipboardCall<TextClipboardPacket>(new{command="clipboard-text-poll"});
+            if(packet==null) { textPollFailures=0; return; }
             string error=null;
             try {
-                if(!p.notice) TextClipboardRules.Validate(p.text);
-                if(!TextClipboardAllowed(p)||ClipboardBusy||fileClipboard.Sequence!=input||fileClipboard.Text()!=previous) throw new IOException("Clipboard changed during text copy.");
-                if(p.notice) await ReceiveFileNotice(p); else fileClipboard.SetText(p.text);
+                if(!packet.notice) TextClipboardRules.Validate(packet.text);
+                if(!TextClipboardAllowed(packet)||ClipboardBusy||fileClipboard.Sequence!=sequence||fileClipboard.Text()!=previous) throw new IOException("Clipboard changed during text copy.");
+                if(packet.notice) await ReceiveFileNotice(packet); else fileClipboard.SetText(packet.text);
                 hostClipboardWatch.Reset(localControlEpoch,fileClipboard.Sequence);
                 viewerClipboardWatch.Reset(viewer==null?null:viewer.ClipboardEpoch,fileClipboard.Sequence);
-            } catch(Exception ex) { error="Clipboard unavailable or changed."; if(p.notice) { ClipboardMessage("File clipboard: "+ex.Message); SessionLog.Write("file clipboard notice rejected",ex.GetType().Name); } }
+            } catch(Exception ex) { error="Clipboard unavailable or changed."; if(packet.notice) { ClipboardMessage("File clipboard: "+ex.Message); SessionLog.Write("file clipboard notice rejected",ex.GetType().Name); } }
             op="ack";
-            await ClipboardCall<object>(new{command="clipboard-text-ack",clipboardId=p.id,reason=error??""});
+            await ClipboardCall<object>(new{command="clipboard-text-ack",clipboardId=packet.id,reason=error??""});
             textPollFailures=0;
         } catch(Exception ex) {
             textPollFailures=Math.Min(5,textPollFailures+1);
