@@ -130,10 +130,10 @@ namespace AldeVel {
     if(engine==null||busy||current==null||current.state!="Running"||string.IsNullOrEmpty(pc))return;
     if(!Filer.FirstUse(Path.Combine(settingsFolder,"first.dat")))Announcements.Local(new{id="f"+DateTime.UtcNow.Ticks,time=DateTime.UtcNow,kind="Files",sender=LocalPeerName(),text="You control what leaves this PC and where incoming files are saved."});
     if(Filer.Pause.Exists)await PauseFile(null,false);
-    var dialog=new OpenFileDialog();if(latestFiles!=null&&latestFiles.outgoing!=null&&Directory.Exists(latestFiles.outgoing.sourceFolder))dialog.InitialDirectory=latestFiles.outgoing.sourceFolder;dialog.Title="Send a file";dialog.CheckFileExists=true;dialog.Multiselect=true;if(dialog.ShowDialog(owner)!=DialogResult.OK){dialog.Dispose();return;}var results=dialog.FileNames;dialog.Dispose();
-    foreach(var result in results){
-    var has=null!=await FileCall<Snapshot>(new{command="file-send",peerId=pc,path=result,secret=Filer.NewSecret()});if(has)latestFiles=await FileCall<FileTransfers>(new{command="file-list"});
-    var job=has?latestFiles.items.Where(j=>j.direction=="Sending"&&j.path==result&&(j.peerId==pc||"node:"+j.peerId==pc)&&(j.state=="Queued"||j.state=="Waiting"||j.state=="Resuming"||j.state=="Transferring")).OrderByDescending(j=>j.revision).FirstOrDefault():null;if(job!=null)jobs.Add(job);}
+    var dialog=new OpenFileDialog();if(latestFiles!=null&&latestFiles.outgoing!=null&&Directory.Exists(latestFiles.outgoing.sourceFolder))dialog.InitialDirectory=latestFiles.outgoing.sourceFolder;dialog.Title="Send a file";dialog.CheckFileExists=true;dialog.Multiselect=true;if(dialog.ShowDialog(owner)!=DialogResult.OK){dialog.Dispose();return;}var paths=dialog.FileNames;dialog.Dispose();
+    foreach(var path in paths){
+    var sent=null!=await FileCall<Snapshot>(new{command="file-send",peerId=pc,path=path,secret=Filer.NewSecret()});if(sent)latestFiles=await FileCall<FileTransfers>(new{command="file-list"});
+    var job=sent?latestFiles.items.Where(j=>j.direction=="Sending"&&j.path==path&&(j.peerId==pc||"node:"+j.peerId==pc)&&(j.state=="Queued"||j.state=="Waiting"||j.state=="Resuming"||j.state=="Transferring")).OrderByDescending(j=>j.revision).FirstOrDefault():null;if(job!=null)jobs.Add(job);}
    }catch(Exception e){Formatter.Error(owner,Filer.Friendly(Filer.ExtractJavaScriptMessage(e.Message),"The file could not be added."));return;}
    foreach(var job in jobs)try{await ShowTransferOffer("send",job,job.path,null);if(job!=null)await ConfirmSendFile(job);}finally{await RefreshFileState();}}
   async Task PauseFile(string id,bool pause){if(busy)return;busy=true;try{latestFiles=await FileCall<FileTransfers>(new{command="file-pause",id=id,pause=pause});UpdateFileButtons();}catch(Exception e){Formatter.Error(this,Filer.Friendly(Filer.ExtractJavaScriptMessage(e.Message),"The file transfers setting could not change."));}finally{busy=false;}}

@@ -98,7 +98,7 @@ namespace AldeVel
       if (CaptureClock() - lastCaptureTick < CaptureSpacing(lastCaptureBytes)) return;
       lastCaptureTick = CaptureClock();
       captureBusy = true;
-      string viewer = approvedID;
+      string session = approvedID;
       int epoch = captureEpoch;
       Rectangle bounds = captureBounds;
       string quality = current != null && current.sharing != null ? current.sharing.quality : "high";
@@ -109,9 +109,9 @@ namespace AldeVel
       {
         if (!SharedDisplayExists()) throw new IOException("The display layout changed. Request a new screen session.");
         CapturedFrame frame = await System.Threading.Tasks.Task.Run<CapturedFrame>(encode);
-        if (closing || sessionBlocked || approvedID != viewer || epoch != captureEpoch) return;
+        if (closing || sessionBlocked || approvedID != session || epoch != captureEpoch) return;
         lastCaptureBytes = frame.Bytes.Length;
-        await engine.PublishFrame(viewer, frame);
+        await engine.PublishFrame(session, frame);
       }
       catch (Exception exception) { failure = exception.Message; }
       finally { captureBusy = false; }

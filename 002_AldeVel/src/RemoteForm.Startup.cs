@@ -9,7 +9,7 @@ namespace AldeVel
 {
     public sealed partial class RemoteForm : Form
     {
-        private async void EnterLogin(object sender, EventArgs e)
+        private async void PeerActivated(object sender, EventArgs e)
         {
             if (editingDescriptionId == null && !chatActionClick)
                 await ConnectSelectedAsync();
@@ -20,13 +20,12 @@ namespace AldeVel
             await Action(async () => await ConnectNetworkWithRetry());
         }
 
-        private async void OpenSnapshot(object sender, EventArgs e)
+        private async void StopNetwork(object sender, EventArgs e)
         {
             StopLocalCapture();
             await Action(async () =>
             {
-                Snapshot s = await engine.Call<Snapshot>(new { command = "stop" });
-                Render(s);
+                Render(await engine.Call<Snapshot>(new { command = "stop" }));
             });
         }
 
@@ -34,8 +33,7 @@ namespace AldeVel
         {
             await Action(async () =>
             {
-                Snapshot s = await engine.Call<Snapshot>(new { command = "status", changes = true });
-                Render(s);
+                Render(await engine.Call<Snapshot>(new { command = "status", changes = true }));
             });
         }
 
@@ -47,9 +45,9 @@ namespace AldeVel
             UpdateButtons();
             try
             {
-                Engine account = await Task.Run((Func<Engine>)delegate { return new Engine(); });
-                if (closing || IsDisposed) { account.Dispose(); return; }
-                engine = account;
+                Engine newEngine = await Task.Run((Func<Engine>)delegate { return new Engine(); });
+                if (closing || IsDisposed) { newEngine.Dispose(); return; }
+                engine = newEngine;
                 busy = false;
                 if (!closing && !IsDisposed) timer.Start();
                 if (QuickSupport.Ticket != null) return;

@@ -41,22 +41,19 @@ namespace AldeVel
         async Task FileActionAsync(string id, bool pause)
         {
             if (engine == null || closing) return;
-            FileTransfers state = await engine.Call<FileTransfers>(pause ? "file-pause" : "file-resume", id);
-            RenderFiles(state);
+            RenderFiles(await engine.Call<FileTransfers>(pause ? "file-pause" : "file-resume", id));
         }
         async Task RetryFileAsync(string id)
         {
             if (engine == null || closing) return;
-            FileTransfers state = await engine.Call<FileTransfers>("file-retry", id);
-            RenderFiles(state);
+            RenderFiles(await engine.Call<FileTransfers>("file-retry", id));
         }
         async Task CancelFileAsync(string id)
         {
             try
             {
                 if (engine == null || closing) return;
-                FileTransfers state = await engine.Call<FileTransfers>("file-cancel", id);
-                RenderFiles(state);
+                RenderFiles(await engine.Call<FileTransfers>("file-cancel", id));
             }
             catch (Exception ex) { ShowError(ex.Message); }
         }
@@ -64,8 +61,7 @@ namespace AldeVel
         {
             try
             {
-                FileTransfers state = await engine.Call<FileTransfers>("file-approve", id, path, automatic);
-                RenderFiles(state);
+                RenderFiles(await engine.Call<FileTransfers>("file-approve", id, path, automatic));
                 return true;
             }
             catch (Exception ex)

@@ -31,17 +31,17 @@ namespace AldeVel {
    String entered=numberToConnect.Text;
    await Action(async()=>{
     DeviceNumbers.Normalize(entered);
-    Snapshot now=await engine.Call<Snapshot>(new{command="status"});Render(now);
-    Peer target=PublicNetwork?
+    Render(await engine.Call<Snapshot>(new{command="status"}));
+    Peer peer=PublicNetwork?
      await engine.Call<Peer>(new{command="resolve-number",number=DeviceNumbers.Normalize(entered)}):
      DeviceNumbers.Resolve(entered,current);
-    String selected="node:"+target.peerId;
-    RestorePcToList(target.peerId);
-    now=await engine.Call<Snapshot>(new{command="status"});Render(now);
-    numberToConnect.Text=DeviceNumbers.For(target.peerId);
-    IEnumerator c=peers.Items.GetEnumerator();
-    try{while(c.MoveNext()){ListViewItem item=(ListViewItem)c.Current;item.Selected=(String)item.Tag==selected;if(item.Selected)item.EnsureVisible();}}finally{if(c is IDisposable)((IDisposable)c).Dispose();}
-    result.Text="Connecting to "+target.name+" ("+DeviceNumbers.For(target.peerId)+")...";
+    String selected="node:"+peer.peerId;
+    RestorePcToList(peer.peerId);
+    Render(await engine.Call<Snapshot>(new{command="status"}));
+    numberToConnect.Text=DeviceNumbers.For(peer.peerId);
+    IEnumerator rows=peers.Items.GetEnumerator();
+    try{while(rows.MoveNext()){ListViewItem item=(ListViewItem)rows.Current;item.Selected=(String)item.Tag==selected;if(item.Selected)item.EnsureVisible();}}finally{if(rows is IDisposable)((IDisposable)rows).Dispose();}
+    result.Text="Connecting to "+peer.name+" ("+DeviceNumbers.For(peer.peerId)+")...";
     await OpenViewer(selected);
    });
   }
