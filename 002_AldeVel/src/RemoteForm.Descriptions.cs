@@ -228,7 +228,7 @@ public sealed partial class RemoteForm : Form {
    var offline=f.peers.Items[1].Bounds;f.SelectContextPc(new Point(offline.Left+12,offline.Top+8));
    check(f.peers.SelectedItems.Count==1&&DescriptionPeerId(f.peers.SelectedItems[0])=="fixture-second","Right-click selects the intended PC rather than the previously selected row");
    check(!f.CanConnectContext(),"Offline context PC cannot connect");
-   ((ToolStripMenuItem)f.descriptionMenu.Items[3]).PerformClick();
+   f.descriptionMenu.Items[3].PerformClick();
    Application.DoEvents();
    check(f.peers.Items.Count==1&&DescriptionPeerId(f.peers.Items[0])=="fixture-first","Remove PC removes only the selected identity, including an offline PC");
    snapshot.peers[1].online=true;

@@ -305,12 +305,12 @@ namespace AldeVel
             Func<Task> pulse, Func<bool> keepGoing)
         {
             string offer = String.Empty;
-            byte[] previous = null; bool copiedPath = false;
+            byte[] previous = null; bool previousIsDirectory = false;
             bool exactSelection = false;
             ulong expectedSequence = 0;
             try {
                 WindowsFileClipboard.FilePath path =
-                    WindowsFileClipboard.TryGetPath(out copiedPath);
+                    WindowsFileClipboard.TryGetPath(out previousIsDirectory);
                 if (path != null) { previous = path.bytes; exactSelection = true; }
                 expectedSequence = fileClipboard.Sequence;
                 byte[] random = SecureBytes.New(24);
@@ -342,7 +342,7 @@ namespace AldeVel
                             DirectSelectionResolver.Matches(new DirectSelectionRequest {
                                 exact = exactSelection, sequence = expectedSequence,
                                 currentSequence = fileClipboard.Sequence,
-                                previousIsDirectory = copiedPath, previous = previous,
+                                previousIsDirectory = previousIsDirectory, previous = previous,
                                 destination = deferredDestination, reply = reply, minimum = length,
                                 pathAtOrAfter = WindowsFileClipboard.CopiedAtOrAfter,
                                 currentPath = WindowsFileClipboard.TryGetPath });

@@ -45,7 +45,7 @@ namespace AldeVel
             UpdateButtons();
             try
             {
-                Engine newEngine = await Task.Run((Func<Engine>)delegate { return new Engine(); });
+                Engine newEngine = await Task.Run(delegate { return new Engine(); });
                 if (closing || IsDisposed) { newEngine.Dispose(); return; }
                 engine = newEngine;
                 busy = false;
