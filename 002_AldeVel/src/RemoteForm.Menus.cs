@@ -58,7 +58,7 @@ try {
 current = await StartUpdated();
 result.Text = "Signing in with Microsoft...";
 Application.DoEvents();
-Dictionary<string, string> login = await Task.Run(() => engine.Call<Dictionary<string, string>>(new an<string, string>("login", "Login")));
+Dictionary<string, string> login = await Task.Run(() => engine.Call<Dictionary<string, string>>(new Request<string, string>("login", "Login")));
 result.Text = login.ContainsKey("Info") ? login["Info"] : "Login requested. Accepting...";
 NetworkHistory.Add(network.SelectedItem as string);
 await RefreshAsync();
@@ -77,7 +77,7 @@ closing = true;
 timer.Stop();
 if (QuickSupport.Active && engine != null) {
 StopLocalCapture();
-try { engine.Call<object>(new an<string, string>("support-end", QuickSupport.Ticket.id)).Wait(2000); } catch { }
+try { engine.Call<object>(new Request<string, string>("support-end", QuickSupport.Ticket.id)).Wait(2000); } catch { }
 }
 if (engine != null) engine.Dispose();
 }
