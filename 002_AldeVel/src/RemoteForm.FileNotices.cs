@@ -20,7 +20,7 @@ namespace AldeVel {
             try {
                 if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended.");
                 string id = NewClipboardID(); await ClipboardCall<object>(new { command = "clipboard-text-send", clipboardId = id, epoch, text, host, notice = true }); DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-                while (DateTime.UtcNow < deadline) { if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended."); TextClipboardResult result = await ClipboardCall<TextClipboardResult>(new { command = "clipboard-text-result" }); if (result != null && result.id == id && result.done) { if (!string.IsNullOrEmpty(result.error)) throw new IOException("Update AldeVel on both PCs, then copy again. " + result.error); return; } await Task.Delay(50); }
+                while (DateTime.UtcNow < deadline) { if (!TextClipboardAllowed(packet)) throw new IOException("File clipboard control ended."); TextClipboardResult reply = await ClipboardCall<TextClipboardResult>(new { command = "clipboard-text-result" }); if (reply != null && reply.id == id && reply.done) { if (!string.IsNullOrEmpty(reply.error)) throw new IOException("Update AldeVel on both PCs, then copy again. " + reply.error); return; } await Task.Delay(50); }
                 throw new IOException("File clipboard did not respond. Update both PCs and copy again.");
             } finally { textClipboardSend.Release(); }
         }
