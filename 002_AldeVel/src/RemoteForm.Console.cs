@@ -30,7 +30,7 @@ namespace AldeVel {
                 peers.Columns[4].Width = reserved;
                 int total = reserved;
                 for (int i = 0; i < 4; i++) total += peers.Columns[i].Width;
-                if (total > peers.ClientSize.Width) peers.Columns[3].Width = Math.Max(120, peers.Columns[3].Width - (total - peers.ClientSize.Width));
+                if (total > peers.ClientSize.Width) peers.Columns[DescriptionColumn].Width = Math.Max(120, peers.Columns[DescriptionColumn].Width - (total - peers.ClientSize.Width));
             } finally { applyingPcColumnWidths = false; }
         }
 
@@ -56,7 +56,7 @@ namespace AldeVel {
         void UpdateSelectedDeviceSummary() {
             if (peers.SelectedItems.Count == 0) { selectedDeviceSummary.Text = "Choose a saved device"; return; }
             ListViewItem item = peers.SelectedItems[0];
-            selectedDeviceSummary.Text = item.Text + "   ·   " + item.SubItems[2].Text + (item.SubItems.Count > 3 && item.SubItems[3].Text != "Click to add..." ? "   ·   " + item.SubItems[3].Text : "");
+            selectedDeviceSummary.Text = item.Text + "   ·   " + item.SubItems[2].Text + (item.SubItems.Count > DescriptionColumn && item.SubItems[DescriptionColumn].Text != "Click to add..." ? "   ·   " + item.SubItems[DescriptionColumn].Text : "");
         }
 
         static TableLayoutPanel ConsoleGrid(int columns, int rows) {
@@ -85,7 +85,7 @@ namespace AldeVel {
             AppCard remote = Card("Connect to a PC"); remote.ConsoleStyle=true; remote.Padding=new Padding(22,52,22,14); remote.Margin=new Padding(8,0,0,0); cardPair.Controls.Add(remote, 1, 0);
             TableLayoutPanel localLayout = ConsoleGrid(2,1); localLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,70));localLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             Control monitor=ConsoleDesign.Artwork("imgIconMonitor",60,60);monitor.Anchor=AnchorStyles.Left;localLayout.Controls.Add(monitor,0,0);
-            TableLayoutPanel localDetails=ConsoleGrid(1,5); int[] labelRows={38,24,44,24}; foreach(int height in labelRows) localDetails.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)height)); localDetails.RowStyles.Add(new RowStyle(SizeType.Percent,100));localDetails.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); localLayout.Controls.Add(localDetails,1,0);
+            TableLayoutPanel localDetails=ConsoleGrid(1,5); int[] labelRows={38,24,44,24}; foreach(int height in labelRows) localDetails.RowStyles.Add(new RowStyle(SizeType.Absolute, height)); localDetails.RowStyles.Add(new RowStyle(SizeType.Percent,100));localDetails.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); localLayout.Controls.Add(localDetails,1,0);
             pcName.Font = new Font("Segoe UI", 11); pcName.AccessibleName="This PC name";deviceNumber.AccessibleName="This PC number";localDetails.Controls.Add(ConsoleDesign.Input(pcName),0,0);localDetails.Controls.Add(Caption("Your PC number"),0,1);
             TableLayoutPanel numberRow=ConsoleGrid(2,1);numberRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));numberRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,68));numberRow.Controls.Add(deviceNumber,0,0);deviceNumber.Font = new Font("Segoe UI", 19, FontStyle.Bold);deviceNumber.BackColor=ConsoleDesign.Bottom;deviceNumber.ForeColor=AppTheme.Ink;deviceNumber.Margin=new Padding(0,5,0,0);numberRow.Controls.Add(copyNumber,1,0);copyNumber.Text="Copy";copyNumber.Margin=new Padding(3,4,0,4);ConsoleDesign.Button(copyNumber,false,null,false);localDetails.Controls.Add(numberRow,0,2);
             localDetails.Controls.Add(state,0,3);

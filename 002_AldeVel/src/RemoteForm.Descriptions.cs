@@ -34,12 +34,12 @@ public sealed partial class RemoteForm : Form {
     hostForm.clipboardCommands=network.Host;viewerForm.clipboardCommands=network.Viewer;
     hostForm.clipboardAllowedOverride=w=>true;
     viewerForm.clipboardAllowedOverride=w=>true;
-    hostForm.clipboardInputOverride=(e,b)=>{pasted++;};
+    hostForm.clipboardInputOverride=(epoch,events)=>{pasted++;};
     var source=Path.Combine(fixture,"Folder");var paths=new[]{source,Path.Combine(fixture,"Empty.txt")};
     bool remoteSource=mode=="remote-menu-copy"||mode=="stale-offer";
     bool localPaste=mode=="local-menu-copy";
     if(remoteSource){host.Copy(paths);hostForm.publishedClipboardOffer=new string('f',48);hostForm.publishedClipboardSequence=host.Sequence;hostForm.publishedClipboardPaths=paths;if(mode=="stale-offer")host.Copy(null);}else viewer.Copy(paths);
-    if(mode=="destination-changed")network.OnAccept=()=>viewerForm.RemoteDevices();
+    if(mode=="destination-changed")network.OnAccept=()=>viewerForm.RemoteDestinationChanged();
     if(mode=="clipboard-changed")network.OnAccept=()=>viewerForm.NoteLocalClipboardIntent();
     if(mode=="revoked")network.OnAccept=()=>viewerForm.ApplyClipboardAccess(new ClipboardAccess(false,false,false,"test-grant"));
     var done=viewerForm.BeginClipboardCore(remoteSource?"copy":"paste","epoch",remoteSource?null:paths,remoteSource?new string('f',48):null,localPaste,false,null);
@@ -62,7 +62,7 @@ public sealed partial class RemoteForm : Form {
     }else check(pasted==0&&!host.Imported&&!viewer.Imported,"Failed or revoked copy cannot publish files or inject paste: "+mode);
     if(mode=="stale-offer")check(network.Accepted==0,"Stale clipboard offer rejected before transferring any archive");
    }finally{
-    foreach(var x in new[]{hostForm,viewerForm})if(x.clipboardWork!=null&&!string.IsNullOrEmpty(x.clipboardWork.Folder)){x.clipboardWork.Keep=false;x.CleanClipboard(x.clipboardWork);}
+    foreach(var form in new[]{hostForm,viewerForm})if(form.clipboardWork!=null&&!string.IsNullOrEmpty(form.clipboardWork.Folder)){form.clipboardWork.Keep=false;form.CleanClipboard(form.clipboardWork);}
     hostForm.screenRuntime=viewerForm.screenRuntime=false;
    }}}
  }
@@ -70,7 +70,7 @@ public sealed partial class RemoteForm : Form {
  object StartNetworkRequest(){
   if(serviceSettings==null)throw new IOException("Connection setup is missing. Extract the complete AldeVel download including connection-service.json.");
   return new{command="start",statePath=IncomingAccess.StatePath,kind="desktop",available=IncomingDesktopAvailable,
-   sessionHours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?(string)null:serviceSettings.url,enrollmentKey=serviceSettings==null?(string)null:serviceSettings.enrollmentKey};}
+   sessionHours=desktopOptions==null?1:desktopOptions.SessionHours,pcName=pcName.Text,connectionService=serviceSettings==null?null:serviceSettings.url,enrollmentKey=serviceSettings==null?null:serviceSettings.enrollmentKey};}
  bool PublicNetwork{get{return current!=null&&current.mode=="public"||serviceSettings!=null;}}
  internal static void TestPublicLayout(string output,Action<bool,string> check){
   using(var f=new RemoteForm(false,null,null)){
@@ -111,7 +111,7 @@ public sealed partial class RemoteForm : Form {
   peers.MouseClick+=delegate(object s,MouseEventArgs e){
    if(e.Button!=MouseButtons.Left)return;
    var hit=peers.HitTest(e.Location);
-   if(hit.Item!=null&&hit.SubItem!=null&&hit.Item.SubItems.IndexOf(hit.SubItem)==3)BeginDescriptionEdit(hit.Item);
+   if(hit.Item!=null&&hit.SubItem!=null&&hit.Item.SubItems.IndexOf(hit.SubItem)==DescriptionColumn)BeginDescriptionEdit(hit.Item);
   };
   peers.KeyDown+=delegate(object s,KeyEventArgs e){
    if(e.KeyCode==Keys.F2&&peers.SelectedItems.Count==1){e.SuppressKeyPress=true;e.Handled=true;BeginDescriptionEdit(peers.SelectedItems[0]);}
@@ -175,8 +175,8 @@ public sealed partial class RemoteForm : Form {
  void PaintDescription(ListViewItem item,string id){
   var description=descriptions.Get(id);
   item.UseItemStyleForSubItems=false;
-  item.SubItems[3].Text=description.Length==0?"Click to add...":description;
-  item.SubItems[3].ForeColor=description.Length==0?muted:navy;
+  item.SubItems[DescriptionColumn].Text=description.Length==0?"Click to add...":description;
+  item.SubItems[DescriptionColumn].ForeColor=description.Length==0?muted:navy;
   item.ToolTipText=(description.Length==0?"Add a description to recognise this PC.":description)+"\r\nClick the Description cell or press F2 to edit. Saved on this PC only.";
  }
  void BeginDescriptionEdit(ListViewItem item){
@@ -186,7 +186,7 @@ public sealed partial class RemoteForm : Form {
   item=null;foreach(ListViewItem candidate in peers.Items)if(DescriptionPeerId(candidate)==id){item=candidate;break;}
   if(item==null)return;
   item.EnsureVisible();
-  var bounds=Rectangle.Intersect(item.SubItems[3].Bounds,peers.ClientRectangle);
+  var bounds=Rectangle.Intersect(item.SubItems[DescriptionColumn].Bounds,peers.ClientRectangle);
   if(bounds.Width<30||bounds.Height<15)return;
   editingDescriptionId=id;
   descriptionEditor.Text=descriptions.Get(id);
@@ -228,7 +228,7 @@ public sealed partial class RemoteForm : Form {
    var offline=f.peers.Items[1].Bounds;f.SelectContextPc(new Point(offline.Left+12,offline.Top+8));
    check(f.peers.SelectedItems.Count==1&&DescriptionPeerId(f.peers.SelectedItems[0])=="fixture-second","Right-click selects the intended PC rather than the previously selected row");
    check(!f.CanConnectContext(),"Offline context PC cannot connect");
-   ((ToolStripMenuItem)f.descriptionMenu.Items[3]).PerformClick();
+   f.descriptionMenu.Items[3].PerformClick();
    Application.DoEvents();
    check(f.peers.Items.Count==1&&DescriptionPeerId(f.peers.Items[0])=="fixture-first","Remove PC removes only the selected identity, including an offline PC");
    snapshot.peers[1].online=true;

@@ -41,22 +41,19 @@ namespace AldeVel
         async Task FileActionAsync(string id, bool pause)
         {
             if (engine == null || closing) return;
-            FileTransfers state = await engine.Call<FileTransfers>(pause ? "file-pause" : "file-resume", id);
-            RenderFiles(state);
+            RenderFiles(await engine.Call<FileTransfers>(pause ? "file-pause" : "file-resume", id));
         }
         async Task RetryFileAsync(string id)
         {
             if (engine == null || closing) return;
-            FileTransfers state = await engine.Call<FileTransfers>("file-retry", id);
-            RenderFiles(state);
+            RenderFiles(await engine.Call<FileTransfers>("file-retry", id));
         }
         async Task CancelFileAsync(string id)
         {
             try
             {
                 if (engine == null || closing) return;
-                FileTransfers state = await engine.Call<FileTransfers>("file-cancel", id);
-                RenderFiles(state);
+                RenderFiles(await engine.Call<FileTransfers>("file-cancel", id));
             }
             catch (Exception ex) { ShowError(ex.Message); }
         }
@@ -64,8 +61,7 @@ namespace AldeVel
         {
             try
             {
-                FileTransfers state = await engine.Call<FileTransfers>("file-approve", id, path, automatic);
-                RenderFiles(state);
+                RenderFiles(await engine.Call<FileTransfers>("file-approve", id, path, automatic));
                 return true;
             }
             catch (Exception ex)
@@ -99,7 +95,7 @@ namespace AldeVel
                             bool found = false;
                             foreach (Screen candidate in Screen.AllScreens) if (candidate.DeviceName == display.DeviceName && candidate.Bounds == display.Bounds) found = true;
                             if (!found) throw new IOException("The selected display changed. Connect again.");
-                            if (!RegisterHotKey(Handle, StopControlHotkey, 0x4006, 0x7B)) throw new IOException("Ctrl+Shift+F12 is already in use. Close the other app using that shortcut, then connect again.");
+                            if (!RegisterHotKey(Handle, StopControlHotkey, 0x4006, (uint)Keys.F12)) throw new IOException("Ctrl+Shift+F12 is already in use. Close the other app using that shortcut, then connect again.");
                             hotkey = true;
                             sessionBlocked = false;
                             approvedID = offer.id;
