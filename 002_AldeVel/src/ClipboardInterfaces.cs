@@ -34,14 +34,14 @@ namespace AldeVel
     }
 
     [ComImport, Guid("00000121-0000-0000-C000-000000000046"), ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IFileDropSource
+    public interface IDropSource
     {
         [PreserveSig] int QueryContinueDrag([MarshalAs(UnmanagedType.Bool)] bool escape, uint keys);
         [PreserveSig] int GiveFeedback(uint effect);
     }
 
     [ComImport, Guid("3D8B0590-F691-11D2-8EA9-006097DF5BD4"), ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IVirtualAsync
+    public interface IDataObjectAsyncCapability
     {
         void SetAsyncMode([MarshalAs(UnmanagedType.Bool)] bool value);
         void GetAsyncMode([MarshalAs(UnmanagedType.Bool)] out bool value);

@@ -26,7 +26,7 @@ namespace AldeVel {
     // Own the native clipboard lifetime. File data is staged in read-only temporary files.
     // COM clipboard hand-off cannot hold process locks, so extraction revalidates the last scan.
     [ClassInterface(ClassInterfaceType.None), ComVisible(true)]
-    public sealed class VirtualClipboard : StandardOleMarshalObject, IDataObject, IVirtualAsync {
+    public sealed class VirtualClipboard : StandardOleMarshalObject, IDataObject, IDataObjectAsyncCapability {
         readonly VirtualEntry[] entries;
         internal static readonly short Descriptor = Format("FileGroupDescriptorW");
         internal static readonly short Contents = Format("FileContents");

@@ -32,9 +32,9 @@ namespace AldeVel {
         }
     }
     [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-    public sealed class FileCopyDrag : StandardOleMarshalObject, IFileDropSource {
+    public sealed class FileCopyDrag : StandardOleMarshalObject, IDropSource {
         readonly Func<bool> allowed; internal bool Dropped;
-        [DllImport("ole32.dll")] static extern int DoDragDrop(System.Runtime.InteropServices.ComTypes.IDataObject data, IFileDropSource source,
+        [DllImport("ole32.dll")] static extern int DoDragDrop(System.Runtime.InteropServices.ComTypes.IDataObject data, IDropSource source,
             uint effects, out uint result);
         public FileCopyDrag(Func<bool> permitted) { allowed = permitted; }
         public int QueryContinueDrag(bool escape, uint keys) {
