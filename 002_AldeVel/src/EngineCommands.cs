@@ -28,7 +28,7 @@ namespace AldeVel
     }
 
     /// <summary>The reply of a typed command that only succeeds or fails.</summary>
-    public sealed class boolResult
+    public sealed class EmptyResult
     {
     }
 }

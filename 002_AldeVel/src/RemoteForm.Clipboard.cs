@@ -34,7 +34,7 @@ namespace AldeVel
                 {
                     fileConsent = new FileConsentWindow(incoming, async requested =>
                     {
-                        await engine.Call<boolResult>(new ResolveFileCommand { id = incoming.id, accept = true, destinationName = Path.GetFileName(requested), destinationPath = requested });
+                        await engine.Call<EmptyResult>(new ResolveFileCommand { id = incoming.id, accept = true, destinationName = Path.GetFileName(requested), destinationPath = requested });
                         return FileAccessPolicy.ConsumePendingRemember(incoming.peerId);
                     }, () => CancelFile(incoming.id));
                     fileConsent.Show(this);
@@ -222,7 +222,7 @@ namespace AldeVel
                 Directory.CreateDirectory(folder);
                 var destination = "clipboard.mbclip";
                 string archive = Path.Combine(folder, destination);
-                await engine.Call<boolResult>(new ResolveFileCommand { id = transfer.id, accept = true, destinationName = destination, destinationPath = archive });
+                await engine.Call<EmptyResult>(new ResolveFileCommand { id = transfer.id, accept = true, destinationName = destination, destinationPath = archive });
                 work.Folder = folder;
                 ClipboardMessage("Receiving copied files…");
             }
@@ -428,7 +428,7 @@ namespace AldeVel
                 host = host,
                 epoch = epoch
             };
-            await (clipboardCommands ?? engine).Call<boolResult>(new SendClipboardTextCommand { epoch = epoch, packet = packet });
+            await (clipboardCommands ?? engine).Call<EmptyResult>(new SendClipboardTextCommand { epoch = epoch, packet = packet });
         }
         internal static void TestTextDelivery(Action<bool, string> check)
         {
