@@ -113,18 +113,18 @@ namespace AldeVel {
             }
         }
         private PcAccess SelectedRow() { return list.SelectedItems.Count == 1 ? list.SelectedItems[0].Tag as PcAccess : null; }
-        private void RefreshRows() { loading = true; list.BeginUpdate(); try { list.Items.Clear(); foreach (PcAccess r in rows) if (!r.Removed || showRemoved.Checked) { ListViewItem i = new ListViewItem(new[]{r.Pc.name,DeviceNumbers.For(r.Pc.peerId),r.Removed?"Removed":AccessRules.ModeName(r.Mode),r.Mode==0?"—":AccessRules.DurationName(r.Hours),FileAccessPolicy.Name(r.Files),ChatAccessPolicy.Name(r.Chat)});i.Tag=r;list.Items.Add(i);} } finally { list.EndUpdate(); loading = false; } SelectRow(); }
+        private void RefreshRows() { loading = true; list.BeginUpdate(); try { list.Items.Clear(); foreach (PcAccess r in rows) if (!r.Removed || showRemoved.Checked) { ListViewItem i = new ListViewItem(new[]{r.Pc.name,DeviceNumbers.For(r.Pc.peerId),r.Removed?"Removed":AccessRules.ModeName(r.Mode),r.Mode==AccessMode.None?"—":AccessRules.DurationName(r.Hours),FileAccessPolicy.Name(r.Files),ChatAccessPolicy.Name(r.Chat)});i.Tag=r;list.Items.Add(i);} } finally { list.EndUpdate(); loading = false; } SelectRow(); }
         private void RemoveSelected(bool restore) { if(busy)return; PcAccess selected=SelectedRow();if(selected==null)return;if(restore)AccessRules.Restore(selected);else AccessRules.Remove(selected);dirty=true;apply.Enabled=true;RefreshRows();status.Text=restore?"Click Apply changes to restore this PC. It will ask for approval.":"Click Apply changes to revoke saved access and remove this PC."; }
 
         private void SelectRow() {
             loading=true;
-            try { PcAccess a=SelectedRow(); bool enabled=a!=null && !a.Removed; chatMode.Enabled=enabled && !busy; fileMode.Enabled=enabled && !busy; mode.Enabled=enabled && !busy; hours.Enabled=enabled && !busy; if(!enabled)return; mode.SelectedIndex=a.Mode; fileMode.SelectedIndex=a.Files; chatMode.SelectedIndex=a.Chat; hours.SelectedIndex=Array.IndexOf(AccessRules.Durations,a.Hours); hours.Enabled=a.Mode!=0&&!busy; }
+            try { PcAccess a=SelectedRow(); bool enabled=a!=null && !a.Removed; chatMode.Enabled=enabled && !busy; fileMode.Enabled=enabled && !busy; mode.Enabled=enabled && !busy; hours.Enabled=enabled && !busy; if(!enabled)return; mode.SelectedIndex=a.Mode; fileMode.SelectedIndex=a.Files; chatMode.SelectedIndex=a.Chat; hours.SelectedIndex=Array.IndexOf(AccessRules.Durations,a.Hours); hours.Enabled=a.Mode!=AccessMode.None&&!busy; }
             finally { loading=false; }
         }
         private void EditRow() {
             PcAccess a=SelectedRow(); if(loading || busy || a==null || a.Removed || mode.SelectedIndex<0 || hours.SelectedIndex<0 || fileMode.SelectedIndex<0 || chatMode.SelectedIndex<0)return;
             a.Mode=mode.SelectedIndex;a.Files=fileMode.SelectedIndex;a.Chat=chatMode.SelectedIndex;a.Hours=AccessRules.Durations[hours.SelectedIndex];
-            list.SelectedItems[0].SubItems[2].Text=AccessRules.ModeName(a.Mode); list.SelectedItems[0].SubItems[3].Text=a.Mode==0?"—":AccessRules.DurationName(a.Hours); list.SelectedItems[0].SubItems[4].Text=FileAccessPolicy.Name(a.Files); list.SelectedItems[0].SubItems[5].Text=ChatAccessPolicy.Name(a.Chat);hours.Enabled=!(a.Mode==0);
+            list.SelectedItems[0].SubItems[2].Text=AccessRules.ModeName(a.Mode); list.SelectedItems[0].SubItems[3].Text=a.Mode==AccessMode.None?"—":AccessRules.DurationName(a.Hours); list.SelectedItems[0].SubItems[4].Text=FileAccessPolicy.Name(a.Files); list.SelectedItems[0].SubItems[5].Text=ChatAccessPolicy.Name(a.Chat);hours.Enabled=!(a.Mode==AccessMode.None);
             dirty=true;apply.Enabled=true;status.Text="Changes are not saved until you click Apply changes.";
         }
         private async Task Apply() {

@@ -13,7 +13,7 @@ namespace AldeVel
 
         public static string ModeName(int mode)
         {
-            return mode == 2 ? "Including Windows sign-in" : mode == 1 ? "While app is open" : "Ask each time";
+            return mode == AccessMode.Unattended ? "Including Windows sign-in" : mode == AccessMode.App ? "While app is open" : "Ask each time";
         }
 
         public static string DurationName(int hours)
@@ -24,14 +24,14 @@ namespace AldeVel
         public static void Validate(PcAccess row, bool installed)
         {
             if (row == null || row.Pc == null || string.IsNullOrEmpty(row.Pc.peerId) ||
-                (row.Removed && row.Mode != 0) ||
+                (row.Removed && row.Mode != AccessMode.None) ||
                 row.Files < 0 || row.Files > 2 || row.Chat < 0 || row.Chat > 2 ||
-                row.Mode < 0 || row.Mode > (installed ? 2 : 1) || Array.IndexOf(Durations, row.Hours) < 0)
+                row.Mode < 0 || row.Mode > (installed ? AccessMode.Unattended : AccessMode.App) || Array.IndexOf(Durations, row.Hours) < 0)
                 throw new IOException("Choose a valid access permission and session length.");
         }
 
-        public static void Remove(PcAccess row) { row.Mode = 0; row.Files = 2; row.Chat = 2; row.Removed = true; }
-        public static void Restore(PcAccess row) { row.Mode = 0; row.Files = 0; row.Chat = 0; row.Removed = false; }
+        public static void Remove(PcAccess row) { row.Mode = AccessMode.None; row.Files = 2; row.Chat = 2; row.Removed = true; }
+        public static void Restore(PcAccess row) { row.Mode = AccessMode.None; row.Files = 0; row.Chat = 0; row.Removed = false; }
 
         public static void MergeRemoved(List<PcAccess> rows, TrustedPc[] removed)
         {
@@ -39,8 +39,8 @@ namespace AldeVel
             {
                 var row = rows.Find(r => r.Pc.peerId == pc.peerId);
                 if (row == null)
-                    rows.Add(new PcAccess { Pc = pc, Mode = 0, Hours = pc.sessionHours ?? 1, Removed = true });
-                else if (row.Mode == 0)
+                    rows.Add(new PcAccess { Pc = pc, Mode = AccessMode.None, Hours = pc.sessionHours ?? 1, Removed = true });
+                else if (row.Mode == AccessMode.None)
                     row.Removed = true;
             }
         }
@@ -89,7 +89,7 @@ namespace AldeVel
         {
             var rows = new List<PcAccess>();
             foreach (var pc in saved ?? new TrustedPc[0])
-                rows.Add(new PcAccess { Pc = new TrustedPc { peerId = pc.peerId, name = pc.name, display = pc.display, sessionHours = pc.sessionHours }, Mode = 1, Hours = pc.sessionHours ?? defaultHours });
+                rows.Add(new PcAccess { Pc = new TrustedPc { peerId = pc.peerId, name = pc.name, display = pc.display, sessionHours = pc.sessionHours }, Mode = AccessMode.App, Hours = pc.sessionHours ?? defaultHours });
             foreach (var p in known ?? new Peer[0])
             {
                 if (string.IsNullOrEmpty(p.peerId)) continue;
