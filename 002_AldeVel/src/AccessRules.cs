@@ -63,26 +63,26 @@ namespace AldeVel
         public static Peer[] ReadKnown(params string[] files)
         {
             const int maxFileSize = 64 * 1024;
-            var byId = new List<Peer>();
+            var peers = new List<Peer>();
             foreach (var path in files)
             {
                 if (!File.Exists(path)) continue;
                 UpdateInstaller.RequireNormalPath(path, true);
                 if (new FileInfo(path).Length > maxFileSize) throw new IOException("The saved PC list is too large.");
-                var json = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(path));
-                foreach (var p in json ?? new List<Dictionary<string, object>>())
+                var entries = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(path));
+                foreach (var entry in entries ?? new List<Dictionary<string, object>>())
                 {
-                    if (p == null || !p.TryGetValue("key", out object idValue)) continue;
+                    if (entry == null || !entry.TryGetValue("key", out object idValue)) continue;
                     string id = Convert.ToString(idValue);
                     if (!Regex.IsMatch(id, "^[a-f0-9]{64}$")) continue;
-                    p.TryGetValue("name", out object nameValue);
+                    entry.TryGetValue("name", out object nameValue);
                     string name = Convert.ToString(nameValue);
                     if (name.Length > 300) continue;
-                    if (!byId.Exists(x => x.peerId == "public:" + id))
-                        byId.Add(new Peer { peerId = "public:" + id, name = string.IsNullOrWhiteSpace(name) ? "PC" : name });
+                    if (!peers.Exists(x => x.peerId == "public:" + id))
+                        peers.Add(new Peer { peerId = "public:" + id, name = string.IsNullOrWhiteSpace(name) ? "PC" : name });
                 }
             }
-            return byId.ToArray();
+            return peers.ToArray();
         }
 
         public static List<PcAccess> Merge(TrustedPc[] saved, Peer[] known, int defaultHours)
