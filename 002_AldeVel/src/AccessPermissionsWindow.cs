@@ -78,7 +78,7 @@ namespace AldeVel {
             rowMenu.Items.Add(new ToolStripSeparator());
             ToolStripItem remove=rowMenu.Items.Add("Remove PC",null,(s,e)=>RemoveSelected(false));
             ToolStripItem restore=rowMenu.Items.Add("Restore PC",null,(s,e)=>RemoveSelected(true));
-            rowMenu.Opening+=(s,e)=>{PcAccess selected=SelectedRow();e.Cancel=busy||selected==null;if(selected!=null){bool backedUp=false;try{if(deviceSaved!=null)backedUp=deviceSaved(selected.Pc.peerId);}catch(Exception possible){status.Text=possible.Message;}saveDeviceItem.Text=backedUp?"Already saved":"Save to saved devices";saveDeviceItem.Enabled=saveDevice!=null&&!backedUp;remove.Visible=!selected.Removed;restore.Visible=selected.Removed;}};
+            rowMenu.Opening+=(s,e)=>{PcAccess selected=SelectedRow();e.Cancel=busy||selected==null;if(selected!=null){bool backedUp=false;try{if(deviceSaved!=null)backedUp=deviceSaved(selected.Pc.peerId);}catch(Exception error){status.Text=error.Message;}saveDeviceItem.Text=backedUp?"Already saved":"Save to saved devices";saveDeviceItem.Enabled=saveDevice!=null&&!backedUp;remove.Visible=!selected.Removed;restore.Visible=selected.Removed;}};
             list.ContextMenuStrip=rowMenu;list.MouseDown+=(s,e)=>{if(e.Button==MouseButtons.Right){ListViewHitTestInfo hit=list.HitTest(e.Location);foreach(ListViewItem row in list.Items)row.Selected=false;if(hit.Item!=null)hit.Item.Selected=true;}};
             FormClosed+=(s,e)=>rowMenu.Dispose();
             RefreshRows();list.SelectedIndexChanged+=(s,e)=>SelectRow();mode.SelectedIndexChanged+=delegate{EditRow();};hours.SelectedIndexChanged+=delegate{EditRow();};fileMode.SelectedIndexChanged+=delegate{EditRow();};chatMode.SelectedIndexChanged+=delegate{EditRow();};
@@ -91,7 +91,7 @@ namespace AldeVel {
             if (busy || selected == null || saveDevice == null) return;
             busy = true; saveDeviceItem.Enabled = false; apply.Enabled = false;
             try { await saveDevice(selected.Pc); status.Text = "Device saved to the main list. Access permissions are unchanged."; }
-            catch (Exception possible) { status.Text = "Could not save device: " + possible.Message; }
+            catch (Exception error) { status.Text = "Could not save device: " + error.Message; }
             finally { busy = false; SelectRow(); apply.Enabled = dirty; }
         }
         private void UpdatePauseLabel() {
@@ -106,25 +106,25 @@ namespace AldeVel {
                 paused = !paused;
                 UpdatePauseLabel();
                 status.Text = paused ? "Incoming connections are paused. Saved PC permissions have not changed." : "Incoming connections resumed using the existing PC permissions.";
-            } catch (Exception possible) {
-                status.Text = "Could not change incoming access: " + possible.Message;
+            } catch (Exception error) {
+                status.Text = "Could not change incoming access: " + error.Message;
             } finally {
                 busy = false; incomingPause.Enabled = true; apply.Enabled = dirty;
             }
         }
         private PcAccess SelectedRow() { return list.SelectedItems.Count == 1 ? list.SelectedItems[0].Tag as PcAccess : null; }
-        private void RefreshRows() { loading = true; list.BeginUpdate(); try { list.Items.Clear(); foreach (PcAccess r in rows) if (!r.Removed || showRemoved.Checked) { ListViewItem i = new ListViewItem(new[]{r.Pc.name,DeviceNumbers.For(r.Pc.peerId),r.Removed?"Removed":AccessRules.ModeName(r.Mode),r.Mode==AccessMode.None?"—":AccessRules.DurationName(r.Hours),FileAccessPolicy.Name(r.Files),ChatAccessPolicy.Name(r.Chat)});i.Tag=r;list.Items.Add(i);} } finally { list.EndUpdate(); loading = false; } SelectRow(); }
+        private void RefreshRows() { loading = true; list.BeginUpdate(); try { list.Items.Clear(); foreach (PcAccess r in rows) if (!r.Removed || showRemoved.Checked) { ListViewItem item = new ListViewItem(new[]{r.Pc.name,DeviceNumbers.For(r.Pc.peerId),r.Removed?"Removed":AccessRules.ModeName(r.Mode),r.Mode==AccessMode.None?"—":AccessRules.DurationName(r.Hours),FileAccessPolicy.Name(r.Files),ChatAccessPolicy.Name(r.Chat)});item.Tag=r;list.Items.Add(item);} } finally { list.EndUpdate(); loading = false; } SelectRow(); }
         private void RemoveSelected(bool restore) { if(busy)return; PcAccess selected=SelectedRow();if(selected==null)return;if(restore)AccessRules.Restore(selected);else AccessRules.Remove(selected);dirty=true;apply.Enabled=true;RefreshRows();status.Text=restore?"Click Apply changes to restore this PC. It will ask for approval.":"Click Apply changes to revoke saved access and remove this PC."; }
 
         private void SelectRow() {
             loading=true;
-            try { PcAccess a=SelectedRow(); bool enabled=a!=null && !a.Removed; chatMode.Enabled=enabled && !busy; fileMode.Enabled=enabled && !busy; mode.Enabled=enabled && !busy; hours.Enabled=enabled && !busy; if(!enabled)return; mode.SelectedIndex=a.Mode; fileMode.SelectedIndex=a.Files; chatMode.SelectedIndex=a.Chat; hours.SelectedIndex=Array.IndexOf(AccessRules.Durations,a.Hours); hours.Enabled=a.Mode!=AccessMode.None&&!busy; }
+            try { PcAccess selected=SelectedRow(); bool enabled=selected!=null && !selected.Removed; chatMode.Enabled=enabled && !busy; fileMode.Enabled=enabled && !busy; mode.Enabled=enabled && !busy; hours.Enabled=enabled && !busy; if(!enabled)return; mode.SelectedIndex=selected.Mode; fileMode.SelectedIndex=selected.Files; chatMode.SelectedIndex=selected.Chat; hours.SelectedIndex=Array.IndexOf(AccessRules.Durations,selected.Hours); hours.Enabled=selected.Mode!=AccessMode.None&&!busy; }
             finally { loading=false; }
         }
         private void EditRow() {
-            PcAccess a=SelectedRow(); if(loading || busy || a==null || a.Removed || mode.SelectedIndex<0 || hours.SelectedIndex<0 || fileMode.SelectedIndex<0 || chatMode.SelectedIndex<0)return;
-            a.Mode=mode.SelectedIndex;a.Files=fileMode.SelectedIndex;a.Chat=chatMode.SelectedIndex;a.Hours=AccessRules.Durations[hours.SelectedIndex];
-            list.SelectedItems[0].SubItems[2].Text=AccessRules.ModeName(a.Mode); list.SelectedItems[0].SubItems[3].Text=a.Mode==AccessMode.None?"—":AccessRules.DurationName(a.Hours); list.SelectedItems[0].SubItems[4].Text=FileAccessPolicy.Name(a.Files); list.SelectedItems[0].SubItems[5].Text=ChatAccessPolicy.Name(a.Chat);hours.Enabled=!(a.Mode==AccessMode.None);
+            PcAccess selected=SelectedRow(); if(loading || busy || selected==null || selected.Removed || mode.SelectedIndex<0 || hours.SelectedIndex<0 || fileMode.SelectedIndex<0 || chatMode.SelectedIndex<0)return;
+            selected.Mode=mode.SelectedIndex;selected.Files=fileMode.SelectedIndex;selected.Chat=chatMode.SelectedIndex;selected.Hours=AccessRules.Durations[hours.SelectedIndex];
+            list.SelectedItems[0].SubItems[2].Text=AccessRules.ModeName(selected.Mode); list.SelectedItems[0].SubItems[3].Text=selected.Mode==AccessMode.None?"—":AccessRules.DurationName(selected.Hours); list.SelectedItems[0].SubItems[4].Text=FileAccessPolicy.Name(selected.Files); list.SelectedItems[0].SubItems[5].Text=ChatAccessPolicy.Name(selected.Chat);hours.Enabled=!(selected.Mode==AccessMode.None);
             dirty=true;apply.Enabled=true;status.Text="Changes are not saved until you click Apply changes.";
         }
         private async Task Apply() {
