@@ -8,9 +8,9 @@ namespace AldeVel
     {
         internal static bool RegisteredHost()
         {
-            using (Microsoft.Win32.RegistryKey Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\AldeVelHost"))
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\AldeVelHost"))
             {
-                return Key != null && string.Equals(Convert.ToString(Key.GetValue("ImagePath")).Trim(new char[] { '"' }), InstalledHost.HostExe, StringComparison.OrdinalIgnoreCase);
+                return key != null && string.Equals(Convert.ToString(key.GetValue("ImagePath")).Trim(new char[] { '"' }), InstalledHost.HostExe, StringComparison.OrdinalIgnoreCase);
             }
         }
 
