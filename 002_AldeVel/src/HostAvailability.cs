@@ -137,10 +137,10 @@ namespace AldeVel
          try
          {
             if (!OwnsIncoming(peer)) return null;
-            string pathText = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            string statusPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                "AldeVelHostV2", "status.json");
-            Status value = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Status>(File.ReadAllText(pathText));
-            return Matches(value, peer, DateTime.UtcNow) ? value.connectedDevice : null;
+            Status status = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Status>(File.ReadAllText(statusPath));
+            return Matches(status, peer, DateTime.UtcNow) ? status.connectedDevice : null;
          }
          catch { return null; }
       }
@@ -155,14 +155,14 @@ namespace AldeVel
                @"SYSTEM\CurrentControlSet\Services\AldeVelHost"))
                if (key == null || !string.Equals(Convert.ToString(key.GetValue("ImagePath")).Trim('"'), expectedHost,
                   StringComparison.OrdinalIgnoreCase)) return false;
-            string pathText = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            string statusPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                "AldeVelHostV2", "status.json");
-            for (string part = pathText; !string.IsNullOrEmpty(part); part = Path.GetDirectoryName(part))
+            for (string part = statusPath; !string.IsNullOrEmpty(part); part = Path.GetDirectoryName(part))
                if ((File.Exists(part) || Directory.Exists(part)) && (File.GetAttributes(part) &
                   FileAttributes.ReparsePoint) != 0) return false;
-            if (new FileInfo(pathText).Length > 65536) return false;
-            Status value = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Status>(File.ReadAllText(pathText));
-            return Matches(value, peer, DateTime.UtcNow);
+            if (new FileInfo(statusPath).Length > 65536) return false;
+            Status status = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Status>(File.ReadAllText(statusPath));
+            return Matches(status, peer, DateTime.UtcNow);
          }
          catch { return false; }
       }
@@ -260,11 +260,11 @@ namespace AldeVel
       }
       public static string[] Resolve(VirtualEntry[] entries, string[] roots)
       {
-         Validate(entries); Dictionary<string, string> first = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-         foreach (string root in roots) first.Add(Path.GetFileName(root.TrimEnd('\\')), root);
+         Validate(entries); Dictionary<string, string> rootsByName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+         foreach (string root in roots) rootsByName.Add(Path.GetFileName(root.TrimEnd('\\')), root);
          string[] sources = new string[entries.Length]; for (int i = 0; i < entries.Length; i++)
          {
-            VirtualEntry e = entries[i]; string[] parts = e.name.Split('\\'); string root; if (!first.TryGetValue(parts[0], out root)) throw new IOException("Copied file is missing.");
+            VirtualEntry e = entries[i]; string[] parts = e.name.Split('\\'); string root; if (!rootsByName.TryGetValue(parts[0], out root)) throw new IOException("Copied file is missing.");
             string path = parts.Length == 1 ? root : Path.Combine(root, e.name.Substring(parts[0].Length + 1).Replace('\\', Path.DirectorySeparatorChar)); ClipboardArchive.Source(path);
             if (e.directory ? !Directory.Exists(path) : !File.Exists(path) || new FileInfo(path).Length != e.size) throw new IOException("The copied files changed. Copy them again.");
             sources[i] = path;
