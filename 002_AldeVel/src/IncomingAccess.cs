@@ -15,8 +15,7 @@ namespace AldeVel
             try {
                 UpdateInstaller.RequireNormalPath(path, false);
                 if (!File.Exists(path)) return false;
-                FileInfo info = new FileInfo(path);
-                if (info.Length > 32) return true;
+                if (new FileInfo(path).Length > 32) return true;
                 return File.ReadAllText(path).Trim() != "active";
             } catch { return true; }
         }
