@@ -77,8 +77,7 @@ namespace AldeVel
                     UpdateInstaller.CheckWritable(Assembly.GetExecutingAssembly().Location);
                     folder = UpdateInstaller.NewStage();
                     status.Text = "Downloading update...";
-                    var progressReporter = new Progress<int>(ReportDownloadProgress);
-                    await client.Download(available, folder, progressReporter, cancel.Token);
+                    await client.Download(available, folder, new Progress<int>(ReportDownloadProgress), cancel.Token);
                     if (IsDisposed) return;
                     downloaded = true;
                     progress.Value = 100;
