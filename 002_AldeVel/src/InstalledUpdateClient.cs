@@ -23,10 +23,9 @@ namespace AldeVel {
 			authenticate=signer;
 		}
 		async Task<HttpRequestMessage> Request(string path,string publicUrl){
-			var m=authenticate==null
+			return authenticate==null
 				?new HttpRequestMessage(HttpMethod.Get,publicUrl)
 				:(await authenticate(path).ConfigureAwait(false)).Create(path);
-			return m;
 		}
 
 		public InstalledUpdateClient():this(
@@ -42,10 +41,10 @@ namespace AldeVel {
 		internal static VerifiedUpdate Read(string envelope,string key) {
 			try{
 				if(string.IsNullOrEmpty(envelope) || envelope.Length>16384) throw new IOException("Invalid installer update information.");
-				var value=UpdateTrust.Json().Deserialize<UpdateEnvelope>(envelope);
-				if(value==null || value.payload==null || value.signature==null) throw new IOException("The installer update signature is missing.");
-				var payload=Convert.FromBase64String(value.payload);
-				var signature=Convert.FromBase64String(value.signature);
+				var signed=UpdateTrust.Json().Deserialize<UpdateEnvelope>(envelope);
+				if(signed==null || signed.payload==null || signed.signature==null) throw new IOException("The installer update signature is missing.");
+				var payload=Convert.FromBase64String(signed.payload);
+				var signature=Convert.FromBase64String(signed.signature);
 				if(payload.Length>8192 || signature.Length>512) throw new IOException("Invalid installer update information.");
 				using(var rsa=new RSACryptoServiceProvider()){
 					rsa.PersistKeyInCsp=false;
@@ -83,10 +82,10 @@ namespace AldeVel {
 							using(var output=new MemoryStream())
 							using(CancellationTokenRegistration stop=cts.Token.Register(input.Dispose)) {
 								await UpdateClient.CopyBounded(input,output,16384,null,cts.Token).ConfigureAwait(false);
-								var checked_=Read(new UTF8Encoding(false,true).GetString(output.ToArray()),key);
-								if(checked_.Release.channel=="preview" && !PreviewEnabled)
+								var update=Read(new UTF8Encoding(false,true).GetString(output.ToArray()),key);
+								if(update.Release.channel=="preview" && !PreviewEnabled)
 									throw new IOException("Preview updates are not enabled for this PC.");
-								return checked_;
+								return update;
 							}
 						}
 					}

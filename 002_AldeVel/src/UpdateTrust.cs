@@ -93,10 +93,10 @@ public static class UpdateTrust
         try
         {
             if (string.IsNullOrEmpty(envelope) || envelope.Length > 16 * 1024) throw new IOException("Invalid update information.");
-            UpdateEnvelope sealed_ = Json().Deserialize<UpdateEnvelope>(envelope);
-            if (sealed_ == null || sealed_.payload == null || sealed_.signature == null) throw new IOException("The update signature is missing.");
-            byte[] payload = Convert.FromBase64String(sealed_.payload);
-            byte[] signature = Convert.FromBase64String(sealed_.signature);
+            UpdateEnvelope signed = Json().Deserialize<UpdateEnvelope>(envelope);
+            if (signed == null || signed.payload == null || signed.signature == null) throw new IOException("The update signature is missing.");
+            byte[] payload = Convert.FromBase64String(signed.payload);
+            byte[] signature = Convert.FromBase64String(signed.signature);
             if (payload.Length > 8 * 1024 || signature.Length > 512) throw new IOException("Invalid update information.");
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
