@@ -156,7 +156,7 @@ namespace AldeVel
             string[] outcomes = { "restart-ready", "restart-cancelled", "restart-error" };
             for (int i = 0; i < outcomes.Length; i++)
             {
-                string file = outcomes[i], path = Path.Combine(folder, file);
+                string path = Path.Combine(folder, outcomes[i]);
                 if (File.Exists(path)) File.Delete(path);
             }
             using (Process process = Process.Start(new ProcessStartInfo(helper, "--finish-installed-update \"" + folder + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = restartFolder }))
@@ -178,9 +178,9 @@ namespace AldeVel
 
         private static void ValidateFolder(string folder)
         {
-            string base_ = Path.GetFullPath(UpdateInstaller.Root) + Path.DirectorySeparatorChar;
-            bool valid = folder.StartsWith(base_, StringComparison.OrdinalIgnoreCase) &&
-                Path.GetDirectoryName(folder) == base_.TrimEnd(Path.DirectorySeparatorChar) &&
+            string root = Path.GetFullPath(UpdateInstaller.Root) + Path.DirectorySeparatorChar;
+            bool valid = folder.StartsWith(root, StringComparison.OrdinalIgnoreCase) &&
+                Path.GetDirectoryName(folder) == root.TrimEnd(Path.DirectorySeparatorChar) &&
                 Regex.IsMatch(Path.GetFileName(folder), "^[a-f0-9]{32}$");
             if (!valid) throw new IOException("Unexpected update folder.");
             UpdateInstaller.RequireNormalPath(folder, true);
@@ -194,9 +194,9 @@ namespace AldeVel
                 ValidateFolder(folder);
                 if (!string.Equals(Assembly.GetEntryAssembly().Location, Path.Combine(folder, "restart", "AldeVel.exe"), StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Open updates from AldeVel.");
-                string json = Path.Combine(folder, "release.json");
-                if (new FileInfo(json).Length > 16 * 1024) throw new IOException("Invalid update information.");
-                VerifiedUpdate update = InstalledUpdateClient.Read(File.ReadAllText(json), UpdateTrust.PublicKey);
+                string releasePath = Path.Combine(folder, "release.json");
+                if (new FileInfo(releasePath).Length > 16 * 1024) throw new IOException("Invalid update information.");
+                VerifiedUpdate update = InstalledUpdateClient.Read(File.ReadAllText(releasePath), UpdateTrust.PublicKey);
                 string file = Path.Combine(folder, update.Release.file);
                 UpdateTrust.VerifyFile(file, update.Release);
                 int exit;
