@@ -18,7 +18,7 @@ internal sealed class BrokerConsentWindow : Form {
   allow.Click+=delegate{Answer(true);}; deny.Click+=delegate{Answer(false);};
   FormClosing+=delegate{if(!answered){answered=true;if(Decided!=null)Decided(false);}};
  }
- void Answer(bool allow){if(answered)return;answered=true;var result=Decided;Close();if(result!=null)result(allow);}
+ void Answer(bool allow){if(answered)return;answered=true;var handler=Decided;Close();if(handler!=null)handler(allow);}
  internal void Dismiss(){answered=true;Close();}
 }
 
