@@ -24,8 +24,8 @@ namespace AldeVel
                 }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
-            var text = notice.GetType().GetProperty("text");
-            SessionLog.Write("announcement", text == null ? line : Convert.ToString(text.GetValue(notice, null)));
+            var textProperty = notice.GetType().GetProperty("text");
+            SessionLog.Write("announcement", textProperty == null ? line : Convert.ToString(textProperty.GetValue(notice, null)));
         }
     }
 }
