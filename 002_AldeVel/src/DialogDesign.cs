@@ -362,17 +362,17 @@ namespace AldeVel
             var permissions = new List<PcAccess>
             {
                 new PcAccess { Pc = new TrustedPc { peerId = chat.peerId,
-                    name = "Work PC", display = "*" }, Mode = 2,
+                    name = "Work PC", display = "*" }, Mode = AccessMode.Unattended,
                     Hours = 0, Files = 1, Chat = 0 },
                 new PcAccess { Pc = new TrustedPc { peerId = "public:" +
                     new string('b', 64), name = "Anna’s PC",
-                    display = "*" }, Mode = 1, Hours = 4, Files = 0, Chat = 1 }
+                    display = "*" }, Mode = AccessMode.App, Hours = 4, Files = 0, Chat = 1 }
             };
             int saved = 0, paused = 0, bookmarks = 0;
             using (var window = new AccessPermissionsWindow(permissions, true,
                 delegate(List<PcAccess> changes) { saved++;
                     Check(changes[0].Files == 2 && changes[0].Hours == 0
-                        && changes[0].Mode == 2,
+                        && changes[0].Mode == AccessMode.Unattended,
                         "Saving edited file mode preserves permanent screen access");
                     return System.Threading.Tasks.Task.FromResult(0); },
                 false, delegate(bool value) { paused++;
@@ -404,7 +404,7 @@ namespace AldeVel
             }
             var desktopOnly = new List<PcAccess>
             {
-                new PcAccess { Pc = permissions[0].Pc, Mode = 1, Hours = 4 }
+                new PcAccess { Pc = permissions[0].Pc, Mode = AccessMode.App, Hours = 4 }
             };
             using (var window = new AccessPermissionsWindow(desktopOnly,
                 false, delegate { return System.Threading.Tasks.Task.FromResult(0); },
